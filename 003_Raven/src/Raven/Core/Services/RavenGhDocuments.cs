@@ -1,0 +1,29 @@
+using System.Drawing.Drawing2D;
+using Grasshopper.Kernel;
+using Grasshopper.Kernel.Special;
+using Rhino;
+
+namespace Raven.Core.Services;
+
+internal static class RavenGhDocuments
+{
+    private static IEnumerable<GH_Document> All()
+    {
+        var server = Grasshopper.Instances.DocumentServer;
+        // AllDocuments is looked up by reflection since not every Grasshopper runtime exposes it.
+        var metadata = server.GetType().GetProperty("AllDocuments");
+        if (metadata is not null) return (IEnumerable<GH_Document>)metadata.GetValue(server)!;
+        // Without that property, only Windows falls back to enumerating the server directly; other
+        // platforms throw.
+        if (System.Environment.OSVersion.Platform == PlatformID.Win32NT) return server;
+        throw new System.NotSupportedException("This Grasshopper runtime does not expose DocumentServer.AllDocuments.");
+    }
+
+    internal static GH_Document?[] OwnedBy(uint ownerSerial) =>
+        All().Where(document => document.Owner is null && document.RhinoDocument?.RuntimeSerialNumber == ownerSerial).ToArray();
+
+    internal static bool IsRegistered(GH_Document document) => All().Contains(document);
+
+    internal static GH_Document? Find(Guid documentId) =>
+        All().FirstOrDefault(document => document.Owner is null && document.DocumentID == documentId);
+}

@@ -1,0 +1,155 @@
+namespace CybeBex.LiveScript;
+
+using System.Collections.Generic;
+using Rhino;
+using Rhino.Display;
+using Rhino.DocObjects;
+using Rhino.Geometry;
+
+internal static partial class LiveScriptModifiers
+{
+    /// <summary>
+    /// This overload keeps only the attachments of live, non-deleted document objects before the
+    /// main lookup runs.
+    /// </summary>
+    internal static IReadOnlyDictionary<LiveScriptInstanceKey, Guid> BakedOutputs(
+        RhinoDoc document,
+        IReadOnlyList<LiveScriptDefinition> history,
+        bool includeDisabled = false)
+    {
+        return BakedOutputs(
+            history,
+            LiveScriptStore.GetAll(document)
+                .Where(item => !item.IsDeleted)
+                .Select(item => new KeyValuePair<
+                    Guid,
+                    IReadOnlyList<Guid>>(item.Id, LiveScriptStore.GetAttachments(item))),
+            includeDisabled);
+    }
+
+    /// <summary>Reports whether a baked object is still current for its producing node.</summary>
+    internal static bool IsCurrentBake(
+        RhinoDoc document,
+        IReadOnlyList<LiveScriptDefinition> live,
+        LiveScriptInstanceKey key)
+    {
+        var node = live.OfType<LiveScriptNodeDefinition>()
+            .FirstOrDefault(item => item.Id == key.NodeId);
+        if (node is null || !node.Enabled || !LiveScriptOutputBakePolicy.Bakes(node, key.ObjectId))
+        {
+            return false;
+        }
+
+        // A bake with no source object (Guid.Empty) only needs its node to be enabled and to bake
+        // that output.
+        if (key.ObjectId == Guid.Empty)
+        {
+            return true;
+        }
+
+        var rhinoObject = document?.Objects.FindId(key.ObjectId);
+        if (rhinoObject is null || rhinoObject.IsDeleted)
+        {
+            return false;
+        }
+        var attached = LiveScriptStore.GetAttachments(rhinoObject);
+        if (!attached.Contains(key.NodeId))
+        {
+            return false;
+        }
+
+        if (node.GeometryOutput is null)
+        {
+            return true;
+        }
+
+        // The last enabled geometry producer attached to the object owns its bake.
+        return live.OfType<LiveScriptNodeDefinition>()
+            .LastOrDefault(item =>
+                item.Enabled &&
+                item.GeometryOutput is not null &&
+                attached.Contains(item.Id))?.Id == key.NodeId;
+    }
+
+    internal static LiveScriptGraph BuildGraph(
+        RhinoDoc document,
+        IReadOnlyList<LiveScriptDefinition> history)
+    {
+        // Baked outputs are only looked up when a document exists and at least one node produces
+        // geometry. Otherwise the graph is built with null.
+        return LiveScriptGraph.Build(
+            history,
+            document is null ||
+            !history.OfType<LiveScriptNodeDefinition>().Any(static item => item.GeometryOutput is not null)
+                ? null
+                : BakedOutputs(document, history).Select(item => new KeyValuePair<Guid, Guid>(
+                    item.Key.NodeId,
+                    item.Value)));
+    }
+}
+
+/// <summary>
+/// A display conduit that hides the listed objects in views of one document, identified by its
+/// runtime serial.
+/// </summary>
+internal sealed class LiveScriptModifierPresentation : DisplayConduit, IDisposable
+{
+    private readonly uint _documentSerial;
+    private HashSet<Guid> _sources = new();
+
+    internal LiveScriptModifierPresentation(uint documentSerial)
+    {
+        _documentSerial = documentSerial;
+    }
+
+    internal bool Contains(Guid id)
+    {
+        return _sources.Contains(id);
+    }
+
+    internal bool SetBakedGeometry(IEnumerable<Guid> ids)
+    {
+        // Guid.Empty is dropped. A set equal to the current one returns false without touching the
+        // filter, so the caller can skip redrawing.
+        var next = ids.Where(static id => id != Guid.Empty).ToHashSet();
+        if (_sources.SetEquals(next))
+        {
+            return false;
+        }
+
+        _sources = next;
+        SetObjectIdFilter(next);
+        // The conduit turns itself off when nothing is hidden.
+        Enabled = next.Count > 0;
+        return true;
+    }
+
+    protected override void ObjectCulling(CullObjectEventArgs e)
+    {
+        // The serial check keeps objects that share an id in other open documents visible.
+        if (e.RhinoDoc?.RuntimeSerialNumber == _documentSerial &&
+            e.RhinoObject is not null &&
+            Contains(e.RhinoObject.Id))
+        {
+            e.CullObject = true;
+        }
+    }
+
+    protected override void PreDrawObject(DrawObjectEventArgs e)
+    {
+        if (e.RhinoDoc?.RuntimeSerialNumber == _documentSerial &&
+            e.RhinoObject is not null &&
+            Contains(e.RhinoObject.Id))
+        {
+            e.DrawObject = false;
+        }
+    }
+
+    public void Dispose()
+    {
+        // Disabling first stops culling before the id set and filter are emptied.
+        Enabled = false;
+        _sources.Clear();
+        SetObjectIdFilter(Array.Empty<Guid>());
+    }
+}
