@@ -5,6 +5,9 @@ using Rhino.PlugIns;
 using Rhino.UI;
 using CybeBex.LiveScript;
 
+// The plug-in id that RavenToolbarOverrideInstaller registers the toolbar under.
+[assembly: System.Runtime.InteropServices.Guid("5f3a9e39-931e-4200-8555-0dd7b15d6d42")]
+
 namespace CybeBex;
 
 public sealed class CybeBexRhinoPlugin : PlugIn

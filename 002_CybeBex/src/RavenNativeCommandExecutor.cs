@@ -94,7 +94,7 @@ internal static class RavenNativeCommandExecutor
         if (document == null)
             return RavenNativeResult.Failure(
                 "The Raven-owned Rhino document is closed.",
-                code: 404
+                status: 404
             );
         return RavenNativeResult.FromPayload(
             new Dictionary<string, object?>
@@ -111,7 +111,7 @@ internal static class RavenNativeCommandExecutor
         if (document == null)
             return RavenNativeResult.Failure(
                 "The Raven-owned Rhino document is closed.",
-                code: 404
+                status: 404
             );
         // Reads the flag once so the reply reports the same state that decided whether a cancel
         // was posted.
@@ -181,7 +181,7 @@ internal static class RavenNativeCommandExecutor
                     CybeBexDiagnostics.Report(
                         "review_clear_failed",
                         $"could not clear {system} review {runId}: {reason ?? "document is closed"}",
-                        RavenLogLevel.Warning);
+                        RavenLogLevel.Warn);
             });
             return RavenNativeResult.FromPayload(
                 new Dictionary<string, object?>

@@ -67,7 +67,7 @@ public static class CybeBexReviewCoordinator
         // under this label is reported as failure.
         return RhinoHistory.TryRead(
                 document.RuntimeSerialNumber,
-                includeRedo: false,
+                redo: false,
                 out var undoLabels,
                 out _)
             && undoLabels.Contains(description, StringComparer.Ordinal);
@@ -234,7 +234,7 @@ public static class CybeBexReviewCoordinator
         out string error)
     {
         error = null;
-        if (document == null || !RhinoHistoryNavigation.IsRunIdentifier(runId)
+        if (document == null || !RhinoHistoryNavigation.IsAsciiSafeComponent(runId)
             || system != "rhino" && system != "grasshopper")
         {
             error = "Invalid review checkpoint.";
@@ -391,7 +391,7 @@ public static class CybeBexReviewCoordinator
         // Undo labels are read first. If that read fails, redoLabels remains empty.
         if (!RhinoHistory.TryRead(
                 document.RuntimeSerialNumber,
-                includeRedo: false,
+                redo: false,
                 out undoLabels,
                 out error))
         {
@@ -399,7 +399,7 @@ public static class CybeBexReviewCoordinator
         }
         return RhinoHistory.TryRead(
             document.RuntimeSerialNumber,
-            includeRedo: true,
+            redo: true,
             out redoLabels,
             out error);
     }
@@ -495,12 +495,12 @@ public static class CybeBexReviewCoordinator
         {
             return null;
         }
-        return JsonNode.Parse(FrameworkCompatibility.ReadAllText(path)) as JsonObject;
+        return JsonNode.Parse(FrameworkCompatibility.read_shared_text(path)) as JsonObject;
     }
 
     private static void WriteObject(string path, JsonObject value)
     {
-        FrameworkCompatibility.WriteAllText(path, value.ToJsonString(new JsonSerializerOptions
+        FrameworkCompatibility.write_atomic_with_retry(path, value.ToJsonString(new JsonSerializerOptions
         {
             WriteIndented = true,
         }));

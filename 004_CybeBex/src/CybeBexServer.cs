@@ -111,7 +111,7 @@ namespace CybeBex
             // node so the Rhino command line tells the user what's happening.
             if (NodeRuntimeNeedsDownload(nodePath))
                 CybeBexDiagnostics.Report("node_runtime_download",
-                    "first run — downloading the Node.js runtime (~30 MB). The panel loads once it finishes.");
+                    "first run — downloading the Node.js runtime (~30 MB). The panel loads once it finishes.", RavenLogLevel.Info);
 
             var psi = new ProcessStartInfo {
                 FileName = nodePath,
@@ -166,8 +166,8 @@ namespace CybeBex
             env["RAVEN_RHINO_PID"] = FrameworkCompatibility.CurrentProcessId.ToString();
             env["RAVEN_RHINO_DOCUMENT_SERIAL"] = document.RuntimeSerialNumber.ToString();
             // Per-launch random tokens for the bootstrap request and the control channel.
-            var bootstrapToken  = Convert.ToBase64String(FrameworkCompatibility.RandomBytes(32));
-            var controlToken = Convert.ToBase64String(FrameworkCompatibility.RandomBytes(32));
+            var bootstrapToken  = Convert.ToBase64String(FrameworkCompatibility.random_bytes(32));
+            var controlToken = Convert.ToBase64String(FrameworkCompatibility.random_bytes(32));
             env["RAVEN_RAVENCODE_TOKEN"] = bootstrapToken;
             env["RAVEN_CONTROL_TOKEN"] = controlToken;
             env["RAVEN_OWNED_STDIN"] = "1";
@@ -183,9 +183,9 @@ namespace CybeBex
             var docsPath = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
             env["RAVEN_RHINO_VERSION"] = RhinoApp.Version.ToString();
             env["RAVEN_DOTNET_RUNTIME"] = RuntimeInformation.FrameworkDescription;
-            env["RAVEN_DOCUMENTS_LOCATION"] = RavenWorkspaceLocator.RedactEmbeddedDemoRoute(docsPath);
-            env["RAVEN_DOCUMENT_LOCATION"] = string.IsNullOrWhiteSpace(document.Path) ? "unsaved" : RavenWorkspaceLocator.RedactEmbeddedDemoRoute(document.Path);
-            env["RAVEN_WORKSPACE_FALLBACK"] = string.IsNullOrWhiteSpace(docsPath) || !RavenWorkspaceLocator.PathIsUsable(docsPath) ? "true" : "false";
+            env["RAVEN_DOCUMENTS_LOCATION"] = RavenWorkspaceLocator.GetVolumeClass(docsPath);
+            env["RAVEN_DOCUMENT_LOCATION"] = string.IsNullOrWhiteSpace(document.Path) ? "unsaved" : RavenWorkspaceLocator.GetVolumeClass(document.Path);
+            env["RAVEN_WORKSPACE_FALLBACK"] = string.IsNullOrWhiteSpace(docsPath) || !RavenWorkspaceLocator.GetPortability(docsPath) ? "true" : "false";
             // PostHog key/host are handed to the agent through its environment.
             var posthogKey = ResolvePostHogKey();
             if (!string.IsNullOrWhiteSpace(posthogKey)) {
@@ -291,7 +291,7 @@ namespace CybeBex
                 // Diagnostics and the coordinator call run outside ProcessLock, so a slow
                 // coordinator cannot block other lock users.
                 attemptId = CybeBexDiagnostics.GetStartupAttemptId(generation);
-                var lifecycleAccepted = RavenRhinoRuntimeCoordinator.TryMarkReady(
+                var lifecycleAccepted = RavenRhinoRuntimeCoordinator.RuntimeProcessStarted(
                     generation, process.Id);
                 // If the coordinator rejects readiness, the URL just published is withdrawn, but
                 // only while this child is still the registered one.
@@ -399,7 +399,7 @@ namespace CybeBex
                 Volatile.Write(ref _url, null);
             }
             // The stderr tail is read before Dispose, which would otherwise make it unavailable.
-            var tail = process.RecentStderr(500);
+            var tail = process.StderrDiagnosticSnapshot(500);
             try { process.Dispose(); } catch { }
             if (!hadUrl) {
                 var attemptId = CybeBexDiagnostics.GetStartupAttemptId(generation);
@@ -413,7 +413,7 @@ namespace CybeBex
                 CybeBexDiagnostics.ReportStartupStage(
                     "runtime_start", "failed", RavenLogLevel.Error, null, attemptId, details);
             }
-            RavenRhinoRuntimeCoordinator.TryMarkUnexpectedExit(
+            RavenRhinoRuntimeCoordinator.RuntimeProcessExited(
                 generation, processId, exitCode, tail);
         }
 
@@ -481,7 +481,7 @@ namespace CybeBex
                                baseUrl + "/internal/documents/register")) {
                         request.Content = new StringContent(body, Encoding.UTF8, "application/json");
                         request.Headers.TryAddWithoutValidation("Authorization", "Bearer " + controlToken);
-                        using (var response = FrameworkCompatibility.Send(client, request)) {
+                        using (var response = FrameworkCompatibility.send_sync(client, request)) {
                             return response.IsSuccessStatusCode;
                         }
                     }
@@ -560,7 +560,7 @@ namespace CybeBex
                     var want = mode | UnixFileMode.UserExecute | UnixFileMode.GroupExecute | UnixFileMode.OtherExecute;
                     if (want == mode) continue;
                     File.SetUnixFileMode(path, want);
-                    CybeBexDiagnostics.Report("execute_permission_restored", path);
+                    CybeBexDiagnostics.Report("execute_permission_restored", path, RavenLogLevel.Info);
                 }
                 catch (Exception ex) {
                     CybeBexDiagnostics.WriteLine("Raven: could not ensure execute permission on " + path + ": " + ex.Message);
@@ -600,7 +600,7 @@ namespace CybeBex
                     using (var request = new HttpRequestMessage(HttpMethod.Get,
                         baseUrl + "/internal/documents")) {
                         request.Headers.TryAddWithoutValidation("Authorization", "Bearer " + controlToken);
-                        using (var response = FrameworkCompatibility.Send(client, request)) {
+                        using (var response = FrameworkCompatibility.send_sync(client, request)) {
                             if (!response.IsSuccessStatusCode) return false;
                             using (var doc = JsonDocument.Parse(response.Content.ReadAsStringAsync().GetAwaiter().GetResult())) {
                                 // The server must answer 2xx with JSON whose "ok" is true; a
@@ -759,7 +759,7 @@ namespace CybeBex
             if (CybeBexDiagnostics.DevMode && !string.IsNullOrWhiteSpace(explicitWorkspace)) {
                 Directory.CreateDirectory(explicitWorkspace);
                 var resolvedWorkspace = Path.GetFullPath(explicitWorkspace);
-                RavenWorkspaceLocator.ValidateEditableRoot(resolvedWorkspace);
+                RavenWorkspaceLocator.EnsureHintFolder(resolvedWorkspace);
                 return resolvedWorkspace;
             }
             var cwd = ResolveWorkspaceRoot(dataRoot);
@@ -767,20 +767,20 @@ namespace CybeBex
             var workspace = Path.Combine(Path.Combine(cwd, DefaultAccountAlias), document2.FolderName);
             Directory.CreateDirectory(workspace);
             var resolved = Path.GetFullPath(workspace);
-            RavenWorkspaceLocator.ValidateEditableRoot(resolved);
+            RavenWorkspaceLocator.EnsureHintFolder(resolved);
             return resolved;
         }
 
         static string ResolveWorkspaceRoot(string dataRoot) {
             var docsPath = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
-            var location = RavenWorkspaceLocator.ResolveEditableRoot(
-                docsPath, dataRoot, RavenWorkspaceLocator.InheritDemoRoute(docsPath));
+            var location = RavenWorkspaceLocator.Resolve(
+                docsPath, dataRoot, RavenWorkspaceLocator.GetPortability(docsPath));
             Directory.CreateDirectory(location.EditableRoot);
             if (location.UsesLocalFallback) {
-                // Windows gets a junction and other platforms a symlink from Documents to the
+                // Windows gets a shortcut and other platforms a symlink from Documents to the
                 // fallback root.
-                var linkKind = FrameworkCompatibility.IsWindows ? RavenWorkspaceLinkKind.Junction : RavenWorkspaceLinkKind.Symlink;
-                RavenWorkspaceLocator.EnsureDocumentsLink(docsPath, location.EditableRoot, linkKind);
+                var linkKind = FrameworkCompatibility.IsWindows ? RavenWorkspaceLinkKind.WindowsShortcut : RavenWorkspaceLinkKind.SymbolicDirectory;
+                RavenWorkspaceLocator.CreateEditableLink(docsPath, location.EditableRoot, linkKind);
             }
             return location.EditableRoot;
         }
@@ -919,8 +919,11 @@ namespace CybeBex
 
         // Short, stable digest used for workspace folder keys.
         static string DigestedPath(string input) {
-            return FrameworkCompatibility.HexSha(input, 8);
+            return FrameworkCompatibility.digest_prefix(input, 8);
         }
+
+        // The data root, which holds install-id.txt and the first-run welcome flag.
+        internal static string AlvatorDirectory() => ResolveDataRoot();
 
         internal static string ResolveDataRoot()
         {
@@ -981,8 +984,8 @@ namespace CybeBex
         static void WriteInstallMetadata(string dataRoot, string installId) {
             Directory.CreateDirectory(dataRoot);
             var installPath = Path.Combine(dataRoot, "install.json");
-            // This file is overwritten on every start, so firstLaunchVersion and firstLaunchedAt
-            // reflect the latest launch.
+            // Written once, so firstLaunchVersion and firstLaunchedAt keep the first launch.
+            if (File.Exists(installPath)) return;
             WriteJson(installPath, new {
                 schemaVersion = 1,
                 installId,
@@ -1153,7 +1156,7 @@ namespace CybeBex
                     SerialFolderLinks.Remove(serialKey);
                 }
                 try {
-                    RavenRhinoRuntimeCoordinator.HandleDocumentClosed(
+                    RavenRhinoRuntimeCoordinator.RequestedDocumentClosed(
                         e.Document.RuntimeSerialNumber,
                         string.IsNullOrWhiteSpace(e.Document.Path));
                 }
@@ -1181,7 +1184,7 @@ namespace CybeBex
                                baseUrl + "/internal/documents/" + documentSerial + "/close")) {
                         request.Content = new StringContent(body, Encoding.UTF8, "application/json");
                         request.Headers.TryAddWithoutValidation("Authorization", "Bearer " + controlToken);
-                        using (FrameworkCompatibility.Send(client, request)) { }
+                        using (FrameworkCompatibility.send_sync(client, request)) { }
                     }
                 }
             } catch {

@@ -151,5 +151,104 @@ namespace CybeBex
         {
             return IsAsciiLetter(c) || (c >= '0' && c <= '9');
         }
+
+        // .NET 5+ calls that Mono and .NET Framework lack; the callers keep the .NET names.
+        [DllImport("System.Native", EntryPoint = "SystemNative_Stat2", SetLastError = true)]
+        private static extern int Stat(string path, byte[] status);
+        [DllImport("System.Native", EntryPoint = "SystemNative_ChMod", SetLastError = true)]
+        private static extern int ChMod(string path, int mode);
+        [DllImport("System.Native", EntryPoint = "SystemNative_ReadLink", SetLastError = true)]
+        private static extern int ReadLink(string path, byte[] buffer, int size);
+        [DllImport("libc", EntryPoint = "symlink", SetLastError = true)]
+        private static extern int SymLink(string target, string linkPath);
+
+        extension(File)
+        {
+            internal static void Move(string source, string destination, bool overwrite)
+            {
+                if (overwrite && File.Exists(destination)) File.Replace(source, destination, null);
+                else File.Move(source, destination);
+            }
+
+            // The mode word follows the int flags word of the native FileStatus.
+            internal static UnixFileMode GetUnixFileMode(string path)
+            {
+                var status = new byte[256];
+                if (Stat(path, status) != 0) throw new IOException("Cannot read the mode of " + path, Marshal.GetLastWin32Error());
+                return (UnixFileMode)(BitConverter.ToInt32(status, 4) & 0xFFF);
+            }
+
+            internal static void SetUnixFileMode(string path, UnixFileMode mode)
+            {
+                if (ChMod(path, (int)mode) != 0) throw new IOException("Cannot set the mode of " + path, Marshal.GetLastWin32Error());
+            }
+        }
+
+        extension(Directory)
+        {
+            internal static FileSystemInfo CreateSymbolicLink(string path, string pathToTarget)
+            {
+                if (SymLink(pathToTarget, path) != 0) throw new IOException("Cannot create the link " + path, Marshal.GetLastWin32Error());
+                return new DirectoryInfo(path);
+            }
+        }
+
+        extension(FileSystemInfo info)
+        {
+            // Null when the entry is no symbolic link (or on Windows).
+            internal string LinkTarget
+            {
+                get
+                {
+                    var buffer = new byte[4096];
+                    var length = IsWindows ? -1 : ReadLink(info.FullName, buffer, buffer.Length);
+                    return length > 0 ? Encoding.UTF8.GetString(buffer, 0, length) : null;
+                }
+            }
+        }
+
+        extension(Process process)
+        {
+            // Only the process itself is killed: the framework has no process-tree kill.
+            internal void Kill(bool entireProcessTree) => process.Kill();
+        }
+
+        // foreach (var (key, value) in dictionary), used by the Grasshopper plug-in.
+        internal static void Deconstruct<TKey, TValue>(this KeyValuePair<TKey, TValue> pair, out TKey key, out TValue value)
+        {
+            key = pair.Key;
+            value = pair.Value;
+        }
+    }
+
+    [Flags]
+    internal enum UnixFileMode
+    {
+        None = 0, OtherExecute = 1, OtherWrite = 2, OtherRead = 4, GroupExecute = 8, GroupWrite = 16, GroupRead = 32,
+        UserExecute = 64, UserWrite = 128, UserRead = 256, StickyBit = 512, SetGroup = 1024, SetUser = 2048,
+    }
+
+    internal static class NativeLibrary
+    {
+        [DllImport("kernel32", EntryPoint = "LoadLibraryW", CharSet = CharSet.Unicode, SetLastError = true)]
+        private static extern IntPtr LoadLibrary(string path);
+        [DllImport("kernel32", EntryPoint = "GetProcAddress", CharSet = CharSet.Ansi)]
+        private static extern IntPtr GetProcAddress(IntPtr module, string name);
+        [DllImport("libc", EntryPoint = "dlopen")]
+        private static extern IntPtr DlOpen(string path, int flags);
+        [DllImport("libc", EntryPoint = "dlsym")]
+        private static extern IntPtr DlSym(IntPtr handle, string name);
+
+        internal static IntPtr Load(string path)
+        {
+            var handle = FrameworkCompatibility.IsWindows ? LoadLibrary(path) : DlOpen(path, 2);
+            return handle != IntPtr.Zero ? handle : throw new DllNotFoundException("Unable to load " + path);
+        }
+
+        internal static bool TryGetExport(IntPtr handle, string name, out IntPtr address) =>
+            (address = FrameworkCompatibility.IsWindows ? GetProcAddress(handle, name) : DlSym(handle, name)) != IntPtr.Zero;
+
+        internal static IntPtr GetExport(IntPtr handle, string name) =>
+            TryGetExport(handle, name, out var address) ? address : throw new EntryPointNotFoundException(name);
     }
 }

@@ -95,7 +95,7 @@ namespace CybeBex
 
         private static string Sha256Hex(string input)
         {
-            return FrameworkCompatibility.Sha256Hex(input, 32);
+            return FrameworkCompatibility.digest_prefix(input, 32);
         }
     }
 }

@@ -11,7 +11,6 @@ namespace CybeBex
     using System.Reflection;
     using System.Runtime.InteropServices;
     using System.Runtime.CompilerServices;
-    using System.Runtime.Loader;
     using System.Net.Http;
     using System.Runtime.Versioning;
     using System.Text;

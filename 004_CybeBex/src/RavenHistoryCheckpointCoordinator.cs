@@ -58,7 +58,7 @@ public static class RavenHistoryCheckpointCoordinator
   {
     error = null;
     // The run id is validated before any diff state or handler sees it.
-    if (document == null || !RhinoHistoryNavigation.IsSafeRunId(runId))
+    if (document == null || !RhinoHistoryNavigation.IsAsciiSafeComponent(runId))
     {
       error = "Invalid review checkpoint.";
       return false;

@@ -85,7 +85,7 @@ public static class RavenNativeOperations
             // fails here instead of returning empty text.
             return RavenNativeResult.Failure("The Raven plugin log does not exist yet.");
         }
-        return RavenNativeResult.FromText(RavenPluginLogTail.Read(path, tail));
+        return RavenNativeResult.FromText(RavenPluginLogTail.ReadLastLogLines(path, tail));
     }
 
     private static RavenNativeResult CaptureLiveScriptScreenshot(
@@ -385,7 +385,7 @@ public static class RavenNativeOperations
                 });
         }
 
-        var count = RavenRhinoMirror.Mirror(routed, CybeBexServer.ResolveDocumentWorkspace(routed));
+        var count = RavenRhinoMirror.Export(routed, CybeBexServer.ResolveDocumentWorkspace(routed));
         var payload = new Dictionary<string, object?>
         {
             ["ok"] = true,
@@ -436,7 +436,7 @@ public static class RavenNativeOperations
                 string.Equals((d.Path ?? "").Replace('\\', '/'), normalized, StringComparison.OrdinalIgnoreCase) ||
                 (!string.IsNullOrEmpty(d.Path) &&
                     d.Path.Replace('\\', '/').EndsWith(
-                        normalized, StringComparison.OrdinalIgnoreCase)) ||
+                        "/" + normalized, StringComparison.OrdinalIgnoreCase)) ||
                 string.Equals(d.Name ?? "", selector, StringComparison.OrdinalIgnoreCase))
             .Distinct()
             .ToList();
@@ -467,7 +467,7 @@ public static class RavenNativeOperations
             temporary,
             JsonSerializer.Serialize(value, options),
             new System.Text.UTF8Encoding(false));
-        FrameworkCompatibility.MoveReplace(temporary, path);
+        FrameworkCompatibility.replace_file(temporary, path);
     }
 
     private static Dictionary<string, object?> ReadJson(string path)

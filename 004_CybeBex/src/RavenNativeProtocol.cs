@@ -40,7 +40,7 @@ public static class RavenNativeProtocol
         // An empty expected token rejects every request, and the token is compared in fixed time
         // so response timing does not reveal how many bytes match.
         if (string.IsNullOrEmpty(expectedToken) ||
-            !FrameworkCompatibility.FixedTimeEquals(System.Text.Encoding.UTF8.GetBytes(token ?? ""),
+            !FrameworkCompatibility.secure_equals(System.Text.Encoding.UTF8.GetBytes(token ?? ""),
                 System.Text.Encoding.UTF8.GetBytes(expectedToken)))
         {
             throw new UnauthorizedAccessException("Invalid native control token.");

@@ -56,7 +56,7 @@ namespace CybeBex
             int generation = decision.Generation;
             string correlationId = CybeBexDiagnostics.BeginStartupAttempt(generation);
             CybeBexDiagnostics.WriteLine($"Raven: runtime generation {generation} starting for documents [{DocumentSerialsForLog()}].");
-            CybeBexDiagnostics.ReportStartupStage("runtime_start", "started", RavenLogLevel.Info, correlationId: correlationId, diagnostics: GenerationDiagnostics(generation));
+            CybeBexDiagnostics.ReportStartupStage("runtime_start", "started", RavenLogLevel.Info, attemptId: correlationId, attributes: GenerationDiagnostics(generation));
             try
             {
                 StartRuntime(document, generation, correlationId);
@@ -78,10 +78,10 @@ namespace CybeBex
             // only logged as a warning and the process start still proceeds.
             bool rhinoCodeLoaded = (Rhino.PlugIns.PlugIn.GetPlugInInfo(RhinoCodePluginId)?.IsLoaded ?? false) ||
                 Rhino.PlugIns.PlugIn.LoadPlugIn(RhinoCodePluginId, suppressErrorMessage: true, showCancelButton: false);
-            CybeBexDiagnostics.ReportStartupStage("rhinocode_load", rhinoCodeLoaded ? "succeeded" : "failed", rhinoCodeLoaded ? RavenLogLevel.Info : RavenLogLevel.Warn, correlationId: correlationId, diagnostics: GenerationDiagnostics(generation));
+            CybeBexDiagnostics.ReportStartupStage("rhinocode_load", rhinoCodeLoaded ? "succeeded" : "failed", rhinoCodeLoaded ? RavenLogLevel.Info : RavenLogLevel.Warn, attemptId: correlationId, attributes: GenerationDiagnostics(generation));
 
             bool rhinoCodeScriptServerStarted = Rhino.RhinoApp.RunScript("-_StartScriptServer", echoToCommandLine: false);
-            CybeBexDiagnostics.ReportStartupStage("script_server_start", rhinoCodeScriptServerStarted ? "succeeded" : "failed", rhinoCodeScriptServerStarted ? RavenLogLevel.Info : RavenLogLevel.Warn, correlationId: correlationId, diagnostics: GenerationDiagnostics(generation));
+            CybeBexDiagnostics.ReportStartupStage("script_server_start", rhinoCodeScriptServerStarted ? "succeeded" : "failed", rhinoCodeScriptServerStarted ? RavenLogLevel.Info : RavenLogLevel.Warn, attemptId: correlationId, attributes: GenerationDiagnostics(generation));
 
             // Shutdown or a newer generation may have begun while the plug-in and script server
             // were starting; in that case the process must not be launched.
@@ -89,7 +89,7 @@ namespace CybeBex
             {
                 var diagnostics = GenerationDiagnostics(generation);
                 diagnostics["error_code"] = "lifecycle_cancelled_start";
-                CybeBexDiagnostics.ReportStartupStage("runtime_start", "failed", RavenLogLevel.Warn, correlationId: correlationId, diagnostics: diagnostics);
+                CybeBexDiagnostics.ReportStartupStage("runtime_start", "failed", RavenLogLevel.Warn, attemptId: correlationId, attributes: diagnostics);
                 return;
             }
 
@@ -147,7 +147,7 @@ namespace CybeBex
             values["exit_code"] = exitCode?.ToString() ?? "unknown";
             values["restart"] = decision.Restart.ToString().ToLowerInvariant();
             values["failed"] = decision.Failed.ToString().ToLowerInvariant();
-            CybeBexDiagnostics.Report("runtime_exited_unexpectedly", $"runtime generation {generation} pid {processId} exited with code {exitCode?.ToString() ?? "unknown"}; restart={decision.Restart}, failed={decision.Failed}.", RavenLogLevel.Warn, diagnostics: values);
+            CybeBexDiagnostics.Report("runtime_exited_unexpectedly", $"runtime generation {generation} pid {processId} exited with code {exitCode?.ToString() ?? "unknown"}; restart={decision.Restart}, failed={decision.Failed}.", RavenLogLevel.Warn, attributes: values);
             NotifyUi();
             if (!decision.Restart)
             {
@@ -179,7 +179,7 @@ namespace CybeBex
             }
 
             CybeBexDiagnostics.WriteLine($"Raven: document {serialNumber} closed.");
-            CybeBexServer.MarkDocumentClosed(serialNumber, rhinoIsClosing);
+            CybeBexServer.NotifyDocumentClosed(serialNumber, rhinoIsClosing);
             if (decision.Stop)
             {
                 // The requested set is already empty here, so there is nothing to clear;

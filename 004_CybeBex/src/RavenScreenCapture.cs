@@ -10,8 +10,7 @@ namespace CybeBex
     {
         internal static byte[] CaptureScreen(double left, double top, double right, double bottom)
         {
-            // The executable path may be null; Connect receives it unchanged.
-            string? executable = RavenCompanionLocation.ResolveExecutable(typeof(RavenScreenCapture).Assembly.Location);
+            string? executable = RavenCompanionLocation.ExecutablePath(typeof(RavenScreenCapture).Assembly.Location);
             // One 30-second budget covers connecting, sending and reading the whole reply.
             using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(30));
             using var client = new RavenSpeechConnection();
@@ -27,9 +26,9 @@ namespace CybeBex
                     // Round-trip format with invariant culture keeps the decimal separator a dot
                     // and the commas unambiguous as field separators, whatever the user's locale.
                     string payload = string.Format(CultureInfo.InvariantCulture, "{0:R},{1:R},{2:R},{3:R}", left, top, right, bottom);
-                    RavenSpeechProtocol.WriteMessage(stream, "screenshot", payload, "");
+                    RavenSpeechProtocol.Write(stream, "screenshot", payload, "");
 
-                    (string type, string text, _) = RavenSpeechProtocol.ReadMessage(stream);
+                    (string type, string text, _) = RavenSpeechProtocol.Read(stream);
                     if (type == "error")
                     {
                         throw new InvalidOperationException(text);
@@ -38,7 +37,7 @@ namespace CybeBex
                     {
                         throw new InvalidOperationException("Unexpected Raven screenshot response.");
                     }
-                    byte[] imageData = RavenSpeechProtocol.ReadPayload(stream);
+                    byte[] imageData = RavenSpeechProtocol.ReadImage(stream);
                     // disposeClient is set only after the full payload has been read; any failure
                     // path passes false to Finish.
                     disposeClient = true;

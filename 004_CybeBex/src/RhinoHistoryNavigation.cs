@@ -57,11 +57,11 @@ internal static class RhinoHistoryNavigation
 
     /// <summary>
     /// Values over 128 characters are rejected. Besides
-    /// FrameworkCompatibility.IsSafeAsciiCharacter, only hyphen, dot and underscore are allowed.
+    /// FrameworkCompatibility.IsAsciiLetterOrDigit, only hyphen, dot and underscore are allowed.
     /// </summary>
     internal static bool IsAsciiSafeComponent(string value) =>
         !string.IsNullOrWhiteSpace(value) && value.Length <= 128 &&
-        value.All(character => FrameworkCompatibility.IsSafeAsciiCharacter(character) ||
+        value.All(character => FrameworkCompatibility.IsAsciiLetterOrDigit(character) ||
             character is '-' or '.' or '_');
 
     private static bool TryParseQuery(string query, out Dictionary<string, string> values)
@@ -79,7 +79,7 @@ internal static class RhinoHistoryNavigation
             var key = Uri.UnescapeDataString(parts[0]);
             var value = Uri.UnescapeDataString(parts[1]);
             if (string.IsNullOrEmpty(key) ||
-                !FrameworkCompatibility.TryAdd(values, key, value)) return false;
+                !FrameworkCompatibility.add_new(values, key, value)) return false;
         }
         return true;
     }

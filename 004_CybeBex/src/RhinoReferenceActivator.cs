@@ -95,8 +95,8 @@ namespace CybeBex
 				// selection.
 				doc.Layers.Select(new[] { layer.Index }, !additive);
 
-				var layerExpression = RhinoReferenceNavigation.QuoteCommandArgument(layer.FullPath);
-				var layerAndDescendantsExpression = RhinoReferenceNavigation.QuoteCommandArgument(
+				var layerExpression = RhinoReferenceNavigation.QuoteArgument(layer.FullPath);
+				var layerAndDescendantsExpression = RhinoReferenceNavigation.QuoteArgument(
 					layer.FullPath + "::*");
 
 				// The second pass with "::*" also selects objects on every sublayer beneath this
@@ -125,7 +125,7 @@ namespace CybeBex
 					"Rhino could not select this reference.");
 			}
 
-			var argument = RhinoReferenceNavigation.QuoteCommandArgument(component.Name);
+			var argument = RhinoReferenceNavigation.QuoteArgument(component.Name);
 
 			return ActivateSelector(
 				doc,

@@ -314,6 +314,8 @@ namespace CybeBex
                 return false;
             }
 
+            query.Remove("request");
+            query.Remove("additive");
             return true;
         }
 
@@ -323,7 +325,7 @@ namespace CybeBex
         private static bool ParseQuery(string rawQuery, out Dictionary<string, string> query)
         {
             // Names are compared without regard to case, so "RGB" and "rgb" count as one name and
-            // the second one rejects the query through TryAdd.
+            // the second one rejects the query through add_new.
             query = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             var trimmedQuery = rawQuery.TrimStart('?');
             if (trimmedQuery.Length == 0)
@@ -351,7 +353,7 @@ namespace CybeBex
                 var value = DecodeStrictQueryComponent(parameter.Substring(separator + 1));
                 // The length limit applies to the decoded value, not to the raw encoded text.
                 if (!IsSafeQueryName(name) || value.Length > MaxQueryValueCharacters ||
-                    ContainsUnexpectedControl(value) || !query.TryAdd(name, value))
+                    ContainsUnexpectedControl(value) || !FrameworkCompatibility.add_new(query, name, value))
                 {
                     return false;
                 }
@@ -381,7 +383,7 @@ namespace CybeBex
 
             foreach (var ch in value)
             {
-                if (!char.IsAsciiLetterOrDigit(ch))
+                if (!FrameworkCompatibility.IsAsciiLetterOrDigit(ch))
                 {
                     return false;
                 }
@@ -392,14 +394,14 @@ namespace CybeBex
 
         private static bool IsSafeQueryName(string value)
         {
-            if (value.Length == 0 || value.Length > 32 || !char.IsAsciiLetter(value[0]))
+            if (value.Length == 0 || value.Length > 32 || !FrameworkCompatibility.IsAsciiLetter(value[0]))
             {
                 return false;
             }
 
             foreach (var ch in value)
             {
-                if (!char.IsAsciiLetterOrDigit(ch))
+                if (!FrameworkCompatibility.IsAsciiLetterOrDigit(ch))
                 {
                     return false;
                 }

@@ -173,7 +173,7 @@ public static class RhinoVisualDiffService
     lock (Gate)
     {
       PendingRefreshes.Remove(documentSerial);
-      if (!Reviews.Remove(documentSerial, out var state))
+      if (!FrameworkCompatibility.remove_value(Reviews, documentSerial, out var state))
         return;
       state.Dispose();
     }

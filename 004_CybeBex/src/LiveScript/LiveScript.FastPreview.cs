@@ -58,15 +58,15 @@ internal sealed class LiveScriptFastPreviewConduit : DisplayConduit, IDisposable
 
         var enabled = _nodeIds().ToHashSet();
         var instanceCandidates = enabled
-            .SelectMany(nodeId => _runtime.GetObjectIds(nodeId)
+            .SelectMany(nodeId => _runtime.CachedObjects(nodeId)
                 .Select(objectId => new LiveScriptInstanceKey(nodeId, objectId)))
             .Where(_isVisible)
             .ToHashSet();
         // The document scan runs only on the first update after a seed or release. Later updates
         // keep the seeded copies alive through runtimeCandidates.
         var native = _seedNative
-            ? LiveScriptStore.EnumerateObjects(document)
-                .Where(LiveScriptPreviewObjects.Is)
+            ? LiveScriptStore.Objects(document)
+                .Where(LiveScriptPreviewObjects.IsPreview)
                 .Select(@object =>
                 {
                     var hasOwner = LiveScriptPreviewObjects.TryGetKey(@object, out var owner);
@@ -98,7 +98,7 @@ internal sealed class LiveScriptFastPreviewConduit : DisplayConduit, IDisposable
         // not fixed.
         foreach (var key in active.OrderBy(key => key.NodeId).ThenBy(key => key.ObjectId))
         {
-            var executionKey = _runtime.GetExecutionKey(key.NodeId, key.ObjectId);
+            var executionKey = _runtime.CachedExecutionKey(key.NodeId, key.ObjectId);
             if (executionKey is not null)
             {
                 var geometryOutput = _geometryOutput(key.NodeId);
@@ -110,7 +110,7 @@ internal sealed class LiveScriptFastPreviewConduit : DisplayConduit, IDisposable
                 // repeated updates with unchanged scripts do no work.
                 if (!_executionKeys.TryGetValue(key, out var currentKey) || currentKey != outputKey)
                 {
-                    var geometry = _runtime.TryGetGeometry(key.NodeId, key.ObjectId, _currentEpoch(), out var expired, geometryOutput);
+                    var geometry = _runtime.InstanceGeometryPreview(key.NodeId, key.ObjectId, _currentEpoch(), out var expired, geometryOutput);
 
                     Put(key, outputKey, geometry);
                     changed = true;
@@ -254,7 +254,7 @@ internal sealed class LiveScriptFastPreviewConduit : DisplayConduit, IDisposable
 
     private void Remove(LiveScriptInstanceKey key)
     {
-        if (_geometry.Remove(key, out var geometry))
+        if (FrameworkCompatibility.remove_value(_geometry, key, out var geometry))
         {
             foreach (var item in geometry)
             {

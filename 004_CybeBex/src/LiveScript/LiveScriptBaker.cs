@@ -35,8 +35,8 @@ public static partial class LiveScriptBaker
         // True only when some live, non-deleted owner maps to one of the selected instance keys;
         // an empty selection returns false without enumerating owners.
         var selected = SelectedOutputInstances(document).ToHashSet();
-        return selected.Count > 0 && LiveScriptStore.EnumerateOwners(document).Any(item =>
-            !item.IsDeleted && LiveScriptPreviewObjects.TryGetInstance(item, out var key) && selected.Contains(key));
+        return selected.Count > 0 && LiveScriptStore.Objects(document).Any(item =>
+            !item.IsDeleted && LiveScriptPreviewObjects.TryGetKey(item, out var key) && selected.Contains(key));
     }
 
     private static LiveScriptInstanceKey[] SelectedOutputInstances(RhinoDoc document)
@@ -44,7 +44,7 @@ public static partial class LiveScriptBaker
         // A selected preview object yields its own instance key; any other selected object yields
         // one key per node attached to it, paired with that object's id.
         return document.Objects.GetSelectedObjects(false, false)
-            .SelectMany(item => LiveScriptPreviewObjects.TryGetInstance(item, out var key)
+            .SelectMany(item => LiveScriptPreviewObjects.TryGetKey(item, out var key)
                 ? new[] { key }
                 : LiveScriptStore.GetAttachments(item).Select(id => new LiveScriptInstanceKey(id, item.Id)))
             .Distinct().ToArray();
@@ -53,10 +53,10 @@ public static partial class LiveScriptBaker
     internal static HashSet<Guid> SelectedOutputOwnerIds(RhinoDoc document, IEnumerable<RhinoObject> items)
     {
         var result = new HashSet<Guid>();
-        foreach (var group in items.Where(item => LiveScriptPreviewObjects.TryGetInstance(item, out _))
+        foreach (var group in items.Where(item => LiveScriptPreviewObjects.TryGetKey(item, out _))
             .GroupBy(item =>
             {
-                LiveScriptPreviewObjects.TryGetInstance(item, out var key);
+                LiveScriptPreviewObjects.TryGetKey(item, out var key);
                 return key.NodeId;
             }))
         {
@@ -71,7 +71,7 @@ public static partial class LiveScriptBaker
                 try
                 {
                     adoptsOrphan = raw is not null
-                        && LiveScriptJson.Normalize(group.Key, raw).GeometryOutput is not null;
+                        && LiveScriptJson.DeserializeNode(group.Key, raw).GeometryOutput is not null;
                 }
                 catch (Exception exception) when (exception is JsonException or ArgumentException
                     or NotSupportedException)
@@ -87,7 +87,7 @@ public static partial class LiveScriptBaker
             {
                 // Instance keys with an empty object id name no output object, so they are skipped
                 // rather than looked up.
-                if (!LiveScriptPreviewObjects.TryGetInstance(owner, out var key) || key.ObjectId == Guid.Empty)
+                if (!LiveScriptPreviewObjects.TryGetKey(owner, out var key) || key.ObjectId == Guid.Empty)
                     continue;
                 var output = document.Objects.FindId(key.ObjectId);
                 // Only outputs that still exist and are not deleted are returned; missing or
@@ -105,7 +105,7 @@ public static partial class LiveScriptBaker
 
     private static IEnumerable<Guid> AttachmentNodes(RhinoObject item)
     {
-        return LiveScriptPreviewObjects.TryGetInstance(item, out var instance)
+        return LiveScriptPreviewObjects.TryGetKey(item, out var instance)
             ? new[] { instance.NodeId }
             : LiveScriptStore.GetAttachments(item);
     }
@@ -121,9 +121,9 @@ public static partial class LiveScriptBaker
         var definitions = all
             ? Array.Empty<LiveScriptDefinition>()
             : (IReadOnlyList<LiveScriptDefinition>)LiveScriptStore.Load(document);
-        var scope = all ? null : LiveScriptBakeScope.Create(
+        var scope = all ? null : LiveScriptBakeScope.FromSelection(
             definitions, explicitNodes, entryNames,
-            LiveScriptModifiers.Discover(document, definitions, true).Select(item =>
+            LiveScriptModifiers.BakedOutputs(document, definitions, true).Select(item =>
                 new KeyValuePair<Guid, Guid>(item.Key.NodeId, item.Value)));
         // With a scope, its node set is used; in document mode every "node:" entry whose suffix
         // parses as a Guid counts, and unparsable suffixes map to Guid.Empty and are then filtered
@@ -135,9 +135,9 @@ public static partial class LiveScriptBaker
         // Document mode takes every owner that is generated output or carries either user string;
         // scoped modes take owners attached to any node in the set. Sorting by id keeps the plan
         // order stable between runs.
-        var objects = LiveScriptStore.EnumerateOwners(document)
+        var objects = LiveScriptStore.Objects(document)
             .Where(item => !item.IsDeleted && (all
-                ? LiveScriptPreviewObjects.IsGeneratedOutput(item)
+                ? LiveScriptPreviewObjects.IsPreview(item)
                     || item.Attributes.GetUserString("Raven.LiveScriptIds") is not null
                     || item.Attributes.GetUserString("Raven.LiveScriptEmptyModifierOutput") is not null
                 : AttachmentNodes(item).Any(nodes.Contains))).OrderBy(item => item.Id).ToArray();

@@ -97,7 +97,7 @@ namespace CybeBex.LiveScript
                     .Distinct(StringComparer.Ordinal)
                     .Where(name => !left.TryGetValue(name, out object leftValue) ||
                         !right.TryGetValue(name, out object rightValue) ||
-                        ValueSnapshots.Canonical(leftValue) != ValueSnapshots.Canonical(rightValue)),
+                        ValueSnapshots.Fingerprint(leftValue) != ValueSnapshots.Fingerprint(rightValue)),
                 StringComparer.Ordinal);
         }
 

@@ -65,6 +65,18 @@ namespace CybeBex.LiveScript
             return $"<!doctype html><html><head><meta charset=\"utf-8\"><meta name=\"viewport\" content=\"width=device-width,initial-scale=1\"><meta http-equiv=\"Content-Security-Policy\" content=\"default-src 'none'; script-src 'unsafe-inline' 'unsafe-eval'; style-src 'unsafe-inline'; img-src data: blob:; font-src data:; connect-src 'none'\"><style>{Css(CssResource)}</style></head><body><div id=\"raven-host\"><main id=\"raven-page\" slot=\"controls\"></main></div><script>window.__RAVEN_BOOTSTRAP__=JSON.parse({boot});</script><script>{Css(ReactResource)}</script><script>{Css(RuntimeResource)}</script></body></html>";
         }
 
+        /// <summary>
+        /// Rewrites the stored node and parameter entries in the form this version writes (load, then
+        /// LiveScriptStore.Entries), so entries saved in an older form read back the same way. Only
+        /// entries whose text differs are written.
+        /// </summary>
+        internal static void Migrate(RhinoDoc document)
+        {
+            foreach (var entry in LiveScriptStore.Entries(LiveScriptStore.Load(document)))
+                if (document.Strings.GetValue(LiveScriptStore.DocumentSection, entry.Key) != entry.Value)
+                    document.Strings.SetString(LiveScriptStore.DocumentSection, entry.Key, entry.Value);
+        }
+
         internal static string State(IReadOnlyDictionary<string, object?> state)
         {
             var json = JsonSerializer.Serialize(state, PageJson);

@@ -96,7 +96,7 @@ internal sealed class LiveScriptDocumentSession : IDisposable
             _loadError = exception.Message;
             _log.Error("live_script_list_load_failed", exception);
         }
-        _storeSignature = LiveScriptStore.Snapshot(document);
+        _storeSignature = LiveScriptStore.Diagnostics(document);
         _uiThreadId = Environment.CurrentManagedThreadId;
         _runtime = new LiveScriptRuntime(host, DocumentSerial);
         _preview = new LiveScriptPreviewObjects(
@@ -135,10 +135,10 @@ internal sealed class LiveScriptDocumentSession : IDisposable
         ResetAttachments();
         // The cached attachment map is always dropped, but the rest of the reset is skipped when
         // the stored definitions already match and no work is queued.
-        if (LiveScriptStore.Snapshot(_document) == snapshot && _work == Work.None) return;
+        if (LiveScriptStore.Diagnostics(_document) == snapshot && _work == Work.None) return;
         _parameterEditOwners.Clear();
-        _preview.Clear();
-        _fastPreview.Clear();
+        _preview.InvalidatePublishedState();
+        _fastPreview.ReleaseGeometry();
         MarkChanged(Work.Definitions | Work.Publish | Work.Notify);
     }
 
@@ -198,7 +198,7 @@ internal sealed class LiveScriptDocumentSession : IDisposable
     private bool IsPreviewCurrent(LiveScriptInstanceKey key)
     {
         var document = RhinoDoc.FromRuntimeSerialNumber(DocumentSerial);
-        return LiveScriptModifiers.Supports(document, _definitions, key);
+        return LiveScriptModifiers.IsCurrentBake(document, _definitions, key);
     }
 
     private void InvokeUi(Action action)
@@ -347,8 +347,8 @@ internal sealed class LiveScriptDocumentSession : IDisposable
             // be partly written and must be reloaded, with retained results and previews
             // discarded.
             RefreshDefinitions(forceReload: true);
-            _runtime.DiscardRetained(_definitions.OfType<LiveScriptNodeDefinition>().Select(node => node.Id));
-            _preview.Clear();
+            _runtime.Prune(_definitions.OfType<LiveScriptNodeDefinition>().Select(node => node.Id));
+            _preview.InvalidatePublishedState();
             UpdateReason(evaluate: false, publish: true);
         }
     }
@@ -550,7 +550,7 @@ internal sealed class LiveScriptDocumentSession : IDisposable
         try
         {
             var evidence = _runtime.Run(_definitions, _epoch, geometryByNode, CompletionEpoch, demandedOutputs,
-                LiveScriptUiPump.Pump, changedOnly ? _pendingNodes.ToArray() : null);
+                LiveScriptUiPump.PumpIfDue, changedOnly ? _pendingNodes.ToArray() : null);
             // Superseded runs leave pending nodes in place so they are evaluated again; only nodes
             // that reached a terminal state are cleared.
             if (!evidence.Superseded)
@@ -599,11 +599,11 @@ internal sealed class LiveScriptDocumentSession : IDisposable
     }
 
     /// <summary>
-    /// Relies on the node states from Succeeded through Panic being declared consecutively;
+    /// Relies on the node states from Succeeded through Blocked being declared consecutively;
     /// reordering the enum changes which states count as finished.
     /// </summary>
     private static bool IsTerminal(LiveScriptNodeEvidence node) =>
-        node.State >= LiveScriptNodeState.Succeeded && node.State <= LiveScriptNodeState.Panic;
+        node.State >= LiveScriptNodeState.Succeeded && node.State <= LiveScriptNodeState.Blocked;
 
     internal LiveScriptRunEvidence? Reconcile()
     {
@@ -614,7 +614,7 @@ internal sealed class LiveScriptDocumentSession : IDisposable
             return null;
 
         var graph = GraphFromSnapshot();
-        var affectedNodes = graph.Downstream(_pendingNodes.Concat(graph.AffectedBy(_changes.Keys))).ToHashSet();
+        var affectedNodes = graph.AffectedBy(_pendingNodes.Concat(graph.AffectedBy(_changes.Keys))).ToHashSet();
         UpdateReason(evaluate: true, publish: false);
         var evidence = _runtime.LastRun;
         PrepareStaleOutputs(evidence, affectedNodes);
@@ -634,7 +634,7 @@ internal sealed class LiveScriptDocumentSession : IDisposable
         var graph = GraphFromSnapshot();
         // A forced run treats every node as affected, so failures anywhere are reported; otherwise
         // only pending nodes, nodes hit by changes, and everything downstream of them.
-        var affectedNodes = forced ? graph.NodeIds.ToHashSet() : graph.Downstream(_pendingNodes.Concat(graph.AffectedBy(_changes.Keys))).ToHashSet();
+        var affectedNodes = forced ? graph.NodeIds.ToHashSet() : graph.AffectedBy(_pendingNodes.Concat(graph.AffectedBy(_changes.Keys))).ToHashSet();
         _forceRunRequested = false;
         var evidence = await UpdateReasonAsync(evaluate: true, publish: false, forceRun: forced)
                        ?? throw new InvalidOperationException("Live Script evaluation did not produce a completed run.");
@@ -666,7 +666,7 @@ internal sealed class LiveScriptDocumentSession : IDisposable
         {
             _document.UndoRecordingEnabled = false;
             _document.Views.RedrawEnabled = false;
-            var changed = _isSpeedMode ? _fastPreview.Update(_document) : _preview.Update(_document);
+            var changed = _isSpeedMode ? _fastPreview.Update(_document) : _preview.Publish(_document);
             _document.Views.EnableRedraw(redrawEnabled, changed, false);
         }
         catch (Exception exception)
@@ -695,7 +695,7 @@ internal sealed class LiveScriptDocumentSession : IDisposable
             .Where(diagnostic => diagnostic.NodeId is not null && affectedNodes.Contains(diagnostic.NodeId.Value))
             .Select(diagnostic => $"graph {diagnostic.Code}: {diagnostic.Message}")
             .Concat(evidence.Nodes
-                .Where(node => affectedNodes.Contains(node.NodeId) && node.State is LiveScriptNodeState.Failed or LiveScriptNodeState.Panic)
+                .Where(node => affectedNodes.Contains(node.NodeId) && node.State is LiveScriptNodeState.Failed or LiveScriptNodeState.Blocked)
                 .SelectMany(node => new[]
                 {
                     node.Error is null ? null : $"node {node.NodeId} [{node.State}]: {node.Error}",
@@ -735,7 +735,7 @@ internal sealed class LiveScriptDocumentSession : IDisposable
         else
         {
             _fastPreview.Enabled = false;
-            _fastPreview.Flush();
+            _fastPreview.ReleaseRuntimeGeometry();
         }
         _document.Views.Redraw();
         MarkChanged(Work.Publish | Work.Notify);
@@ -772,7 +772,7 @@ internal sealed class LiveScriptDocumentSession : IDisposable
         ClaimParameter(name, owner);
         ReleaseParameters(owner, name);
         var record = _document.BeginUndoRecord("Set Raven parameter " + name);
-        try { _document.Strings.SetString("Raven.LiveScripts", "parameter:" + name, LiveScriptJson.Serialize(value)); }
+        try { _document.Strings.SetString("Raven.LiveScripts", "parameter:" + name, LiveScriptJson.SerializeParameterValue(value)); }
         finally { if (record != 0) _document.EndUndoRecord(record); }
         RefreshDefinitions(forceReload: true);
     }
@@ -791,7 +791,7 @@ internal sealed class LiveScriptDocumentSession : IDisposable
     private static void ValidateParameter(string name, object value)
     {
         if (string.IsNullOrWhiteSpace(name)) throw new ArgumentException("The parameter name is required.", nameof(name));
-        if (!LiveScriptJson.IsParameterValue(value))
+        if (!LiveScriptJson.IsJsonValue(value))
             throw new ArgumentException("A Live Script parameter must be a JSON scalar, array, or string-keyed object.", nameof(value));
     }
 
@@ -802,7 +802,7 @@ internal sealed class LiveScriptDocumentSession : IDisposable
         if (geometryNodes.Count == 0)
             return new Dictionary<Guid, IReadOnlyList<LiveScriptGeometryInput>>();
         var attachments = EnumerateAttachments();
-        var targets = LiveScriptModifiers.TargetsByInstance(_definitions, attachments, false);
+        var targets = LiveScriptModifiers.BakedOutputs(_definitions, attachments, false);
         var nodes = _definitions.OfType<LiveScriptNodeDefinition>().GroupBy(item => item.Id)
             .ToDictionary(group => group.Key, group => group.First());
         var inputs = new Dictionary<Guid, List<LiveScriptGeometryInput>>();
@@ -840,7 +840,7 @@ internal sealed class LiveScriptDocumentSession : IDisposable
             return LiveScriptGraph.Build(_definitions, null);
         var attachments = EnumerateAttachments();
         return LiveScriptGraph.Build(_definitions,
-            LiveScriptModifiers.TargetsByInstance(_definitions, attachments, false).Select(
+            LiveScriptModifiers.BakedOutputs(_definitions, attachments, false).Select(
                 static pair => new KeyValuePair<Guid, Guid>(pair.Key.NodeId, pair.Value)));
     }
 
@@ -986,9 +986,9 @@ internal sealed class LiveScriptDocumentSession : IDisposable
                 foreach (var objectId in _copiedOutputs)
                 {
                     var item = _document.Objects.FindId(objectId);
-                    // Copies of preview objects that are not current previews are marked as
-                    // previews, so they are not treated as source objects.
-                    if (item is not null && !item.IsDeleted && !_preview.IsCurrent(objectId)) LiveScriptPreviewObjects.MarkPreview(_document, item);
+                    // Copies of preview objects that are not current previews lose their preview
+                    // tags, so they become ordinary objects instead of stray preview pieces.
+                    if (item is not null && !item.IsDeleted && !_preview.IsPreviewObjectId(objectId)) LiveScriptPreviewObjects.RemoveForPersistence(_document, item);
                 }
             }
             finally
@@ -1014,13 +1014,13 @@ internal sealed class LiveScriptDocumentSession : IDisposable
         {
             if (forceRun || (work & Work.Publish) != 0) PublishObjects();
         }
-        if ((work & Work.Selection) != 0 && !_isSpeedMode) _preview.ClearSelected(_document);
+        if ((work & Work.Selection) != 0 && !_isSpeedMode) _preview.ResynchronizeSelection(_document);
         if (evaluated) MarkChanged(Work.Evaluate | Work.Publish);
     }
 
     private void RefreshDefinitions(bool forceReload = false)
     {
-        var signature = LiveScriptStore.Snapshot(_document);
+        var signature = LiveScriptStore.Diagnostics(_document);
         // The store snapshot acts as a cheap change check; without forceReload an unchanged
         // snapshot skips reloading.
         if (!forceReload && signature == _storeSignature) return;
@@ -1056,7 +1056,7 @@ internal sealed class LiveScriptDocumentSession : IDisposable
         {
             // A preview object that is not one of the current previews was copied by the user; it
             // is marked later in DrainWork, and skipped while the document is opening.
-            if (!_preview.IsCurrent(anchor.Id))
+            if (!_preview.IsPreviewObjectId(anchor.Id))
             {
                 var document = anchor.Document;
                 if (document is not null && !document.IsOpening)
@@ -1077,7 +1077,7 @@ internal sealed class LiveScriptDocumentSession : IDisposable
     {
         if (_suppressObjectEvents || anchor.Document is null) return;
         // Deleting any preview clears all previews so the next publish rebuilds them.
-        if (LiveScriptPreviewObjects.IsPreview(anchor)) { _preview.Clear(); RequestPublish(); return; }
+        if (LiveScriptPreviewObjects.IsPreview(anchor)) { _preview.InvalidatePublishedState(); RequestPublish(); return; }
         var nodes = LiveScriptStore.GetAttachments(anchor);
         // A deleted object is dropped from the cache; otherwise, as for undo of an add, its
         // current attachments are cached.
@@ -1123,7 +1123,7 @@ internal sealed class LiveScriptDocumentSession : IDisposable
     {
         if (_suppressSelectionEvents || !e.Selected) return;
         var selected = e.RhinoObjects.Where(LiveScriptPreviewObjects.IsPreview)
-            .Select(item => LiveScriptPreviewObjects.TryGetInstance(item, out var key) ? (preview: item, key.ObjectId) : default)
+            .Select(item => LiveScriptPreviewObjects.TryGetKey(item, out var key) ? (preview: item, key.ObjectId) : default)
             .Where(item => item.preview is not null && item.ObjectId != Guid.Empty).ToArray();
         if (selected.Length == 0) { MarkSelectionChanged(); return; }
         var anySelected = false;

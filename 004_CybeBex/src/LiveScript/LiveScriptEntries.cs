@@ -69,7 +69,7 @@ internal static class LiveScriptEntries
         {
             try
             {
-                definition = LiveScriptJson.ReadNode(expectedId, entry.Value);
+                definition = LiveScriptJson.DeserializeNode(expectedId, entry.Value);
             }
             catch
             {

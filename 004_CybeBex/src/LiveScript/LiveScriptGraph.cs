@@ -195,7 +195,7 @@ public sealed class LiveScriptGraph
             {
                 diagnostics.Add(new LiveScriptDiagnostic("invalid_node_id", "A Live Script node ID cannot be empty."));
             }
-            else if (!nodes.TryAdd(node.Id, node))
+            else if (!FrameworkCompatibility.add_new(nodes, node.Id, node))
             {
                 duplicateNodeIds.Add(node.Id);
             }
@@ -277,7 +277,7 @@ public sealed class LiveScriptGraph
                     $"'{name}' is reserved for attached object geometry.",
                     Symbol: name));
             }
-            else if (!LiveScriptJson.IsScalarArrayOrObject(parameter.Value))
+            else if (!LiveScriptJson.IsJsonValue(parameter.Value))
             {
                 diagnostics.Add(new LiveScriptDiagnostic(
                     "invalid_parameter_value",
@@ -553,7 +553,7 @@ public sealed class LiveScriptGraph
     }
 
     /// <summary>
-    /// A leading underscore or identifier letter, then underscores or continuation characters. Null
+    /// A leading underscore or ASCII letter, then underscores, ASCII letters or digits. Null
     /// and empty strings are never identifiers.
     /// </summary>
     internal static bool IsIdentifier(string value)
@@ -562,13 +562,13 @@ public sealed class LiveScriptGraph
         {
             return false;
         }
-        if (value[0] != '_' && !FrameworkCompatibility.IsIdentifierLetter(value[0]))
+        if (value[0] != '_' && !FrameworkCompatibility.IsAsciiLetter(value[0]))
         {
             return false;
         }
         for (int index = 1; index < value.Length; index++)
         {
-            if (value[index] != '_' && !FrameworkCompatibility.IsIdentifierContinuation(value[index]))
+            if (value[index] != '_' && !FrameworkCompatibility.IsAsciiLetterOrDigit(value[index]))
             {
                 return false;
             }

@@ -21,7 +21,7 @@ internal static class LiveScriptJson
         // no mutable lists or dictionaries with the source. The Ui value is carried over as it is.
         return definitions is null
             ? throw new ArgumentNullException(nameof(definitions))
-            : definitions.Select(definition => definition switch
+            : definitions.Select<LiveScriptDefinition, LiveScriptDefinition>(definition => definition switch
             {
                 LiveScriptParameterDefinition parameter => new LiveScriptParameterDefinition
                 {

@@ -86,7 +86,7 @@ namespace CybeBex.LiveScript
                 .Where(diagnostic => !diagnostic.NodeId.HasValue || requiredNodeIds.Contains(diagnostic.NodeId.Value))
                 .ToArray();
             LiveScriptNodeEvidence[] failed = nodes.Where(node =>
-                node.State is LiveScriptNodeState.Failed or LiveScriptNodeState.DependencyFailed).ToArray();
+                node.State is LiveScriptNodeState.Failed or LiveScriptNodeState.Blocked).ToArray();
             var fields = new (string key, object value)[]
             {
                 ("run_id", runId),

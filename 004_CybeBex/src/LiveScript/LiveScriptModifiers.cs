@@ -19,12 +19,38 @@ internal static partial class LiveScriptModifiers
     {
         return BakedOutputs(
             history,
-            LiveScriptStore.GetAll(document)
+            LiveScriptStore.Objects(document)
                 .Where(item => !item.IsDeleted)
                 .Select(item => new KeyValuePair<
                     Guid,
                     IReadOnlyList<Guid>>(item.Id, LiveScriptStore.GetAttachments(item))),
             includeDisabled);
+    }
+
+    /// <summary>
+    /// Walks each object's attachment list in order and maps every attached node on that object to
+    /// the nearest earlier attached node that declares a geometryOutput (enabled only, unless
+    /// includeDisabled); that node's output for the object is the node's geometry input.
+    /// </summary>
+    internal static IReadOnlyDictionary<LiveScriptInstanceKey, Guid> BakedOutputs(
+        IReadOnlyList<LiveScriptDefinition> history,
+        IEnumerable<KeyValuePair<Guid, IReadOnlyList<Guid>>> attachments,
+        bool includeDisabled = false)
+    {
+        var nodes = history.OfType<LiveScriptNodeDefinition>().GroupBy(static item => item.Id)
+            .ToDictionary(static group => group.Key, static group => group.First());
+        var targets = new Dictionary<LiveScriptInstanceKey, Guid>();
+        foreach (var attachment in attachments)
+        {
+            Guid? previous = null;
+            foreach (var nodeId in attachment.Value)
+            {
+                if (!nodes.TryGetValue(nodeId, out var node)) continue;
+                if (previous is { } target) targets[new LiveScriptInstanceKey(nodeId, attachment.Key)] = target;
+                if (node.GeometryOutput is not null && (includeDisabled || node.Enabled)) previous = nodeId;
+            }
+        }
+        return targets;
     }
 
     /// <summary>Reports whether a baked object is still current for its producing node.</summary>
@@ -35,7 +61,7 @@ internal static partial class LiveScriptModifiers
     {
         var node = live.OfType<LiveScriptNodeDefinition>()
             .FirstOrDefault(item => item.Id == key.NodeId);
-        if (node is null || !node.Enabled || !LiveScriptOutputBakePolicy.Bakes(node, key.ObjectId))
+        if (node is null || !node.Enabled || !LiveScriptOutputBakePolicy.Allows(node, key.ObjectId))
         {
             return false;
         }

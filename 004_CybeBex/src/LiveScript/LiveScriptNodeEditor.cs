@@ -38,7 +38,7 @@ internal sealed class LiveScriptNodeEditor
 
         var json = document.Strings.GetValue("Raven.LiveScripts", attachment) ??
                    throw new ArgumentException($"Unknown Live Script entry '{attachment}'.");
-        var node = LiveScriptJson.Node(nodeId, json);
+        var node = LiveScriptJson.DeserializeNode(nodeId, json);
         EditNode(document, node);
     }
 
@@ -125,7 +125,7 @@ internal sealed class LiveScriptNodeEditor
                 continue;
 
             LiveScriptNodeDefinition stored;
-            try { stored = LiveScriptJson.Node(openScript.Key, storedJson); }
+            try { stored = LiveScriptJson.DeserializeNode(openScript.Key, storedJson); }
             catch { continue; } // Records that cannot be read are skipped.
             // A conflict exists only when the document moved away from the last import and also
             // differs from the file; if both hold the same text, importing is harmless.
@@ -142,7 +142,7 @@ internal sealed class LiveScriptNodeEditor
                 document.Strings.SetString(
                     "Raven.LiveScripts",
                     attachment,
-                    LiveScriptJson.Node(stored with { Source = current }));
+                    LiveScriptJson.SerializeNode(stored with { Source = current }));
             }
             finally
             {

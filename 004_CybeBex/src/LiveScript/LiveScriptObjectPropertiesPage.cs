@@ -40,7 +40,7 @@ public sealed partial class LiveScriptObjectPropertiesPage : ObjectPropertiesPag
         // catch up.
         _active = active;
         if (active) Refresh();
-        else _surface?.ReleaseSynchronizationContext();
+        else _surface?.CancelOwnedEdit();
         return base.OnActivate(active);
     }
     public override void UpdatePage(ObjectPropertiesPageEventArgs e)
@@ -56,6 +56,34 @@ public sealed partial class LiveScriptObjectPropertiesPage : ObjectPropertiesPag
     private void OnDocumentChanged(RhinoDoc document)
     {
         if (_active && document.RuntimeSerialNumber == _documentSerial) Refresh();
+    }
+
+    /// <summary>
+    /// Shows the parameter controls that the Live Scripts attached to the selected objects require,
+    /// as the selection overlay does, creating the surface on first use.
+    /// </summary>
+    private void Refresh()
+    {
+        var document = RhinoDoc.FromRuntimeSerialNumber(_documentSerial);
+        if (document is null) return;
+        var nodes = _objects.Select(id => document.Objects.FindId(id))
+            .Where(item => item is { IsDeleted: false })
+            .SelectMany(LiveScriptStore.GetAttachments)
+            .Distinct()
+            .ToArray();
+        var state = RhinoLiveScriptOrchestrator.GetViewState(document);
+        var sourceNames = state.Graph.RequiredParameters(nodes)
+            .Where(state.Sources.ContainsKey)
+            .Append(LiveScriptStore.PageUiName)
+            .Distinct(StringComparer.Ordinal)
+            .ToArray();
+        if (_surface is null)
+        {
+            // Entries cannot be opened or removed from this page, as in the selection overlay.
+            _surface = new LiveScriptWebSurface(document, (_, __) => { }, (_, __) => { });
+            _host.Content = _surface;
+        }
+        _surface.Load(document, sourceNames, false);
     }
 
     private void DisposeSurface()

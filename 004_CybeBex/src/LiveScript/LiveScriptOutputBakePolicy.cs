@@ -9,7 +9,7 @@ internal static class LiveScriptOutputBakePolicy
     /// A node instance is allowed to run only when its id is not in the baked list.
     /// </summary>
     internal static bool Allows(LiveScriptNodeDefinition node, Guid instanceId) =>
-        !Array.Exists(node.BakedInstances, id => id == instanceId);
+        !node.BakedInstances.Contains(instanceId);
 
     internal static LiveScriptNodeDefinition Add(
         LiveScriptNodeDefinition node,

@@ -41,7 +41,7 @@ internal sealed class LiveScriptOutputs
         var result = new LiveScriptOutputs();
         // Two bytes are reserved for the enclosing object braces.
         var remaining = MaximumBytes - 2;
-        runtime.Forward(jobId, evidence =>
+        runtime.VisitCurrentOutputs(jobId, evidence =>
         {
             try
             {

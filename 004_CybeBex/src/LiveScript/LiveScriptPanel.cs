@@ -111,7 +111,7 @@ public sealed class LiveScriptPanel : Eto.Forms.Panel, IPanel
         );
         _webSurface = new LiveScriptWebSurface(
             document,
-            _nodeEditor.SaveAndRunSource,
+            _nodeEditor.EditNode,
             DeleteEntry,
             false
         );
@@ -270,6 +270,45 @@ public sealed class LiveScriptPanel : Eto.Forms.Panel, IPanel
     }
 
     /// <summary>
+    /// Writes a PNG of the visible panel's page to a new file at path; same visibility rules as
+    /// ReplaceSourceForAutomation.
+    /// </summary>
+    internal static void CaptureScreenshot(
+        RhinoDoc document,
+        string path)
+    {
+        if (!Panels.IsPanelVisible(PanelId))
+        {
+            throw new InvalidOperationException(
+                "Live Script is closed; open the panel before capturing it."
+            );
+        }
+
+        LiveScriptPanel? panel = Panels.GetPanel<LiveScriptPanel>(document);
+        if (panel == null || !panel._active || panel._closed)
+        {
+            throw new InvalidOperationException(
+                "Live Script is not visible for this Rhino document."
+            );
+        }
+
+        panel._webSurface.CaptureVisualVerification(path);
+    }
+
+    /// <summary>
+    /// Refreshes the document's panel when it is shown; a hidden or closed panel catches up when it
+    /// is shown again.
+    /// </summary>
+    internal static void Refresh(RhinoDoc document)
+    {
+        LiveScriptPanel? panel = Panels.GetPanel<LiveScriptPanel>(document);
+        if (panel != null && panel._active && !panel._closed)
+        {
+            panel.RefreshState(fetchUnits: false);
+        }
+    }
+
+    /// <summary>
     /// Opens the panel so it exists, then refreshes synchronously; any error left in _errorMessage
     /// by the refresh is raised to the automation caller.
     /// </summary>
@@ -314,7 +353,7 @@ public sealed class LiveScriptPanel : Eto.Forms.Panel, IPanel
         _refreshTimer.Stop();
         try
         {
-            _webSurface.HideControls();
+            _webSurface.CancelOwnedEdit();
         }
         catch (Exception exception)
         {
@@ -339,7 +378,7 @@ public sealed class LiveScriptPanel : Eto.Forms.Panel, IPanel
         _refreshTimer.Stop();
         _refreshTimer.Elapsed -= OnRefreshElapsed;
         _refreshTimer.Dispose();
-        _webSurface.Close();
+        _webSurface.Shutdown();
     }
 
     private static ToggleButton CreatePillControl(
@@ -354,7 +393,7 @@ public sealed class LiveScriptPanel : Eto.Forms.Panel, IPanel
             Size = new Size(26, 26),
             MinimumSize = new Size(26, 26)
         };
-        LiveScriptToolbarButton.ConfigureToggle(button);
+        LiveScriptToolbarButton.Configure(button);
         button.Click += handler;
         return button;
     }
@@ -392,7 +431,7 @@ public sealed class LiveScriptPanel : Eto.Forms.Panel, IPanel
 
         try
         {
-            _nodeEditor.DiscardIfNodeMissing(document);
+            _nodeEditor.SynchronizeOpenNodeScripts(document);
         }
         catch (Exception exception)
         {
@@ -432,7 +471,7 @@ public sealed class LiveScriptPanel : Eto.Forms.Panel, IPanel
     {
         _controlsButton.Checked = !entries;
         _entriesButton.Checked = entries;
-        _webSurface.SetMode(entries);
+        _webSurface.ShowEntries(entries);
     }
 
     private RhinoDoc? Document()
@@ -528,7 +567,7 @@ public sealed class LiveScriptPanel : Eto.Forms.Panel, IPanel
             false,
             false
         ).Any(
-            candidate => LiveScriptPreviewObjects.IsCurrentReceipt(candidate) ||
+            candidate => LiveScriptPreviewObjects.IsPreview(candidate) ||
                 LiveScriptStore.GetAttachments(candidate).Count > 0
         );
 
@@ -601,14 +640,14 @@ public sealed class LiveScriptPanel : Eto.Forms.Panel, IPanel
 
         try
         {
-            _nodeEditor.DiscardIfNodeMissing(document);
+            _nodeEditor.SynchronizeOpenNodeScripts(document);
             // ConfigureAwait(true) resumes on the captured context; the calls below are still
             // marshalled to the UI thread before they touch controls.
             await RhinoLiveScriptOrchestrator.RunNowAsync(document, null)
                 .ConfigureAwait(true);
             RhinoApp.InvokeOnUiThread(new Action(delegate
             {
-                _webSurface.Refresh(document);
+                _webSurface.Load(document);
             }));
         }
         catch (Exception exception)
@@ -664,9 +703,9 @@ public sealed class LiveScriptPanel : Eto.Forms.Panel, IPanel
                 : "Show parameter overlays";
             _bakeButton.Enabled = true;
             UpdateEntryCount(document);
-            _webSurface.Refresh(document, fetchUnits);
+            _webSurface.Load(document, fetchUnits);
             LiveScriptViewState viewState =
-                RhinoLiveScriptOrchestrator.ViewState(document);
+                RhinoLiveScriptOrchestrator.GetViewState(document);
             // Rerun stays disabled while a recompute is queued, which also re-enables it after
             // OnRerunClick once the run has settled.
             _rerunButton.Enabled = !viewState.Pending;
@@ -747,14 +786,14 @@ public sealed class LiveScriptPanel : Eto.Forms.Panel, IPanel
                 "D",
                 out Guid removedNode))
         {
-            _nodeEditor.DiscardNode(removedNode);
+            _nodeEditor.ForgetOpenNodeScript(removedNode);
         }
         ClearError();
     }
 
     /// <summary>
-    /// Picks the status dot by priority: panel error, paused, queued, graph diagnostics, errored or
-    /// cancelled nodes, unevaluated nodes, a completed run, then no run at all. The first match
+    /// Picks the status dot by priority: panel error, paused, queued, graph diagnostics, failed or
+    /// blocked nodes, unevaluated nodes, a completed run, then no run at all. The first match
     /// wins, so a paused document shows amber even if its last run failed.
     /// </summary>
     private void ApplyState(
@@ -796,8 +835,8 @@ public sealed class LiveScriptPanel : Eto.Forms.Panel, IPanel
         }
         if (run != null &&
             run.Nodes.Any(
-                node => node.State == LiveScriptNodeState.Errored ||
-                    node.State == LiveScriptNodeState.Cancelled
+                node => node.State == LiveScriptNodeState.Failed ||
+                    node.State == LiveScriptNodeState.Blocked
             ))
         {
             _statusDot.TextColor = Danger;
@@ -805,8 +844,8 @@ public sealed class LiveScriptPanel : Eto.Forms.Panel, IPanel
             return;
         }
         if (run != null && run.Nodes.Any(
-            node => node.State == LiveScriptNodeState.Stale ||
-                node.State == LiveScriptNodeState.Pending
+            node => node.State == LiveScriptNodeState.Dirty ||
+                node.State == LiveScriptNodeState.Deferred
         ))
         {
             _statusDot.TextColor = Quiet;
@@ -839,7 +878,7 @@ public sealed class LiveScriptPanel : Eto.Forms.Panel, IPanel
         if (_errorMessage != message &&
             _webSurface.ErrorMessage != message)
         {
-            new LiveScriptLog(_documentSerial).Record(
+            new LiveScriptLog(_documentSerial).Report(
                 "live_script_panel_failed",
                 RavenLogLevel.Error,
                 null,

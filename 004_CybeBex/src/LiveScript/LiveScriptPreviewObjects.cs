@@ -118,7 +118,7 @@ internal sealed partial class LiveScriptPreviewObjects : IDisposable
         // nodes.
         var nodeIds = _nodeIds().ToHashSet();
         var active = nodeIds
-            .SelectMany(nodeId => _runtime.NodeInstanceKeys(nodeId)
+            .SelectMany(nodeId => _runtime.CachedObjects(nodeId)
                 .Select(target =>
                     new LiveScriptInstanceKey(nodeId, target)))
             .Where(_isVisible).ToHashSet();
@@ -130,7 +130,7 @@ internal sealed partial class LiveScriptPreviewObjects : IDisposable
         // tagged node id and the source's own id. An object that yields neither becomes the
         // default key.
         foreach (var key in _reconcileDocument
-                     ? LiveScriptStore.EnumeratePersistedResults(document)
+                     ? LiveScriptStore.Objects(document)
                          .Select(result => TryGetKey(result, out var previewKey)
                              ? previewKey
                              : Guid.TryParse(
@@ -142,12 +142,12 @@ internal sealed partial class LiveScriptPreviewObjects : IDisposable
                      : _published.Keys)
         {
             // A visible key with no current execution context is kept, so its earlier result
-            // survives until the node runs again. Keys whose node is Rejected or Disabled are left
+            // survives until the node runs again. Keys whose node is Blocked or Disabled are left
             // out and get removed below.
             if (nodeIds.Contains(key.NodeId) && _isVisible(key) &&
-                _runtime.Context(key.NodeId, key.ObjectId) == null &&
+                _runtime.CachedExecutionKey(key.NodeId, key.ObjectId) == null &&
                 (!nodeStates.TryGetValue(key.NodeId, out var state) ||
-                 state is not (LiveScriptNodeState.Rejected
+                 state is not (LiveScriptNodeState.Blocked
                       or LiveScriptNodeState.Disabled)))
             {
                 active.Add(key);
@@ -171,13 +171,13 @@ internal sealed partial class LiveScriptPreviewObjects : IDisposable
         // the same order.
         foreach (var key in active.OrderBy(key => key.NodeId).ThenBy(key => key.ObjectId))
         {
-            var executionKey = _runtime.Context(key.NodeId, key.ObjectId);
+            var executionKey = _runtime.CachedExecutionKey(key.NodeId, key.ObjectId);
             if (executionKey == null ||
                 (_published.TryGetValue(key, out var published) &&
                  string.Equals(published.ExecutionKey, executionKey,
                                StringComparison.Ordinal)))
                 continue;
-            var geometry = _runtime.Snapshot(
+            var geometry = _runtime.InstanceGeometryPreview(
                 key.NodeId,
                 key.ObjectId,
                 _currentEpoch(),
@@ -214,7 +214,7 @@ internal sealed partial class LiveScriptPreviewObjects : IDisposable
         // Every piece is checked before any document object is touched, so invalid or unsupported
         // output leaves the earlier result in place.
         if (output.Any(geometry => !geometry.IsValid || geometry is not
-            (Point or PointCloud or Curve or Brep or Extrusion or Surface
+            (Rhino.Geometry.Point or PointCloud or Curve or Brep or Extrusion or Surface
              or Mesh or SubD)))
             throw new InvalidOperationException(
                 "Live Script returned invalid or unsupported preview geometry; "
@@ -246,9 +246,9 @@ internal sealed partial class LiveScriptPreviewObjects : IDisposable
         {
             for (var i = 0; i < output.Count; i++)
             {
-                // Cancellation is checked once per piece. A cancellation exception goes through
-                // the same rollback as any other failure.
-                LiveScriptUiPump.ThrowIfCancelled();
+                // Rhino's message pump gets a turn once per piece (at most every 75 ms), so a long
+                // publication keeps the UI responsive.
+                LiveScriptUiPump.PumpIfDue();
                 Guid id;
                 // The existing object id is reused only when the object type matches. Otherwise a
                 // new object is added, and the old one is removed only after every piece has been
@@ -396,7 +396,7 @@ internal sealed partial class LiveScriptPreviewObjects : IDisposable
             attributes = source.Attributes.Duplicate();
             attributes.ObjectId = Guid.Empty;
             attributes.RemoveFromAllGroups();
-            LiveScriptStore.RemoveResultUserStrings(attributes, Array.Empty<Guid>());
+            LiveScriptStore.SetAttachments(attributes, Array.Empty<Guid>());
             RemoveForPersistence(attributes);
             attributes.SetUserString(ModifierKey, "1");
         }
@@ -467,7 +467,7 @@ internal sealed partial class LiveScriptPreviewObjects : IDisposable
     internal bool TerminalizePresentation(RhinoDoc document)
     {
         // The modifier presentation covers only visible keys of nodes that have a geometry output.
-        return _presentation.Replace(
+        return _presentation.SetBakedGeometry(
             _published.Keys.Where(key => _isVisible(key) &&
                                          _geometryOutput(key.NodeId) != null)
                 .Select(key => key.ObjectId));
@@ -475,7 +475,7 @@ internal sealed partial class LiveScriptPreviewObjects : IDisposable
 
     internal bool ShouldDisplayAnnotations(Guid objectId)
     {
-        return _presentation.ShouldDisplayAnnotations(objectId);
+        return !_presentation.Contains(objectId);
     }
 
     internal void ResynchronizeSelection(RhinoDoc document)
@@ -528,7 +528,7 @@ internal sealed partial class LiveScriptPreviewObjects : IDisposable
         // In-memory tracking is rebuilt entirely from the document. Preview objects whose key is
         // no longer active are removed from the document.
         _published.Clear();
-        foreach (var source in LiveScriptStore.EnumeratePersistedResults(document))
+        foreach (var source in LiveScriptStore.Objects(document))
         {
             if (!source.IsDeleted &&
                 Guid.TryParse(
@@ -543,7 +543,7 @@ internal sealed partial class LiveScriptPreviewObjects : IDisposable
                     _published[emptyKey] = new();
             }
         }
-        foreach (var result in LiveScriptStore.EnumeratePersistedResults(document)
+        foreach (var result in LiveScriptStore.Objects(document)
             .Where(IsPreview).ToArray())
         {
             if (TryGetKey(result, out var key) && active.Contains(key))
@@ -580,6 +580,17 @@ internal sealed partial class LiveScriptPreviewObjects : IDisposable
                    out var sourceId) &&
                (key = new LiveScriptInstanceKey(nodeId, sourceId))
                    != default;
+    }
+
+    /// <summary>
+    /// The document's preview objects tagged with this key, taken as an array so callers may change
+    /// or remove them while iterating.
+    /// </summary>
+    private static RhinoObject[] FindPreview(RhinoDoc document, LiveScriptInstanceKey key)
+    {
+        return LiveScriptStore.Objects(document)
+            .Where(item => TryGetKey(item, out var itemKey) && itemKey == key)
+            .ToArray();
     }
 
     private static bool Remove(RhinoDoc document, RhinoObject rhinoObject)

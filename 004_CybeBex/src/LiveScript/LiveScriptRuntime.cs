@@ -51,7 +51,7 @@ public sealed class LiveScriptRuntime : IDisposable
                 .Where(entry => entry.Key.NodeId == nodeId)
                 .OrderBy(static entry => entry.Key.ObjectId)
                 .SelectMany(static entry => entry.Value.Outputs.Values)
-                .SelectMany(static output => ValueSnapshots.Geometry(output.Value))
+                .SelectMany(static output => ValueSnapshots.GeometryObjects(output.Value))
                 .Select(static geometry => geometry.Duplicate())
                 .Where(static geometry => geometry is not null)
                 .ToArray();
@@ -90,7 +90,7 @@ public sealed class LiveScriptRuntime : IDisposable
                 .Where(output => geometryOutput is null ||
                                  string.Equals(output.Name, geometryOutput,
                                      StringComparison.Ordinal))
-                .SelectMany(static output => ValueSnapshots.Geometry(output.Value))
+                .SelectMany(static output => ValueSnapshots.GeometryObjects(output.Value))
                 .Select(static geometry => geometry.Duplicate())
                 .Where(static geometry => geometry is not null)
                 .ToArray();
@@ -128,7 +128,7 @@ public sealed class LiveScriptRuntime : IDisposable
                 !_outputViews.TryGetValue(nodeId, out OutputView? view) ||
                 !view.Outputs.TryGetValue(outputName, out LiveScriptValueEvidence? output))
                 return false;
-            return ValueSnapshots.TrySnapshot(output.Value, out value, out _);
+            return ValueSnapshots.TryCreate(output.Value, out value, out _);
         }
     }
 
@@ -139,8 +139,9 @@ public sealed class LiveScriptRuntime : IDisposable
         {
             // Nodes are visited in id order and outputs by ordinal name, so the visit order is
             // deterministic.
-            foreach ((Guid nodeId, OutputView view) in _outputViews.OrderBy(static entry => entry.Key))
+            foreach (KeyValuePair<Guid, OutputView> pair in _outputViews.OrderBy(static entry => entry.Key))
             {
+                (Guid nodeId, OutputView view) = (pair.Key, pair.Value);
                 if (!_evidence.TryGetValue(nodeId, out LiveScriptNodeEvidence? evidence) ||
                     evidence.DocumentEpoch != currentDocumentEpoch ||
                     evidence.State is not (LiveScriptNodeState.Succeeded or LiveScriptNodeState.Cached))
@@ -274,11 +275,11 @@ public sealed class LiveScriptRuntime : IDisposable
         LiveScriptGraph graph = LiveScriptGraph.Build(definitions,
             attached.SelectMany(pair => pair.Value.Where(static input => input.PredecessorId.HasValue)
                 .Select(input => new KeyValuePair<Guid, Guid>(pair.Key, input.PredecessorId!.Value))));
-        IReadOnlySet<Guid> enabled = graph.NodeIds.Where(id => graph.Node(id).Enabled).ToHashSet();
+        HashSet<Guid> enabled = graph.NodeIds.Where(id => graph.Node(id).Enabled).ToHashSet();
         // Explicit node ids take precedence over output names; with neither, every enabled node is
         // required.
         IReadOnlyCollection<Guid> requiredNodeIds = demandedNodeIds is not null
-            ? graph.Required(demandedNodeIds).ToHashSet()
+            ? graph.RequiredForNodes(demandedNodeIds).ToHashSet()
             : demandedOutputs is null ? enabled
                 : graph.RequiredForOutputs(demandedOutputs).ToHashSet();
         // A synchronous run checks for background nodes before pruning or executing anything, so
@@ -411,7 +412,7 @@ public sealed class LiveScriptRuntime : IDisposable
             superseded, graph.Diagnostics, runEvidence);
         // Commit replaces all node evidence with this run's evidence, not a merge.
         if (!superseded) Commit(run, runEvidence);
-        _log.Record(runId, run, requiredNodeIds);
+        _log.Completed(runId, run, requiredNodeIds);
         return run;
     }
 
@@ -536,7 +537,7 @@ public sealed class LiveScriptRuntime : IDisposable
         }
         // The batch key joins the per-instance keys in instance order, which GeometryInstances
         // sorts by object id; adding, removing or changing any instance changes the key.
-        string executionKey = Hash(string.Join('|', results.Select(static result => result.ExecutionKey)));
+        string executionKey = Hash(string.Join("|", results.Select(static result => result.ExecutionKey)));
         OutputView? replayed;
         // If the joined output view already matches this key, its outputs are reused instead of
         // building new collections and revisions.
@@ -693,7 +694,7 @@ public sealed class LiveScriptRuntime : IDisposable
             {
                 // The stale script is disposed and removed before compiling, so a failed compile
                 // leaves no entry and the next run tries again.
-                if (_compiled.Remove(node.Id, out CompiledEntry? old)) old.Script.Dispose();
+                if (FrameworkCompatibility.remove_value(_compiled, node.Id, out CompiledEntry? old)) old.Script.Dispose();
                 try
                 {
                     if (!_host.TryCompile(node.Language, node.Source, out script, out IReadOnlyList<LiveScriptDiagnostic> diagnostics, out string? compileError) || script is null)
@@ -717,10 +718,10 @@ public sealed class LiveScriptRuntime : IDisposable
         {
             foreach (KeyValuePair<string, LiveScriptValueEvidence> input in prepared.Inputs)
             {
-                if (!ValueSnapshots.TrySnapshot(input.Value.Value, out object? snapshot, out string? error))
+                if (!ValueSnapshots.TryCreate(input.Value.Value, out object? snapshot, out string? error))
                     return Failed(prepared, clock, startedMilliseconds, $"Input '{input.Key}' cannot be snapshotted: {error}", Array.Empty<LiveScriptDiagnostic>());
                 values[input.Key] = snapshot;
-                allocated.AddRange(ValueSnapshots.Geometry(snapshot));
+                allocated.AddRange(ValueSnapshots.GeometryObjects(snapshot));
             }
             LiveScriptResult result;
             try
@@ -747,11 +748,11 @@ public sealed class LiveScriptRuntime : IDisposable
             {
                 if (!result.Outputs.TryGetValue(output, out object? raw))
                     return Failed(prepared, clock, startedMilliseconds, $"Declared output '{output}' was not assigned.", result.Diagnostics, result.Logs);
-                if (!ValueSnapshots.TrySnapshot(raw, out object? snapshot, out string? error))
+                if (!ValueSnapshots.TryCreate(raw, out object? snapshot, out string? error))
                     return Failed(prepared, clock, startedMilliseconds, $"Output '{output}' is invalid: {error}", result.Diagnostics, result.Logs);
                 // Outputs holding invalid geometry are rejected and disposed, and the instance's
                 // previous cache entry is untouched.
-                if (ValueSnapshots.Geometry(snapshot).Any(static geometry => !geometry.IsValid))
+                if (ValueSnapshots.GeometryObjects(snapshot).Any(static geometry => !geometry.IsValid))
                 {
                     ValueSnapshots.Dispose(new[] { snapshot });
                     return Failed(prepared, clock, startedMilliseconds,
@@ -926,7 +927,7 @@ public sealed class LiveScriptRuntime : IDisposable
         lock (_gate)
         {
             LastRun = run;
-            _evidence = new Dictionary<Guid, LiveScriptNodeEvidence>(evidence);
+            _evidence = evidence.ToDictionary(static pair => pair.Key, static pair => pair.Value);
         }
     }
 

@@ -40,7 +40,7 @@ internal static class LiveScriptSelectionOverlay
             _window.Hide();
         // Re-solving raises DocumentChanged, which brings the panel back up through Refresh when
         // it is re-enabled.
-        RhinoLiveScriptOrchestrator.Solve(document);
+        RhinoLiveScriptOrchestrator.NudgeView(document);
     }
 
     internal static void Initialize()
@@ -74,7 +74,7 @@ internal static class LiveScriptSelectionOverlay
         // document decides whether it reappears.
         _window?.Hide();
         if (e.Document != null)
-            RhinoLiveScriptOrchestrator.Solve(e.Document);
+            RhinoLiveScriptOrchestrator.NudgeView(e.Document);
     }
 
     private static void CloseDocument(object sender, DocumentEventArgs e)
@@ -133,7 +133,7 @@ internal static class LiveScriptSelectionOverlay
             return;
         }
 
-        var state = RhinoLiveScriptOrchestrator.State(document);
+        var state = RhinoLiveScriptOrchestrator.GetViewState(document);
         // Keeps only required parameters that have a registered source, so a selection whose
         // parameters all lack sources shows no panel.
         var required = state.Graph.RequiredParameters(selected)
@@ -158,7 +158,7 @@ internal static class LiveScriptSelectionOverlay
 
     private static IEnumerable<Guid> SelectionSourceObjects(Rhino.DocObjects.RhinoObject rhinoObject)
     {
-        return LiveScriptPreviewObjects.TryGetInstanceKey(rhinoObject, out var key)
+        return LiveScriptPreviewObjects.TryGetKey(rhinoObject, out var key)
             ? new[] { key.NodeId }
             : LiveScriptStore.GetAttachments(rhinoObject);
     }
@@ -252,7 +252,7 @@ internal static class LiveScriptSelectionOverlay
                 return;
             }
 
-            _bakeButton.Enabled = LiveScriptBaker.CanBakeSelection(document);
+            _bakeButton.Enabled = LiveScriptBaker.HasSelectedOutputs(document);
 
             // The page UI entry is always loaded alongside the required sources. Ordinal Distinct
             // drops it if a caller already passed it.
@@ -272,10 +272,10 @@ internal static class LiveScriptSelectionOverlay
             if (_disposed)
                 return;
             _timer.Stop();
-            // The form is detached even when unloading the surface throws.
+            // The form is detached even when cancelling the surface's edits throws.
             try
             {
-                _surface.Unload();
+                _surface.CancelOwnedEdit();
             }
             finally
             {
@@ -295,7 +295,7 @@ internal static class LiveScriptSelectionOverlay
                 // Re-solve only after a confirmed bake so the live graph reflects the new state; a
                 // cancelled dialog changes nothing.
                 if (LiveScriptBakeDialog.ConfirmSelectedOutputs(document))
-                    RhinoLiveScriptOrchestrator.Solve(document);
+                    RhinoLiveScriptOrchestrator.NudgeView(document);
             }
             catch (Exception exception)
             {
@@ -373,14 +373,14 @@ internal static class LiveScriptSelectionOverlay
         private void Update(RhinoDoc document)
         {
             var view = RhinoEtoApp.MainWindowForDocument(document);
-            // If attaching to the main window fails, the panel is torn down for this tick rather
-            // than left floating unowned.
-            if (view == null || !NativeOverlayWindow.Attach(_form, view))
+            // If the main window is not visible to the user, the panel is torn down for this tick
+            // rather than left floating unowned.
+            if (view == null || !NativeOverlayWindow.Activate(_form, view))
             {
                 _firstMouse.Dispose();
                 if (_form.Visible)
                     _form.Visible = false;
-                _surface.Unload();
+                _surface.CancelOwnedEdit();
                 return;
             }
             // Ownership is assigned only when it changes, so the timer does not reset it every
@@ -392,8 +392,8 @@ internal static class LiveScriptSelectionOverlay
             PlaceAtViewportTopLeft(document);
             if (!_form.Loaded || !_form.Visible)
                 _form.Show();
-            NativeOverlayWindow.BringToFront(_form, view);
-            _firstMouse.Reserve(_form, view);
+            NativeOverlayWindow.Attach(_form, view);
+            _firstMouse.Enable(_form, view);
             NativeTransparency.Apply(_form);
         }
 
@@ -409,7 +409,7 @@ internal static class LiveScriptSelectionOverlay
             _firstMouse.Dispose();
             try
             {
-                NativeOverlayWindow.Detach(_form);
+                NativeOverlayWindow.Discard(_form);
             }
             catch (Exception exception)
             {

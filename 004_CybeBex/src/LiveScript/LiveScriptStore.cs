@@ -106,15 +106,15 @@ public static class LiveScriptStore
                 LiveScriptNodeDefinition nodeDefinition =>
                     new KeyValuePair<string, string>(
                         NodePrefix + nodeDefinition.Id.ToString("D"),
-                        LiveScriptJson.Serialize(nodeDefinition)),
+                        LiveScriptJson.SerializeNode(nodeDefinition)),
                 LiveScriptParameterDefinition parameterDefinition =>
                     new KeyValuePair<string, string>(
                         ParameterPrefix + parameterDefinition.Name,
-                        LiveScriptJson.Serialize(parameterDefinition.Value)),
+                        LiveScriptJson.SerializeParameterValue(parameterDefinition.Value)),
                 _ => throw new NotSupportedException(
                     "Unsupported Live Script definition '" + definition.GetType().FullName + "'.")
             };
-            if (!parsed.TryAdd(entry.Key, entry.Value))
+            if (!FrameworkCompatibility.add_new(parsed, entry.Key, entry.Value))
                 throw new ArgumentException("Live Script entry '" + entry.Key + "' is defined more than once.", nameof(definitions));
             // UI text is written under its own prefix; indexer assignment means it may replace an
             // earlier UI entry of the same name.
@@ -148,7 +148,7 @@ public static class LiveScriptStore
                     throw new ArgumentException(
                         "Live Script node entry '" + entry.Key + "' has an invalid ID.", nameof(entries));
                 }
-                result.Add(LiveScriptJson.Deserialize(id, entry.Value));
+                result.Add(LiveScriptJson.DeserializeNode(id, entry.Value));
                 continue;
             }
             // This check must come before the ParameterPrefix check, because "parameter-ui:" does
@@ -162,7 +162,7 @@ public static class LiveScriptStore
                 result.Add(new LiveScriptParameterDefinition
                 {
                     Name = name,
-                    Value = LiveScriptJson.DeserializeParameter(entry.Value),
+                    Value = LiveScriptJson.DeserializeParameterValue(entry.Value),
                     Ui = parameterDefinitions.TryGetValue(name, out var ui) ? ui : null
                 });
                 continue;

@@ -70,9 +70,9 @@ internal static class LiveScriptTelemetry
         foreach (var diagnostic in run.GraphDiagnostics)
             Add("Graph " + diagnostic.Code + ": " + diagnostic.Message);
 
-        // Only failed or cancelled nodes contribute, each labelled by its name or the first eight
+        // Only failed or blocked nodes contribute, each labelled by its name or the first eight
         // characters of its id.
-        foreach (var node in run.Nodes.Where(evidence => evidence.State is LiveScriptNodeState.Error or LiveScriptNodeState.Cancelled))
+        foreach (var node in run.Nodes.Where(evidence => evidence.State is LiveScriptNodeState.Failed or LiveScriptNodeState.Blocked))
         {
             string label = names.TryGetValue(node.NodeId, out var name) && !string.IsNullOrWhiteSpace(name)
                 ? name

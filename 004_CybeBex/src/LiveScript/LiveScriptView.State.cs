@@ -32,14 +32,14 @@ internal sealed class LiveScriptViewState
         // runtime publishes a newer one meanwhile.
         LiveScriptRunEvidence? evidence = runtime.LastRun;
         Definitions = definitions;
-        Graph = LiveScriptModifiers.Compile(document, definitions);
+        Graph = LiveScriptModifiers.BuildGraph(document, definitions);
         Run = evidence;
         Paused = paused;
         Pending = pending;
         // Storage is more tolerant than runtime validity. A corruption-shaped
         // entry otherwise removes the whole graph from the panel and prevents
         // targeted removal.
-        try { Sources = LiveScriptDocument.ReadSources(document); }
+        try { Sources = LiveScriptDocument.Sources(document); }
         catch (ArgumentException exception)
         {
             Sources = new Dictionary<string, string>();
@@ -48,7 +48,7 @@ internal sealed class LiveScriptViewState
             error = error is null ? exception.Message : error + "\n" + exception.Message;
         }
         // Outputs are built once and shared, so Controls and Full report the same output values.
-        var outputs = LiveScriptOutputs.Create(runtime, epoch);
+        var outputs = LiveScriptOutputs.Snapshot(runtime, epoch);
         Controls = LiveScriptSnapshot.Create(definitions, evidence, outputs, paused, pending, error);
         // Full is a copy, so adding entries and telemetry leaves Controls and ControlsJson
         // unchanged.
@@ -57,9 +57,9 @@ internal sealed class LiveScriptViewState
         full["telemetry"] = LiveScriptTelemetry.Create(definitions, evidence, error);
         Full = full;
         // Applied to Full after entries and telemetry, and not to Controls.
-        outputs.Apply(Full);
-        ControlsJson = LiveScriptDocument.SerializeControls(Controls);
-        FullJson = LiveScriptDocument.SerializeControls(Full);
+        outputs.Fit(Full);
+        ControlsJson = LiveScriptDocument.State(Controls);
+        FullJson = LiveScriptDocument.State(Full);
     }
 }
 
@@ -78,7 +78,7 @@ internal static class LiveScriptSnapshot
             .OfType<LiveScriptParameterDefinition>()
             .ToDictionary(
                 definition => definition.Name,
-                definition => (object?)ValueSnapshots.Create(definition.Value, 0),
+                definition => (object?)ValueSnapshots.ToSummary(definition.Value, 0),
                 StringComparer.Ordinal);
         // With no run, status fields are null, superseded is false, and diagnostics and nodes are
         // empty arrays.

@@ -100,11 +100,11 @@ namespace CybeBex.LiveScript
             // they are.
             if (FrameworkCompatibility.IsMacOS)
             {
-                var png = RavenScreenCapture.CapturePngFromDesktop(
+                var png = RavenScreenCapture.CaptureScreen(
                     bounds.X,
                     bounds.Y,
-                    bounds.Width,
-                    bounds.Height);
+                    bounds.Right,
+                    bounds.Bottom);
                 WriteNewFileAtomically(path, stream => stream.Write(png, 0, png.Length));
                 return;
             }
@@ -165,7 +165,7 @@ namespace CybeBex.LiveScript
 
         internal void Load(RhinoDoc document, bool force = false)
         {
-            Load(document, RhinoLiveScriptOrchestrator.GetState(document).Sources, force);
+            Load(document, RhinoLiveScriptOrchestrator.GetViewState(document).Sources, force);
         }
 
         internal void Load(RhinoDoc document, IReadOnlyCollection<string> sourceNames, bool force = false)
@@ -173,7 +173,7 @@ namespace CybeBex.LiveScript
             // These names are remembered so Recover reloads the same filtered view.
             _sourceNames = sourceNames ?? throw new ArgumentNullException(nameof(sourceNames));
             var visible = sourceNames.ToHashSet(StringComparer.Ordinal);
-            var sources = RhinoLiveScriptOrchestrator.GetState(document).Sources
+            var sources = RhinoLiveScriptOrchestrator.GetViewState(document).Sources
                 .Where(source => visible.Contains(source.Key))
                 .ToDictionary(source => source.Key, source => source.Value, StringComparer.Ordinal);
             Load(document, sources, force);
@@ -228,7 +228,7 @@ namespace CybeBex.LiveScript
         {
             var document = DocumentOrNull();
             if (document is not null)
-                RhinoLiveScriptOrchestrator.CancelEdit(document, _editOwner);
+                RhinoLiveScriptOrchestrator.Select(document, _editOwner);
         }
 
         internal void ShowEntries(bool visible)
@@ -236,6 +236,20 @@ namespace CybeBex.LiveScript
             ThrowIfDisposed();
             _showEntries = visible;
             if (_ready) ApplySelectedPage();
+        }
+
+        /// <summary>
+        /// Rebuilds the page with the given text as the page-level UI source in place of the stored
+        /// one; the document is not changed.
+        /// </summary>
+        internal void ReplaceSourceForAutomation(string source)
+        {
+            ThrowIfDisposed();
+            var document = DocumentOrNull() ?? throw new InvalidOperationException("This Rhino document is closed.");
+            var sources = RhinoLiveScriptOrchestrator.GetViewState(document).Sources
+                .ToDictionary(pair => pair.Key, pair => pair.Value, StringComparer.Ordinal);
+            sources[LiveScriptStore.PageUiName] = source;
+            LoadDocument(document, sources, _recovery);
         }
 
         private void LoadDocument(RhinoDoc document, IReadOnlyDictionary<string, string> sources, bool recovery)
@@ -265,7 +279,7 @@ namespace CybeBex.LiveScript
 
         private void SendState(RhinoDoc document)
         {
-            var interfaceState = RhinoLiveScriptOrchestrator.GetState(document);
+            var interfaceState = RhinoLiveScriptOrchestrator.GetViewState(document);
             var publicState = _selectionOverlay ? interfaceState.ControlsJson : interfaceState.FullJson;
             // Identical JSON is not resent. While the page is not ready the value is only
             // remembered, not pushed.
@@ -281,7 +295,7 @@ namespace CybeBex.LiveScript
         {
             // The selection overlay sees only the control subset of the state. The docked panel
             // sees the full state.
-            var interfaceState = RhinoLiveScriptOrchestrator.GetState(document);
+            var interfaceState = RhinoLiveScriptOrchestrator.GetViewState(document);
             return _selectionOverlay ? interfaceState.Controls : interfaceState.Full;
         }
 
@@ -299,7 +313,7 @@ namespace CybeBex.LiveScript
                 sources,
                 groups = _groups
             };
-            return FrameworkCompatibility.Sha256Hex(
+            return FrameworkCompatibility.digest_prefix(
                 JsonSerializer.Serialize(payload, LiveScriptJson.Options), 32);
         }
 
@@ -328,12 +342,12 @@ namespace CybeBex.LiveScript
 
         private void OnDocumentLoading(object? sender, WebViewLoadingEventArgs e)
         {
-            if (LiveScriptProtocol.IsBridgeMessage(e.Uri))
+            if (LiveScriptProtocol.IsBridgeUrl(e.Uri))
             {
                 // Bridge messages are carried as navigations and must never actually navigate,
                 // even when they fail to parse.
                 e.Cancel = true;
-                if (LiveScriptProtocol.TryReadMessage(e.Uri, out var request, out var error) && request is not null)
+                if (LiveScriptProtocol.TryParse(e.Uri, out var request, out var error) && request is not null)
                 {
                     // Rhino/Eto may expose DocumentLoading from a native
                     // WebView callback. Marshal explicitly onto the UI thread
@@ -352,7 +366,7 @@ namespace CybeBex.LiveScript
                 }
                 else RaiseError(error ?? "Live Script sent an invalid bridge message.");
             }
-            else if (e.IsMainFrame && (!_loadingDocument || !LiveScriptProtocol.IsAuthoredDocumentUri(e.Uri)))
+            else if (e.IsMainFrame && (!_loadingDocument || !LiveScriptProtocol.IsNavigable(e.Uri)))
             {
                 e.Cancel = true;
             }
@@ -447,7 +461,7 @@ namespace CybeBex.LiveScript
                 // Records the JSON the page now holds, so the next SendState skips an identical
                 // push.
                 if (publicState is not null)
-                    _stateJson = LiveScriptDocument.SerializePublic(publicState);
+                    _stateJson = LiveScriptDocument.State(publicState);
                 Reply(request.RequestId, true, state: publicState);
             }
             catch (Exception ex)
@@ -456,7 +470,7 @@ namespace CybeBex.LiveScript
                 try { Reply(request.RequestId, false, ex.Message); }
                 catch (Exception replyEx)
                 {
-                    _log.Write("live_script_reply_failed", RavenLogLevel.Warn, replyEx,
+                    _log.Report("live_script_reply_failed", RavenLogLevel.Warn, replyEx,
                         ("request_id", request.RequestId),
                         ("request_type", request.Type));
                 }
@@ -477,14 +491,14 @@ namespace CybeBex.LiveScript
                 case "update":
                     // Begin and update both only open the transient edit under this surface's
                     // owner. Their value is not applied until commit.
-                    RhinoLiveScriptOrchestrator.BeginTransient(document, name, _editOwner);
+                    RhinoLiveScriptOrchestrator.PinOutput(document, name, _editOwner);
                     break;
                 case "commit":
-                    RhinoLiveScriptOrchestrator.CommitTransient(
-                        document, name, LiveScriptJson.Convert(request.Value), _editOwner);
+                    RhinoLiveScriptOrchestrator.SetSourceValue(
+                        document, name, LiveScriptJson.Normalize(request.Value), _editOwner);
                     break;
                 case "cancel":
-                    RhinoLiveScriptOrchestrator.CancelEdit(document, _editOwner, name);
+                    RhinoLiveScriptOrchestrator.Select(document, _editOwner, name);
                     break;
             }
 
@@ -511,9 +525,9 @@ namespace CybeBex.LiveScript
                 error,
                 state
             }, LiveScriptDocument.PageJson);
-            // The message is embedded inside a script, so text that could end the script block is
-            // refused before it is sent.
-            LiveScriptDocument.RejectUnsafeScriptTerminator(message);
+            // The message is held to the same 1 MB browser message limit as the page state before it
+            // is sent.
+            LiveScriptDocument.ValidateState(message);
             // Serialized twice: first to JSON, then as a JavaScript string literal that the page
             // parses back. This way no payload text is ever evaluated as code.
             this.Start("window.__ravenResolve(JSON.parse(" +
@@ -529,14 +543,14 @@ namespace CybeBex.LiveScript
                 // that cannot be reached does not break the host flow.
                 _webView.ExecuteScriptAsync(script).ContinueWith(task =>
                 {
-                    _log.Write("live_script_unreachable", RavenLogLevel.Warn, task.Exception?.GetBaseException(),
+                    _log.Report("live_script_unreachable", RavenLogLevel.Warn, task.Exception?.GetBaseException(),
                         ("operation", context),
                         ("selection_overlay", _selectionOverlay));
                 }, TaskContinuationOptions.OnlyOnFaulted);
             }
             catch (Exception caught)
             {
-                _log.Write("live_script_unreachable", RavenLogLevel.Warn, caught,
+                _log.Report("live_script_unreachable", RavenLogLevel.Warn, caught,
                     ("operation", context),
                     ("selection_overlay", _selectionOverlay));
             }
@@ -557,7 +571,7 @@ namespace CybeBex.LiveScript
             // The error is logged only when it changes, but the event is always raised so
             // listeners can refresh.
             if (ErrorMessage != normalized)
-                _log.Write("live_script_failed", RavenLogLevel.Error, null,
+                _log.Report("live_script_failed", RavenLogLevel.Error, null,
                     ("error", normalized),
                     ("selection_overlay", _selectionOverlay));
             ErrorMessage = normalized;
@@ -587,7 +601,7 @@ namespace CybeBex.LiveScript
         {
             if (_disposed) return;
             try { CancelOwnedEdit(); }
-            catch (Exception ex) { _log.Write("live_script_close_failed", RavenLogLevel.Warn, ex, ("selection_overlay", _selectionOverlay)); }
+            catch (Exception ex) { _log.Report("live_script_close_failed", RavenLogLevel.Warn, ex, ("selection_overlay", _selectionOverlay)); }
             finally
             {
                 _disposed = true;

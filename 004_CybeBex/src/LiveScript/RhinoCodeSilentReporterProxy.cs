@@ -1,5 +1,4 @@
 using System.Reflection;
-using Rhino.PlugIn;
 
 namespace CybeBex.LiveScript;
 

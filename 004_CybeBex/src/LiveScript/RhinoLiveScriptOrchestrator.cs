@@ -76,7 +76,7 @@ public static class RhinoLiveScriptOrchestrator
         // Documents already open before initialization get sessions here, since their open events
         // have already fired.
         foreach (RhinoDoc document in RhinoDoc.OpenDocuments(false))
-            GetSession(document).Register();
+            GetSession(document).ParameterChanged();
         LiveScriptSelectionOverlay.Initialize();
     }
 
@@ -87,84 +87,84 @@ public static class RhinoLiveScriptOrchestrator
         LiveScriptSelectionOverlay.SetEnabled(document ?? throw new ArgumentNullException(nameof(document)), enabled);
 
     internal static void Publish(RhinoDoc document, Action update) =>
-        GetSession(document).PublishView(update);
+        GetSession(document).UpdateDefinitions(update);
 
     public static IReadOnlyList<LiveScriptDefinition> Definitions(RhinoDoc document) =>
-        GetSession(document).Definitions();
+        GetSession(document).TryGetDefinitions();
 
-    public static string LoadError(RhinoDoc document) => GetSession(document).LoadError();
+    public static string LoadError(RhinoDoc document) => GetSession(document).LoadError;
 
     internal static LiveScriptViewState GetViewState(RhinoDoc document) =>
-        GetSession(document).ViewState();
+        GetSession(document).Snapshot();
 
-    public static LiveScriptGraph Graph(RhinoDoc document) => GetSession(document).Graph();
+    public static LiveScriptGraph Graph(RhinoDoc document) => GetSession(document).TryGetGraph();
 
     public static void Attach(RhinoDoc document, Guid objectId, Guid nodeId) =>
-        GetSession(document).Attach(objectId, nodeId);
+        GetSession(document).AttachModifier(objectId, nodeId);
 
     public static void Detach(RhinoDoc document, Guid objectId, Guid? nodeId = null) =>
-        GetSession(document).Detach(objectId, nodeId);
+        GetSession(document).DetachModifier(objectId, nodeId);
 
-    public static LiveScriptRunEvidence RunNow(RhinoDoc document) => GetSession(document).RunNow();
+    public static LiveScriptRunEvidence RunNow(RhinoDoc document) => GetSession(document).ForceRun();
 
     public static LiveScriptRunEvidence RunNow(RhinoDoc document, IReadOnlyCollection<string> demandedOutputs) =>
-        GetSession(document).RunNow(demandedOutputs);
+        GetSession(document).Evaluate(demandedOutputs);
 
     public static Task<LiveScriptRunEvidence> RunNowAsync(
         RhinoDoc document,
         IReadOnlyCollection<string> demandedOutputs = null) =>
-        GetSession(document).RunNowAsync(demandedOutputs);
+        GetSession(document).EvaluateAsync(demandedOutputs);
 
     public static void RequestRun(RhinoDoc document) => GetSession(document).RequestRun();
 
-    public static void BeginScriptAction(RhinoDoc document) => GetSession(document).BeginScriptAction();
+    public static void BeginScriptAction(RhinoDoc document) => GetSession(document).CaptureScriptAction();
 
     public static void EndScriptAction(RhinoDoc document) =>
-        FindSession(document)?.EndScriptAction();
+        FindSession(document)?.ReleaseScriptAction();
 
     public static void CompleteScriptAction(
         RhinoDoc document,
         string cancelPath,
         string resultDirectory,
         Action<LiveScriptRunEvidence, Exception> completed) =>
-        GetSession(document).OrchestrateDeferredRun(cancelPath, resultDirectory, completed);
+        GetSession(document).OnNextCompletion(cancelPath, resultDirectory, completed);
 
     public static LiveScriptRunEvidence CompletePendingTableChanges(RhinoDoc document) =>
-        GetSession(document).CompletePendingTableChanges();
+        GetSession(document).Reconcile();
 
     public static void PublishComputedPreviews(RhinoDoc document) =>
-        GetSession(document).PublishComputedPreviews();
+        GetSession(document).Publish();
 
-    public static LiveScriptRunEvidence Status(RhinoDoc document) => GetSession(document).Status();
+    public static LiveScriptRunEvidence Status(RhinoDoc document) => GetSession(document).LastRun;
 
-    internal static string StoreSignature(RhinoDoc document) => GetSession(document).CurrentStoreSignature();
+    internal static string StoreSignature(RhinoDoc document) => GetSession(document).Signature();
 
-    public static bool IsPaused(RhinoDoc document) => GetSession(document).IsPaused();
+    public static bool IsPaused(RhinoDoc document) => GetSession(document).IsPaused;
 
-    public static bool IsSpeedMode(RhinoDoc document) => GetSession(document).IsSpeedMode();
+    public static bool IsSpeedMode(RhinoDoc document) => GetSession(document).IsSpeedMode;
 
     public static void SetSpeedMode(RhinoDoc document, bool enabled) =>
         GetSession(document).SetSpeedMode(enabled);
 
-    public static bool IsRunPending(RhinoDoc document) => GetSession(document).IsRunPending();
+    public static bool IsRunPending(RhinoDoc document) => GetSession(document).Running();
 
     public static void SetPaused(RhinoDoc document, bool paused) =>
         GetSession(document).SetPaused(paused);
 
     internal static void SetSourceValue(RhinoDoc document, string nodeId, object value, Guid actor) =>
-        GetSession(document).SetSourceValue(nodeId, value, actor);
+        GetSession(document).SetValue(nodeId, value, actor);
 
     internal static void PinOutput(RhinoDoc document, string outputId, Guid actor) =>
-        GetSession(document).PinOutput(outputId, actor);
+        GetSession(document).BeginParameterEdit(outputId, actor);
 
     internal static void Select(RhinoDoc document, Guid objectId, string name = null) =>
-        FindSession(document)?.Select(objectId, name);
+        FindSession(document)?.ReleaseParameters(objectId, name);
 
-    internal static void NudgeView(RhinoDoc document) => GetSession(document).NudgeView();
+    internal static void NudgeView(RhinoDoc document) => GetSession(document).Notify();
 
     public static void Shutdown()
     {
-        LiveScriptSelectionOverlay.Shutdown();
+        LiveScriptSelectionOverlay.Deinitialize();
         // State is captured and cleared under the lock, but handlers are removed and sessions
         // disposed outside it so disposal cannot deadlock against Gate.
         LiveScriptDocumentSession[] sessions;
@@ -244,7 +244,7 @@ public static class RhinoLiveScriptOrchestrator
         {
             Pending.Remove(document.RuntimeSerialNumber);
             _undoBaselines.Remove(document.RuntimeSerialNumber);
-            Documents.Remove(document.RuntimeSerialNumber, out session);
+            FrameworkCompatibility.remove_value(Documents, document.RuntimeSerialNumber, out session);
         }
         session?.Dispose();
     }
@@ -295,10 +295,10 @@ public static class RhinoLiveScriptOrchestrator
             // A document closed since it was queued yields no session and is skipped.
             LiveScriptDocumentSession session = FindSession(RhinoDoc.FromRuntimeSerialNumber(serial));
             if (session == null) continue;
-            try { await session.UpdateAsync(DateTime.UtcNow); }
+            try { await session.RunAtAsync(DateTime.UtcNow); }
             catch (Exception failure)
             {
-                new LiveScriptLog(serial).Exception("live_script_update_failed", failure);
+                new LiveScriptLog(serial).Error("live_script_update_failed", failure);
             }
         }
     }
@@ -314,20 +314,20 @@ public static class RhinoLiveScriptOrchestrator
             catch (Exception failure)
             {
                 new LiveScriptLog(document.RuntimeSerialNumber)
-                    .Exception("live_script_view_failed", RavenLogLevel.Warn, failure);
+                    .Report("live_script_view_failed", RavenLogLevel.Warn, failure);
             }
         }
     }
 
     // ---- Rhino event adapters ----
-    private static void OnNewDocument(object sender, DocumentEventArgs e) => GetSession(e.Document).ReloadDocument();
+    private static void OnNewDocument(object sender, DocumentEventArgs e) => GetSession(e.Document).OnDocumentClosed();
     private static void OnCloseDocument(object sender, DocumentEventArgs e) => DisposeSession(e.Document);
     private static void OnUserStringChanged(object sender, RhinoDoc.UserStringChangedArgs e)
     {
         // During undo/redo user-string changes are ignored; CompleteUndoRedo reconciles the store
         // afterwards.
         lock (Gate) { if (_undoBaselines.ContainsKey(e.Document.RuntimeSerialNumber)) return; }
-        GetSession(e.Document).ReloadStore();
+        GetSession(e.Document).InvalidateDefinitions();
     }
     private static void OnAddRhinoObject(object sender, RhinoObjectEventArgs e)
     {
@@ -337,11 +337,11 @@ public static class RhinoLiveScriptOrchestrator
         lock (Gate) { if (_undoBaselines.ContainsKey(target?.RuntimeSerialNumber ?? 0)) return; }
         LiveScriptDocumentSession session = FindSession(target);
         if (session == null) return;
-        session.AddRhinoObject(e.TheObject);
+        session.OnObjectAdded(e.TheObject);
     }
-    private static void OnDeleteRhinoObject(object sender, RhinoObjectEventArgs e) => FindSession(e.TheObject.Document)?.RemoveRhinoObject(e.TheObject);
-    private static void OnReplaceRhinoObject(object sender, RhinoReplaceObjectEventArgs e) => FindSession(e.Document)?.ReplaceRhinoObject(e);
-    private static void OnModifyObjectAttributes(object sender, RhinoModifyObjectAttributesEventArgs e) => FindSession(e.Document)?.ModifyRhinoObject(e);
+    private static void OnDeleteRhinoObject(object sender, RhinoObjectEventArgs e) => FindSession(e.TheObject.Document)?.OnObjectDeleted(e.TheObject);
+    private static void OnReplaceRhinoObject(object sender, RhinoReplaceObjectEventArgs e) => FindSession(e.Document)?.OnObjectReplaced(e);
+    private static void OnModifyObjectAttributes(object sender, RhinoModifyObjectAttributesEventArgs e) => FindSession(e.Document)?.OnObjectAttributesChanged(e);
     private static void OnBeforeTransformObjects(object sender, RhinoTransformObjectsEventArgs e)
     {
         // Copies leave the originals in place, so only in-place moves are forwarded to sessions.
@@ -349,14 +349,14 @@ public static class RhinoLiveScriptOrchestrator
         // Grip owners are included so editing control points counts as moving the owning object;
         // objects are grouped per document.
         foreach (var group in e.Objects.Concat(e.GripOwners).Where(static item => item.Document != null).GroupBy(static item => item.Document.RuntimeSerialNumber))
-            FindSession(RhinoDoc.FromRuntimeSerialNumber(group.Key))?.MoveRhinoObjects(group);
+            FindSession(RhinoDoc.FromRuntimeSerialNumber(group.Key))?.InvalidateObjects(group);
     }
     private static void OnSelectObjects(object sender, RhinoObjectSelectionEventArgs e) =>
-        FindSession(e.Document)?.SelectObjects(e);
+        FindSession(e.Document)?.OnSelectionChanged(e);
     private static void OnDeselectObjects(object sender, RhinoObjectSelectionEventArgs e) =>
-        FindSession(e.Document)?.ClearSelection();
+        FindSession(e.Document)?.MarkSelectionChanged();
     private static void OnDeselectAllObjects(object sender, RhinoDeselectAllObjectsEventArgs e) =>
-        FindSession(e.Document)?.ClearSelection();
+        FindSession(e.Document)?.MarkSelectionChanged();
 
     private static void OnUndoRedo(object sender, UndoRedoEventArgs e)
     {
@@ -379,6 +379,6 @@ public static class RhinoLiveScriptOrchestrator
         _undoBaselines = new Dictionary<uint, string>();
         foreach (var entry in captured)
             FindSession(RhinoDoc.FromRuntimeSerialNumber(entry.Key))
-                ?.CompleteUndoRedo(entry.Value);
+                ?.Reload(entry.Value);
     }
 }

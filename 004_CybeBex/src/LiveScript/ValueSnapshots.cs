@@ -96,6 +96,12 @@ internal static class ValueSnapshots
   }
 
   /// <summary>
+  /// Deep copy through TryCreate; a value that cannot be copied throws with TryCreate's error.
+  /// </summary>
+  internal static object Snapshot(object value) =>
+    TryCreate(value, out var snapshot, out var error) ? snapshot : throw new System.ArgumentException(error, nameof(value));
+
+  /// <summary>
   /// Yields geometry by reference in traversal order; nothing is copied, so disposing a yielded
   /// item disposes it inside the value.
   /// </summary>
@@ -168,9 +174,9 @@ internal static class ValueSnapshots
   /// <summary>Creates JSON-safe summary data for a value, limiting nesting depth and collection size.</summary>
   internal static object ToSummary(object value, int depth = 0)
   {
-    // Values are unwrapped through ComponentOutput first, so the type checks below apply to the
+    // Values are unwrapped through Normalize first, so the type checks below apply to the
     // unwrapped value.
-    value = LiveScriptJson.ComponentOutput(value);
+    value = LiveScriptJson.Normalize(value);
     if (value is null or string or bool or byte or sbyte or short or ushort or int or uint or long or ulong or float or double or decimal) return value;
     if (value is GeometryBase geometry) return Geometry(geometry);
     // Depth is checked only after scalars and geometry, so those still summarize fully at depth 5.

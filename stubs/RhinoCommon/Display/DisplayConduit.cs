@@ -1,0 +1,205 @@
+// Stand-in for Rhino's RhinoCommon SDK: display conduits and their draw event arguments. A view's
+// redraw runs every enabled conduit over the document's objects, as the host's pipeline does.
+using System.Drawing;
+using Rhino.DocObjects;
+using Rhino.Geometry;
+
+namespace Rhino.Display;
+
+public abstract class DisplayConduit
+{
+	private static readonly List<DisplayConduit> s_enabled = new();
+	private HashSet<Guid> _filter;
+	private bool _enabled;
+
+	public bool Enabled
+	{
+		get => _enabled;
+		set
+		{
+			_enabled = value;
+			lock (s_enabled)
+			{
+				s_enabled.Remove(this);
+				if (value) s_enabled.Add(this);
+			}
+		}
+	}
+
+	/// <summary>Limits ObjectCulling and PreDrawObject to these objects.</summary>
+	public void SetObjectIdFilter(IEnumerable<Guid> ids) => _filter = new HashSet<Guid>(ids);
+
+	protected virtual void CalculateBoundingBox(CalculateBoundingBoxEventArgs e) { }
+	protected virtual void ObjectCulling(CullObjectEventArgs e) { }
+	protected virtual void PreDrawObject(DrawObjectEventArgs e) { }
+	protected virtual void PostDrawObjects(DrawEventArgs e) { }
+	protected virtual void DrawForeground(DrawEventArgs e) { }
+
+	private bool Sees(RhinoObject item) => _filter == null || _filter.Contains(item.Id);
+
+	/// <summary>One frame of a view: bounding boxes, culling, objects (with their pre-draw), then post-draw and foreground.</summary>
+	internal static void DrawFrame(RhinoView view)
+	{
+		DisplayConduit[] conduits;
+		lock (s_enabled) conduits = s_enabled.ToArray();
+		var pipeline = view.DisplayPipeline;
+		var doc = view.Document;
+		pipeline.Begin();
+		var bounds = new CalculateBoundingBoxEventArgs(pipeline, doc);
+		foreach (var conduit in conduits) conduit.CalculateBoundingBox(bounds);
+		foreach (var item in doc.Objects.Where(o => o.Visible))
+		{
+			var cull = new CullObjectEventArgs(pipeline, doc, item);
+			foreach (var conduit in conduits.Where(c => c.Sees(item))) conduit.ObjectCulling(cull);
+			if (cull.CullObject) continue;
+			pipeline.DisplayPipelineAttributes = new DisplayPipelineAttributes();
+			var draw = new DrawObjectEventArgs(pipeline, doc, item);
+			foreach (var conduit in conduits.Where(c => c.Sees(item))) conduit.PreDrawObject(draw);
+			if (draw.DrawObject) pipeline.DrawObject(item);
+		}
+		var post = new DrawEventArgs(pipeline, doc);
+		foreach (var conduit in conduits) conduit.PostDrawObjects(post);
+		foreach (var conduit in conduits) conduit.DrawForeground(post);
+	}
+}
+
+public class DrawEventArgs : EventArgs
+{
+	internal DrawEventArgs(DisplayPipeline display, RhinoDoc doc) { Display = display; RhinoDoc = doc; }
+	public DisplayPipeline Display { get; }
+	public RhinoDoc RhinoDoc { get; }
+}
+
+public class CalculateBoundingBoxEventArgs : DrawEventArgs
+{
+	internal CalculateBoundingBoxEventArgs(DisplayPipeline display, RhinoDoc doc) : base(display, doc) { }
+	public BoundingBox BoundingBox { get; private set; } = BoundingBox.Empty;
+	public void IncludeBoundingBox(BoundingBox box) => BoundingBox = BoundingBox.Union(BoundingBox, box);
+}
+
+public class CullObjectEventArgs : DrawEventArgs
+{
+	internal CullObjectEventArgs(DisplayPipeline display, RhinoDoc doc, RhinoObject rhinoObject) : base(display, doc) => RhinoObject = rhinoObject;
+	public RhinoObject RhinoObject { get; }
+	public bool CullObject { get; set; }
+}
+
+public class DrawObjectEventArgs : DrawEventArgs
+{
+	internal DrawObjectEventArgs(DisplayPipeline display, RhinoDoc doc, RhinoObject rhinoObject) : base(display, doc) => RhinoObject = rhinoObject;
+	public RhinoObject RhinoObject { get; }
+	public bool DrawObject { get; set; } = true;
+}
+
+public enum PointStyle { Simple = 0, ControlPoint = 1, ActivePoint = 2, RoundSimple = 3, RoundControlPoint = 4, RoundActivePoint = 5 }
+
+public enum CoordinateSystem { World = 0, Camera = 1, Clip = 2, Screen = 3 }
+
+public class DisplayMaterial
+{
+	public DisplayMaterial(Color diffuse) => Diffuse = diffuse;
+	public DisplayMaterial(Color diffuse, double transparency) : this(diffuse) => Transparency = transparency;
+	public Color Diffuse { get; set; }
+	public double Transparency { get; set; }
+}
+
+public class DisplayPen
+{
+	public Color Color { get; set; }
+	public float Thickness { get; set; } = 1;
+	public CoordinateSystem ThicknessSpace { get; set; }
+}
+
+public class DisplayPipelineAttributes
+{
+	public bool UseCustomObjectColor { get; set; }
+	public Color ObjectColor { get; set; }
+	public bool ShadingEnabled { get; set; }
+	public MeshDisplayAttributes MeshSpecificAttributes { get; } = new();
+
+	public class MeshDisplayAttributes
+	{
+		public bool ShowMeshWires { get; set; }
+	}
+}
+
+/// <summary>
+/// The drawing of one view. There is no screen: each draw call is written to Drawn (what was
+/// drawn and in which colour), which the host or a test can read after a redraw.
+/// </summary>
+public class DisplayPipeline
+{
+	public List<string> Drawn { get; } = new();
+	public DisplayPipelineAttributes DisplayPipelineAttributes { get; internal set; } = new();
+	/// <summary>True while the view is being rotated or panned; the stand-in only draws still frames.</summary>
+	public bool IsDynamicDisplay => false;
+
+	internal void Begin()
+	{
+		Drawn.Clear();
+		DisplayPipelineAttributes = new DisplayPipelineAttributes();
+	}
+
+	private void Log(string what, object item, Color color) =>
+		Drawn.Add(what + " " + (item is GeometryBase g ? g.GetType().Name + " " + g.GetBoundingBox(false) : item) + " " + color.Name);
+
+	internal void DrawObject(RhinoObject item)
+	{
+		var attributes = DisplayPipelineAttributes;
+		var color = attributes.UseCustomObjectColor ? attributes.ObjectColor : item.Attributes.ObjectColor;
+		Log("Object " + item.Id, item.Geometry, color);
+	}
+
+	public void DrawPoint(Point3d point, Color color) => Log("Point", point, color);
+	public void DrawPoint(Point3d point, PointStyle style, int radius, Color color) => Log("Point", point, color);
+	public void DrawPointCloud(PointCloud cloud, float size, Color color) => Log("PointCloud", cloud, color);
+	public void DrawCurve(Curve curve, Color color, int thickness) => Log("Curve", curve, color);
+	public void DrawCurve(Curve curve, DisplayPen pen) => Log("Curve", curve, pen.Color);
+	public void DrawBrepWires(Brep brep, Color color, int wireDensity) => Log("BrepWires", brep, color);
+	public void DrawBrepShaded(Brep brep, DisplayMaterial material) => Log("BrepShaded", brep, material.Diffuse);
+	public void DrawExtrusionWires(Extrusion extrusion, Color color, int wireDensity) => Log("ExtrusionWires", extrusion, color);
+	public void DrawSurface(Surface surface, Color wireColor, int wireDensity) => Log("Surface", surface, wireColor);
+	public void DrawMeshShaded(Mesh mesh, DisplayMaterial material) => Log("MeshShaded", mesh, material.Diffuse);
+	public void DrawMeshWires(Mesh mesh, Color color) => Log("MeshWires", mesh, color);
+	public void DrawSubDShaded(SubD subd, DisplayMaterial material) => Log("SubDShaded", subd, material.Diffuse);
+	public void DrawSubDWires(SubD subd, Color color, float thickness) => Log("SubDWires", subd, color);
+	public void DrawHatch(Hatch hatch, Color hatchColor, Color boundaryColor) => Log("Hatch", hatch, hatchColor);
+	public void DrawText(TextEntity text, Color color) => Log("Text", text, color);
+	public void DrawAnnotation(AnnotationBase annotation, Color color) => Log("Annotation", annotation, color);
+}
+
+public class RhinoViewport
+{
+	private readonly RhinoView _view;
+	internal RhinoViewport(RhinoView view) => _view = view;
+
+	public string Name => "Perspective";
+	public Point3d CameraTarget { get; private set; } = Point3d.Origin;
+
+	/// <summary>Aims the camera at the box of the selected objects; false when nothing is selected.</summary>
+	public bool ZoomExtentsSelected()
+	{
+		var box = BoundingBox.Empty;
+		foreach (var item in _view.Document.Objects.GetSelectedObjects(false, false))
+			if (item.Geometry != null) box.Union(item.Geometry.GetBoundingBox(true));
+		if (!box.IsValid) return false;
+		CameraTarget = box.Center;
+		return true;
+	}
+}
+
+public class RhinoView
+{
+	internal RhinoView(RhinoDoc document)
+	{
+		Document = document;
+		ActiveViewport = new RhinoViewport(this);
+	}
+
+	public RhinoDoc Document { get; }
+	public RhinoViewport ActiveViewport { get; }
+	public DisplayPipeline DisplayPipeline { get; } = new();
+	public Rectangle ScreenRectangle => new(0, 0, 1280, 800);
+
+	public void Redraw() => DisplayConduit.DrawFrame(this);
+}

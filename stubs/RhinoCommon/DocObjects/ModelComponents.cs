@@ -1,0 +1,30 @@
+// Stand-in for Rhino's RhinoCommon SDK: the named components of a document (layers, groups, block definitions).
+namespace Rhino.DocObjects;
+
+public abstract class ModelComponent
+{
+	public Guid Id { get; internal set; } = Guid.NewGuid();
+	public string Name { get; set; }
+	public int Index { get; internal set; }
+	public bool IsDeleted { get; internal set; }
+	public abstract ModelComponentType ComponentType { get; }
+}
+
+public class Layer : ModelComponent
+{
+	public string FullPath => Name;
+	public override ModelComponentType ComponentType => ModelComponentType.Layer;
+}
+
+public class Group : ModelComponent
+{
+	public override ModelComponentType ComponentType => ModelComponentType.Group;
+}
+
+public class InstanceDefinition : ModelComponent
+{
+	internal RhinoDoc Document { get; set; }
+	internal List<Guid> ObjectIds { get; } = new();
+	public override ModelComponentType ComponentType => ModelComponentType.InstanceDefinition;
+	public RhinoObject[] GetObjects() => ObjectIds.Select(id => Document.Objects.FindId(id)).Where(o => o != null).ToArray();
+}

@@ -1,0 +1,61 @@
+// Stand-in for Rhino's RhinoCommon SDK: axis-aligned bounding boxes.
+namespace Rhino.Geometry;
+
+public struct BoundingBox
+{
+	public BoundingBox(Point3d min, Point3d max) { Min = min; Max = max; }
+
+	public BoundingBox(IEnumerable<Point3d> points) : this(Point3d.Unset, Point3d.Unset)
+	{
+		foreach (var point in points) Union(point);
+	}
+
+	public Point3d Min { get; set; }
+	public Point3d Max { get; set; }
+
+	public static BoundingBox Empty => new(Point3d.Unset, Point3d.Unset);
+
+	public bool IsValid => Min.IsValid && Max.IsValid && Min.X <= Max.X && Min.Y <= Max.Y && Min.Z <= Max.Z;
+	public Point3d Center => IsValid ? (Min + Max) / 2 : Point3d.Unset;
+	public Vector3d Diagonal => IsValid ? Max - Min : Vector3d.Zero;
+
+	public void Union(Point3d point)
+	{
+		if (!point.IsValid) return;
+		if (!IsValid) { Min = point; Max = point; return; }
+		Min = new Point3d(Math.Min(Min.X, point.X), Math.Min(Min.Y, point.Y), Math.Min(Min.Z, point.Z));
+		Max = new Point3d(Math.Max(Max.X, point.X), Math.Max(Max.Y, point.Y), Math.Max(Max.Z, point.Z));
+	}
+
+	public void Union(BoundingBox other)
+	{
+		if (!other.IsValid) return;
+		Union(other.Min);
+		Union(other.Max);
+	}
+
+	public static BoundingBox Union(BoundingBox a, BoundingBox b)
+	{
+		a.Union(b);
+		return a;
+	}
+
+	public bool Contains(Point3d point) =>
+		IsValid && point.X >= Min.X && point.X <= Max.X && point.Y >= Min.Y && point.Y <= Max.Y && point.Z >= Min.Z && point.Z <= Max.Z;
+
+	public Point3d[] GetCorners() => !IsValid ? null : new[]
+	{
+		new Point3d(Min.X, Min.Y, Min.Z), new Point3d(Max.X, Min.Y, Min.Z), new Point3d(Max.X, Max.Y, Min.Z), new Point3d(Min.X, Max.Y, Min.Z),
+		new Point3d(Min.X, Min.Y, Max.Z), new Point3d(Max.X, Min.Y, Max.Z), new Point3d(Max.X, Max.Y, Max.Z), new Point3d(Min.X, Max.Y, Max.Z),
+	};
+
+	/// <summary>Replaces the box by the box of its transformed corners.</summary>
+	public bool Transform(Transform xform)
+	{
+		if (!IsValid) return false;
+		this = new BoundingBox(GetCorners().Select(corner => xform * corner));
+		return true;
+	}
+
+	public override string ToString() => Min + " - " + Max;
+}
