@@ -212,13 +212,6 @@ namespace CybeBex
             // Only the process itself is killed: the framework has no process-tree kill.
             internal void Kill(bool entireProcessTree) => process.Kill();
         }
-
-        // foreach (var (key, value) in dictionary), used by the Grasshopper plug-in.
-        internal static void Deconstruct<TKey, TValue>(this KeyValuePair<TKey, TValue> pair, out TKey key, out TValue value)
-        {
-            key = pair.Key;
-            value = pair.Value;
-        }
     }
 
     [Flags]

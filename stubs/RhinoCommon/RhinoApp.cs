@@ -21,8 +21,6 @@ public static partial class RhinoApp
 
 	public static void WriteLine(string message) => Console.Out.WriteLine(message);
 
-	public static void Write(string message) => Console.Out.Write(message);
-
 	// ---- the UI thread ----------------------------------------------------------------------
 
 	private static bool HasPump => s_uiThreadId != 0;
@@ -79,6 +77,13 @@ public static partial class RhinoApp
 	/// </summary>
 	public static bool RunScript(uint documentSerialNumber, string script, bool echo)
 	{
+		// Commands run on the UI thread; a script started elsewhere waits for it there.
+		if (!OnUiThread)
+		{
+			var result = false;
+			InvokeAndWait(() => result = RunScript(documentSerialNumber, script, echo));
+			return result;
+		}
 		var document = RhinoDoc.FromRuntimeSerialNumber(documentSerialNumber) ?? RhinoDoc.ActiveDoc;
 		var tokens = Tokenize(script);
 		var saved = s_scriptTokens.ToArray();

@@ -1,9 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
+using Grasshopper;
 using Grasshopper.GUI.Canvas;
 using Grasshopper.GUI.Widgets;
-using Grasshopper.Instances;
 using Grasshopper.Kernel;
 using CybeBex.CanvasUI;
 
@@ -39,7 +39,7 @@ namespace CybeBex
             CybeBexDiagnostics.ReportStartupStage(
                 failedStage,
                 "started",
-                RavenLogLevel.Information);
+                RavenLogLevel.Info);
             try
             {
             failedStage = "grasshopper_handlers_register";
@@ -68,7 +68,7 @@ namespace CybeBex
             CybeBexDiagnostics.ReportStartupStage(
                 "grasshopper_priority_load",
                 "succeeded",
-                RavenLogLevel.Information,
+                RavenLogLevel.Info,
                 null,
                 null,
                 new Dictionary<string, string>
@@ -119,7 +119,7 @@ namespace CybeBex
                 CybeBexDiagnostics.Report(
                     "gh_legacy_overlay_retired",
                     "Raven 1's nickname overlay was enabled; disabled it so labels are drawn once, by this plug-in. It may stay visible until the next Rhino start if Raven 1 loaded first.",
-                    RavenLogLevel.Information);
+                    RavenLogLevel.Info);
             }
             catch
             {

@@ -173,7 +173,6 @@ public class RhinoViewport
 	private readonly RhinoView _view;
 	internal RhinoViewport(RhinoView view) => _view = view;
 
-	public string Name => "Perspective";
 	public Point3d CameraTarget { get; private set; } = Point3d.Origin;
 
 	/// <summary>Aims the camera at the box of the selected objects; false when nothing is selected.</summary>

@@ -17,7 +17,6 @@ public struct BoundingBox
 
 	public bool IsValid => Min.IsValid && Max.IsValid && Min.X <= Max.X && Min.Y <= Max.Y && Min.Z <= Max.Z;
 	public Point3d Center => IsValid ? (Min + Max) / 2 : Point3d.Unset;
-	public Vector3d Diagonal => IsValid ? Max - Min : Vector3d.Zero;
 
 	public void Union(Point3d point)
 	{
@@ -39,9 +38,6 @@ public struct BoundingBox
 		a.Union(b);
 		return a;
 	}
-
-	public bool Contains(Point3d point) =>
-		IsValid && point.X >= Min.X && point.X <= Max.X && point.Y >= Min.Y && point.Y <= Max.Y && point.Z >= Min.Z && point.Z <= Max.Z;
 
 	public Point3d[] GetCorners() => !IsValid ? null : new[]
 	{

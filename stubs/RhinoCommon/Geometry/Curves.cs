@@ -7,8 +7,6 @@ public abstract class Curve : GeometryBase
 {
 	public override ObjectType ObjectType => ObjectType.Curve;
 	public virtual Curve DuplicateCurve() => (Curve)Duplicate();
-	public virtual Point3d PointAtStart => Points.FirstOrDefault();
-	public virtual Point3d PointAtEnd => Points.LastOrDefault();
 }
 
 public class LineCurve : Curve
@@ -22,9 +20,6 @@ public class LineCurve : Curve
 public class PolylineCurve : Curve
 {
 	public PolylineCurve(IEnumerable<Point3d> points) => Points.AddRange(points);
-	public int PointCount => Points.Count;
-	public Point3d Point(int index) => Points[index];
-	public Polyline ToPolyline() => new(Points);
 	public override bool IsValid => Points.Count >= 2 && base.IsValid;
 }
 
@@ -35,11 +30,8 @@ public class ArcCurve : Curve
 	public ArcCurve(Arc arc) => Arc = arc;
 
 	public Arc Arc { get; private set; }
-	public double Radius => Arc.Radius;
 	public bool IsCompleteCircle => Math.Abs(Arc.Angle - 2 * Math.PI) < 1e-12;
 	public override bool IsValid => Arc.IsValid;
-	public override Point3d PointAtStart => Arc.StartPoint;
-	public override Point3d PointAtEnd => Arc.EndPoint;
 
 	public override BoundingBox GetBoundingBox(bool accurate) =>
 		IsCompleteCircle ? Circle.ArcBox(Arc.Plane, Arc.Radius) : Arc.BoundingBox;

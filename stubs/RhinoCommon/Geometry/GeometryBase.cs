@@ -66,10 +66,7 @@ public class Point : GeometryBase
 
 public class PointCloud : GeometryBase
 {
-	public PointCloud() { }
 	public PointCloud(IEnumerable<Point3d> points) => Points.AddRange(points);
 	public int Count => Points.Count;
-	public void Add(Point3d point) => Points.Add(point);
-	public Point3d[] GetPoints() => Points.ToArray();
 	public override ObjectType ObjectType => ObjectType.PointSet;
 }

@@ -35,7 +35,6 @@ public struct Point3d : IEquatable<Point3d>
 	public static Point3d operator /(Point3d point, double t) => new(point.X / t, point.Y / t, point.Z / t);
 	public static bool operator ==(Point3d a, Point3d b) => a.Equals(b);
 	public static bool operator !=(Point3d a, Point3d b) => !a.Equals(b);
-	public static implicit operator Vector3d(Point3d point) => new(point.X, point.Y, point.Z);
 
 	public bool Equals(Point3d other) => X == other.X && Y == other.Y && Z == other.Z;
 	public override bool Equals(object obj) => obj is Point3d other && Equals(other);

@@ -9,7 +9,6 @@ public struct Interval : IEquatable<Interval>
 	public double Min => Math.Min(T0, T1);
 	public double Max => Math.Max(T0, T1);
 	public double Length => T1 - T0;
-	public double ParameterAt(double normalizedParameter) => T0 + normalizedParameter * (T1 - T0);
 	public bool Equals(Interval other) => T0 == other.T0 && T1 == other.T1;
 	public static bool operator ==(Interval a, Interval b) => a.Equals(b);
 	public static bool operator !=(Interval a, Interval b) => !a.Equals(b);
@@ -24,10 +23,8 @@ public struct Line : IEquatable<Line>
 	public Point3d From { get; set; }
 	public Point3d To { get; set; }
 	public double Length => From.DistanceTo(To);
-	public Vector3d Direction => To - From;
 	public bool IsValid => From.IsValid && To.IsValid && From != To;
 	public BoundingBox BoundingBox => new(new[] { From, To });
-	public Point3d PointAt(double t) => From + (To - From) * t;
 	public bool Transform(Transform xform) { From = xform * From; To = xform * To; return true; }
 	public bool Equals(Line other) => From == other.From && To == other.To;
 	public static bool operator ==(Line a, Line b) => a.Equals(b);
@@ -52,13 +49,10 @@ public struct Plane : IEquatable<Plane>
 	public Vector3d XAxis { get; set; }
 	public Vector3d YAxis { get; set; }
 	public Vector3d ZAxis { get; set; }
-	public Vector3d Normal => ZAxis;
 
 	public static Plane WorldXY => new(Point3d.Origin, Vector3d.XAxis, Vector3d.YAxis);
 
 	public bool IsValid => Origin.IsValid && XAxis.Length > 0 && YAxis.Length > 0 && ZAxis.Length > 0;
-
-	public Point3d PointAt(double u, double v) => Origin + XAxis * u + YAxis * v;
 
 	public bool Transform(Transform xform)
 	{
@@ -83,8 +77,6 @@ public struct Circle : IEquatable<Circle>
 	public Plane Plane { get; set; }
 	public double Radius { get; set; }
 	public Point3d Center => Plane.Origin;
-	public Vector3d Normal => Plane.ZAxis;
-	public double Circumference => 2 * Math.PI * Radius;
 	public bool IsValid => Plane.IsValid && Radius > 0;
 
 	public Point3d PointAt(double t) => Plane.Origin + Plane.XAxis * (Radius * Math.Cos(t)) + Plane.YAxis * (Radius * Math.Sin(t));
@@ -126,7 +118,6 @@ public struct Arc : IEquatable<Arc>
 	public double Radius { get; set; }
 	public Interval AngleDomain { get; set; }
 	public double Angle => AngleDomain.Length;
-	public Point3d Center => Plane.Origin;
 	public bool IsValid => Plane.IsValid && Radius > 0 && AngleDomain.Length > 0 && AngleDomain.Length <= 2 * Math.PI;
 	public Point3d StartPoint => PointAt(AngleDomain.T0);
 	public Point3d EndPoint => PointAt(AngleDomain.T1);
@@ -215,7 +206,4 @@ public class Polyline : List<Point3d>
 {
 	public Polyline() { }
 	public Polyline(IEnumerable<Point3d> collection) : base(collection) { }
-	public bool IsClosed => Count > 2 && this[0] == this[Count - 1];
-	public double Length => Enumerable.Range(1, Math.Max(0, Count - 1)).Sum(i => this[i - 1].DistanceTo(this[i]));
-	public BoundingBox BoundingBox => new(this);
 }

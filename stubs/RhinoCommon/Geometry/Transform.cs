@@ -3,15 +3,11 @@ namespace Rhino.Geometry;
 
 public struct Transform : IEquatable<Transform>
 {
-	private double[] _m; // row-major 4x4; null stands for the zero matrix
+	private readonly double[] _m; // row-major 4x4; null stands for the zero matrix
 
 	private Transform(double[] m) => _m = m;
 
-	public double this[int row, int column]
-	{
-		get => _m == null ? 0 : _m[row * 4 + column];
-		set { _m ??= new double[16]; _m = (double[])_m.Clone(); _m[row * 4 + column] = value; }
-	}
+	public double this[int row, int column] => _m == null ? 0 : _m[row * 4 + column];
 
 	public static Transform Identity => new(new double[] { 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1 });
 
@@ -21,27 +17,6 @@ public struct Transform : IEquatable<Transform>
 
 	public static Transform Translation(double dx, double dy, double dz) =>
 		new(new double[] { 1, 0, 0, dx, 0, 1, 0, dy, 0, 0, 1, dz, 0, 0, 0, 1 });
-
-	public static Transform Scale(Point3d anchor, double scaleFactor) =>
-		Translation(anchor - Point3d.Origin)
-		* new Transform(new double[] { scaleFactor, 0, 0, 0, 0, scaleFactor, 0, 0, 0, 0, scaleFactor, 0, 0, 0, 0, 1 })
-		* Translation(Point3d.Origin - anchor);
-
-	/// <summary>Rotation by angleRadians about the axis through center (right-hand rule).</summary>
-	public static Transform Rotation(double angleRadians, Vector3d rotationAxis, Point3d rotationCenter)
-	{
-		var a = rotationAxis;
-		a.Unitize();
-		double c = Math.Cos(angleRadians), s = Math.Sin(angleRadians), t = 1 - c;
-		var r = new Transform(new double[]
-		{
-			t * a.X * a.X + c, t * a.X * a.Y - s * a.Z, t * a.X * a.Z + s * a.Y, 0,
-			t * a.X * a.Y + s * a.Z, t * a.Y * a.Y + c, t * a.Y * a.Z - s * a.X, 0,
-			t * a.X * a.Z - s * a.Y, t * a.Y * a.Z + s * a.X, t * a.Z * a.Z + c, 0,
-			0, 0, 0, 1,
-		});
-		return Translation(rotationCenter - Point3d.Origin) * r * Translation(Point3d.Origin - rotationCenter);
-	}
 
 	public static Transform operator *(Transform a, Transform b)
 	{

@@ -164,7 +164,7 @@ namespace CybeBex.CanvasUI
    try { paint(); }
    catch (Exception ex)
    {
-    if (ReportedPaintFailures.Add(stage)) CybeBexDiagnostics.Report("gh_canvas_paint_failed", stage + ": " + ex.Message, RavenLogLevel.Warning, ex, null);
+    if (ReportedPaintFailures.Add(stage)) CybeBexDiagnostics.Report("gh_canvas_paint_failed", stage + ": " + ex.Message, RavenLogLevel.Warn, ex, null);
    }
    finally { g.Restore(state); }
   }
@@ -789,7 +789,7 @@ namespace CybeBex.CanvasUI
     if (!_fadeUnavailableReported)
     {
      _fadeUnavailableReported = true;
-     CybeBexDiagnostics.Report("gh_tag_fade_unavailable", "GH_Canvas.ZoomFadeMedium is unavailable on this Rhino build; object labels draw at full opacity at every zoom", RavenLogLevel.Warning, null, null);
+     CybeBexDiagnostics.Report("gh_tag_fade_unavailable", "GH_Canvas.ZoomFadeMedium is unavailable on this Rhino build; object labels draw at full opacity at every zoom", RavenLogLevel.Warn, null, null);
     }
     return 255;
    }

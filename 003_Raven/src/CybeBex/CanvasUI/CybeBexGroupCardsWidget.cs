@@ -10,18 +10,13 @@ using Grasshopper;
 using Grasshopper.GUI;
 using Grasshopper.GUI.Canvas;
 using Grasshopper.GUI.Canvas.Interaction;
-using Grasshopper.GUI.Gradient;
 using Grasshopper.GUI.Widgets;
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Data;
 using Grasshopper.Kernel.Special;
 using Raven.Core;
-using Raven.Core.Models;
 using Raven.Core.Services;
-using Raven.Core.Storage;
 using Rhino;
-using Rhino.DocObjects;
-using Rhino.Geometry;
 using CybeBex.CanvasUI;
 
 namespace CybeBex.CanvasUI
@@ -282,7 +277,7 @@ namespace CybeBex.CanvasUI
             catch (Exception ex)
             {
                 CybeBexDiagnostics.Report("gh_search_open_failed",
-                    "the search bar failed to open: " + ex.Message, RavenLogLevel.Warning, ex, null);
+                    "the search bar failed to open: " + ex.Message, RavenLogLevel.Warn, ex, null);
             }
             return GH_ObjectResponse.Capture;
         }

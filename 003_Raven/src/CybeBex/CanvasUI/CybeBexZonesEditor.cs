@@ -868,7 +868,7 @@ public sealed class CybeBexZonesEditor : GH_Widget
         if (string.IsNullOrWhiteSpace(groupId))
         {
             CybeBexDiagnostics.Report("gh_zone_group_unmapped",
-                "This group is not in the canvas mirror yet; run a Raven export before zoning it.");
+                "This group is not in the canvas mirror yet; run a Raven export before zoning it.", RavenLogLevel.Warn);
             return;
         }
         // Clicking a group that already has a workspace removes it, making the click a toggle.

@@ -88,7 +88,7 @@ internal static class CybeBexZonesService
         foreach (Action<GH_Document> observer in PolicyChanged?.GetInvocationList() ?? Array.Empty<Delegate>())
         {
             try { observer(document); }
-            catch (Exception ex) { CybeBexDiagnostics.Report("gh_zones_observer_failed", ex.Message, RavenLogLevel.Warning, ex); }
+            catch (Exception ex) { CybeBexDiagnostics.Report("gh_zones_observer_failed", ex.Message, RavenLogLevel.Warn, ex); }
         }
     }
     internal static void PublishLayout(GH_Document document, JArray zones)
@@ -211,7 +211,7 @@ internal static class CybeBexZonesService
             Publish(document, path, new JObject { ["zones"] = jsonZones }.ToString(), true);
             return true;
         }
-        catch (Exception ex) { CybeBexDiagnostics.Report("gh_zones_write_failed", ex.Message, RavenLogLevel.Warning, ex); Rhino.UI.Dialogs.ShowMessage("Zones could not be saved: " + ex.Message, "Raven zones"); return false; }
+        catch (Exception ex) { CybeBexDiagnostics.Report("gh_zones_write_failed", ex.Message, RavenLogLevel.Warn, ex); Rhino.UI.Dialogs.ShowMessage("Zones could not be saved: " + ex.Message, "Raven zones"); return false; }
     }
     public static RectangleF? GroundOf(GH_Document document, Zone zone)
     {

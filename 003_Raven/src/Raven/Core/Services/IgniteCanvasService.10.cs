@@ -1,6 +1,5 @@
 using System.Text.Json.Serialization;
 using Raven.Core.Archive;
-using Raven.Core.Markers;
 using GH_IO.Serialization;
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Parameters;
@@ -30,7 +29,15 @@ namespace Raven.Core.Services
             /// <summary>
             /// The archive holds just one parameter.
             /// </summary>
-            Param
+            Param,
+            /// <summary>
+            /// The archive is the whole object of a standalone parameter on the canvas.
+            /// </summary>
+            FullDocument,
+            /// <summary>
+            /// Only the State of one port of a component is applied.
+            /// </summary>
+            StateOnly
         }
     }
 }

@@ -6,12 +6,10 @@ using System.Linq;
 using Grasshopper;
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Types;
-using Grasshopper.Kernel.Attributes;
 using Grasshopper.Kernel.Parameters;
 using Rhino;
 using Rhino.Geometry;
 using Grasshopper.Kernel.Special;
-using Grasshopper.Kernel.Parameters.Hints;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using GH_IO.Serialization;
@@ -303,10 +301,13 @@ namespace Raven.Core.Services
         {
             // A wire that was connected before the edit is reported as "unexpectedRemoval". A wire
             // that was never connected is reported as "unfulfilled".
-            context.ConnectionChanges.Add((wire.WasConnected ? "unexpectedRemoval" : "unfulfilled",
-                (wire.NodeID, wire.ParamName, wire.ParamGuid),
-                (nodeId, input.Name, input.Guid, input.Index),
-                reason));
+            context.ConnectionChanges.Add(new
+            {
+                Change = wire.WasConnected ? "unexpectedRemoval" : "unfulfilled",
+                Source = new { wire.NodeID, wire.ParamName, wire.ParamGuid },
+                Target = new { NodeID = nodeId, input.Name, input.Guid, input.Index },
+                Reason = reason
+            });
             string available = context.NodesById.TryGetValue(wire.NodeID, out var source)
                 ? (source is IGH_Component sourceComponent
                     ? string.Join(", ", sourceComponent.Params.Output.Select(p => p.Name))

@@ -7,19 +7,14 @@ using Grasshopper.GUI;
 using Grasshopper.GUI.Canvas;
 using Grasshopper.GUI.Canvas.Interaction;
 using Grasshopper.Kernel;
-using Grasshopper.Kernel.Attributes;
 using Grasshopper.Kernel.Data;
 using Grasshopper.Kernel.Parameters;
 using Grasshopper.Kernel.Special;
 using Grasshopper.Kernel.Types;
 using Grasshopper.Kernel.Undo;
-using Grasshopper.Kernel.Undo.Actions;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Raven.Core.Models;
 using Raven.Core.Services;
-using Raven.Plugin.State;
-using Raven.Plugin.Gh;
 
 namespace Raven.Core.Services
 {

@@ -6,7 +6,6 @@ using System.Linq;
 using System.Text.Json;
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Special;
-using CybeBex.Core;
 
 namespace Raven.Core.Services
 {
@@ -241,7 +240,7 @@ namespace Raven.Core.Services
                 {
                     // Binding is forced at the port's index, so a port whose GUID no longer
                     // matches can still be re-keyed by position.
-                    var current = ResolveCurrentParam(component, port, isInput, forceBindAtIndex: true);
+                    var current = ResolveCurrentParam(component, port, isInput);
                     if (current != null) port.Guid = current.InstanceGuid.ToString();
                 }
                 // A missing or non-array intent side yields nothing, and entries that are not
@@ -250,7 +249,7 @@ namespace Raven.Core.Services
                     ?? new Newtonsoft.Json.Linq.JArray()).OfType<Newtonsoft.Json.Linq.JObject>())
                 {
                     var portModel = identity["Identity"]!.ToObject<IgniteParamModel>()!;
-                    var current = ResolveCurrentParam(component, portModel, isInput, forceBindAtIndex: true);
+                    var current = ResolveCurrentParam(component, portModel, isInput);
                     if (current != null) identity["Identity"]![nameof(IgniteParamModel.Guid)] = current.InstanceGuid.ToString();
                 }
             }
@@ -446,7 +445,7 @@ namespace Raven.Core.Services
                     desired,
                     isInput,
                     plan,
-                    initializeAddedKindlessSources: true,
+                    normalizeDesiredIndexes: true,
                     out reason))
             {
                 context.ParamFailures.Add(

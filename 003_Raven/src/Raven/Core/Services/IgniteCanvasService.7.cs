@@ -13,7 +13,6 @@ using Grasshopper.Kernel.Types;
 using Newtonsoft.Json.Linq;
 using Rhino.Geometry;
 using Raven.Core.Archive;
-using Raven.Core.Model;
 using Raven.Core.Services;
 
 namespace Raven.Core.Services

@@ -9,7 +9,6 @@ using Grasshopper.Kernel.Types;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Raven.Core.Archive;
-using Raven.Core.Native;
 using System;
 using System.Collections;
 using System.Collections.Generic;

@@ -15,7 +15,6 @@ using Grasshopper.Kernel;
 using Grasshopper.Kernel.Parameters;
 using Grasshopper.Kernel.Special;
 using Rhino;
-using Raven.Core.Utilities;
 
 namespace Raven.Core.Services
 {

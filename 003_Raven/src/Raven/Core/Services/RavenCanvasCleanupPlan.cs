@@ -42,7 +42,12 @@ internal static class RavenCanvasCleanupPlan
         foreach (var option in new[] { "attachInputs", "tagRoom" })
             if (options[option] is not null) overrides["layout.cleanup." + option] = Option(options, option);
         if (overrides.Count > 0)
-            settings = RavenCanvasSettings.Resolve(RavenCanvasSettings.Empty(), RavenCanvasSettings.Patch(settings.Values, overrides));
+        {
+            // The resolved values carry no schemaVersion, which Patch requires of its input.
+            var values = (JObject)settings.Values.DeepClone();
+            values["schemaVersion"] = 1;
+            settings = RavenCanvasSettings.Resolve(RavenCanvasSettings.Empty(), RavenCanvasSettings.Patch(values, overrides));
+        }
         if (canvas["Zones"] is { Type: not JTokenType.Array and not JTokenType.Null })
             throw new FormatException("Zones must be an array.");
         var graph = new RavenLayoutGraph(canvas);
@@ -86,7 +91,7 @@ internal static class RavenCanvasCleanupPlan
             var picked = authority.Workspaces.Where(z => selector == "*" || string.Equals(z["label"]?.ToString() ?? "", selector, StringComparison.OrdinalIgnoreCase)).ToList();
             // An empty label never selects a zone. Only "*" selects every workspace.
             if (selector.Length == 0 || picked.Count == 0) throw new RavenCleanupRefusal("no matching workspace zone in this document");
-            workspaceIds = graph.Nodes.Where(p => RavenLayoutGraph.Point(p.Value) is { } pt && picked.Any(z => CanvasRect.From(z["rect"])!.Value.Contains(pt.x, pt.y))).Select(p => p.Key).ToHashSet(StringComparer.Ordinal);
+            workspaceIds = graph.Nodes.Where(p => RavenLayoutGraph.Point(p.Value) is { } pt && picked.Any(z => CanvasRect.From(z["rect"])!.Value.Contains(pt.X, pt.Y))).Select(p => p.Key).ToHashSet(StringComparer.Ordinal);
             // Nodes outside the picked workspaces are locked, so later scoping and the
             // protected-content check treat them like user locks.
             locked.UnionWith(graph.Nodes.Keys.Where(id => !workspaceIds.Contains(id)));
@@ -172,7 +177,7 @@ internal static class RavenCanvasCleanupPlan
         if ((columnsActive || columns != null && !RavenSemanticColumns.Enabled(columns) && !JToken.DeepEquals(columns, inputColumns)) && report["mode"]?.ToString() != "declined-too-large")
         {
             semanticColumns = RavenSemanticColumns.Build(applied.Canvas, canvas, columns, settings, options["workspace"]?.ToString(), locked, arrangeGroups);
-            applied = (semanticColumns.Canvas, applied.Report);
+            applied = (semanticColumns.Canvas, applied.Diagnostic);
         }
         // Workspace overflow is checked only without a column plan. With a plan, its own
         // Violations check applies further down.
@@ -186,7 +191,7 @@ internal static class RavenCanvasCleanupPlan
         // block.
         var protectedChanged = locked.Where(id => !rigid.Contains(id) && graph.Nodes.TryGetValue(id, out var before) && (!changed.Nodes.TryGetValue(id, out var after) || !JToken.DeepEquals(before, after))).ToList();
         if (violations.Count > 0 || protectedChanged.Count > 0) throw new RavenCleanupRefusal("cleanup would change protected content", new JObject { ["violations"] = violations, ["protectedNodes"] = new JArray(protectedChanged) }, applied.Canvas);
-        var result = applied.Report; result["nodes"] = graph.Nodes.Count;
+        var result = applied.Diagnostic; result["nodes"] = graph.Nodes.Count;
         var geometryMeasured = graph.Nodes.Values.Count(n => n["Geometry"] is JObject);
         result["geometry"] = geometryMeasured > 0 ? "measured" : "estimated";
         // Reported only when some, but not all, nodes carry Geometry. For example, 12 of 40 gives

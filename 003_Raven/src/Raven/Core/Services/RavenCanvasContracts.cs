@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
 using Newtonsoft.Json.Linq;
-using CybeBex.Core;
 
 namespace Raven.Core.Services {
 internal static class RavenCanvasContracts {

@@ -149,9 +149,8 @@ public sealed class RavenCanvasLayoutSession {
       // proposal.
       Validate();
       if (_pendingColumns == null) return;
-      // notifySettings is false, so publishing does not raise a settings change that would alter
-      // the revision just validated.
-      RavenCanvasColumnsService.Publish(_document, _columnPlan?.Definition ?? _pendingColumns, notifySettings: false);
+      // Publishing raises no settings change, so the revision just validated stays as it is.
+      RavenCanvasColumnsService.Publish(_document, _columnPlan?.Definition ?? _pendingColumns);
       // Zones are rewritten only when the plan changed them, which avoids a needless write.
       if (_columnPlan != null && !JToken.DeepEquals(_acceptedZones, _columnPlan.Zones))
          CybeBexZonesService.PublishLayout(_document, _columnPlan.Zones);

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using CybeBex;
 using Newtonsoft.Json.Linq;
 
 namespace Raven.Core.Services;
@@ -163,7 +164,7 @@ internal sealed class RavenCanvasPlacement
             {
                 if (RavenLayoutGraph.Point(node) is { } raw)
                 {
-                    RavenLayoutGraph.SetPoint(node, raw.x, raw.y);
+                    RavenLayoutGraph.SetPoint(node, raw.X, raw.Y);
                     converted++;
                 }
             }
@@ -177,7 +178,7 @@ internal sealed class RavenCanvasPlacement
                     previous.Nodes.TryGetValue(RavenLayoutGraph.Id(node), out JObject? old) &&
                     RavenLayoutGraph.Point(old) is { } previousPoint)
                 {
-                    RavenLayoutGraph.SetPoint(node, previousPoint.x, previousPoint.y);
+                    RavenLayoutGraph.SetPoint(node, previousPoint.X, previousPoint.Y);
                     restored++;
                 }
             }
@@ -291,13 +292,13 @@ internal sealed class RavenCanvasPlacement
         // nothing positioned, -step + step gives 0.
         double right =
             positioned.Select(id =>
-                    RavenLayoutGraph.Point(graph.Nodes[id])!.Value.x)
+                    RavenLayoutGraph.Point(graph.Nodes[id])!.Value.X)
                 .DefaultIfEmpty(-step)
                 .Max() + step;
 
         double top =
             positioned.Select(id =>
-                    RavenLayoutGraph.Point(graph.Nodes[id])!.Value.y)
+                    RavenLayoutGraph.Point(graph.Nodes[id])!.Value.Y)
                 .DefaultIfEmpty(0)
                 .Min();
 
@@ -772,8 +773,8 @@ internal sealed class RavenCanvasPlacement
                     {
                         var p = RavenLayoutGraph.Point(graph.Nodes[id])!.Value;
                         RavenLayoutGraph.SetPoint(graph.Nodes[id],
-                            p.x + found.X - slot.Box.X,
-                            p.y + found.Y - slot.Box.Y);
+                            p.X + found.X - slot.Box.X,
+                            p.Y + found.Y - slot.Box.Y);
                     }
 
                     obstacles.Add(new CanvasRect(found.X, found.Y,

@@ -1,4 +1,5 @@
 using System.Globalization;
+using CybeBex;
 using Newtonsoft.Json.Linq;
 
 namespace Raven.Core.Services;

@@ -294,7 +294,7 @@ internal sealed class RavenCleanupDoors(RavenCanvasSettings settings)
 
         string? Group(string? node) => node == null || !positions.ContainsKey(node) ? null : tree.Group(node);
 
-        bool Sees(string? node) => node != null && objects.TryGetValue(node, out JObject? found) && RavenCleanupRelays.Flag(found, "");
+        bool Sees(string? node) => node != null && objects.TryGetValue(node, out JObject? found) && RavenCleanupRelays.Flag(found, "passthrough");
 
         // Follows a port back through single-input relays to the signal it carries.
         string Source(string port, int hops = 0)

@@ -3,6 +3,7 @@ namespace Raven.Core.Services;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using CybeBex;
 using Newtonsoft.Json.Linq;
 
 internal sealed class CleanupNode
@@ -87,7 +88,7 @@ internal sealed class RavenCleanupGraph
             }
             // A source may name the node itself rather than an output; it then maps to the default
             // right-middle port, unless an output already used that id.
-            ports.TryAdd(id, (id, node.W, node.H / 2, null));
+            FrameworkCompatibility.add_new(ports, id, (id, node.W, node.H / 2, null));
         }
 
         // Second pass, since a wire may point at a node that appears later in the list.

@@ -1,3 +1,4 @@
+using CybeBex;
 using Newtonsoft.Json.Linq;
 
 namespace Raven.Core.Services;

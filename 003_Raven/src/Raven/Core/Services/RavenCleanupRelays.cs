@@ -2,6 +2,7 @@ namespace Raven.Core.Services;
 
 using System.Text.RegularExpressions;
 
+using CybeBex;
 using Newtonsoft.Json.Linq;
 
 /// <summary>

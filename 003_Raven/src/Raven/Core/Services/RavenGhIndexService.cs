@@ -237,10 +237,15 @@ namespace Raven.Core.Services
                     var from = Path.Combine(source, name);
                     if (File.Exists(from)) File.Copy(from, Path.Combine(stage, name));
                 }
-                // The directory move publishes all copied files at once. Source files are deleted
-                // only after the move succeeds, and each delete failure is ignored so one locked
-                // file does not abort the rest.
-                Directory.Move(stage, destination);
+                // The directory move publishes all copied files at once; once the cache directory
+                // exists (every IndexDirectory call creates it), the files are moved into it one by
+                // one. Source files are deleted only after the move succeeds, and each delete
+                // failure is ignored so one locked file does not abort the rest.
+                if (!Directory.Exists(destination)) Directory.Move(stage, destination);
+                else
+                    foreach (var name in IndexFiles)
+                        if (File.Exists(Path.Combine(stage, name)))
+                            FrameworkCompatibility.replace_file(Path.Combine(stage, name), Path.Combine(destination, name));
                 foreach (var name in IndexFiles)
                 {
                     try { File.Delete(Path.Combine(source, name)); } catch { }
@@ -413,7 +418,7 @@ namespace Raven.Core.Services
             // The hash covers Guid, library Guid, library name and qualified name of every active
             // proxy. Sorting first makes it independent of server enumeration order, so adding,
             // removing or renaming any component changes it.
-            return FrameworkCompatibility.Sha256Hex(JsonConvert.SerializeObject(
+            return FrameworkCompatibility.digest_prefix(JsonConvert.SerializeObject(
                 keys, new JsonSerializerSettings {
                     Formatting = Formatting.None, StringEscapeHandling = StringEscapeHandling.EscapeNonAscii
                 }), 32);
@@ -625,7 +630,7 @@ namespace Raven.Core.Services
             }
             // Metadata is written after the move. If the process stops in between, the old
             // metadata's rowCount disagrees with the new file and the next check rebuilds.
-            FrameworkCompatibility.MoveOverwrite(temp, path);
+            FrameworkCompatibility.replace_file(temp, path);
             metadata["rowCount"] = indexed;
             // Each indexed row produces exactly three records; ShapeCurrent checks the same ratio.
             metadata["recordCount"] = indexed * 3;

@@ -3,7 +3,6 @@ using Grasshopper;
 using Grasshopper.GUI;
 using Grasshopper.GUI.Canvas;
 using Grasshopper.Kernel;
-using Grasshopper.Kernel.Parameters.Hints;
 using Grasshopper.Kernel.Types;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -132,7 +131,7 @@ internal static class RavenGhNativeDocument
         var temp = path + ".tmp";
         // UTF-8 is written without a byte order mark.
         File.WriteAllText(temp, value.ToString(formatting), new UTF8Encoding(false));
-        FrameworkCompatibility.MoveOverwrite(temp, path);
+        FrameworkCompatibility.replace_file(temp, path);
     }
 
     internal static RavenNativeResult Solve(RhinoDoc owner, JsonElement args)

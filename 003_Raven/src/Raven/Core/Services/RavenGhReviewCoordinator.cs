@@ -4,7 +4,6 @@ using System.Text.Json.Nodes;
 using GH_IO.Serialization;
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Undo;
-using Grasshopper.Kernel.Undo.Actions;
 using Newtonsoft.Json.Linq;
 using CybeBex;
 using Rhino;
@@ -49,7 +48,7 @@ public static class RavenGhReviewCoordinator
         {
             throw new InvalidOperationException("Grasshopper did not create a Raven undo record.");
         }
-        CybeBexDiagnostics.Report("gh_undo_record", $"apply {action.RunId}/{action.ActionId} pushed a native undo record; {DescribeUndoStack(document)}");
+        CybeBexDiagnostics.Report("gh_undo_record", $"apply {action.RunId}/{action.ActionId} pushed a native undo record; {DescribeUndoStack(document)}", RavenLogLevel.Info);
 
         action.Attach(document, documentOwner.RuntimeSerialNumber);
         // Actions are tracked through weak references keyed by Rhino serial, run and action. The
@@ -272,8 +271,7 @@ public static class RavenGhReviewCoordinator
     static IEnumerable<StoredCheckpoint> LoadCheckpoints(RhinoDoc owner, string? runId = null)
     {
         var reviewRoot = Path.Combine(
-            CybeBexServer.ResolveDocumentWorkspace(owner),
-            ".raven",
+            StateRoot(owner),
             "review",
             "runs"
         );
@@ -508,7 +506,19 @@ public static class RavenGhReviewCoordinator
         // sees a half-written snapshot, and concurrent writers do not share a temp file.
         var tempPath = path + ".tmp-" + Guid.NewGuid().ToString("N");
         File.WriteAllText(tempPath, archive.Serialize_Xml());
-        FrameworkCompatibility.MoveOverwrite(tempPath, path);
+        FrameworkCompatibility.replace_file(tempPath, path);
+    }
+
+    /// <summary>
+    /// RAVEN_DIR, when set, overrides the workspace location; checkpoints are written and read
+    /// under the same root.
+    /// </summary>
+    static string StateRoot(RhinoDoc owner)
+    {
+        var stateRoot = Environment.GetEnvironmentVariable("RAVEN_DIR");
+        return string.IsNullOrWhiteSpace(stateRoot)
+            ? Path.Combine(CybeBexServer.ResolveDocumentWorkspace(owner), ".raven")
+            : stateRoot;
     }
 
     internal static string ActionDirectory(
@@ -517,18 +527,8 @@ public static class RavenGhReviewCoordinator
         string actionId
     )
     {
-        // RAVEN_DIR, when set, overrides the workspace location. LoadCheckpoints always reads from
-        // the workspace, so snapshots written under an override are not found by that scan.
-        var stateRoot = Environment.GetEnvironmentVariable("RAVEN_DIR");
-        if (string.IsNullOrWhiteSpace(stateRoot))
-        {
-            stateRoot = Path.Combine(
-                CybeBexServer.ResolveDocumentWorkspace(owner),
-                ".raven"
-            );
-        }
         return Path.Combine(
-            stateRoot,
+            StateRoot(owner),
             "review",
             "runs",
             runId,

@@ -291,7 +291,7 @@ namespace Raven.Core.Services
                     IEnumerable<Guid> ids(string key)=>((diff[key] as JArray??new JArray()).Select(t=>t is JObject o?o["ID"]?.Value<int>():t.Value<int?>()).Where(id=>id.HasValue).Select(id=>store.GetGuid(id!.Value)).Where(g=>g.HasValue).Select(g=>g!.Value));
                     CanvasOverlayService.SetDiff(doc.DocumentID,ids("added"),ids("changed"),ids("movedOnly"));
                     Grasshopper.Instances.ActiveCanvas?.Refresh();
-                }catch(Exception ex){CybeBex.CybeBexDiagnostics.Report("native_cleanup_display_refresh",ex.Message,RavenLogLevel.Warning,ex);}
+                }catch(Exception ex){CybeBex.CybeBexDiagnostics.Report("native_cleanup_display_refresh",ex.Message,RavenLogLevel.Warn,ex);}
                 result["ok"]=true;result["applied"]=true;result["changed"]=true;result["reviewable"]=true;result["runId"]=runId;result["actionId"]=actionId;result["verificationOk"]=true;result["liveCanvasPath"]=RavenGhNativeDocument.Posix(livePath);result["proposalPreserved"]=true;result["diff"]=diff["summary"].DeepClone();timings["total"]=total.Elapsed.TotalMilliseconds;return Result(result);
             }
             catch(Exception ex)

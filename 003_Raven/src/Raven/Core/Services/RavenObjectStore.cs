@@ -664,7 +664,7 @@ namespace Raven.Core.Services
             }
             catch (Exception ex)
             {
-                CybeBexDiagnostics.Report("object_store_error", $"[RavenObjectStore] Failed to read ValueTable: {ex.Message}");
+                CybeBexDiagnostics.Report("object_store_error", $"[RavenObjectStore] Failed to read ValueTable: {ex.Message}", RavenLogLevel.Error);
             }
 
             if (string.IsNullOrEmpty(json))
@@ -693,7 +693,7 @@ namespace Raven.Core.Services
             }
             catch (Exception ex)
             {
-                CybeBexDiagnostics.Report("object_store_error", $"[RavenObjectStore] Failed to deserialize mappings: {ex.Message}");
+                CybeBexDiagnostics.Report("object_store_error", $"[RavenObjectStore] Failed to deserialize mappings: {ex.Message}", RavenLogLevel.Error);
             }
         }
 
@@ -714,7 +714,7 @@ namespace Raven.Core.Services
             }
             catch (Exception ex)
             {
-                CybeBexDiagnostics.Report("object_store_error", $"[RavenObjectStore] Failed to read group ValueTable: {ex.Message}");
+                CybeBexDiagnostics.Report("object_store_error", $"[RavenObjectStore] Failed to read group ValueTable: {ex.Message}", RavenLogLevel.Error);
             }
 
             if (string.IsNullOrEmpty(json))
@@ -750,7 +750,7 @@ namespace Raven.Core.Services
             }
             catch (Exception ex)
             {
-                CybeBexDiagnostics.Report("object_store_error", $"[RavenObjectStore] Failed to deserialize group mappings: {ex.Message}");
+                CybeBexDiagnostics.Report("object_store_error", $"[RavenObjectStore] Failed to deserialize group mappings: {ex.Message}", RavenLogLevel.Error);
             }
         }
 
@@ -767,7 +767,7 @@ namespace Raven.Core.Services
             }
             catch (Exception ex)
             {
-                CybeBexDiagnostics.Report("object_store_error", $"[RavenObjectStore] Failed to flush to ValueTable: {ex.Message}");
+                CybeBexDiagnostics.Report("object_store_error", $"[RavenObjectStore] Failed to flush to ValueTable: {ex.Message}", RavenLogLevel.Error);
             }
         }
 
@@ -780,7 +780,7 @@ namespace Raven.Core.Services
             }
             catch (Exception ex)
             {
-                CybeBexDiagnostics.Report("object_store_error", $"[RavenObjectStore] Failed to flush groups to ValueTable: {ex.Message}");
+                CybeBexDiagnostics.Report("object_store_error", $"[RavenObjectStore] Failed to flush groups to ValueTable: {ex.Message}", RavenLogLevel.Error);
             }
         }
 
@@ -799,7 +799,7 @@ namespace Raven.Core.Services
             }
             catch (Exception ex)
             {
-                CybeBexDiagnostics.Report("object_store_error", $"[RavenObjectStore] Failed to read positions ValueTable: {ex.Message}");
+                CybeBexDiagnostics.Report("object_store_error", $"[RavenObjectStore] Failed to read positions ValueTable: {ex.Message}", RavenLogLevel.Error);
             }
 
             if (string.IsNullOrEmpty(json))
@@ -833,7 +833,7 @@ namespace Raven.Core.Services
             }
             catch (Exception ex)
             {
-                CybeBexDiagnostics.Report("object_store_error", $"[RavenObjectStore] Failed to deserialize positions: {ex.Message}");
+                CybeBexDiagnostics.Report("object_store_error", $"[RavenObjectStore] Failed to deserialize positions: {ex.Message}", RavenLogLevel.Error);
             }
         }
 
@@ -848,7 +848,7 @@ namespace Raven.Core.Services
             }
             catch (Exception ex)
             {
-                CybeBexDiagnostics.Report("object_store_error", $"[RavenObjectStore] Failed to flush positions to ValueTable: {ex.Message}");
+                CybeBexDiagnostics.Report("object_store_error", $"[RavenObjectStore] Failed to flush positions to ValueTable: {ex.Message}", RavenLogLevel.Error);
             }
         }
 
@@ -867,7 +867,7 @@ namespace Raven.Core.Services
             }
             catch (Exception ex)
             {
-                CybeBexDiagnostics.Report("object_store_error", $"[RavenObjectStore] Failed to read tags ValueTable: {ex.Message}");
+                CybeBexDiagnostics.Report("object_store_error", $"[RavenObjectStore] Failed to read tags ValueTable: {ex.Message}", RavenLogLevel.Error);
             }
 
             if (string.IsNullOrEmpty(json))
@@ -889,7 +889,7 @@ namespace Raven.Core.Services
             }
             catch (Exception ex)
             {
-                CybeBexDiagnostics.Report("object_store_error", $"[RavenObjectStore] Failed to deserialize tags: {ex.Message}");
+                CybeBexDiagnostics.Report("object_store_error", $"[RavenObjectStore] Failed to deserialize tags: {ex.Message}", RavenLogLevel.Error);
             }
         }
 
@@ -904,7 +904,7 @@ namespace Raven.Core.Services
             }
             catch (Exception ex)
             {
-                CybeBexDiagnostics.Report("object_store_error", $"[RavenObjectStore] Failed to flush tags to ValueTable: {ex.Message}");
+                CybeBexDiagnostics.Report("object_store_error", $"[RavenObjectStore] Failed to flush tags to ValueTable: {ex.Message}", RavenLogLevel.Error);
             }
         }
 
