@@ -24,6 +24,8 @@ public sealed class CybeBexRhinoPlugin : PlugIn
         var startedAt = DateTime.UtcNow;
         // Updated before each step so a failure message names the step that threw.
         var stage = "plugin_load";
+        // Telemetry writes install-id.txt, so the welcome's fresh-install check runs before it.
+        RavenFirstRunWelcome.CheckFreshInstall();
         CybeBexDiagnostics.InitializeTelemetry();
         CybeBexDiagnostics.ReportStartupStage(stage, "started");
         try

@@ -12,6 +12,21 @@ public static class RavenFirstRunWelcome
   private const int WindowHeight = 330;
   private static int _shownThisProcess;
   private static Form? _openForm;
+  private static bool _freshInstall;
+
+  /// <summary>
+  /// Runs at load, before telemetry writes install-id.txt into the same directory.
+  /// </summary>
+  internal static void CheckFreshInstall()
+  {
+    try
+    {
+      _freshInstall = RavenFirstRunWelcomeFlag.ShouldShow(CybeBexServer.AlvatorDirectory());
+    }
+    catch
+    {
+    }
+  }
 
   public static void MaybeShow()
   {
@@ -28,8 +43,9 @@ public static class RavenFirstRunWelcome
     {
       return;
     }
-    // An existing install id means the install is not fresh, so the welcome is skipped.
-    if (!RavenFirstRunWelcomeFlag.ShouldShow(alvatorDir)) return;
+    // An install id that existed before this load means the install is not fresh, so the welcome
+    // is skipped.
+    if (!_freshInstall) return;
     // The flag is written before the form is shown; if writing fails, the welcome is skipped
     // rather than shown again on every start.
     if (!RavenFirstRunWelcomeFlag.TryConsumeFlag(alvatorDir)) return;

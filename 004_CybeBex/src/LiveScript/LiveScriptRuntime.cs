@@ -139,9 +139,8 @@ public sealed class LiveScriptRuntime : IDisposable
         {
             // Nodes are visited in id order and outputs by ordinal name, so the visit order is
             // deterministic.
-            foreach (KeyValuePair<Guid, OutputView> pair in _outputViews.OrderBy(static entry => entry.Key))
+            foreach ((Guid nodeId, OutputView view) in _outputViews.OrderBy(static entry => entry.Key))
             {
-                (Guid nodeId, OutputView view) = (pair.Key, pair.Value);
                 if (!_evidence.TryGetValue(nodeId, out LiveScriptNodeEvidence? evidence) ||
                     evidence.DocumentEpoch != currentDocumentEpoch ||
                     evidence.State is not (LiveScriptNodeState.Succeeded or LiveScriptNodeState.Cached))
@@ -537,7 +536,7 @@ public sealed class LiveScriptRuntime : IDisposable
         }
         // The batch key joins the per-instance keys in instance order, which GeometryInstances
         // sorts by object id; adding, removing or changing any instance changes the key.
-        string executionKey = Hash(string.Join("|", results.Select(static result => result.ExecutionKey)));
+        string executionKey = Hash(string.Join('|', results.Select(static result => result.ExecutionKey)));
         OutputView? replayed;
         // If the joined output view already matches this key, its outputs are reused instead of
         // building new collections and revisions.
@@ -927,7 +926,7 @@ public sealed class LiveScriptRuntime : IDisposable
         lock (_gate)
         {
             LastRun = run;
-            _evidence = evidence.ToDictionary(static pair => pair.Key, static pair => pair.Value);
+            _evidence = new Dictionary<Guid, LiveScriptNodeEvidence>(evidence);
         }
     }
 
