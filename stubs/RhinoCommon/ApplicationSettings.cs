@@ -3,7 +3,7 @@
 // RHINO_DEFAULT_RUI_FILE the default toolbar file.
 namespace Rhino.ApplicationSettings;
 
-public static class FileSettings
+public static partial class FileSettings
 {
 	/// <summary>RHINO_DATA_FOLDER, else "McNeel/Rhinoceros/&lt;major&gt;.0" under the user's (or the machine's) application data.</summary>
 	public static string GetDataFolder(bool currentUser)
@@ -18,7 +18,7 @@ public static class FileSettings
 	public static string DefaultRuiFile => Environment.GetEnvironmentVariable("RHINO_DEFAULT_RUI_FILE") ?? "";
 }
 
-public static class ModelAidSettings
+public static partial class ModelAidSettings
 {
 	public static bool AutoGumballEnabled { get; set; }
 }

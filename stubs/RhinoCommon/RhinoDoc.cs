@@ -6,14 +6,14 @@ using Rhino.DocObjects.Tables;
 
 namespace Rhino;
 
-public class DocumentEventArgs : EventArgs
+public partial class DocumentEventArgs : EventArgs
 {
 	internal DocumentEventArgs(RhinoDoc document) => Document = document;
 	public RhinoDoc Document { get; }
 	public uint DocumentSerialNumber => Document.RuntimeSerialNumber;
 }
 
-public class DocumentSaveEventArgs : DocumentEventArgs
+public partial class DocumentSaveEventArgs : DocumentEventArgs
 {
 	internal DocumentSaveEventArgs(RhinoDoc document) : base(document) { }
 }

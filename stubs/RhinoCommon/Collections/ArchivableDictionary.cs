@@ -1,7 +1,7 @@
 // Stand-in for Rhino's RhinoCommon SDK: a string-keyed dictionary of values kept with objects.
 namespace Rhino.Collections;
 
-public class ArchivableDictionary
+public partial class ArchivableDictionary
 {
 	private readonly Dictionary<string, object> _values = new(StringComparer.Ordinal);
 

@@ -9,7 +9,7 @@ public enum RunMode { Interactive = 0, Scripted = 1 }
 public enum Style { None = 0, Hidden = 1, ScriptRunner = 2, DoNotRepeat = 8 }
 
 [AttributeUsage(AttributeTargets.Class)]
-public sealed class CommandStyleAttribute : Attribute
+public sealed partial class CommandStyleAttribute : Attribute
 {
 	public CommandStyleAttribute(Style styles) => Styles = styles;
 	public Style Styles { get; }
@@ -76,7 +76,7 @@ public abstract partial class Command
 	internal static void RaiseUndoRedo(RhinoDoc doc, UndoRedoEventArgs args) => UndoRedo?.Invoke(doc, args);
 }
 
-public class UndoRedoEventArgs : EventArgs
+public partial class UndoRedoEventArgs : EventArgs
 {
 	internal UndoRedoEventArgs(bool undo, bool begin)
 	{

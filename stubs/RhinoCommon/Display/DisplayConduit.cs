@@ -6,7 +6,7 @@ using Rhino.Geometry;
 
 namespace Rhino.Display;
 
-public abstract class DisplayConduit
+public abstract partial class DisplayConduit
 {
 	private static readonly List<DisplayConduit> s_enabled = new();
 	private HashSet<Guid> _filter;
@@ -63,28 +63,28 @@ public abstract class DisplayConduit
 	}
 }
 
-public class DrawEventArgs : EventArgs
+public partial class DrawEventArgs : EventArgs
 {
 	internal DrawEventArgs(DisplayPipeline display, RhinoDoc doc) { Display = display; RhinoDoc = doc; }
 	public DisplayPipeline Display { get; }
 	public RhinoDoc RhinoDoc { get; }
 }
 
-public class CalculateBoundingBoxEventArgs : DrawEventArgs
+public partial class CalculateBoundingBoxEventArgs : DrawEventArgs
 {
 	internal CalculateBoundingBoxEventArgs(DisplayPipeline display, RhinoDoc doc) : base(display, doc) { }
 	public BoundingBox BoundingBox { get; private set; } = BoundingBox.Empty;
 	public void IncludeBoundingBox(BoundingBox box) => BoundingBox = BoundingBox.Union(BoundingBox, box);
 }
 
-public class CullObjectEventArgs : DrawEventArgs
+public partial class CullObjectEventArgs : DrawEventArgs
 {
 	internal CullObjectEventArgs(DisplayPipeline display, RhinoDoc doc, RhinoObject rhinoObject) : base(display, doc) => RhinoObject = rhinoObject;
 	public RhinoObject RhinoObject { get; }
 	public bool CullObject { get; set; }
 }
 
-public class DrawObjectEventArgs : DrawEventArgs
+public partial class DrawObjectEventArgs : DrawEventArgs
 {
 	internal DrawObjectEventArgs(DisplayPipeline display, RhinoDoc doc, RhinoObject rhinoObject) : base(display, doc) => RhinoObject = rhinoObject;
 	public RhinoObject RhinoObject { get; }
@@ -95,7 +95,7 @@ public enum PointStyle { Simple = 0, ControlPoint = 1, ActivePoint = 2, RoundSim
 
 public enum CoordinateSystem { World = 0, Camera = 1, Clip = 2, Screen = 3 }
 
-public class DisplayMaterial
+public partial class DisplayMaterial
 {
 	public DisplayMaterial(Color diffuse) => Diffuse = diffuse;
 	public DisplayMaterial(Color diffuse, double transparency) : this(diffuse) => Transparency = transparency;
@@ -103,14 +103,14 @@ public class DisplayMaterial
 	public double Transparency { get; set; }
 }
 
-public class DisplayPen
+public partial class DisplayPen
 {
 	public Color Color { get; set; }
 	public float Thickness { get; set; } = 1;
 	public CoordinateSystem ThicknessSpace { get; set; }
 }
 
-public class DisplayPipelineAttributes
+public partial class DisplayPipelineAttributes
 {
 	public bool UseCustomObjectColor { get; set; }
 	public Color ObjectColor { get; set; }
@@ -127,7 +127,7 @@ public class DisplayPipelineAttributes
 /// The drawing of one view. There is no screen: each draw call is written to Drawn (what was
 /// drawn and in which colour), which the host or a test can read after a redraw.
 /// </summary>
-public class DisplayPipeline
+public partial class DisplayPipeline
 {
 	public List<string> Drawn { get; } = new();
 	public DisplayPipelineAttributes DisplayPipelineAttributes { get; internal set; } = new();
@@ -168,7 +168,7 @@ public class DisplayPipeline
 	public void DrawAnnotation(AnnotationBase annotation, Color color) => Log("Annotation", annotation, color);
 }
 
-public class RhinoViewport
+public partial class RhinoViewport
 {
 	private readonly RhinoView _view;
 	internal RhinoViewport(RhinoView view) => _view = view;
@@ -187,7 +187,7 @@ public class RhinoViewport
 	}
 }
 
-public class RhinoView
+public partial class RhinoView
 {
 	internal RhinoView(RhinoDoc document)
 	{

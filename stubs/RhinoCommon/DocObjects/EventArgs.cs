@@ -1,14 +1,14 @@
 // Stand-in for Rhino's RhinoCommon SDK: the arguments of the document's object events.
 namespace Rhino.DocObjects;
 
-public class RhinoObjectEventArgs : EventArgs
+public partial class RhinoObjectEventArgs : EventArgs
 {
 	internal RhinoObjectEventArgs(RhinoObject rhinoObject) => TheObject = rhinoObject;
 	public RhinoObject TheObject { get; }
 	public Guid ObjectId => TheObject.Id;
 }
 
-public class RhinoReplaceObjectEventArgs : EventArgs
+public partial class RhinoReplaceObjectEventArgs : EventArgs
 {
 	internal RhinoReplaceObjectEventArgs(RhinoObject oldObject, RhinoObject newObject)
 	{
@@ -22,7 +22,7 @@ public class RhinoReplaceObjectEventArgs : EventArgs
 	public RhinoObject NewRhinoObject { get; }
 }
 
-public class RhinoModifyObjectAttributesEventArgs : EventArgs
+public partial class RhinoModifyObjectAttributesEventArgs : EventArgs
 {
 	internal RhinoModifyObjectAttributesEventArgs(RhinoObject rhinoObject, ObjectAttributes oldAttributes)
 	{
@@ -35,7 +35,7 @@ public class RhinoModifyObjectAttributesEventArgs : EventArgs
 	public ObjectAttributes OldAttributes { get; }
 }
 
-public class RhinoTransformObjectsEventArgs : EventArgs
+public partial class RhinoTransformObjectsEventArgs : EventArgs
 {
 	internal RhinoTransformObjectsEventArgs(RhinoObject[] objects, bool copy)
 	{
@@ -49,7 +49,7 @@ public class RhinoTransformObjectsEventArgs : EventArgs
 	public bool ObjectsWillBeCopied { get; }
 }
 
-public class RhinoObjectSelectionEventArgs : EventArgs
+public partial class RhinoObjectSelectionEventArgs : EventArgs
 {
 	internal RhinoObjectSelectionEventArgs(RhinoDoc document, bool selected, RhinoObject[] objects)
 	{
@@ -63,7 +63,7 @@ public class RhinoObjectSelectionEventArgs : EventArgs
 	public RhinoObject[] RhinoObjects { get; }
 }
 
-public class RhinoDeselectAllObjectsEventArgs : EventArgs
+public partial class RhinoDeselectAllObjectsEventArgs : EventArgs
 {
 	internal RhinoDeselectAllObjectsEventArgs(RhinoDoc document) => Document = document;
 

@@ -1,7 +1,7 @@
 // Stand-in for Rhino's RhinoCommon SDK: the named components of a document (layers, groups, block definitions).
 namespace Rhino.DocObjects;
 
-public abstract class ModelComponent
+public abstract partial class ModelComponent
 {
 	public Guid Id { get; internal set; } = Guid.NewGuid();
 	public string Name { get; set; }
@@ -10,18 +10,18 @@ public abstract class ModelComponent
 	public abstract ModelComponentType ComponentType { get; }
 }
 
-public class Layer : ModelComponent
+public partial class Layer : ModelComponent
 {
 	public string FullPath => Name;
 	public override ModelComponentType ComponentType => ModelComponentType.Layer;
 }
 
-public class Group : ModelComponent
+public partial class Group : ModelComponent
 {
 	public override ModelComponentType ComponentType => ModelComponentType.Group;
 }
 
-public class InstanceDefinition : ModelComponent
+public partial class InstanceDefinition : ModelComponent
 {
 	internal RhinoDoc Document { get; set; }
 	internal List<Guid> ObjectIds { get; } = new();

@@ -8,7 +8,7 @@ using Rhino.FileIO;
 
 namespace Rhino.DocObjects;
 
-public class ObjectAttributes : IDisposable
+public partial class ObjectAttributes : IDisposable
 {
 	private SortedDictionary<string, string> _userStrings = new(StringComparer.Ordinal);
 	private List<int> _groups = new();

@@ -91,7 +91,7 @@ public partial class RhinoObject
 }
 
 /// <summary>A reference to a document object, or to one part of it.</summary>
-public class ObjRef : IDisposable
+public partial class ObjRef : IDisposable
 {
 	private readonly RhinoDoc _document;
 
@@ -122,7 +122,7 @@ public class ObjRef : IDisposable
 	public void Dispose() { }
 }
 
-public class ObjectEnumeratorSettings
+public partial class ObjectEnumeratorSettings
 {
 	public bool NormalObjects { get; set; } = true;
 	public bool LockedObjects { get; set; } = true;

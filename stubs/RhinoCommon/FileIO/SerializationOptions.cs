@@ -1,6 +1,6 @@
 // Stand-in for Rhino's RhinoCommon SDK: options for writing objects as text.
 namespace Rhino.FileIO;
 
-public class SerializationOptions
+public partial class SerializationOptions
 {
 }

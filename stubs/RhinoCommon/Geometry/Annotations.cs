@@ -3,26 +3,26 @@ using Rhino.DocObjects;
 
 namespace Rhino.Geometry;
 
-public abstract class AnnotationBase : GeometryBase
+public abstract partial class AnnotationBase : GeometryBase
 {
 	public override ObjectType ObjectType => ObjectType.Annotation;
 	public string PlainText { get; set; } = "";
 }
 
-public class TextEntity : AnnotationBase
+public partial class TextEntity : AnnotationBase
 {
 	public TextEntity(Point3d location, string text) { Points.Add(location); PlainText = text; }
 }
 
 /// <summary>A hatch kept as its boundary points.</summary>
-public class Hatch : GeometryBase
+public partial class Hatch : GeometryBase
 {
 	internal Hatch(IEnumerable<Point3d> boundary) => Points.AddRange(boundary);
 	public override ObjectType ObjectType => ObjectType.Hatch;
 }
 
 /// <summary>A placement of a block definition.</summary>
-public class InstanceReferenceGeometry : GeometryBase
+public partial class InstanceReferenceGeometry : GeometryBase
 {
 	public InstanceReferenceGeometry(Guid instanceDefinitionId, Transform transform)
 	{

@@ -3,13 +3,13 @@ using Rhino.DocObjects;
 
 namespace Rhino.Geometry;
 
-public abstract class Curve : GeometryBase
+public abstract partial class Curve : GeometryBase
 {
 	public override ObjectType ObjectType => ObjectType.Curve;
 	public virtual Curve DuplicateCurve() => (Curve)Duplicate();
 }
 
-public class LineCurve : Curve
+public partial class LineCurve : Curve
 {
 	public LineCurve(Line line) { Points.Add(line.From); Points.Add(line.To); }
 	public LineCurve(Point3d from, Point3d to) : this(new Line(from, to)) { }
@@ -17,14 +17,14 @@ public class LineCurve : Curve
 	public override bool IsValid => base.IsValid && Line.IsValid;
 }
 
-public class PolylineCurve : Curve
+public partial class PolylineCurve : Curve
 {
 	public PolylineCurve(IEnumerable<Point3d> points) => Points.AddRange(points);
 	public override bool IsValid => Points.Count >= 2 && base.IsValid;
 }
 
 /// <summary>A circle or an arc; its plane, radius and angle are the defining numbers.</summary>
-public class ArcCurve : Curve
+public partial class ArcCurve : Curve
 {
 	public ArcCurve(Circle circle) : this(new Arc(circle, 2 * Math.PI)) { }
 	public ArcCurve(Arc arc) => Arc = arc;

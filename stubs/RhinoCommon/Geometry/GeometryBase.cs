@@ -57,14 +57,14 @@ public abstract partial class GeometryBase : IDisposable
 	public void Dispose() => GC.SuppressFinalize(this);
 }
 
-public class Point : GeometryBase
+public partial class Point : GeometryBase
 {
 	public Point(Point3d location) => Points.Add(location);
 	public Point3d Location { get => Points[0]; set => Points[0] = value; }
 	public override ObjectType ObjectType => ObjectType.Point;
 }
 
-public class PointCloud : GeometryBase
+public partial class PointCloud : GeometryBase
 {
 	public PointCloud(IEnumerable<Point3d> points) => Points.AddRange(points);
 	public int Count => Points.Count;

@@ -202,7 +202,7 @@ public struct Box : IEquatable<Box>
 }
 
 /// <summary>An ordered list of points.</summary>
-public class Polyline : List<Point3d>
+public partial class Polyline : List<Point3d>
 {
 	public Polyline() { }
 	public Polyline(IEnumerable<Point3d> collection) : base(collection) { }

@@ -4,7 +4,7 @@ using Rhino.DocObjects;
 namespace Rhino.Geometry;
 
 /// <summary>A brep kept as its edge curves.</summary>
-public class Brep : GeometryBase
+public partial class Brep : GeometryBase
 {
 	private List<Curve> _edges = new();
 
@@ -36,7 +36,7 @@ public class Brep : GeometryBase
 }
 
 /// <summary>An edge of a brep: a curve that knows its index.</summary>
-public class BrepEdge : Curve
+public partial class BrepEdge : Curve
 {
 	private readonly Curve _curve;
 	internal BrepEdge(Curve curve, int edgeIndex) { _curve = curve; EdgeIndex = edgeIndex; }
@@ -49,7 +49,7 @@ public class BrepEdge : Curve
 }
 
 /// <summary>A surface kept as the closed outline of its points.</summary>
-public class Surface : GeometryBase
+public partial class Surface : GeometryBase
 {
 	internal Surface(IEnumerable<Point3d> outline) => Points.AddRange(outline);
 	public override ObjectType ObjectType => ObjectType.Surface;
@@ -57,7 +57,7 @@ public class Surface : GeometryBase
 }
 
 /// <summary>A profile outline swept along a direction.</summary>
-public class Extrusion : Surface
+public partial class Extrusion : Surface
 {
 	internal Extrusion(IEnumerable<Point3d> profile, Vector3d direction) : base(profile) => Points.AddRange(profile.Select(p => p + direction));
 	public override ObjectType ObjectType => ObjectType.Extrusion;
@@ -73,7 +73,7 @@ public class Extrusion : Surface
 	}
 }
 
-public class Mesh : GeometryBase
+public partial class Mesh : GeometryBase
 {
 	private List<int[]> _faces = new();
 
@@ -143,7 +143,7 @@ public class Mesh : GeometryBase
 }
 
 /// <summary>A subdivision object kept as its control points.</summary>
-public class SubD : GeometryBase
+public partial class SubD : GeometryBase
 {
 	internal SubD(IEnumerable<Point3d> controlPoints) => Points.AddRange(controlPoints);
 	public override ObjectType ObjectType => ObjectType.SubD;

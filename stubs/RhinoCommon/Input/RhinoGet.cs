@@ -3,7 +3,7 @@ using Rhino.Commands;
 
 namespace Rhino.Input;
 
-public static class RhinoGet
+public static partial class RhinoGet
 {
 	public static Result GetString(string prompt, bool acceptNothing, ref string outputString)
 	{

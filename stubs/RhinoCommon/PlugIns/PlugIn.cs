@@ -8,7 +8,7 @@ public enum PlugInLoadTime { Disabled = 0, AtStartup = 1, WhenNeeded = 2 }
 
 public enum LoadReturnCode { Success = 1, ErrorShowDialog = 0, ErrorNoDialog = -1 }
 
-public sealed class PlugInInfo
+public sealed partial class PlugInInfo
 {
 	internal PlugInInfo(PlugIn plugIn) => PlugIn = plugIn;
 	internal PlugIn PlugIn { get; }

@@ -3,7 +3,7 @@ using System.Runtime.InteropServices;
 
 namespace Rhino.Runtime;
 
-public static class HostUtils
+public static partial class HostUtils
 {
 	public static bool RunningOnWindows => RuntimeInformation.IsOSPlatform(OSPlatform.Windows);
 }

@@ -3,7 +3,7 @@ using Rhino.DocObjects;
 
 namespace Rhino.UI;
 
-public abstract class ObjectPropertiesPage
+public abstract partial class ObjectPropertiesPage
 {
 	public abstract string EnglishPageTitle { get; }
 	public virtual string PageIconEmbeddedResourceString => null;
@@ -15,7 +15,7 @@ public abstract class ObjectPropertiesPage
 	public virtual void UpdatePage(ObjectPropertiesPageEventArgs e) { }
 }
 
-public class ObjectPropertiesPageEventArgs : EventArgs
+public partial class ObjectPropertiesPageEventArgs : EventArgs
 {
 	public ObjectPropertiesPageEventArgs(RhinoDoc document, RhinoObject[] objects)
 	{
@@ -27,7 +27,7 @@ public class ObjectPropertiesPageEventArgs : EventArgs
 	public RhinoObject[] Objects { get; }
 }
 
-public class ObjectPropertiesPageCollection : IEnumerable<ObjectPropertiesPage>
+public partial class ObjectPropertiesPageCollection : IEnumerable<ObjectPropertiesPage>
 {
 	private readonly List<ObjectPropertiesPage> _pages = new();
 

@@ -15,13 +15,13 @@ public interface IPanel
 	void PanelClosing(uint documentSerialNumber, bool onCloseDocument);
 }
 
-public static class PanelIds
+public static partial class PanelIds
 {
 	/// <summary>The host's Object Properties panel.</summary>
 	public static Guid ObjectProperties { get; } = new("2f3b1c4e-5a6d-4e7f-8091-a2b3c4d5e6f7");
 }
 
-public static class Panels
+public static partial class Panels
 {
 	private sealed class Registration
 	{

@@ -2,7 +2,7 @@
 // has no window (no Eto platform runs here) and no SVG renderer.
 namespace Rhino.UI;
 
-public static class RhinoEtoApp
+public static partial class RhinoEtoApp
 {
 	/// <summary>The host's main window; the stand-in host has none.</summary>
 	public static Eto.Forms.Window MainWindow => null;
@@ -10,7 +10,7 @@ public static class RhinoEtoApp
 	public static Eto.Forms.Window MainWindowForDocument(RhinoDoc doc) => null;
 }
 
-public static class DrawingUtilities
+public static partial class DrawingUtilities
 {
 	/// <summary>Renders SVG text; null because the stand-in has no SVG renderer.</summary>
 	public static System.Drawing.Bitmap BitmapFromSvg(string svg, int width, int height, bool adjustForDarkMode) => null;

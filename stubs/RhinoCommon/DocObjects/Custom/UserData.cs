@@ -5,24 +5,24 @@ using Rhino.Collections;
 namespace Rhino.DocObjects.Custom;
 
 /// <summary>A piece of data a plug-in attaches to an object; its class GUID identifies it.</summary>
-public abstract class UserData
+public abstract partial class UserData
 {
 	public virtual string Description => GetType().Name;
 	internal virtual UserData Duplicate() => (UserData)MemberwiseClone();
 }
 
 /// <summary>User data whose owner is not loaded.</summary>
-public class UnknownUserData : UserData { }
+public partial class UnknownUserData : UserData { }
 
 /// <summary>The shared dictionary of user data.</summary>
 [Guid("2544A64E-220D-4D65-B8D4-611BB57B46C7")]
-public class UserDictionary : UserData
+public partial class UserDictionary : UserData
 {
 	public ArchivableDictionary Dictionary { get; private set; } = new();
 	internal override UserData Duplicate() => new UserDictionary { Dictionary = Dictionary.Clone() };
 }
 
-public class UserDataList : IEnumerable<UserData>
+public partial class UserDataList : IEnumerable<UserData>
 {
 	private readonly List<UserData> _items = new();
 

@@ -4,7 +4,7 @@ using Rhino.Geometry;
 
 namespace Rhino.DocObjects.Tables;
 
-public sealed class ObjectTable : IEnumerable<RhinoObject>
+public sealed partial class ObjectTable : IEnumerable<RhinoObject>
 {
 	private readonly RhinoDoc _doc;
 	private readonly List<RhinoObject> _objects = new(); // deleted objects stay until purged
@@ -47,6 +47,7 @@ public sealed class ObjectTable : IEnumerable<RhinoObject>
 
 	private void SetDeleted(RhinoObject item, bool deleted)
 	{
+		if (!_objects.Contains(item)) return; // purged since
 		item.IsDeleted = deleted;
 		if (deleted)
 		{
@@ -107,6 +108,7 @@ public sealed class ObjectTable : IEnumerable<RhinoObject>
 
 	private void SetAttributes(RhinoObject obj, ObjectAttributes attributes, ObjectAttributes previous)
 	{
+		if (!_objects.Contains(obj)) return; // purged or replaced since
 		obj.Attributes = attributes;
 		if (!obj.IsSelectable) obj.ClearSelection();
 		_doc.OnModifyAttributes(obj, previous);

@@ -1,7 +1,7 @@
 // Stand-in for Rhino's RhinoCommon SDK: the document's layer, group, string, manifest and block definition tables.
 namespace Rhino.DocObjects.Tables;
 
-public sealed class LayerTable : IEnumerable<Layer>
+public sealed partial class LayerTable : IEnumerable<Layer>
 {
 	private readonly List<Layer> _layers = new() { new Layer { Name = "Default", Index = 0 } };
 	private readonly HashSet<int> _selected = new();
@@ -27,7 +27,7 @@ public sealed class LayerTable : IEnumerable<Layer>
 	System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
 }
 
-public sealed class GroupTable : IEnumerable<Group>
+public sealed partial class GroupTable : IEnumerable<Group>
 {
 	private readonly RhinoDoc _doc;
 	private readonly List<Group> _groups = new();
@@ -67,7 +67,7 @@ public sealed class GroupTable : IEnumerable<Group>
 }
 
 /// <summary>The document's text strings, kept as "Section\Entry" keys; changes raise UserStringChanged and are undoable.</summary>
-public sealed class StringTable
+public sealed partial class StringTable
 {
 	private readonly RhinoDoc _doc;
 	private readonly List<KeyValuePair<string, string>> _entries = new();
@@ -121,7 +121,7 @@ public sealed class StringTable
 }
 
 /// <summary>All the named components of the document, found by id.</summary>
-public sealed class ManifestTable : IEnumerable<ModelComponent>
+public sealed partial class ManifestTable : IEnumerable<ModelComponent>
 {
 	private readonly RhinoDoc _doc;
 	internal ManifestTable(RhinoDoc doc) => _doc = doc;
@@ -134,7 +134,7 @@ public sealed class ManifestTable : IEnumerable<ModelComponent>
 	System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
 }
 
-public sealed class InstanceDefinitionTable : IEnumerable<InstanceDefinition>
+public sealed partial class InstanceDefinitionTable : IEnumerable<InstanceDefinition>
 {
 	private readonly List<InstanceDefinition> _definitions = new();
 

@@ -3,7 +3,7 @@ using Rhino.Display;
 
 namespace Rhino.DocObjects.Tables;
 
-public sealed class ViewTable : IEnumerable<RhinoView>
+public sealed partial class ViewTable : IEnumerable<RhinoView>
 {
 	private readonly List<RhinoView> _views = new();
 
