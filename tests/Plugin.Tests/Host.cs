@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Reflection;
 using System.Text.RegularExpressions;
 using Xunit;
 
@@ -11,7 +12,7 @@ namespace Raven.Plugin.Tests;
 sealed class Host : IDisposable
 {
 	internal static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
-	internal static readonly string Repo = FindRepo();
+	internal static readonly string Repo = typeof(Host).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().Single(a => a.Key == "Repo").Value;
 	readonly Process process;
 	readonly List<string> lines = new();
 	int mark;
@@ -53,13 +54,6 @@ sealed class Host : IDisposable
 	/// <summary>Starts the host on a new root, or again on the root of an earlier run.</summary>
 	internal static Host Start(string root = null, IDictionary<string, string> environment = null) =>
 		new(root ?? Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "raven-tests", Guid.NewGuid().ToString("N"))).FullName, environment);
-
-	static string FindRepo()
-	{
-		for (string folder = Bin; folder != null; folder = Path.GetDirectoryName(folder.TrimEnd('/')))
-			if (File.Exists(Path.Combine(folder, "CybeBex.sln"))) return folder;
-		throw new DirectoryNotFoundException("CybeBex.sln");
-	}
 
 	internal string Output { get { lock (lines) return string.Join("\n", lines); } }
 
