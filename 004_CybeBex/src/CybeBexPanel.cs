@@ -79,13 +79,83 @@ namespace CybeBex
             }
         }
 
+        /// <summary>
+        /// The agent's page for the document once the runtime is running; otherwise null, with the
+        /// line the panel shows instead.
+        /// </summary>
+        internal static string PageUrl(uint documentSerial, out string status)
+        {
+            string url = CybeBexServer.UrlForDocument(documentSerial);
+            status = StatusText(RavenRhinoRuntimeCoordinator.State, RavenRhinoRuntimeCoordinator.Failure, url);
+            return status == null ? url : null;
+        }
+
+        /// <summary>
+        /// Acts on a raven:// link opened in the document's page: a Rhino reference is selected, a
+        /// review history link moves or accepts the run's checkpoint in its chat workspace, and an
+        /// image edit link opens the drawing dialog. Other kinds are left alone; a failure is reported.
+        /// </summary>
+        internal static void OpenLink(uint documentSerial, Uri link)
+        {
+            string error = null;
+            try
+            {
+                if (RhinoHistoryNavigation.IsHistoryNavigation(link))
+                {
+                    if (!RhinoHistoryNavigation.TryParse(link, out var history))
+                        error = "Invalid history link.";
+                    else
+                        using (CybeBexServer.UseNativeChatWorkspace(history.ChatCwd))
+                        {
+                            RhinoDoc document = RhinoDoc.FromRuntimeSerialNumber(documentSerial);
+                            bool done = history.Action == "accept"
+                                ? RavenHistoryCheckpointCoordinator.Accept(document, history.RunId, history.System, out error)
+                                : RavenHistoryCheckpointCoordinator.Move(document, history.RunId, history.System, history.Action == "redo", out error);
+                            if (done) error = null;
+                        }
+                }
+                else if (RhinoReferenceNavigation.IsRhinoNavigation(link))
+                {
+                    error = RhinoReferenceNavigation.TryParse(link, out var reference)
+                        ? RhinoReferenceActivator.Activate(documentSerial, reference.Target, reference.Additive).Error
+                        : "Invalid Rhino reference.";
+                }
+                else if (ImageNavigationProtocol.IsImage(link) && ImageNavigationProtocol.Parse(link) is { Action: "edit" } image)
+                {
+                    using var dialog = new ImageSketchDialog(image.ChatCwd, image.File, image.Drawing, RhinoEtoApp.MainWindow);
+                    dialog.ShowModal(RhinoEtoApp.MainWindow);
+                }
+            }
+            catch (Exception ex)
+            {
+                error = ex.Message;
+            }
+            if (error != null)
+                CybeBexDiagnostics.Report("raven_link_failed", link.GetLeftPart(UriPartial.Path) + ": " + error, RavenLogLevel.Warn);
+        }
+
+        /// <summary>
+        /// A raven:// link is never navigated to; the plug-in acts on it on Rhino's UI thread.
+        /// </summary>
+        private void OnDocumentLoading(object sender, WebViewLoadingEventArgs e)
+        {
+            if (e.Uri == null || !string.Equals(e.Uri.Scheme, "raven", StringComparison.OrdinalIgnoreCase)) return;
+            e.Cancel = true;
+            Uri link = e.Uri;
+            uint serial = _documentSerial;
+            Application.Instance.AsyncInvoke(() => RhinoApp.InvokeOnUiThread(new Action(() => OpenLink(serial, link))));
+        }
+
         private void Reload()
         {
-            string url = CybeBexServer.UrlForDocument(_documentSerial);
-            string status = StatusText(RavenRhinoRuntimeCoordinator.State, RavenRhinoRuntimeCoordinator.Failure, url);
-            if (status == null)
+            string url = PageUrl(_documentSerial, out string status);
+            if (url != null)
             {
-                _webView ??= new WebView();
+                if (_webView == null)
+                {
+                    _webView = new WebView();
+                    _webView.DocumentLoading += OnDocumentLoading;
+                }
                 _webView.Url = new Uri(url);
                 Content = _webView;
             }

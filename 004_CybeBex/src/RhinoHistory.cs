@@ -51,6 +51,7 @@ public static class RhinoHistory
     private static string NativeLibraryName() =>
         FrameworkCompatibility.IsWindows ? "raven_rhino_history.dll" :
         FrameworkCompatibility.IsMacOS ? "libraven_rhino_history.dylib" :
+        RuntimeInformation.IsOSPlatform(OSPlatform.Linux) ? "libraven_rhino_history.so" :
         throw new PlatformNotSupportedException("Native Rhino history is unavailable on this platform.");
     /// <summary>
     /// The native helper must be loaded and must also report availability as 1 at call time.

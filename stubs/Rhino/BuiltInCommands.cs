@@ -1,5 +1,6 @@
 // Stand-in for the Rhino host program's own commands: the few that a user of the stand-in types to
-// make, select, move and delete objects, save the document and step through its undo history.
+// make, select, describe, move and delete objects, set document and object user text, save the
+// document, open and close documents and step through the undo history.
 using System.Globalization;
 using Rhino;
 using Rhino.Commands;
@@ -15,12 +16,17 @@ internal static class BuiltInCommands
 		new UndoCommand();
 		new RedoCommand();
 		new SaveAsCommand();
+		new NewCommand();
+		new CloseCommand();
 		new PointCommand();
 		new CircleCommand();
 		new SelAllCommand();
 		new SelNoneCommand();
 		new DeleteCommand();
 		new MoveCommand();
+		new SetDocumentUserTextCommand();
+		new SetUserTextCommand();
+		new WhatCommand();
 	}
 
 	/// <summary>Reads "x,y,z" (a missing z is 0).</summary>
@@ -57,6 +63,32 @@ internal sealed class SaveAsCommand : Command
 		var path = "";
 		if (RhinoGet.GetString("File name to save", false, ref path) != Result.Success) return Result.Cancel;
 		return doc.SaveAs(path) ? Result.Success : Result.Failure;
+	}
+}
+
+/// <summary>Opens a new, untitled document, which becomes the active one.</summary>
+internal sealed class NewCommand : Command
+{
+	public override string EnglishName => "New";
+
+	protected override Result RunCommand(RhinoDoc doc, RunMode mode)
+	{
+		RhinoApp.WriteLine($"Document {RhinoDoc.Create().RuntimeSerialNumber} open.");
+		return Result.Success;
+	}
+}
+
+/// <summary>Closes the active document; another open one becomes active.</summary>
+internal sealed class CloseCommand : Command
+{
+	public override string EnglishName => "Close";
+
+	protected override Result RunCommand(RhinoDoc doc, RunMode mode)
+	{
+		if (doc == null) return Result.Nothing;
+		doc.Close();
+		RhinoApp.WriteLine($"Document {doc.RuntimeSerialNumber} closed.");
+		return Result.Success;
 	}
 }
 
@@ -132,5 +164,69 @@ internal sealed class MoveCommand : Command
 		foreach (var item in selected) doc.Objects.Transform(item, move, deleteOriginal: true);
 		RhinoApp.WriteLine($"{selected.Length} objects moved.");
 		return Result.Success;
+	}
+}
+
+/// <summary>Sets a document user text entry, its key given as "Section\Entry"; an empty value deletes it.</summary>
+internal sealed class SetDocumentUserTextCommand : Command
+{
+	public override string EnglishName => "SetDocumentUserText";
+
+	protected override Result RunCommand(RhinoDoc doc, RunMode mode)
+	{
+		string key = "", value = "";
+		if (RhinoGet.GetString("Key", false, ref key) != Result.Success || key.IndexOf('\\') <= 0) return Result.Cancel;
+		var answer = RhinoGet.GetString("Value", true, ref value);
+		if (answer == Result.Cancel) return Result.Cancel;
+		var section = key.Substring(0, key.IndexOf('\\'));
+		var entry = key.Substring(section.Length + 1);
+		if (answer == Result.Nothing) doc.Strings.Delete(section, entry);
+		else doc.Strings.SetString(section, entry, value);
+		return Result.Success;
+	}
+}
+
+/// <summary>Sets a user text entry on the selected objects; an empty value deletes it.</summary>
+internal sealed class SetUserTextCommand : Command
+{
+	public override string EnglishName => "SetUserText";
+
+	protected override Result RunCommand(RhinoDoc doc, RunMode mode)
+	{
+		var selected = doc.Objects.GetSelectedObjects(false, false).ToArray();
+		string key = "", value = "";
+		if (selected.Length == 0 || RhinoGet.GetString("Key", false, ref key) != Result.Success) return Result.Cancel;
+		var answer = RhinoGet.GetString("Value", true, ref value);
+		if (answer == Result.Cancel) return Result.Cancel;
+		foreach (var item in selected)
+		{
+			var attributes = item.Attributes.Duplicate();
+			if (answer == Result.Nothing) attributes.DeleteUserString(key);
+			else attributes.SetUserString(key, value);
+			doc.Objects.ModifyAttributes(item, attributes, true);
+		}
+		return Result.Success;
+	}
+}
+
+/// <summary>Describes each selected object: id, type, bounding box, name, colour, groups and user text.</summary>
+internal sealed class WhatCommand : Command
+{
+	public override string EnglishName => "What";
+
+	protected override Result RunCommand(RhinoDoc doc, RunMode mode)
+	{
+		var selected = doc.Objects.GetSelectedObjects(false, false).ToArray();
+		foreach (var item in selected)
+		{
+			var attributes = item.Attributes;
+			var color = attributes.ObjectColor;
+			var groups = (attributes.GetGroupList() ?? Array.Empty<int>()).Select(doc.Groups.GroupName);
+			var text = attributes.GetUserStrings();
+			RhinoApp.WriteLine($"What: {item.Id} {item.ObjectType} box={item.Geometry?.GetBoundingBox(true)} name=\"{attributes.Name}\" "
+				+ $"color={attributes.ColorSource}:{color.R},{color.G},{color.B} groups={string.Join(",", groups)} "
+				+ $"text={string.Join(";", text.AllKeys.Select(key => key + "=" + text[key]))}");
+		}
+		return selected.Length > 0 ? Result.Success : Result.Nothing;
 	}
 }

@@ -45,6 +45,7 @@ internal static class Program
 		}
 		foreach (var assembly in assemblies) LoadRhinoPlugIn(assembly);
 		foreach (var assembly in assemblies) LoadGrasshopperPlugIn(assembly);
+		GrasshopperHost.Start();
 		WatchSelectionForPropertyPages();
 
 		RunCommandLine();
@@ -183,6 +184,7 @@ internal static class Program
 		RhinoApp.WriteLine(prompt);
 		while (true)
 		{
+			if (RhinoApp.CancelPosted) return null;
 			if (s_lines.TryTake(out var line)) return line;
 			if (s_lines.IsCompleted) return null;
 			RhinoApp.WaitForUiWork(50);

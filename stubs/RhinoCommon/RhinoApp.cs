@@ -192,4 +192,7 @@ public static partial class RhinoApp
 	}
 
 	public static void RaiseClosing() => Closing?.Invoke(null, EventArgs.Empty);
+
+	/// <summary>True once PostCancelEvent asked the running command to stop: a prompt waiting for the host's input gives up.</summary>
+	public static bool CancelPosted => s_cancelPosted;
 }

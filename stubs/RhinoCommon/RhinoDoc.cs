@@ -27,6 +27,7 @@ public sealed partial class RhinoDoc
 	private sealed class UndoRecord
 	{
 		internal uint Serial;
+		internal string Description;
 		internal bool DropIfEmpty;
 		internal readonly List<(Action Undo, Action Redo)> Steps = new();
 	}
@@ -124,7 +125,7 @@ public sealed partial class RhinoDoc
 	internal uint BeginUndoRecord(string description, bool dropIfEmpty)
 	{
 		if (!UndoRecordingEnabled || _replaying) return 0;
-		var record = new UndoRecord { Serial = ++s_lastUndoSerial, DropIfEmpty = dropIfEmpty };
+		var record = new UndoRecord { Serial = ++s_lastUndoSerial, Description = description ?? "", DropIfEmpty = dropIfEmpty };
 		_open.Add(record);
 		return record.Serial;
 	}
@@ -150,6 +151,14 @@ public sealed partial class RhinoDoc
 	public bool Undo() => Replay(_undo, _redo, true);
 	public bool Redo() => Replay(_redo, _undo, false);
 	public void ClearRedoRecords() => _redo.Clear();
+
+	/// <summary>
+	/// The descriptions of the document's undo (or redo) records, the next to replay first; null when
+	/// no such document is open. Read by the stand-in of the plug-in's native history helper
+	/// (stubs/Rhino/Native), as the real helper reads the host's records.
+	/// </summary>
+	internal static string[] UndoRecordDescriptions(uint serialNumber, bool redo) =>
+		FromRuntimeSerialNumber(serialNumber) is { } document ? (redo ? document._redo : document._undo).Select(r => r.Description).ToArray() : null;
 
 	private bool Replay(Stack<UndoRecord> from, Stack<UndoRecord> to, bool undo)
 	{

@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
 using CybeBex;
 using Xunit;
@@ -33,9 +34,8 @@ public class CompanionTests
 	/// <summary>Makes the random-weight test model with ../shared/whisper (see its README).</summary>
 	static string TestModel()
 	{
-		string root = AppContext.BaseDirectory;
-		while (!Directory.Exists(Path.Combine(root, "..", "shared", "whisper"))) root = Path.GetDirectoryName(root) ?? throw new DirectoryNotFoundException("../shared/whisper");
-		string whisper = Path.Combine(root, "..", "shared", "whisper"), model = Path.Combine(Path.GetTempPath(), "raven-tests-whisper.bin");
+		string repo = typeof(CompanionTests).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().Single(a => a.Key == "Repo").Value;
+		string whisper = Path.Combine(repo, "..", "shared", "whisper"), model = Path.Combine(Path.GetTempPath(), "raven-tests-whisper.bin");
 		if (File.Exists(model)) return model;
 		using Process python = Process.Start("python3", [Path.Combine(whisper, "gen_tiny_model.py"), Path.Combine(whisper, "for-tests-ggml-tiny.bin"), model + ".part"]);
 		python.WaitForExit();

@@ -21,12 +21,14 @@ sealed class Host : IDisposable
 	internal string Home => Path.Combine(Root, "home");
 	internal string DataRoot => Path.Combine(Root, "data");
 	internal string RhinoData => Path.Combine(Root, "rhino");
+	/// <summary>The plug-in's log: always under the default data root (the local application data of the home), whatever RAVEN_DATA_ROOT says.</summary>
+	internal string PluginLog => Path.Combine(Home, ".local", "share", "Raven", "logs", "plugin.log");
 
-	Host(string root, IDictionary<string, string> environment)
+	Host(string root, IDictionary<string, string> environment, string[] plugIns)
 	{
 		Root = root;
 		Directory.CreateDirectory(Home);
-		ProcessStartInfo start = new("mono", "\"" + Path.Combine(Bin, "Rhino.exe") + "\"")
+		ProcessStartInfo start = new("mono", string.Join(" ", new[] { "Rhino.exe" }.Concat(plugIns).Select(name => "\"" + Path.Combine(Bin, name) + "\"")))
 		{
 			UseShellExecute = false,
 			RedirectStandardInput = true,
@@ -51,9 +53,9 @@ sealed class Host : IDisposable
 		process.BeginErrorReadLine();
 	}
 
-	/// <summary>Starts the host on a new root, or again on the root of an earlier run.</summary>
-	internal static Host Start(string root = null, IDictionary<string, string> environment = null) =>
-		new(root ?? Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "raven-tests", Guid.NewGuid().ToString("N"))).FullName, environment);
+	/// <summary>Starts the host on a new root, or again on the root of an earlier run; plug-ins named (files beside it) replace the default ones.</summary>
+	internal static Host Start(string root = null, IDictionary<string, string> environment = null, params string[] plugIns) =>
+		new(root ?? Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "raven-tests", Guid.NewGuid().ToString("N"))).FullName, environment, plugIns);
 
 	internal string Output { get { lock (lines) return string.Join("\n", lines); } }
 

@@ -103,8 +103,8 @@ namespace CybeBex.LiveScript
                 var png = RavenScreenCapture.CaptureScreen(
                     bounds.X,
                     bounds.Y,
-                    bounds.Right,
-                    bounds.Bottom);
+                    bounds.Width,
+                    bounds.Height);
                 WriteNewFileAtomically(path, stream => stream.Write(png, 0, png.Length));
                 return;
             }

@@ -100,6 +100,8 @@ namespace Grasshopper.GUI.Canvas
 				Viewport.ApplyProjection(g);
 				if (_document != null)
 				{
+					// Objects lay out first, so their parameters' grips are in place for the wires.
+					foreach (IGH_DocumentObject obj in _document.Objects) _ = obj.Attributes?.Bounds;
 					PaintGroups(g);
 					Channel(GH_CanvasChannel.Groups);
 					PaintWires(g);
@@ -180,7 +182,8 @@ namespace Grasshopper.GUI.Canvas
 			foreach (IGH_Widget widget in HitWidgets(e))
 			{
 				GH_ObjectResponse response = widget.RespondToMouseDown(this, e);
-				if (response == GH_ObjectResponse.Capture) _capturedWidget = widget;
+				// A widget that starts an interaction hands the mouse to it.
+				if (response == GH_ObjectResponse.Capture && ActiveInteraction == null) _capturedWidget = widget;
 				if (response != GH_ObjectResponse.Ignore) return;
 			}
 			if (_document == null || me.Button != MouseButtons.Left) return;

@@ -217,12 +217,27 @@ namespace Grasshopper.Kernel
 		}
 	}
 
-	/// <summary>Saves a document to its file.</summary>
+	/// <summary>Opens a document from its file and saves it back.</summary>
 	public sealed class GH_DocumentIO
 	{
 		public GH_DocumentIO() { }
 		public GH_DocumentIO(GH_Document document) { Document = document; }
 		public GH_Document Document { get; set; }
+
+		/// <summary>Reads the file (XML for .ghx, compressed otherwise) into a new Document.</summary>
+		public bool Open(string path)
+		{
+			if (string.IsNullOrEmpty(path) || !File.Exists(path)) return false;
+			var archive = new GH_Archive();
+			bool xml = string.Equals(Path.GetExtension(path), ".ghx", StringComparison.OrdinalIgnoreCase);
+			if (!(xml ? archive.Deserialize_Xml(File.ReadAllText(path)) : archive.Deserialize_Binary(File.ReadAllBytes(path)))) return false;
+			var document = new GH_Document();
+			if (!archive.ExtractObject(document, "Definition")) return false;
+			document.FilePath = path;
+			document.IsModified = false;
+			Document = document;
+			return true;
+		}
 
 		/// <summary>Writes the document without asking anything: XML for .ghx, compressed otherwise.</summary>
 		public bool SaveQuiet(string path)

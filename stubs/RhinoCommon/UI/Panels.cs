@@ -94,9 +94,18 @@ public static partial class Panels
 		if (!registration.Instances.TryGetValue(serial, out var panel))
 		{
 			var type = registration.Type;
-			panel = type.GetConstructor(new[] { typeof(RhinoDoc) }) != null ? Activator.CreateInstance(type, doc)
-				: type.GetConstructor(new[] { typeof(uint) }) != null ? Activator.CreateInstance(type, serial)
-				: Activator.CreateInstance(type);
+			// A panel that cannot be created is reported on the command line, as the host does; the caller goes on.
+			try
+			{
+				panel = type.GetConstructor(new[] { typeof(RhinoDoc) }) != null ? Activator.CreateInstance(type, doc)
+					: type.GetConstructor(new[] { typeof(uint) }) != null ? Activator.CreateInstance(type, serial)
+					: Activator.CreateInstance(type);
+			}
+			catch (System.Reflection.TargetInvocationException error)
+			{
+				RhinoApp.WriteLine($"Panel {registration.Caption} could not be created: {error.InnerException?.Message}");
+				return;
+			}
 			registration.Instances[serial] = panel;
 		}
 		if (registration.Visible.Add(serial))
