@@ -108,10 +108,10 @@ namespace CybeBex
                         using (CybeBexServer.UseNativeChatWorkspace(history.ChatCwd))
                         {
                             RhinoDoc document = RhinoDoc.FromRuntimeSerialNumber(documentSerial);
-                            bool done = history.Action == "accept"
-                                ? RavenHistoryCheckpointCoordinator.Accept(document, history.RunId, history.System, out error)
-                                : RavenHistoryCheckpointCoordinator.Move(document, history.RunId, history.System, history.Action == "redo", out error);
-                            if (done) error = null;
+                            if (history.Action == "accept")
+                                RavenHistoryCheckpointCoordinator.Accept(document, history.RunId, history.System, out error);
+                            else
+                                RavenHistoryCheckpointCoordinator.Move(document, history.RunId, history.System, history.Action == "redo", out error);
                         }
                 }
                 else if (RhinoReferenceNavigation.IsRhinoNavigation(link))

@@ -240,7 +240,11 @@ public static class CybeBexReviewCoordinator
             error = "Invalid review checkpoint.";
             return false;
         }
-        var runDir = ReviewRunDir(document, runId);
+        // Grasshopper checkpoints are written under RAVEN_DIR when it is set, so they are read there.
+        var stateRoot = system == "grasshopper" ? Environment.GetEnvironmentVariable("RAVEN_DIR") : null;
+        var runDir = string.IsNullOrWhiteSpace(stateRoot)
+            ? ReviewRunDir(document, runId)
+            : Path.Combine(stateRoot, "review", "runs", runId);
         // All matching action files are stamped with the same timestamp. Files written before an
         // exception stay accepted even though false is returned.
         lock (FileGate)

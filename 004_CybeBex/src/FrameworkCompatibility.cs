@@ -217,8 +217,7 @@ namespace CybeBex
     [Flags]
     internal enum UnixFileMode
     {
-        None = 0, OtherExecute = 1, OtherWrite = 2, OtherRead = 4, GroupExecute = 8, GroupWrite = 16, GroupRead = 32,
-        UserExecute = 64, UserWrite = 128, UserRead = 256, StickyBit = 512, SetGroup = 1024, SetUser = 2048,
+        OtherExecute = 1, GroupExecute = 8, UserExecute = 64,
     }
 
     internal static class NativeLibrary

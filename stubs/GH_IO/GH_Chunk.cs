@@ -22,8 +22,6 @@ namespace GH_IO.Serialization
 		void SetString(string item_name, int item_index, string item_value);
 		void SetInt32(string item_name, int item_value);
 		void SetInt32(string item_name, int item_index, int item_value);
-		void SetDouble(string item_name, double item_value);
-		void SetDouble(string item_name, int item_index, double item_value);
 		void SetBoolean(string item_name, bool item_value);
 		void SetGuid(string item_name, Guid item_value);
 		void SetGuid(string item_name, int item_index, Guid item_value);
@@ -44,21 +42,16 @@ namespace GH_IO.Serialization
 		string GetString(string item_name, int item_index);
 		int GetInt32(string item_name);
 		int GetInt32(string item_name, int item_index);
-		double GetDouble(string item_name);
-		double GetDouble(string item_name, int item_index);
 		bool GetBoolean(string item_name);
 		Guid GetGuid(string item_name);
 		Guid GetGuid(string item_name, int item_index);
 		PointF GetDrawingPointF(string item_name);
-		RectangleF GetDrawingRectangleF(string item_name);
 		Color GetDrawingColor(string item_name);
 		byte[] GetByteArray(string item_name);
-		bool TryGetString(string item_name, ref string value);
 		bool TryGetInt32(string item_name, ref int value);
 		bool TryGetBoolean(string item_name, ref bool value);
 		GH_IReader FindChunk(string chunk_name);
 		GH_IReader FindChunk(string chunk_name, int chunk_index);
-		int ChunkCount { get; }
 	}
 
 	/// <summary>One value: the type name and code say how its XML content is to be read.</summary>
@@ -85,9 +78,6 @@ namespace GH_IO.Serialization
 		public GH_Chunk(string name, int index) { Name = name; Index = index; }
 		public string Name { get; }
 		public int Index { get; }
-		public IReadOnlyList<GH_Item> Items => _items;
-		public IReadOnlyList<GH_Chunk> Chunks => _chunks;
-		public int ChunkCount => _chunks.Count;
 
 		void Set(string name, int index, string typeName, int typeCode, params object[] content)
 		{
@@ -95,15 +85,12 @@ namespace GH_IO.Serialization
 			_items.Add(new GH_Item(name, index, typeName, typeCode, new XElement("v", content)));
 		}
 
-		static string Num(double v) => v.ToString("R", Invariant);
 		static string Num(float v) => v.ToString("R", Invariant);
 
 		public void SetString(string item_name, string item_value) => SetString(item_name, -1, item_value);
 		public void SetString(string item_name, int item_index, string item_value) => Set(item_name, item_index, "gh_string", 10, item_value ?? string.Empty);
 		public void SetInt32(string item_name, int item_value) => SetInt32(item_name, -1, item_value);
 		public void SetInt32(string item_name, int item_index, int item_value) => Set(item_name, item_index, "gh_int32", 3, item_value.ToString(Invariant));
-		public void SetDouble(string item_name, double item_value) => SetDouble(item_name, -1, item_value);
-		public void SetDouble(string item_name, int item_index, double item_value) => Set(item_name, item_index, "gh_double", 6, Num(item_value));
 		public void SetBoolean(string item_name, bool item_value) => Set(item_name, -1, "gh_bool", 1, item_value ? "true" : "false");
 		public void SetGuid(string item_name, Guid item_value) => SetGuid(item_name, -1, item_value);
 		public void SetGuid(string item_name, int item_index, Guid item_value) => Set(item_name, item_index, "gh_guid", 9, item_value.ToString("D"));
@@ -143,8 +130,6 @@ namespace GH_IO.Serialization
 		public string GetString(string item_name, int item_index) => Get(item_name, item_index).Value;
 		public int GetInt32(string item_name) => GetInt32(item_name, -1);
 		public int GetInt32(string item_name, int item_index) => int.Parse(Get(item_name, item_index).Value, Invariant);
-		public double GetDouble(string item_name) => GetDouble(item_name, -1);
-		public double GetDouble(string item_name, int item_index) => double.Parse(Get(item_name, item_index).Value, Invariant);
 		public bool GetBoolean(string item_name) => bool.Parse(Get(item_name, -1).Value);
 		public Guid GetGuid(string item_name) => GetGuid(item_name, -1);
 		public Guid GetGuid(string item_name, int item_index) => Guid.Parse(Get(item_name, item_index).Value);
@@ -153,23 +138,12 @@ namespace GH_IO.Serialization
 			XElement e = Get(item_name, -1);
 			return new PointF(F(e, "X"), F(e, "Y"));
 		}
-		public RectangleF GetDrawingRectangleF(string item_name)
-		{
-			XElement e = Get(item_name, -1);
-			return new RectangleF(F(e, "X"), F(e, "Y"), F(e, "W"), F(e, "H"));
-		}
 		public Color GetDrawingColor(string item_name)
 		{
 			int[] argb = ((string)Get(item_name, -1).Element("ARGB") ?? "").Split(';').Select(p => int.Parse(p, Invariant)).ToArray();
 			return Color.FromArgb(argb[0], argb[1], argb[2], argb[3]);
 		}
 		public byte[] GetByteArray(string item_name) => Convert.FromBase64String((string)Get(item_name, -1).Element("stream") ?? "");
-		public bool TryGetString(string item_name, ref string value)
-		{
-			if (!ItemExists(item_name)) return false;
-			value = GetString(item_name);
-			return true;
-		}
 		public bool TryGetInt32(string item_name, ref int value)
 		{
 			if (!ItemExists(item_name)) return false;

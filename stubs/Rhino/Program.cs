@@ -6,6 +6,8 @@
 using System.Collections.Concurrent;
 using System.Reflection;
 using System.Threading;
+using Grasshopper;
+using Grasshopper.Kernel;
 using Rhino;
 using Rhino.Commands;
 using Rhino.PlugIns;
@@ -121,29 +123,19 @@ internal static class Program
 		}
 	}
 
-	/// <summary>
-	/// Hook for the Grasshopper plug-in: an assembly that holds a Grasshopper.Kernel.GH_AssemblyPriority
-	/// is handed to the Grasshopper stand-in's component server, which runs its PriorityLoad.
-	/// </summary>
+	/// <summary>An assembly that holds a GH_AssemblyPriority is a Grasshopper plug-in: the component server loads it and runs its PriorityLoad.</summary>
 	private static void LoadGrasshopperPlugIn(Assembly assembly)
 	{
-		var priority = LoadableTypes(assembly).FirstOrDefault(t => !t.IsAbstract && Bases(t).Any(b => b.FullName == "Grasshopper.Kernel.GH_AssemblyPriority"));
-		if (priority == null) return;
+		if (!LoadableTypes(assembly).Any(t => !t.IsAbstract && typeof(GH_AssemblyPriority).IsAssignableFrom(t))) return;
 		try
 		{
-			var server = priority.BaseType.Assembly.GetType("Grasshopper.Instances").GetProperty("ComponentServer").GetValue(null);
-			var loaded = (bool)server.GetType().GetMethod("LoadAssembly").Invoke(server, new object[] { assembly });
+			var loaded = Instances.ComponentServer.LoadAssembly(assembly);
 			RhinoApp.WriteLine($"Grasshopper plug-in {assembly.GetName().Name} {(loaded ? "loaded" : "asked to abort loading")}.");
 		}
 		catch (Exception error)
 		{
 			RhinoApp.WriteLine($"Grasshopper plug-in {assembly.GetName().Name} failed to load: {error.InnerException?.Message ?? error.Message}");
 		}
-	}
-
-	private static IEnumerable<Type> Bases(Type type)
-	{
-		for (var t = type.BaseType; t != null; t = t.BaseType) yield return t;
 	}
 
 	/// <summary>The Object Properties panel: on every selection change its pages are shown for the selected objects.</summary>

@@ -13,11 +13,6 @@ public partial class DocumentEventArgs : EventArgs
 	public uint DocumentSerialNumber => Document.RuntimeSerialNumber;
 }
 
-public partial class DocumentSaveEventArgs : DocumentEventArgs
-{
-	internal DocumentSaveEventArgs(RhinoDoc document) : base(document) { }
-}
-
 public sealed partial class RhinoDoc
 {
 	private static readonly List<RhinoDoc> s_open = new();
@@ -59,7 +54,7 @@ public sealed partial class RhinoDoc
 #pragma warning restore CS0067
 	public static event EventHandler<DocumentEventArgs> CloseDocument;
 	public static event EventHandler<DocumentEventArgs> ActiveDocumentChanged;
-	public static event EventHandler<DocumentSaveEventArgs> EndSaveDocument;
+	public static event EventHandler<DocumentEventArgs> EndSaveDocument;
 	public static event EventHandler<RhinoObjectEventArgs> AddRhinoObject;
 	public static event EventHandler<RhinoObjectEventArgs> DeleteRhinoObject;
 	public static event EventHandler<RhinoObjectEventArgs> UndeleteRhinoObject;
@@ -74,10 +69,8 @@ public sealed partial class RhinoDoc
 
 	public class UserStringChangedArgs : EventArgs
 	{
-		internal UserStringChangedArgs(RhinoDoc document, string key) { Document = document; Key = key; }
+		internal UserStringChangedArgs(RhinoDoc document) => Document = document;
 		public RhinoDoc Document { get; }
-		/// <summary>"Section\Entry".</summary>
-		public string Key { get; }
 	}
 
 	public uint RuntimeSerialNumber { get; }
@@ -187,7 +180,7 @@ public sealed partial class RhinoDoc
 	internal void OnModifyAttributes(RhinoObject item, ObjectAttributes old) => ModifyObjectAttributes?.Invoke(this, new RhinoModifyObjectAttributesEventArgs(item, old));
 	internal void OnBeforeTransform(RhinoObject[] items, bool copy) => BeforeTransformObjects?.Invoke(this, new RhinoTransformObjectsEventArgs(items, copy));
 	internal void OnDeselectAll() => DeselectAllObjects?.Invoke(this, new RhinoDeselectAllObjectsEventArgs(this));
-	internal void OnUserStringChanged(string key) => UserStringChanged?.Invoke(this, new UserStringChangedArgs(this, key));
+	internal void OnUserStringChanged() => UserStringChanged?.Invoke(this, new UserStringChangedArgs(this));
 
 	internal void RaiseSelection(bool selected, RhinoObject[] items) =>
 		(selected ? SelectObjects : DeselectObjects)?.Invoke(this, new RhinoObjectSelectionEventArgs(this, selected, items));
@@ -216,7 +209,7 @@ public sealed partial class RhinoDoc
 		File.WriteAllText(path, text.ToString());
 		Path = System.IO.Path.GetFullPath(path);
 		Name = System.IO.Path.GetFileName(path);
-		EndSaveDocument?.Invoke(this, new DocumentSaveEventArgs(this));
+		EndSaveDocument?.Invoke(this, new DocumentEventArgs(this));
 		return true;
 	}
 

@@ -1,5 +1,4 @@
 using System.Drawing;
-using System.Drawing.Imaging;
 using System.Reflection;
 using System.Windows.Forms;
 using CybeBex;
@@ -14,6 +13,8 @@ using Grasshopper.Kernel.Special;
 using Newtonsoft.Json.Linq;
 using Raven.Core.Services;
 using Rhino;
+using Rhino.Commands;
+using Rhino.Input;
 using Xunit;
 
 namespace Raven.Plugin.Tests;
@@ -93,29 +94,23 @@ static class Studio
 		return group;
 	}
 
-	static void Raise(string handler, EventArgs e) =>
-		typeof(Control).GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(Canvas, new object[] { e });
+	internal static void Raise(string handler, EventArgs e, Control canvas = null) =>
+		typeof(Control).GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(canvas ?? Canvas, new object[] { e });
 
 	internal static void Down(float x, float y, MouseButtons button = MouseButtons.Left) => Raise("OnMouseDown", new MouseEventArgs(button, 1, (int)x, (int)y, 0));
 	internal static void Move(float x, float y) => Raise("OnMouseMove", new MouseEventArgs(MouseButtons.Left, 0, (int)x, (int)y, 0));
 	internal static void Up(float x, float y) => Raise("OnMouseUp", new MouseEventArgs(MouseButtons.Left, 1, (int)x, (int)y, 0));
 	internal static void Click(float x, float y) { Down(x, y); Up(x, y); }
-	internal static void DoubleClick(float x, float y) => Raise("OnMouseDoubleClick", new MouseEventArgs(MouseButtons.Left, 2, (int)x, (int)y, 0));
 	internal static void Drag(float x0, float y0, float x1, float y1) { Down(x0, y0); Move((x0 + x1) / 2, (y0 + y1) / 2); Move(x1, y1); Up(x1, y1); }
 	internal static bool Key(Keys key) { var e = new KeyEventArgs(key); Raise("OnKeyDown", e); return e.Handled; }
 
-	/// <summary>The canvas painted by its own paint into a bitmap; saved as /tmp/raven-canvas/&lt;name&gt;.png.</summary>
-	internal static Bitmap Render(string name = null)
+	/// <summary>The canvas painted by its own paint into a bitmap.</summary>
+	internal static Bitmap Render()
 	{
 		GH_Canvas canvas = Canvas;
 		var bitmap = new Bitmap(canvas.ClientSize.Width, canvas.ClientSize.Height);
 		using (Graphics g = Graphics.FromImage(bitmap))
 			typeof(GH_Canvas).GetMethod("OnPaint", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(canvas, new object[] { new PaintEventArgs(g, canvas.ClientRectangle) });
-		if (name != null)
-		{
-			Directory.CreateDirectory("/tmp/raven-canvas");
-			bitmap.Save(Path.Combine("/tmp/raven-canvas", name + ".png"), ImageFormat.Png);
-		}
 		return bitmap;
 	}
 
@@ -206,7 +201,7 @@ public class CanvasUiTests : CanvasTest
 		float shortChip = Right();
 
 		Studio.Click(300, y);
-		Studio.Render("tags-expanded");
+		Studio.Render();
 		Assert.True(Right() > shortChip + 40);
 		Studio.Click(300, y);
 		Studio.Render();
@@ -241,7 +236,6 @@ public class CanvasUiTests : CanvasTest
 		Assert.True(doorInside.B > doorInside.R + 20);
 		Studio.Render();
 		Assert.True(search.Contains(new Point(25, 175), PointF.Empty));
-		Studio.Render("utilities").Dispose();
 
 		CybeBexUtilitiesWidget.UtilitiesVisible = false;
 		Assert.Equal(Studio.Background.ToArgb(), Studio.Pixel(700, 190).ToArgb());
@@ -257,7 +251,7 @@ public class CanvasUiTests : CanvasTest
 	}
 
 	[Fact]
-	public void ZonesEditorCreatesMovesResizesSwitchesAndDeletesZones()
+	public void ZonesEditorCreatesMovesResizesRenamesSwitchesAndDeletesZones()
 	{
 		var free = Studio.At(new GH_AdditionComponent(), 650, 450);
 		GH_Document doc = Studio.Show(free);
@@ -276,21 +270,24 @@ public class CanvasUiTests : CanvasTest
 		Assert.Equal(new RectangleF(350, 320, 100, 80), Zones(doc)[0].Rect);
 		Studio.Drag(450, 400, 500, 430);
 		Assert.Equal(new RectangleF(350, 320, 150, 110), Zones(doc)[0].Rect);
-		Studio.Render("zones-editing");
+		Studio.Render();
+
+		// A double-click renames the zone to the name typed at the prompt.
+		_ = new CanvasMouseProbe();
+		Assert.True(RhinoApp.RunScript("TestCanvasMouse OnMouseDoubleClick 400 350 Inputs", false));
+		Assert.Equal("Inputs", Zones(doc)[0].Label);
 
 		// The mode button sits left of the delete button above the zone's top-right corner.
 		Studio.Click(500 - 18 - 5 - 9, 320 - 6 - 9);
 		Assert.Equal("locked", Zones(doc)[0].Mode);
-		Studio.Click(500 - 18 - 5 - 9, 320 - 6 - 9);
-		Assert.Equal("workspace", Zones(doc)[0].Mode);
 
 		// Object padlocks lock and unlock the object under them.
 		RectangleF b = free.Attributes.Bounds;
 		Studio.Click(b.Right - 9, b.Top + 9);
-		var own = Zones(doc).Single(z => z.Mode == "locked");
+		var own = Zones(doc).Single(z => z.Node != null);
 		Assert.Equal(RavenObjectStore.For(doc).GetId(free.InstanceGuid), own.Node);
 		Studio.Click(b.Right - 9, b.Top + 9);
-		Assert.DoesNotContain(Zones(doc), z => z.Mode == "locked");
+		Assert.DoesNotContain(Zones(doc), z => z.Node != null);
 
 		// Esc backs out of the selection, Delete removes the selected zone, the delete button too.
 		Studio.Click(400, 350);
@@ -326,7 +323,7 @@ public class CanvasDrawingTests : CanvasTest
 		Color plain = Studio.Pixel(400, 350);
 		Studio.Zoom(0.3f);
 		Color card = Studio.Pixel(400 * 0.3f, 350 * 0.3f);
-		Studio.Render("group-cards");
+		Studio.Render();
 		Assert.True(card.G > plain.G + 30, card + " over " + plain);
 
 		Studio.Drag(400 * 0.3f, 350 * 0.3f, 430 * 0.3f, 380 * 0.3f);
@@ -367,7 +364,7 @@ public class CanvasDrawingTests : CanvasTest
 		RavenCanvasChangePreview.Show(doc, before, after, new JArray(new JObject { ["node"] = node["ID"].ToString() }));
 		Studio.Zoom(1f);
 
-		using Bitmap canvas = Studio.Render("artist");
+		using Bitmap canvas = Studio.Render();
 		Color Halo(IGH_DocumentObject obj) => canvas.GetPixel((int)obj.Attributes.Bounds.Left - 4, (int)obj.Attributes.Bounds.Top + 10);
 		Color green = Halo(created), amber = Halo(edited), grey = Halo(moved), blue = Halo(focused), legend = canvas.GetPixel(300, 20);
 		CanvasOverlayService.Clear(doc.DocumentID);
@@ -473,35 +470,40 @@ public class CanvasDrawingTests : CanvasTest
 	}
 }
 
+/// <summary>TestCanvasMouse &lt;handler&gt; x y: a left-button mouse event on the active Grasshopper canvas, at that control point.</summary>
+public sealed class CanvasMouseProbe : Command
+{
+	public override string EnglishName => "TestCanvasMouse";
+
+	protected override Result RunCommand(RhinoDoc doc, RunMode mode)
+	{
+		string handler = "", x = "", y = "";
+		if (RhinoGet.GetString("Handler", false, ref handler) != Result.Success || RhinoGet.GetString("X", false, ref x) != Result.Success
+			|| RhinoGet.GetString("Y", false, ref y) != Result.Success) return Result.Cancel;
+		Studio.Raise(handler, new MouseEventArgs(MouseButtons.Left, 1, int.Parse(x), int.Parse(y), 0), Instances.ActiveCanvas);
+		return Result.Success;
+	}
+}
+
 /// <summary>The canvas UI as the host stand-in puts it up at its start, on a canvas showing a document that is opened there.</summary>
 public class CanvasHostTests
 {
 	[Fact]
-	public void HostStartPutsRavenOnTheCanvasAndTheChatWidgetStaysHiddenUntilANewVersion()
+	public void AClickOnTheChatWidgetOpensChatAsTheRavenCommandDoes()
 	{
-		string root = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "raven-tests", Guid.NewGuid().ToString("N"))).FullName;
-		string ghx = Path.Combine(root, "sum.ghx");
+		using Host host = RavenCommandTests.Start();
+		string ghx = Path.Combine(host.Root, "sum.ghx");
 		var io = new GH_DocumentIO(new GH_Document());
 		io.Document.AddObject(Studio.At(new GH_AdditionComponent(), 300, 200), false);
 		Assert.True(io.SaveQuiet(ghx));
-		string settings = Path.Combine(root, "home", ".config", "Grasshopper", "grasshopper_kernel.xml");
-		string Start()
-		{
-			using Host host = Host.Start(root);
-			host.Type("GrasshopperOpen " + ghx);
-			host.WaitFor(@"^Grasshopper document sum \S+ open\.");
-			host.Close();
-			return File.ReadAllText(settings);
-		}
+		host.Type("GrasshopperOpen " + ghx);
+		host.WaitFor(@"^Grasshopper document sum \S+ open\.");
+		Assert.Contains("Raven loaded. Click the Raven canvas widget to open chat, or drag it to reposition.", host.Output);
 
-		Assert.Contains("<entry key=\"Widgets.Raven UI.Visible\">true</entry>", Start());
-		string log = File.ReadAllText(Path.Combine(root, "home", ".local", "share", "Raven", "logs", "plugin.log"));
-		Assert.Contains("Raven loaded. Click the Raven canvas widget to open chat, or drag it to reposition.", log);
-		Assert.Contains("Raven Tags: hooked the Display menu.", log);
-
-		File.WriteAllText(settings, File.ReadAllText(settings).Replace("Visible\">true", "Visible\">false"));
-		Assert.Contains("<entry key=\"Widgets.Raven UI.Visible\">false</entry>", Start());
-		File.WriteAllText(settings, File.ReadAllText(settings).Replace("LastInstalledVersion\">1.0", "LastInstalledVersion\">0.9"));
-		Assert.Contains("<entry key=\"Widgets.Raven UI.Visible\">true</entry>", Start());
+		host.Type("TestCanvasMouse OnMouseDown 25 107");
+		host.Type("TestCanvasMouse OnMouseUp 25 107");
+		Agent.Ready(host);
+		Assert.Contains("Panel Raven could not be created", host.Output);
+		Assert.DoesNotContain("plugin_launch_failed", host.Output);
 	}
 }

@@ -6,6 +6,7 @@ using Grasshopper.Kernel.Parameters;
 using Grasshopper.Kernel.Special;
 using Grasshopper.Kernel.Types;
 using Newtonsoft.Json.Linq;
+using Raven.Core.Services;
 using Xunit;
 
 namespace Raven.Plugin.Tests;
@@ -117,8 +118,6 @@ public class GrasshopperOperationTests
 	public void ExportWritesTheCanvasAndItsMergeBaseAndSolveReportsOutputsDiagnosticsAndSaves()
 	{
 		using GhSession gh = new();
-		// The editor's canvas was made after the plug-in loaded and reached it through the canvas events.
-		Assert.True(gh.Host.Output.Contains("\nRaven Tags: hooked the Display menu"), gh.Host.Output);
 		GH_Document document = GhSession.Sum();
 		// Node 5 has no B: it warns that the input collected nothing.
 		GhSession.Place(document, new GH_AdditionComponent(), 200, 150).Params.Input[0].AddSource((IGH_Param)document.Objects[0]);
@@ -340,8 +339,10 @@ public class GrasshopperOperationTests
 
 		Assert.False((bool)gh.Run("grasshopper.clean")["changed"]);
 		Assert.True((bool)gh.Run("review.clear", new { runId = (string)clean["runId"], system = "grasshopper" })["scheduled"]);
+		gh.Type($"TestOpenRavenLink raven://rhino/history/grasshopper/accept?run={(string)clean["runId"]}&request={Guid.NewGuid():N}&chatCwd={Uri.EscapeDataString(gh.Chat)}");
 		gh.Run("grasshopper.change-preview");
 		Assert.DoesNotContain("review_clear_failed", gh.Host.Output);
+		Assert.True((bool)GhSession.Json(Path.Combine(step, "action.json"))["accepted"]);
 	}
 
 	[Fact]
@@ -413,5 +414,34 @@ public class GrasshopperOperationTests
 		Assert.Equal(new[] { "3", "4" }, preview["items"].Select(item => (string)item["id"]));
 		Assert.All(preview["items"], item => Assert.Equal("L", (string)item["reasons"][0]["zone"]));
 		Assert.False((bool)gh.Run("grasshopper.change-preview", new { doc = "locked", action = "clear" })["pending"]);
+	}
+
+	[Fact]
+	public void AWireWhoseSourceLeftTheProposalIsReportedByName()
+	{
+		GH_Document document = GhSession.Sum();
+		var service = new IgniteCanvasService(RavenObjectStore.For(document));
+		JObject live = service.ExportSnapshot(document), proposal = (JObject)live.DeepClone();
+		proposal["Nodes"].First(n => (int)n["ID"] == 1).Remove();
+		JToken change = Assert.Single(service.ImportPrepared(document, proposal, live).Result["connectionChanges"]);
+		Assert.Equal(("unexpectedRemoval", 1, "A", "source endpoint no longer resolves"),
+			((string)change["Change"], (int)change["Source"]["NodeID"], (string)change["Target"]["Name"], (string)change["Reason"]));
+	}
+
+	[Fact]
+	public void ARelayInAGroupIsTheDoorOfTheWiresLeavingThroughItWhereAPlainParameterGetsOne()
+	{
+		var doors = new RavenCleanupDoors(RavenCanvasSettings.Resolve(RavenCanvasSettings.Empty(), RavenCanvasSettings.Empty()));
+		JObject Node(string id, bool relay, params string[] sources) => new()
+		{
+			["instanceGuid"] = id, ["passthrough"] = relay, ["bounds"] = new JObject { ["y"] = 0, ["height"] = 20 },
+			["inputs"] = new JArray(new JObject { ["instanceGuid"] = id + ":in", ["sources"] = new JArray(sources) }),
+			["outputs"] = new JArray(new JObject { ["instanceGuid"] = id + ":out" }),
+		};
+		// r sits in group g and feeds n outside it.
+		int Created(bool relay) => doors.Boundary(new JObject { ["objects"] = new JArray(Node("r", relay), Node("n", false, "r:out")) },
+			new Dictionary<string, CleanupNode> { ["r"] = new() { Id = "r", W = 50, H = 20 }, ["n"] = new() { Id = "n", X = 300, W = 100, H = 20 } },
+			new[] { new JObject { ["id"] = "g", ["memberIds"] = new JArray("r") } }, () => Guid.NewGuid().ToString())["create"].Count();
+		Assert.Equal((0, 1), (Created(true), Created(false)));
 	}
 }

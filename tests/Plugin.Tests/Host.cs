@@ -73,6 +73,9 @@ sealed class Host : IDisposable
 		Stopwatch clock = Stopwatch.StartNew();
 		while (true)
 		{
+			// Once the host has exited, its last lines are read before the final look.
+			bool exited = process.HasExited;
+			if (exited) process.WaitForExit();
 			lock (lines)
 			{
 				for (int index = mark; index < lines.Count; index++)
@@ -83,7 +86,7 @@ sealed class Host : IDisposable
 					return match;
 				}
 			}
-			if (clock.ElapsedMilliseconds > timeoutMilliseconds || process.HasExited && !process.WaitForExit(0))
+			if (clock.ElapsedMilliseconds > timeoutMilliseconds || exited)
 				Assert.Fail($"No line matched /{pattern}/. Output:\n{Output}");
 			Thread.Sleep(20);
 		}

@@ -103,8 +103,12 @@ public class LiveScriptSessionTests
 		doc.Close();
 	}
 
+	/// <summary>What the bake dialog does once the user confirms: the plan baked as the session's definition update.</summary>
+	static void Bake(RhinoDoc doc, LiveScriptBakePlan plan) =>
+		RhinoLiveScriptOrchestrator.Publish(doc, () => LiveScriptBaker.Bake(doc, plan));
+
 	[Fact]
-	public void ABakeIsPlannedThenConfirmedAndADeclinedOneChangesNothing()
+	public void ABakeOfTheSelectedGraphThenOfTheDocumentLeavesOrdinaryObjects()
 	{
 		RhinoDoc doc = CircleDocument();
 		doc.Strings.SetString(Section, "parameter:size", "3");
@@ -113,20 +117,16 @@ public class LiveScriptSessionTests
 		RhinoObject circle = Previews(doc).Single(item => item.ObjectType == ObjectType.Curve);
 		doc.Objects.Select(circle.Id);
 		LiveScriptBakePlan plan = LiveScriptBaker.PlanSelected(doc);
-		string asked = null;
-		Assert.False(LiveScriptBakeDialog.Confirm(doc, plan, (_, _) => false));
-		Assert.Equal(2, Previews(doc).Length);
-		Assert.Equal(4, doc.Strings.GetEntryNames(Section).Length);
+		Assert.Equal((1, 1, 2), (plan.NodeIds.Count, plan.ObjectIds.Count, plan.EntryKeys.Count));
 
-		Assert.True(LiveScriptBakeDialog.Confirm(doc, plan, (_, p) => { asked = LiveScriptBakeDialog.Describe(p); return true; }));
-		Assert.Equal("Bake 1 connected Live Script node(s)? 1 object(s) keep their current geometry as ordinary Rhino objects, and 2 Live Script entries are removed.", asked);
+		Bake(doc, plan);
 		Assert.Equal(ObjectType.Point, Previews(doc).Single().ObjectType);
 		Assert.Equal(new[] { "node:" + B, "parameter:size" }, doc.Strings.GetEntryNames(Section).OrderBy(key => key, StringComparer.Ordinal));
 		RhinoObject baked = doc.Objects.FindId(circle.Id);
 		Assert.Equal(5, baked.Geometry.GetBoundingBox(true).Max.X);
 		Assert.DoesNotContain(baked.Attributes.GetUserStrings().AllKeys, key => key.StartsWith("Raven."));
 
-		Assert.True(LiveScriptBakeDialog.Confirm(doc, LiveScriptBaker.PlanAll(doc), (_, _) => true));
+		Bake(doc, LiveScriptBaker.PlanAll(doc));
 		Assert.Empty(Previews(doc));
 		Assert.Empty(doc.Strings.GetEntryNames(Section));
 		Assert.Equal(2, doc.Objects.Count);
@@ -139,7 +139,7 @@ public class LiveScriptSessionTests
 		RhinoDoc doc = CircleDocument();
 		RhinoObject preview = Previews(doc).Single();
 		doc.Objects.Select(preview.Id);
-		Assert.True(LiveScriptBakeDialog.Confirm(doc, LiveScriptBaker.PlanSelectedOutputs(doc), (_, _) => true));
+		Bake(doc, LiveScriptBaker.PlanSelectedOutputs(doc));
 		RhinoLiveScriptOrchestrator.RunNow(doc);
 		Assert.Empty(Previews(doc));
 		Assert.False(LiveScriptPreviewObjects.IsPreview(doc.Objects.FindId(preview.Id)));

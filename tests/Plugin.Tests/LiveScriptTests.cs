@@ -25,6 +25,15 @@ public class LiveScriptTests
 		return host;
 	}
 
+	/// <summary>The host with a circle graph (radius 5) typed into its document.</summary>
+	static Host StartCircle()
+	{
+		Host host = Start();
+		host.Type(Set("parameter:radius", "5"));
+		host.Type(Set("node:" + A, CircleNode));
+		return host;
+	}
+
 	static Match Describe(Host host, int count)
 	{
 		host.Type("SelAll");
@@ -38,9 +47,7 @@ public class LiveScriptTests
 	[Fact]
 	public void AGraphRunsWhenItsDocumentChangesAndShowsItsOutputAsAPreview()
 	{
-		using Host host = Start();
-		host.Type(Set("parameter:radius", "5"));
-		host.Type(Set("node:" + A, CircleNode));
+		using Host host = StartCircle();
 		host.WaitFor("live_script_run_completed .*executed_count=1 ");
 		Match preview = Describe(host, 1);
 		Assert.Equal($"Curve box=-5,-5,0 - 5,5,0 name=\"Raven Live Script preview\" color=ColorFromObject:74,144,226 groups=__Raven_LiveScriptPreview_{A} " +
@@ -56,9 +63,7 @@ public class LiveScriptTests
 	[Fact]
 	public void UndoAndRedoOfAParameterEditRunTheGraphAgain()
 	{
-		using Host host = Start();
-		host.Type(Set("parameter:radius", "5"));
-		host.Type(Set("node:" + A, CircleNode));
+		using Host host = StartCircle();
 		host.Type(Set("parameter:radius", "7"));
 		host.WaitFor("live_script_run_completed .*executed_count=1 ");
 		host.Type("Undo");
@@ -110,9 +115,7 @@ public class LiveScriptTests
 	[Fact]
 	public void TheBakeCommandsPlanFirstAndAskBeforeBaking()
 	{
-		using Host host = Start();
-		host.Type(Set("parameter:radius", "5"));
-		host.Type(Set("node:" + A, CircleNode));
+		using Host host = StartCircle();
 		host.WaitFor("live_script_run_completed");
 		host.Type("RavenBakeLiveScripts");
 		host.WaitFor("^Select Live Script output geometry or an attached source first.$");
@@ -128,9 +131,7 @@ public class LiveScriptTests
 	[Fact]
 	public void TheParameterOverlayComesUpForASelectionWhoseScriptsReadAParameterWithAUi()
 	{
-		using Host host = Start();
-		host.Type(Set("parameter:radius", "5"));
-		host.Type(Set("node:" + A, CircleNode));
+		using Host host = StartCircle();
 		host.WaitFor("live_script_run_completed");
 		Describe(host, 1);
 		host.Type(Set("parameter-ui:radius", "return React.createElement('b', null, props.value);"));

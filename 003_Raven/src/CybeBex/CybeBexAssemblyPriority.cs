@@ -154,7 +154,6 @@ namespace CybeBex
         {
             if (!Widgets.TryGetValue(canvas, out CybeBexWidget _))
             {
-                ChatWidgetSettings.ResetVisibilityOnNewInstall();
                 var widget = new CybeBexWidget();
                 Widgets.Add(canvas, widget);
                 AddWidget(canvas, widgetArg, widget);

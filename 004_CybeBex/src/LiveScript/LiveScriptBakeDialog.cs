@@ -1,4 +1,3 @@
-using System;
 using Eto.Drawing;
 using Eto.Forms;
 using Rhino;
@@ -14,26 +13,26 @@ namespace CybeBex.LiveScript;
 internal sealed class LiveScriptBakeDialog : Dialog<bool>
 {
     internal static bool ConfirmSelected(RhinoDoc document) =>
-        Confirm(document, LiveScriptBaker.PlanSelected(document), Ask);
+        Confirm(document, LiveScriptBaker.PlanSelected(document));
 
     internal static bool ConfirmAll(RhinoDoc document) =>
-        Confirm(document, LiveScriptBaker.PlanAll(document), Ask);
+        Confirm(document, LiveScriptBaker.PlanAll(document));
 
     internal static bool ConfirmSelectedOutputs(RhinoDoc document) =>
-        Confirm(document, LiveScriptBaker.PlanSelectedOutputs(document), Ask);
+        Confirm(document, LiveScriptBaker.PlanSelectedOutputs(document));
 
     /// <summary>
     /// The bake runs as the session's definition update, which keeps the bake's own object events
     /// quiet and reloads the definitions and previews afterwards.
     /// </summary>
-    internal static bool Confirm(RhinoDoc document, LiveScriptBakePlan plan, Func<RhinoDoc, LiveScriptBakePlan, bool> ask)
+    private static bool Confirm(RhinoDoc document, LiveScriptBakePlan plan)
     {
-        if (!ask(document, plan)) return false;
+        if (!new LiveScriptBakeDialog(plan).ShowModal(RhinoEtoApp.MainWindowForDocument(document))) return false;
         RhinoLiveScriptOrchestrator.Publish(document, () => LiveScriptBaker.Bake(document, plan));
         return true;
     }
 
-    internal static string Describe(LiveScriptBakePlan plan) => plan.Mode switch
+    private static string Describe(LiveScriptBakePlan plan) => plan.Mode switch
     {
         LiveScriptBakeMode.Outputs =>
             $"Freeze {plan.ObjectIds.Count} output object(s) of {plan.NodeIds.Count} Live Script node(s) as ordinary Rhino geometry? The graph stays live.",
@@ -42,9 +41,6 @@ internal sealed class LiveScriptBakeDialog : Dialog<bool>
         _ =>
             $"Bake every Live Script in this document? {plan.ObjectIds.Count} object(s) keep their current geometry as ordinary Rhino objects, and all {plan.EntryKeys.Count} Live Script entries are removed.",
     };
-
-    private static bool Ask(RhinoDoc document, LiveScriptBakePlan plan) =>
-        new LiveScriptBakeDialog(plan).ShowModal(RhinoEtoApp.MainWindowForDocument(document));
 
     private LiveScriptBakeDialog(LiveScriptBakePlan plan)
     {

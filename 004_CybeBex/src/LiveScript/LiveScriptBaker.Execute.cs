@@ -24,7 +24,6 @@ public sealed class LiveScriptBakePlan
         IReadOnlyCollection<Guid>? replacedSourceIds)
     {
         Mode = mode;
-        SelectedNodeIds = selectedNodeIds;
         NodeIds = nodeIds;
         EntryKeys = entryKeys;
         Objects = objects;
@@ -34,7 +33,6 @@ public sealed class LiveScriptBakePlan
     }
 
     public LiveScriptBakeMode Mode { get; }
-    public IReadOnlyList<Guid> SelectedNodeIds { get; }
     public IReadOnlyList<Guid> NodeIds { get; }
     public IReadOnlyList<string> EntryKeys { get; }
     public IReadOnlyList<Guid> ObjectIds { get; }

@@ -553,7 +553,7 @@ public sealed class LiveScriptGraph
     }
 
     /// <summary>
-    /// A leading underscore or ASCII letter, then underscores, ASCII letters or digits. Null
+    /// A leading underscore or identifier letter, then underscores or continuation characters. Null
     /// and empty strings are never identifiers.
     /// </summary>
     internal static bool IsIdentifier(string value)

@@ -249,34 +249,23 @@ public sealed class LiveScriptPanel : Eto.Forms.Panel, IPanel
         RhinoDoc document,
         string source)
     {
-        // Automation needs the panel visible and active for this document, since source
-        // replacement goes through the live web surface.
-        if (!Panels.IsPanelVisible(PanelId))
-        {
-            throw new InvalidOperationException(
-                "Live Script is closed; open the panel before capturing it."
-            );
-        }
-
-        LiveScriptPanel? panel = Panels.GetPanel<LiveScriptPanel>(document);
-        if (panel == null || !panel._active || panel._closed)
-        {
-            throw new InvalidOperationException(
-                "Live Script is not visible for this Rhino document."
-            );
-        }
-
-        panel._webSurface.ReplaceSourceForAutomation(source);
+        VisiblePanel(document)._webSurface.ReplaceSourceForAutomation(source);
     }
 
     /// <summary>
-    /// Writes a PNG of the visible panel's page to a new file at path; same visibility rules as
-    /// ReplaceSourceForAutomation.
+    /// Writes a PNG of the visible panel's page to a new file at path.
     /// </summary>
     internal static void CaptureScreenshot(
         RhinoDoc document,
         string path)
     {
+        VisiblePanel(document)._webSurface.CaptureVisualVerification(path);
+    }
+
+    private static LiveScriptPanel VisiblePanel(RhinoDoc document)
+    {
+        // Automation needs the panel visible and active for this document, since source
+        // replacement and capture go through the live web surface.
         if (!Panels.IsPanelVisible(PanelId))
         {
             throw new InvalidOperationException(
@@ -292,7 +281,7 @@ public sealed class LiveScriptPanel : Eto.Forms.Panel, IPanel
             );
         }
 
-        panel._webSurface.CaptureVisualVerification(path);
+        return panel;
     }
 
     /// <summary>

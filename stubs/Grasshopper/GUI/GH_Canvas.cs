@@ -35,8 +35,6 @@ namespace Grasshopper.GUI.Canvas
 
 		public PointF UnprojectPoint(PointF control) =>
 			new PointF((control.X - Width / 2f) / _zoom + MidPoint.X, (control.Y - Height / 2f) / _zoom + MidPoint.Y);
-		public PointF ProjectPoint(PointF canvas) =>
-			new PointF((canvas.X - MidPoint.X) * _zoom + Width / 2f, (canvas.Y - MidPoint.Y) * _zoom + Height / 2f);
 	}
 
 	public delegate void GH_CanvasPostPaintWidgetsEventHandler(GH_Canvas sender);
@@ -51,7 +49,7 @@ namespace Grasshopper.GUI.Canvas
 		{
 			Viewport = new GH_Viewport(this);
 			SetStyle(ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer | ControlStyles.UserPaint, true);
-			WidgetListCreated?.Invoke(this, new GH_CanvasWidgetListEventArgs(Widgets));
+			WidgetListCreated?.Invoke(this, new GH_CanvasWidgetListEventArgs());
 			Instances.OnCanvasCreated(this);
 		}
 
@@ -84,7 +82,6 @@ namespace Grasshopper.GUI.Canvas
 		}
 
 		public void AddTagArtist(IGH_TagArtist artist) { if (artist != null && !_artists.Contains(artist)) _artists.Add(artist); }
-		public bool RemoveTagArtist(IGH_TagArtist artist) => _artists.Remove(artist);
 
 		/// <summary>Asks for a repaint after delay milliseconds (at once here).</summary>
 		public void ScheduleRegen(int delay) => Invalidate();

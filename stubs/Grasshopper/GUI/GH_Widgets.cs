@@ -20,19 +20,14 @@ namespace Grasshopper.GUI.Canvas
 			Button = e.Button;
 			ControlLocation = e.Location;
 			CanvasLocation = canvas.Viewport.UnprojectPoint(e.Location);
-			Clicks = e.Clicks;
 		}
 		public MouseButtons Button { get; }
 		public Point ControlLocation { get; }
 		public PointF CanvasLocation { get; }
-		public float CanvasX => CanvasLocation.X;
-		public float CanvasY => CanvasLocation.Y;
-		public int Clicks { get; }
 	}
 
 	public interface IGH_TagArtist
 	{
-		Guid ID { get; }
 		void Paint(GH_Canvas canvas, GH_CanvasChannel channel);
 	}
 }
@@ -41,8 +36,7 @@ namespace Grasshopper.GUI.Canvas.TagArtists
 {
 	public abstract class GH_TagArtist : IGH_TagArtist
 	{
-		protected GH_TagArtist(Guid id) { ID = id; }
-		public Guid ID { get; }
+		protected GH_TagArtist(Guid id) { }
 		public abstract void Paint(GH_Canvas canvas, GH_CanvasChannel channel);
 	}
 }
@@ -134,12 +128,7 @@ namespace Grasshopper.GUI.Widgets
 	}
 
 	/// <summary>Raised while a canvas builds its widget list, so plug-ins can add theirs.</summary>
-	public class GH_CanvasWidgetListEventArgs : EventArgs
-	{
-		readonly List<IGH_Widget> _widgets;
-		public GH_CanvasWidgetListEventArgs(List<IGH_Widget> widgets) { _widgets = widgets; }
-		public void AddWidget(IGH_Widget widget) { if (widget != null && !_widgets.Contains(widget)) _widgets.Add(widget); }
-	}
+	public class GH_CanvasWidgetListEventArgs : EventArgs { }
 
 	public delegate void GH_CanvasWidgetListEventHandler(object sender, GH_CanvasWidgetListEventArgs e);
 }

@@ -33,16 +33,15 @@ namespace Grasshopper.Kernel
 		public List<IGH_Param> Output { get; } = new List<IGH_Param>();
 
 		public bool RegisterInputParam(IGH_Param new_param) => RegisterInputParam(new_param, Input.Count);
-		public bool RegisterInputParam(IGH_Param new_param, int index) => Register(Input, new_param, index, GH_ParamKind.input);
+		public bool RegisterInputParam(IGH_Param new_param, int index) => Register(Input, new_param, index);
 		public bool RegisterOutputParam(IGH_Param new_param) => RegisterOutputParam(new_param, Output.Count);
-		public bool RegisterOutputParam(IGH_Param new_param, int index) => Register(Output, new_param, index, GH_ParamKind.output);
+		public bool RegisterOutputParam(IGH_Param new_param, int index) => Register(Output, new_param, index);
 
-		bool Register(List<IGH_Param> side, IGH_Param param, int index, GH_ParamKind kind)
+		bool Register(List<IGH_Param> side, IGH_Param param, int index)
 		{
 			if (param == null || Input.Contains(param) || Output.Contains(param)) return false;
 			if (param.Attributes == null) param.CreateAttributes();
 			param.Attributes.Parent = _owner.Attributes;
-			(param as IGH_ParamWiring)?.SetKind(kind);
 			side.Insert(Math.Max(0, Math.Min(index, side.Count)), param);
 			return true;
 		}

@@ -24,8 +24,6 @@ namespace Grasshopper.Kernel
 		public virtual string AuthorName => "";
 		public virtual string AuthorContact => "";
 		public virtual string Version => GetType().Assembly.GetName().Version?.ToString() ?? "";
-		/// <summary>The assembly the info describes.</summary>
-		public Assembly Assembly => GetType().Assembly;
 	}
 
 	public abstract class GH_AssemblyPriority
@@ -99,13 +97,12 @@ namespace Grasshopper.Kernel
 		internal GH_ComponentServer()
 		{
 			_libraries.Add(new GH_StandardLibraryInfo());
-			foreach (Type type in new[] { typeof(Param_GenericObject), typeof(Param_Number), typeof(Param_Integer), typeof(Param_String),
-				typeof(GH_Relay), typeof(GH_Group), typeof(GH_Cluster), typeof(GH_AdditionComponent), typeof(GH_MergeComponent) })
+			foreach (Type type in new[] { typeof(Param_GenericObject), typeof(Param_Number), typeof(GH_Relay),
+				typeof(GH_Group), typeof(GH_Cluster), typeof(GH_AdditionComponent), typeof(GH_MergeComponent) })
 				_proxies.Add(new GH_ObjectProxy(type, GH_StandardLibraryInfo.LibraryId));
 		}
 
 		public IList<IGH_ObjectProxy> ObjectProxies => _proxies.AsReadOnly();
-		public IList<GH_AssemblyInfo> Libraries => _libraries.AsReadOnly();
 
 		public IGH_ObjectProxy EmitObjectProxy(Guid id) => _proxies.FirstOrDefault(p => p.Guid == id);
 		public IGH_DocumentObject EmitObject(Guid id) => EmitObjectProxy(id)?.CreateInstance();
@@ -151,9 +148,7 @@ namespace Grasshopper.Kernel
 		readonly List<GH_Document> _documents = new List<GH_Document>();
 		internal GH_DocumentServer() { }
 		public IList<GH_Document> AllDocuments => _documents.AsReadOnly();
-		public int DocumentCount => _documents.Count;
 		public void AddDocument(GH_Document document) { if (document != null && !_documents.Contains(document)) _documents.Add(document); }
-		public void RemoveDocument(GH_Document document) => _documents.Remove(document);
 		public IEnumerator<GH_Document> GetEnumerator() => _documents.GetEnumerator();
 		System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
 	}

@@ -1,5 +1,5 @@
 // Stand-in for Grasshopper's data trees and data types: paths ({0;1}), structures of branches of
-// items, and the number, integer, text and generic values the stand-in's components compute with.
+// items, and the number, integer and text values the stand-in's components compute with.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -14,7 +14,6 @@ namespace Grasshopper.Kernel.Data
 		public GH_Path(params int[] args) { _indices = (args ?? new int[0]).ToArray(); }
 		public int Length => _indices.Length;
 		public int this[int index] => _indices[index];
-		public int[] Indices => _indices.ToArray();
 		public override string ToString() => "{" + string.Join(";", _indices.Select(i => i.ToString(CultureInfo.InvariantCulture))) + "}";
 		public override bool Equals(object obj) => obj is GH_Path other && _indices.SequenceEqual(other._indices);
 		public override int GetHashCode() => _indices.Aggregate(17, (h, i) => h * 31 + i);
@@ -35,7 +34,6 @@ namespace Grasshopper.Kernel.Data
 		IList get_Branch(int index);
 		IList get_Branch(GH_Path path);
 		IEnumerable<Types.IGH_Goo> AllData(bool skipNulls);
-		bool IsEmpty { get; }
 	}
 
 	/// <summary>Branches of items, kept sorted by path.</summary>
@@ -45,7 +43,6 @@ namespace Grasshopper.Kernel.Data
 
 		public int PathCount => _branches.Count;
 		public int DataCount => _branches.Values.Sum(b => b.Count);
-		public bool IsEmpty => DataCount == 0;
 		public IList<GH_Path> Paths => _branches.Keys.ToList();
 		public GH_Path get_Path(int index) => _branches.Keys.ElementAt(index);
 		public IList get_Branch(int index) => _branches.Values.ElementAt(index);
@@ -68,8 +65,6 @@ namespace Grasshopper.Kernel.Types
 	public interface IGH_Goo
 	{
 		string TypeName { get; }
-		bool IsValid { get; }
-		IGH_Goo Duplicate();
 		/// <summary>The plain value (double, int, string...) the goo wraps.</summary>
 		object ScriptVariable();
 	}
@@ -80,8 +75,6 @@ namespace Grasshopper.Kernel.Types
 		protected GH_Goo(T value) { Value = value; }
 		public T Value { get; set; }
 		public abstract string TypeName { get; }
-		public virtual bool IsValid => Value != null;
-		public abstract IGH_Goo Duplicate();
 		public object ScriptVariable() => Value;
 		public override string ToString() => Convert.ToString(Value, CultureInfo.InvariantCulture);
 	}
@@ -91,7 +84,6 @@ namespace Grasshopper.Kernel.Types
 		public GH_Number() { }
 		public GH_Number(double value) : base(value) { }
 		public override string TypeName => "Number";
-		public override IGH_Goo Duplicate() => new GH_Number(Value);
 		public override string ToString() => Value.ToString("0.0#####", CultureInfo.InvariantCulture);
 	}
 
@@ -100,7 +92,6 @@ namespace Grasshopper.Kernel.Types
 		public GH_Integer() { }
 		public GH_Integer(int value) : base(value) { }
 		public override string TypeName => "Integer";
-		public override IGH_Goo Duplicate() => new GH_Integer(Value);
 	}
 
 	public sealed class GH_String : GH_Goo<string>
@@ -108,16 +99,5 @@ namespace Grasshopper.Kernel.Types
 		public GH_String() { }
 		public GH_String(string value) : base(value) { }
 		public override string TypeName => "Text";
-		public override IGH_Goo Duplicate() => new GH_String(Value);
-	}
-
-	/// <summary>Any value that no more specific type claims.</summary>
-	public sealed class GH_ObjectWrapper : GH_Goo<object>
-	{
-		public GH_ObjectWrapper() { }
-		public GH_ObjectWrapper(object value) : base(value) { }
-		public override string TypeName => Value is IGH_Goo goo ? goo.TypeName : "Generic Data";
-		public override IGH_Goo Duplicate() => new GH_ObjectWrapper(Value);
-		public override string ToString() => Value is IGH_Goo goo ? goo.ToString() : base.ToString();
 	}
 }

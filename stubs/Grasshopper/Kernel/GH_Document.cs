@@ -61,7 +61,6 @@ namespace Grasshopper.Kernel
 
 		public event EventHandler<GH_DocObjectEventArgs> ObjectsAdded;
 		public event EventHandler<GH_DocObjectEventArgs> ObjectsDeleted;
-		public event EventHandler<GH_SolutionEventArgs> SolutionStart;
 		public event EventHandler<GH_SolutionEventArgs> SolutionEnd;
 		public event EventHandler<EventArgs> UndoStateChanged;
 
@@ -138,7 +137,6 @@ namespace Grasshopper.Kernel
 			SolutionDepth++;
 			try
 			{
-				SolutionStart?.Invoke(this, new GH_SolutionEventArgs(this));
 				List<IGH_ActiveObject> active = _objects.OfType<IGH_ActiveObject>().ToList();
 				if (expireAllObjects) foreach (IGH_ActiveObject obj in active) obj.ClearData();
 				var done = new HashSet<IGH_ActiveObject>();
@@ -256,8 +254,7 @@ namespace Grasshopper.Kernel
 	/// <summary>What a click or a selection gesture refers to; for a group, its members.</summary>
 	public sealed class GH_RelevantObjectData
 	{
-		public GH_RelevantObjectData(PointF pt) { Point = pt; }
-		public PointF Point { get; }
+		public GH_RelevantObjectData(PointF pt) { }
 		internal HashSet<Guid> Objects { get; } = new HashSet<Guid>();
 		public void CreateGroupData(GH_Group group)
 		{

@@ -3,7 +3,6 @@ namespace Grasshopper.Kernel
 {
 	public enum GH_ParamAccess { item, list, tree }
 	public enum GH_ParamWireDisplay { @default, faint, hidden }
-	public enum GH_ParamKind { floating, input, output }
 	public enum GH_ParameterSide { Input, Output }
 	public enum GH_RuntimeMessageLevel { Blank, Remark, Warning, Error }
 	public enum GH_SolutionPhase { Blank, Collecting, Collected, Computing, Computed, Failed }

@@ -13,7 +13,6 @@ namespace Grasshopper.Kernel
 {
 	public interface IGH_Param : IGH_ActiveObject
 	{
-		GH_ParamKind Kind { get; }
 		IList<IGH_Param> Sources { get; }
 		IList<IGH_Param> Recipients { get; }
 		int SourceCount { get; }
@@ -25,7 +24,6 @@ namespace Grasshopper.Kernel
 		GH_ParamAccess Access { get; set; }
 		GH_ParamWireDisplay WireDisplay { get; set; }
 		string TypeName { get; }
-		Type Type { get; }
 		IGH_Structure VolatileData { get; }
 		int VolatileDataCount { get; }
 	}
@@ -42,7 +40,6 @@ namespace Grasshopper.Kernel
 			Access = access;
 		}
 
-		public GH_ParamKind Kind { get; private set; } = GH_ParamKind.floating;
 		public IList<IGH_Param> Sources => _sources.AsReadOnly();
 		public IList<IGH_Param> Recipients => _recipients.AsReadOnly();
 		public int SourceCount => _sources.Count;
@@ -50,7 +47,6 @@ namespace Grasshopper.Kernel
 		public GH_ParamAccess Access { get; set; }
 		public GH_ParamWireDisplay WireDisplay { get; set; } = GH_ParamWireDisplay.@default;
 		public abstract string TypeName { get; }
-		public Type Type => typeof(T);
 		public GH_Structure<T> PersistentData { get; } = new GH_Structure<T>();
 		readonly GH_Structure<T> m_data = new GH_Structure<T>();
 		public IGH_Structure VolatileData => m_data;
@@ -178,7 +174,6 @@ namespace Grasshopper.Kernel
 		}
 
 		void IGH_ParamWiring.ResolveSources(GH_Document document) => ResolveSources(document);
-		void IGH_ParamWiring.SetKind(GH_ParamKind kind) => Kind = kind;
 		void IGH_ParamWiring.AppendVolatile(IGH_Goo item, GH_Path path) => m_data.Append(item == null ? null : Convert(item), path);
 		void ResolveSources(GH_Document document)
 		{
@@ -198,7 +193,6 @@ namespace Grasshopper.Kernel
 		void RemoveRecipient(IGH_Param recipient);
 		void ResolveSources(GH_Document document);
 		void Isolate();
-		void SetKind(GH_ParamKind kind);
 		void AppendVolatile(IGH_Goo item, GH_Path path);
 	}
 }

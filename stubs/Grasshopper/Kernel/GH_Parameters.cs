@@ -1,4 +1,4 @@
-// Stand-in for Grasshopper's stock parameters (Data, Number, Integer, Text) and the relay, which
+// Stand-in for Grasshopper's stock parameters (Data, Number) and the relay, which
 // pass data along and can hold persistent values of their own.
 using System;
 using System.Globalization;
@@ -35,35 +35,6 @@ namespace Grasshopper.Kernel.Parameters
 			}
 		}
 		protected override GH_Number Parse(string text) => new GH_Number(double.Parse(text, CultureInfo.InvariantCulture));
-	}
-
-	public sealed class Param_Integer : GH_Param<GH_Integer>
-	{
-		public static readonly Guid Id = new Guid("0896b830-3800-4cda-941b-e9ce974eeb93");
-		public Param_Integer() : base("Integer", "Int", "Contains a collection of integer numbers", "Params", "Primitive", GH_ParamAccess.item) { }
-		public override Guid ComponentGuid => Id;
-		public override string TypeName => "Integer";
-		protected override GH_Integer Convert(IGH_Goo value)
-		{
-			switch (value.ScriptVariable())
-			{
-				case int i: return new GH_Integer(i);
-				case double d when Math.Abs(d - Math.Round(d)) < 1e-9: return new GH_Integer((int)Math.Round(d));
-				case string s when int.TryParse(s, NumberStyles.Integer, CultureInfo.InvariantCulture, out int parsed): return new GH_Integer(parsed);
-				default: return null;
-			}
-		}
-		protected override GH_Integer Parse(string text) => new GH_Integer(int.Parse(text, CultureInfo.InvariantCulture));
-	}
-
-	public sealed class Param_String : GH_Param<GH_String>
-	{
-		public static readonly Guid Id = new Guid("6a1f43ee-f837-4d9a-a570-bfc4fba1006b");
-		public Param_String() : base("Text", "Txt", "Contains a collection of text fragments", "Params", "Primitive", GH_ParamAccess.item) { }
-		public override Guid ComponentGuid => Id;
-		public override string TypeName => "Text";
-		protected override GH_String Convert(IGH_Goo value) => new GH_String(value.ToString());
-		protected override GH_String Parse(string text) => new GH_String(text);
 	}
 }
 

@@ -38,7 +38,6 @@ namespace Grasshopper.Kernel
 		public void SetValue(string key, string value) { _values[key] = value ?? ""; Save(); }
 		public void SetValue(string key, bool value) => SetValue(key, value ? "true" : "false");
 		public void SetValue(string key, int value) => SetValue(key, value.ToString(CultureInfo.InvariantCulture));
-		public bool DeleteValue(string key) { bool removed = _values.Remove(key); if (removed) Save(); return removed; }
 
 		void Save()
 		{

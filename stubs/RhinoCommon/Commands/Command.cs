@@ -6,13 +6,12 @@ public enum Result { Success = 0, Cancel = 1, Nothing = 2, Failure = 3 }
 public enum RunMode { Interactive = 0, Scripted = 1 }
 
 [Flags]
-public enum Style { None = 0, Hidden = 1, ScriptRunner = 2, DoNotRepeat = 8 }
+public enum Style { Hidden = 1, ScriptRunner = 2, DoNotRepeat = 8 }
 
 [AttributeUsage(AttributeTargets.Class)]
 public sealed partial class CommandStyleAttribute : Attribute
 {
-	public CommandStyleAttribute(Style styles) => Styles = styles;
-	public Style Styles { get; }
+	public CommandStyleAttribute(Style styles) { }
 }
 
 /// <summary>A command runs by its English name; creating one registers it.</summary>
@@ -26,7 +25,6 @@ public abstract partial class Command
 	}
 
 	public abstract string EnglishName { get; }
-	public Guid Id => GetType().GUID;
 
 	protected abstract Result RunCommand(RhinoDoc doc, RunMode mode);
 

@@ -1,5 +1,6 @@
 // Stand-in for Rhino's RhinoCommon SDK: display conduits and their draw event arguments. A view's
-// redraw runs every enabled conduit over the document's objects, as the host's pipeline does.
+// redraw runs every enabled conduit over the document's objects, as the host's pipeline does; there
+// is no screen, so the draw calls draw nothing.
 using System.Drawing;
 using Rhino.DocObjects;
 using Rhino.Geometry;
@@ -44,7 +45,7 @@ public abstract partial class DisplayConduit
 		lock (s_enabled) conduits = s_enabled.ToArray();
 		var pipeline = view.DisplayPipeline;
 		var doc = view.Document;
-		pipeline.Begin();
+		pipeline.DisplayPipelineAttributes = new DisplayPipelineAttributes();
 		var bounds = new CalculateBoundingBoxEventArgs(pipeline, doc);
 		foreach (var conduit in conduits) conduit.CalculateBoundingBox(bounds);
 		foreach (var item in doc.Objects.Where(o => o.Visible))
@@ -55,7 +56,6 @@ public abstract partial class DisplayConduit
 			pipeline.DisplayPipelineAttributes = new DisplayPipelineAttributes();
 			var draw = new DrawObjectEventArgs(pipeline, doc, item);
 			foreach (var conduit in conduits.Where(c => c.Sees(item))) conduit.PreDrawObject(draw);
-			if (draw.DrawObject) pipeline.DrawObject(item);
 		}
 		var post = new DrawEventArgs(pipeline, doc);
 		foreach (var conduit in conduits) conduit.PostDrawObjects(post);
@@ -91,15 +91,15 @@ public partial class DrawObjectEventArgs : DrawEventArgs
 	public bool DrawObject { get; set; } = true;
 }
 
-public enum PointStyle { Simple = 0, ControlPoint = 1, ActivePoint = 2, RoundSimple = 3, RoundControlPoint = 4, RoundActivePoint = 5 }
+public enum PointStyle { RoundActivePoint = 5 }
 
-public enum CoordinateSystem { World = 0, Camera = 1, Clip = 2, Screen = 3 }
+public enum CoordinateSystem { Screen = 3 }
 
+/// <summary>A material to draw with; there is no screen, so its colour is not kept.</summary>
 public partial class DisplayMaterial
 {
-	public DisplayMaterial(Color diffuse) => Diffuse = diffuse;
-	public DisplayMaterial(Color diffuse, double transparency) : this(diffuse) => Transparency = transparency;
-	public Color Diffuse { get; set; }
+	public DisplayMaterial(Color diffuse) { }
+	public DisplayMaterial(Color diffuse, double transparency) => Transparency = transparency;
 	public double Transparency { get; set; }
 }
 
@@ -123,49 +123,29 @@ public partial class DisplayPipelineAttributes
 	}
 }
 
-/// <summary>
-/// The drawing of one view. There is no screen: each draw call is written to Drawn (what was
-/// drawn and in which colour), which the host or a test can read after a redraw.
-/// </summary>
+/// <summary>The drawing of one view; there is no screen, so each draw call draws nothing.</summary>
 public partial class DisplayPipeline
 {
-	public List<string> Drawn { get; } = new();
 	public DisplayPipelineAttributes DisplayPipelineAttributes { get; internal set; } = new();
 	/// <summary>True while the view is being rotated or panned; the stand-in only draws still frames.</summary>
 	public bool IsDynamicDisplay => false;
 
-	internal void Begin()
-	{
-		Drawn.Clear();
-		DisplayPipelineAttributes = new DisplayPipelineAttributes();
-	}
-
-	private void Log(string what, object item, Color color) =>
-		Drawn.Add(what + " " + (item is GeometryBase g ? g.GetType().Name + " " + g.GetBoundingBox(false) : item) + " " + color.Name);
-
-	internal void DrawObject(RhinoObject item)
-	{
-		var attributes = DisplayPipelineAttributes;
-		var color = attributes.UseCustomObjectColor ? attributes.ObjectColor : item.Attributes.ObjectColor;
-		Log("Object " + item.Id, item.Geometry, color);
-	}
-
-	public void DrawPoint(Point3d point, Color color) => Log("Point", point, color);
-	public void DrawPoint(Point3d point, PointStyle style, int radius, Color color) => Log("Point", point, color);
-	public void DrawPointCloud(PointCloud cloud, float size, Color color) => Log("PointCloud", cloud, color);
-	public void DrawCurve(Curve curve, Color color, int thickness) => Log("Curve", curve, color);
-	public void DrawCurve(Curve curve, DisplayPen pen) => Log("Curve", curve, pen.Color);
-	public void DrawBrepWires(Brep brep, Color color, int wireDensity) => Log("BrepWires", brep, color);
-	public void DrawBrepShaded(Brep brep, DisplayMaterial material) => Log("BrepShaded", brep, material.Diffuse);
-	public void DrawExtrusionWires(Extrusion extrusion, Color color, int wireDensity) => Log("ExtrusionWires", extrusion, color);
-	public void DrawSurface(Surface surface, Color wireColor, int wireDensity) => Log("Surface", surface, wireColor);
-	public void DrawMeshShaded(Mesh mesh, DisplayMaterial material) => Log("MeshShaded", mesh, material.Diffuse);
-	public void DrawMeshWires(Mesh mesh, Color color) => Log("MeshWires", mesh, color);
-	public void DrawSubDShaded(SubD subd, DisplayMaterial material) => Log("SubDShaded", subd, material.Diffuse);
-	public void DrawSubDWires(SubD subd, Color color, float thickness) => Log("SubDWires", subd, color);
-	public void DrawHatch(Hatch hatch, Color hatchColor, Color boundaryColor) => Log("Hatch", hatch, hatchColor);
-	public void DrawText(TextEntity text, Color color) => Log("Text", text, color);
-	public void DrawAnnotation(AnnotationBase annotation, Color color) => Log("Annotation", annotation, color);
+	public void DrawPoint(Point3d point, Color color) { }
+	public void DrawPoint(Point3d point, PointStyle style, int radius, Color color) { }
+	public void DrawPointCloud(PointCloud cloud, float size, Color color) { }
+	public void DrawCurve(Curve curve, Color color, int thickness) { }
+	public void DrawCurve(Curve curve, DisplayPen pen) { }
+	public void DrawBrepWires(Brep brep, Color color, int wireDensity) { }
+	public void DrawBrepShaded(Brep brep, DisplayMaterial material) { }
+	public void DrawExtrusionWires(Extrusion extrusion, Color color, int wireDensity) { }
+	public void DrawSurface(Surface surface, Color wireColor, int wireDensity) { }
+	public void DrawMeshShaded(Mesh mesh, DisplayMaterial material) { }
+	public void DrawMeshWires(Mesh mesh, Color color) { }
+	public void DrawSubDShaded(SubD subd, DisplayMaterial material) { }
+	public void DrawSubDWires(SubD subd, Color color, float thickness) { }
+	public void DrawHatch(Hatch hatch, Color hatchColor, Color boundaryColor) { }
+	public void DrawText(TextEntity text, Color color) { }
+	public void DrawAnnotation(AnnotationBase annotation, Color color) { }
 }
 
 public partial class RhinoViewport
@@ -173,17 +153,13 @@ public partial class RhinoViewport
 	private readonly RhinoView _view;
 	internal RhinoViewport(RhinoView view) => _view = view;
 
-	public Point3d CameraTarget { get; private set; } = Point3d.Origin;
-
-	/// <summary>Aims the camera at the box of the selected objects; false when nothing is selected.</summary>
+	/// <summary>Zooms to the box of the selected objects (there is no camera to move); false when nothing is selected.</summary>
 	public bool ZoomExtentsSelected()
 	{
 		var box = BoundingBox.Empty;
 		foreach (var item in _view.Document.Objects.GetSelectedObjects(false, false))
 			if (item.Geometry != null) box.Union(item.Geometry.GetBoundingBox(true));
-		if (!box.IsValid) return false;
-		CameraTarget = box.Center;
-		return true;
+		return box.IsValid;
 	}
 }
 

@@ -23,8 +23,7 @@ public partial class Group : ModelComponent
 
 public partial class InstanceDefinition : ModelComponent
 {
-	internal RhinoDoc Document { get; set; }
-	internal List<Guid> ObjectIds { get; } = new();
 	public override ModelComponentType ComponentType => ModelComponentType.InstanceDefinition;
-	public RhinoObject[] GetObjects() => ObjectIds.Select(id => Document.Objects.FindId(id)).Where(o => o != null).ToArray();
+	/// <summary>The objects the block is made of: none, as nothing here adds one to a definition.</summary>
+	public RhinoObject[] GetObjects() => Array.Empty<RhinoObject>();
 }

@@ -8,7 +8,6 @@ public partial class RhinoObject
 	private static uint s_lastSerial;
 	private static readonly Dictionary<uint, WeakReference<RhinoObject>> s_bySerial = new();
 	private bool _selected;
-	private readonly HashSet<ComponentIndex> _selectedParts = new();
 
 	internal RhinoObject(RhinoDoc document, GeometryBase geometry, ObjectAttributes attributes)
 	{
@@ -29,7 +28,6 @@ public partial class RhinoObject
 	public GeometryBase Geometry { get; }
 	public ObjectAttributes Attributes { get; internal set; }
 	public bool IsDeleted { get; internal set; }
-	public bool IsHighlighted { get; private set; }
 	public bool IsReference => false;
 	public bool IsInstanceDefinitionGeometry => Attributes.Mode == ObjectMode.InstanceDefinitionObject;
 	public ObjectType ObjectType => Geometry?.ObjectType ?? ObjectType.None;
@@ -42,52 +40,27 @@ public partial class RhinoObject
 			return s_bySerial.TryGetValue(serialNumber, out var reference) && reference.TryGetTarget(out var found) ? found : null;
 	}
 
-	/// <summary>0 when not selected, 1 when the object (or, if asked, one of its parts) is selected.</summary>
-	public int IsSelected(bool checkSubObjects) => _selected || checkSubObjects && _selectedParts.Count > 0 ? 1 : 0;
+	/// <summary>0 when not selected, 1 when selected (the stand-in's geometry has no selectable parts).</summary>
+	public int IsSelected(bool checkSubObjects) => _selected ? 1 : 0;
 
 	/// <summary>Selects or deselects the object, raising the document's selection events; returns the number changed.</summary>
 	public int Select(bool on) => Select(on, true);
 
 	public int Select(bool on, bool syncHighlight)
 	{
-		if (on && (!IsSelectable || _selected) || !on && !_selected && _selectedParts.Count == 0) return 0;
+		if (on == _selected || on && !IsSelectable) return 0;
 		_selected = on;
-		if (!on) _selectedParts.Clear();
-		if (syncHighlight) IsHighlighted = on;
 		Document?.RaiseSelection(on, new[] { this });
 		return 1;
 	}
 
-	public bool Highlight(bool enable)
-	{
-		IsHighlighted = enable;
-		return true;
-	}
+	/// <summary>The stand-in has no screen to show a highlight on.</summary>
+	public bool Highlight(bool enable) => true;
 
-	/// <summary>Selects one part of the geometry (an edge, a vertex, a point...); returns 1 when that part exists.</summary>
-	public int SelectSubObject(ComponentIndex componentIndex, bool select, bool syncHighlight, bool persistentSelect)
-	{
-		var count = componentIndex.ComponentIndexType switch
-		{
-			ComponentIndexType.BrepEdge when Geometry is Brep brep => brep.Edges.Length,
-			ComponentIndexType.MeshVertex when Geometry is Mesh mesh => mesh.Vertices.Count,
-			ComponentIndexType.MeshFace when Geometry is Mesh mesh => mesh.Faces.Count,
-			ComponentIndexType.PointCloudPoint when Geometry is PointCloud cloud => cloud.Count,
-			_ => 0,
-		};
-		if (componentIndex.Index < 0 || componentIndex.Index >= count || select && !IsSelectable) return 0;
-		var changed = select ? _selectedParts.Add(componentIndex) : _selectedParts.Remove(componentIndex);
-		if (syncHighlight) IsHighlighted = select || _selected;
-		if (changed) Document?.RaiseSelection(select, new[] { this });
-		return 1;
-	}
+	/// <summary>Selects one part of the geometry (an edge, a vertex...); 0, as the stand-in's geometry has no parts.</summary>
+	public int SelectSubObject(ComponentIndex componentIndex, bool select, bool syncHighlight, bool persistentSelect) => 0;
 
-	internal void ClearSelection()
-	{
-		_selected = false;
-		_selectedParts.Clear();
-		IsHighlighted = false;
-	}
+	internal void ClearSelection() => _selected = false;
 }
 
 /// <summary>A reference to a document object, or to one part of it.</summary>
@@ -109,15 +82,8 @@ public partial class ObjRef : IDisposable
 
 	public RhinoObject Object() => _document?.Objects.FindId(ObjectId);
 
-	/// <summary>The referenced part (a brep edge) when there is one, else the object's geometry.</summary>
-	public GeometryBase Geometry()
-	{
-		var geometry = Object()?.Geometry;
-		if (geometry is Brep brep && GeometryComponentIndex.ComponentIndexType == ComponentIndexType.BrepEdge
-			&& GeometryComponentIndex.Index >= 0 && GeometryComponentIndex.Index < brep.Edges.Length)
-			return brep.Edges[GeometryComponentIndex.Index];
-		return geometry;
-	}
+	/// <summary>The object's geometry (the stand-in's geometry has no parts to refer to).</summary>
+	public GeometryBase Geometry() => Object()?.Geometry;
 
 	public void Dispose() { }
 }

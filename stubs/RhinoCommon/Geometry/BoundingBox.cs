@@ -16,7 +16,6 @@ public struct BoundingBox
 	public static BoundingBox Empty => new(Point3d.Unset, Point3d.Unset);
 
 	public bool IsValid => Min.IsValid && Max.IsValid && Min.X <= Max.X && Min.Y <= Max.Y && Min.Z <= Max.Z;
-	public Point3d Center => IsValid ? (Min + Max) / 2 : Point3d.Unset;
 
 	public void Union(Point3d point)
 	{
@@ -37,20 +36,6 @@ public struct BoundingBox
 	{
 		a.Union(b);
 		return a;
-	}
-
-	public Point3d[] GetCorners() => !IsValid ? null : new[]
-	{
-		new Point3d(Min.X, Min.Y, Min.Z), new Point3d(Max.X, Min.Y, Min.Z), new Point3d(Max.X, Max.Y, Min.Z), new Point3d(Min.X, Max.Y, Min.Z),
-		new Point3d(Min.X, Min.Y, Max.Z), new Point3d(Max.X, Min.Y, Max.Z), new Point3d(Max.X, Max.Y, Max.Z), new Point3d(Min.X, Max.Y, Max.Z),
-	};
-
-	/// <summary>Replaces the box by the box of its transformed corners.</summary>
-	public bool Transform(Transform xform)
-	{
-		if (!IsValid) return false;
-		this = new BoundingBox(GetCorners().Select(corner => xform * corner));
-		return true;
 	}
 
 	public override string ToString() => Min + " - " + Max;

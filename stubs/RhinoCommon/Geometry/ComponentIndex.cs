@@ -1,6 +1,7 @@
 // Stand-in for Rhino's RhinoCommon SDK: indexes of the parts of a geometry (an edge, a vertex...).
 namespace Rhino.Geometry;
 
+/// <summary>The kinds of parts; the plug-in reads them by name from reference links.</summary>
 public enum ComponentIndexType
 {
 	InvalidType = -1,
@@ -14,7 +15,7 @@ public enum ComponentIndexType
 	PointCloudPoint = 22,
 }
 
-public struct ComponentIndex : IEquatable<ComponentIndex>
+public struct ComponentIndex
 {
 	public ComponentIndex(ComponentIndexType type, int index) { ComponentIndexType = type; Index = index; }
 
@@ -25,10 +26,5 @@ public struct ComponentIndex : IEquatable<ComponentIndex>
 
 	public bool IsUnset() => ComponentIndexType == ComponentIndexType.InvalidType && Index == -1;
 
-	public bool Equals(ComponentIndex other) => ComponentIndexType == other.ComponentIndexType && Index == other.Index;
-	public override bool Equals(object obj) => obj is ComponentIndex other && Equals(other);
-	public override int GetHashCode() => ((int)ComponentIndexType, Index).GetHashCode();
-	public static bool operator ==(ComponentIndex a, ComponentIndex b) => a.Equals(b);
-	public static bool operator !=(ComponentIndex a, ComponentIndex b) => !a.Equals(b);
 	public override string ToString() => ComponentIndexType + ":" + Index;
 }

@@ -28,12 +28,8 @@ public abstract partial class GeometryBase : IDisposable
 		var copy = (GeometryBase)MemberwiseClone();
 		copy.Points = new List<Point3d>(Points);
 		copy.IsDocumentControlled = false;
-		copy.CopyParts();
 		return copy;
 	}
-
-	/// <summary>Deep-copies the parts a subclass keeps besides Points.</summary>
-	internal virtual void CopyParts() { }
 
 	/// <summary>The numbers that define the geometry, for comparison and CRC.</summary>
 	internal virtual IEnumerable<double> Data => Points.SelectMany(p => new[] { p.X, p.Y, p.Z });
@@ -54,7 +50,7 @@ public abstract partial class GeometryBase : IDisposable
 		ReferenceEquals(first, second) ||
 		first != null && second != null && first.GetType() == second.GetType() && first.Data.SequenceEqual(second.Data);
 
-	public void Dispose() => GC.SuppressFinalize(this);
+	public void Dispose() { }
 }
 
 public partial class Point : GeometryBase
@@ -66,7 +62,5 @@ public partial class Point : GeometryBase
 
 public partial class PointCloud : GeometryBase
 {
-	public PointCloud(IEnumerable<Point3d> points) => Points.AddRange(points);
-	public int Count => Points.Count;
 	public override ObjectType ObjectType => ObjectType.PointSet;
 }

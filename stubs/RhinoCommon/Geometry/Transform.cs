@@ -11,8 +11,6 @@ public struct Transform : IEquatable<Transform>
 
 	public static Transform Identity => new(new double[] { 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1 });
 
-	public bool IsIdentity => Equals(Identity);
-
 	public static Transform Translation(Vector3d motion) => Translation(motion.X, motion.Y, motion.Z);
 
 	public static Transform Translation(double dx, double dy, double dz) =>
@@ -40,11 +38,6 @@ public struct Transform : IEquatable<Transform>
 			(m[1, 0] * p.X + m[1, 1] * p.Y + m[1, 2] * p.Z + m[1, 3]) / w,
 			(m[2, 0] * p.X + m[2, 1] * p.Y + m[2, 2] * p.Z + m[2, 3]) / w);
 	}
-
-	public static Vector3d operator *(Transform m, Vector3d v) => new(
-		m[0, 0] * v.X + m[0, 1] * v.Y + m[0, 2] * v.Z,
-		m[1, 0] * v.X + m[1, 1] * v.Y + m[1, 2] * v.Z,
-		m[2, 0] * v.X + m[2, 1] * v.Y + m[2, 2] * v.Z);
 
 	public static bool operator ==(Transform a, Transform b) => a.Equals(b);
 	public static bool operator !=(Transform a, Transform b) => !a.Equals(b);

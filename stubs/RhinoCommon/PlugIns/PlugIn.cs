@@ -4,9 +4,9 @@ using Rhino.UI;
 
 namespace Rhino.PlugIns;
 
-public enum PlugInLoadTime { Disabled = 0, AtStartup = 1, WhenNeeded = 2 }
+public enum PlugInLoadTime { AtStartup = 1, WhenNeeded = 2 }
 
-public enum LoadReturnCode { Success = 1, ErrorShowDialog = 0, ErrorNoDialog = -1 }
+public enum LoadReturnCode { Success = 1, ErrorShowDialog = 0 }
 
 public sealed partial class PlugInInfo
 {

@@ -4,7 +4,7 @@ using Rhino.PlugIns;
 
 namespace Rhino.UI;
 
-public enum PanelType { PerDoc = 0, System = 1 }
+public enum PanelType { PerDoc = 0 }
 
 public enum ShowPanelReason { Show = 0, Hide = 1 }
 

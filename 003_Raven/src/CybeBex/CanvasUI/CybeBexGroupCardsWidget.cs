@@ -282,7 +282,7 @@ namespace CybeBex.CanvasUI
             return GH_ObjectResponse.Capture;
         }
 
-        static GraphicsPath RoundedRect(RectangleF rect, float radius)
+        internal static GraphicsPath RoundedRect(RectangleF rect, float radius)
         {
             var path = new GraphicsPath();
             // The radius is clamped to half the shorter side, and arc is its diameter: radius 6 on

@@ -1,6 +1,5 @@
 using System;
 using System.Drawing;
-using System.Drawing.Drawing2D;
 using System.Windows.Forms;
 using Grasshopper.GUI.Canvas;
 using Grasshopper.GUI.Widgets;
@@ -30,6 +29,11 @@ namespace CybeBex.CanvasUI
         bool _pressed;
         bool _dragging;
 
+        public CybeBexWidget()
+        {
+            ChatWidgetSettings.ResetVisibilityOnNewInstall();
+        }
+
         public override string Name { get { return "Raven UI"; } }
         public override string Description { get { return "Click to open the Raven chat; drag to move the button."; } }
         public override Bitmap Icon_24x24 { get { return MenuIcon; } }
@@ -53,7 +57,7 @@ namespace CybeBex.CanvasUI
             var rect = ButtonRect();
             using (var fill = new SolidBrush(ButtonFill))
             using (var border = new Pen(ButtonBorder, 1.4f))
-            using (var path = RoundedRect(rect, 6f))
+            using (var path = CybeBexSearchWidget.RoundedRect(rect, 6f))
             {
                 g.FillPath(fill, path);
                 g.DrawPath(border, path);
@@ -100,22 +104,6 @@ namespace CybeBex.CanvasUI
                 if (document != null) CybeBexLauncher.Launch(document);
             }
             return GH_ObjectResponse.Release;
-        }
-
-        static GraphicsPath RoundedRect(RectangleF rect, float radius)
-        {
-            var path = new GraphicsPath();
-            float arc = Math.Min(radius, Math.Min(rect.Width, rect.Height) / 2f) * 2f;
-            var arcRect = new RectangleF(rect.X, rect.Y, arc, arc);
-            path.AddArc(arcRect, 180, 90);
-            arcRect.X = rect.Right - arc;
-            path.AddArc(arcRect, 270, 90);
-            arcRect.Y = rect.Bottom - arc;
-            path.AddArc(arcRect, 0, 90);
-            arcRect.X = rect.Left;
-            path.AddArc(arcRect, 90, 90);
-            path.CloseFigure();
-            return path;
         }
     }
 }

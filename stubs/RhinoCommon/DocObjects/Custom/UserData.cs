@@ -7,8 +7,6 @@ namespace Rhino.DocObjects.Custom;
 /// <summary>A piece of data a plug-in attaches to an object; its class GUID identifies it.</summary>
 public abstract partial class UserData
 {
-	public virtual string Description => GetType().Name;
-	internal virtual UserData Duplicate() => (UserData)MemberwiseClone();
 }
 
 /// <summary>User data whose owner is not loaded.</summary>
@@ -18,8 +16,7 @@ public partial class UnknownUserData : UserData { }
 [Guid("2544A64E-220D-4D65-B8D4-611BB57B46C7")]
 public partial class UserDictionary : UserData
 {
-	public ArchivableDictionary Dictionary { get; private set; } = new();
-	internal override UserData Duplicate() => new UserDictionary { Dictionary = Dictionary.Clone() };
+	public ArchivableDictionary Dictionary { get; } = new();
 }
 
 public partial class UserDataList : IEnumerable<UserData>
@@ -38,10 +35,11 @@ public partial class UserDataList : IEnumerable<UserData>
 
 	public bool Contains(Guid userdataId) => _items.Any(item => item.GetType().GUID == userdataId);
 
+	/// <summary>A list of the same user data (which nothing here changes once attached).</summary>
 	internal UserDataList Duplicate()
 	{
 		var copy = new UserDataList();
-		copy._items.AddRange(_items.Select(item => item.Duplicate()));
+		copy._items.AddRange(_items);
 		return copy;
 	}
 

@@ -114,8 +114,6 @@ public sealed partial class ObjectTable : IEnumerable<RhinoObject>
 		_doc.OnModifyAttributes(obj, previous);
 	}
 
-	public Guid Transform(Guid objectId, Transform xform, bool deleteOriginal) => Transform(FindLive(objectId), xform, deleteOriginal);
-
 	/// <summary>Moves the object (deleteOriginal) or adds a moved copy; returns the id of the result.</summary>
 	public Guid Transform(RhinoObject obj, Transform xform, bool deleteOriginal)
 	{

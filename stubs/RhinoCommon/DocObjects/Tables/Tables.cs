@@ -6,8 +6,6 @@ public sealed partial class LayerTable : IEnumerable<Layer>
 	private readonly List<Layer> _layers = new() { new Layer { Name = "Default", Index = 0 } };
 	private readonly HashSet<int> _selected = new();
 
-	public int Count => _layers.Count(l => !l.IsDeleted);
-
 	/// <summary>Selects layers in the layer list, optionally deselecting the others first.</summary>
 	public bool Select(IEnumerable<int> layerIndices, bool deselectOthers)
 	{
@@ -33,8 +31,6 @@ public sealed partial class GroupTable : IEnumerable<Group>
 	private readonly List<Group> _groups = new();
 
 	internal GroupTable(RhinoDoc doc) => _doc = doc;
-
-	public int Count => _groups.Count(g => !g.IsDeleted);
 
 	/// <summary>Adds a group and returns its index.</summary>
 	public int Add(string groupName)
@@ -73,8 +69,6 @@ public sealed partial class StringTable
 	private readonly List<KeyValuePair<string, string>> _entries = new();
 
 	internal StringTable(RhinoDoc doc) => _doc = doc;
-
-	public int Count => _entries.Count;
 
 	private static string Key(string section, string entry) => section + "\\" + entry;
 	private int IndexOf(string key) => _entries.FindIndex(e => e.Key == key);
@@ -116,7 +110,7 @@ public sealed partial class StringTable
 		if (value == null) { if (index >= 0) _entries.RemoveAt(index); }
 		else if (index >= 0) _entries[index] = new KeyValuePair<string, string>(key, value);
 		else _entries.Add(new KeyValuePair<string, string>(key, value));
-		_doc.OnUserStringChanged(key);
+		_doc.OnUserStringChanged();
 	}
 }
 
@@ -134,14 +128,11 @@ public sealed partial class ManifestTable : IEnumerable<ModelComponent>
 	System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
 }
 
+/// <summary>The document's block definitions: none, as nothing here adds one.</summary>
 public sealed partial class InstanceDefinitionTable : IEnumerable<InstanceDefinition>
 {
-	private readonly List<InstanceDefinition> _definitions = new();
+	public InstanceDefinition FindId(Guid id) => null;
 
-	public int Count => _definitions.Count(d => !d.IsDeleted);
-
-	public InstanceDefinition FindId(Guid id) => _definitions.FirstOrDefault(d => d.Id == id);
-
-	public IEnumerator<InstanceDefinition> GetEnumerator() => _definitions.ToList().GetEnumerator();
+	public IEnumerator<InstanceDefinition> GetEnumerator() => Enumerable.Empty<InstanceDefinition>().GetEnumerator();
 	System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
 }

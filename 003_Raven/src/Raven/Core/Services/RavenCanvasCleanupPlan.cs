@@ -44,7 +44,7 @@ internal static class RavenCanvasCleanupPlan
         if (overrides.Count > 0)
         {
             // The resolved values carry no schemaVersion, which Patch requires of its input.
-            var values = (JObject)settings.Values.DeepClone();
+            var values = settings.Values;
             values["schemaVersion"] = 1;
             settings = RavenCanvasSettings.Resolve(RavenCanvasSettings.Empty(), RavenCanvasSettings.Patch(values, overrides));
         }

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using CybeBex;
 using Newtonsoft.Json.Linq;
 
 namespace Raven.Core.Services;

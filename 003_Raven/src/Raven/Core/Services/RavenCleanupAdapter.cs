@@ -1,5 +1,4 @@
 using System.Globalization;
-using CybeBex;
 using Newtonsoft.Json.Linq;
 
 namespace Raven.Core.Services;

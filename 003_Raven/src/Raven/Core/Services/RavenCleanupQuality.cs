@@ -1,4 +1,3 @@
-using CybeBex;
 using Newtonsoft.Json.Linq;
 
 namespace Raven.Core.Services;

@@ -2,7 +2,6 @@ namespace Raven.Core.Services;
 
 using System.Text.RegularExpressions;
 
-using CybeBex;
 using Newtonsoft.Json.Linq;
 
 /// <summary>

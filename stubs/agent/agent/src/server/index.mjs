@@ -11,7 +11,7 @@ import readline from 'node:readline';
 import { randomUUID } from 'node:crypto';
 
 const token = process.env.RAVEN_CONTROL_TOKEN || '';
-const webRoot = process.env.RAVEN_WEB_ROOT || path.resolve(process.cwd(), '..', 'web');
+const webRoot = process.env.RAVEN_WEB_ROOT;
 const documents = new Map(); // serial -> { documentSerial, folder, fileName }
 const pending = new Map(); // requestId -> resolve
 
@@ -98,9 +98,8 @@ stdin.on('line', (line) => {
 	pending.delete(id);
 	resolve(envelope.result);
 });
-// RAVEN_OWNED_STDIN=1: the plug-in owns stdin and closes it to stop the agent.
-if (process.env.RAVEN_OWNED_STDIN === '1') stdin.on('close', () => process.exit(0));
-process.on('SIGTERM', () => process.exit(0));
+// The plug-in owns stdin (RAVEN_OWNED_STDIN=1) and closes it to stop the agent.
+stdin.on('close', () => process.exit(0));
 
 server.listen(Number(process.env.RAVEN_PORT) || 0, '127.0.0.1', () => {
 	process.stdout.write('RAVEN_READY ' + server.address().port + '\n');
