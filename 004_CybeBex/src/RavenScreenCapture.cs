@@ -10,6 +10,7 @@ namespace CybeBex
     {
         internal static byte[] CaptureScreen(double left, double top, double right, double bottom)
         {
+            // The executable path may be null; Connect receives it unchanged.
             string? executable = RavenCompanionLocation.ExecutablePath(typeof(RavenScreenCapture).Assembly.Location);
             // One 30-second budget covers connecting, sending and reading the whole reply.
             using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(30));
