@@ -1,7 +1,7 @@
 // Stand-in for Grasshopper's part of the host program: after the Grasshopper plug-ins are loaded,
 // the editor and its canvas are made when a display exists, and the GrasshopperOpen command opens
-// a .gh or .ghx file as a Grasshopper document that belongs to the Rhino document; GrasshopperUndo
-// and GrasshopperRedo are the editor's Undo and Redo.
+// a .gh or .ghx file as a Grasshopper document that belongs to the Rhino document and shows it in the
+// editor; GrasshopperUndo and GrasshopperRedo are the editor's Undo and Redo.
 using Grasshopper;
 using Grasshopper.GUI;
 using Grasshopper.Kernel;
@@ -19,7 +19,7 @@ internal static class GrasshopperHost
 		new GrasshopperUndoCommand();
 		new GrasshopperRedoCommand();
 		if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DISPLAY"))) return;
-		try { new GH_DocumentEditor(); }
+		try { new GH_DocumentEditor { ClientSize = new System.Drawing.Size(1000, 700) }; }
 		catch (Exception error) { RhinoApp.WriteLine("Grasshopper editor unavailable: " + (error.InnerException?.Message ?? error.Message)); }
 	}
 
@@ -49,7 +49,7 @@ internal sealed class GrasshopperOpenCommand : Command
 {
 	public override string EnglishName => "GrasshopperOpen";
 
-	/// <summary>Reads the file, keeps the document for the Rhino document, shows it on the canvas and solves it.</summary>
+	/// <summary>Reads the file, keeps the document for the Rhino document, shows it on the canvas of the editor and solves it.</summary>
 	protected override Result RunCommand(RhinoDoc doc, RunMode mode)
 	{
 		var path = "";
@@ -64,6 +64,7 @@ internal sealed class GrasshopperOpenCommand : Command
 		document.RhinoDocument = doc;
 		Instances.DocumentServer.AddDocument(document);
 		if (Instances.ActiveCanvas != null) Instances.ActiveCanvas.Document = document;
+		Instances.DocumentEditor?.Show();
 		document.NewSolution(false);
 		RhinoApp.WriteLine($"Grasshopper document {document.DisplayName} {document.DocumentID} open.");
 		return Result.Success;

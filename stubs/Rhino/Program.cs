@@ -1,7 +1,8 @@
 // Stand-in for the Rhino host program: it opens a document, loads the plug-in assemblies named on
 // the command line (or CybeBex.dll, Raven.Grasshopper.dll and Rhino.Runtime.Code.dll found beside
 // it or in the current folder), then runs each line typed on standard input as a command script
-// through RhinoApp.RunScript, raising Idle between them. End of input closes the document, raises
+// through RhinoApp.RunScript, raising Idle between them and pumping the Grasshopper editor's window
+// messages while it waits. End of input closes the document, raises
 // Closing and shuts the plug-ins down.
 using System.Collections.Concurrent;
 using System.Reflection;
@@ -179,11 +180,11 @@ internal static class Program
 			if (RhinoApp.CancelPosted) return null;
 			if (s_lines.TryTake(out var line)) return line;
 			if (s_lines.IsCompleted) return null;
-			RhinoApp.WaitForUiWork(50);
+			WaitForUiWork();
 		}
 	}
 
-	/// <summary>Runs each input line as a script on the UI thread; between lines, UI work runs and Idle is raised.</summary>
+	/// <summary>Runs each input line as a script on the UI thread; between lines, UI work runs, window messages are pumped and Idle is raised.</summary>
 	private static void RunCommandLine()
 	{
 		RhinoApp.RaiseIdle();
@@ -196,7 +197,15 @@ internal static class Program
 				RhinoApp.RaiseIdle();
 				continue;
 			}
-			if (!RhinoApp.WaitForUiWork(50)) RhinoApp.RaiseIdle();
+			if (!WaitForUiWork()) RhinoApp.RaiseIdle();
 		}
+	}
+
+	/// <summary>Runs the UI work that arrives within a moment; with the Grasshopper editor made, its window messages are pumped too.</summary>
+	private static bool WaitForUiWork()
+	{
+		if (Instances.DocumentEditor == null) return RhinoApp.WaitForUiWork(50);
+		System.Windows.Forms.Application.DoEvents();
+		return RhinoApp.WaitForUiWork(10);
 	}
 }

@@ -1,7 +1,8 @@
 // Stand-in for Grasshopper's canvas: a WinForms control that shows one document through a
 // viewport (zoom and mid point), paints its groups, wires and objects with the tag artists called
 // for each layer, then its widgets, then the post-widget paint event; mouse events go to the
-// running interaction, then to the widgets (topmost first), then select and drag objects.
+// running interaction, then to the widgets (topmost first), then select and drag objects; the
+// wheel zooms about the cursor.
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -19,10 +20,12 @@ namespace Grasshopper.GUI.Canvas
 	public sealed class GH_Viewport
 	{
 		float _zoom = 1f;
+		PointF? _midPoint;
 		internal GH_Viewport(Control owner) { Owner = owner; }
 		Control Owner { get; }
 		public float Zoom { get => _zoom; set => _zoom = Math.Max(0.01f, Math.Min(25f, value)); }
-		public PointF MidPoint { get; set; }
+		/// <summary>The canvas point at the control's centre; until one is set, the canvas origin sits at the top-left corner.</summary>
+		public PointF MidPoint { get => _midPoint ?? new PointF(Width / 2f / _zoom, Height / 2f / _zoom); set => _midPoint = value; }
 		public int Width => Owner.ClientSize.Width;
 		public int Height => Owner.ClientSize.Height;
 
@@ -228,6 +231,16 @@ namespace Grasshopper.GUI.Canvas
 				ActiveInteraction = null;
 				Refresh();
 			}
+		}
+
+		/// <summary>Each wheel notch zooms in or out by a quarter, keeping the canvas point under the cursor in place.</summary>
+		protected override void OnMouseWheel(MouseEventArgs me)
+		{
+			base.OnMouseWheel(me);
+			PointF at = Viewport.UnprojectPoint(me.Location);
+			Viewport.Zoom *= (float)Math.Pow(1.25, me.Delta / 120.0);
+			Viewport.MidPoint = new PointF(at.X - (me.X - Viewport.Width / 2f) / Viewport.Zoom, at.Y - (me.Y - Viewport.Height / 2f) / Viewport.Zoom);
+			Refresh();
 		}
 
 		protected override void OnMouseDoubleClick(MouseEventArgs me)

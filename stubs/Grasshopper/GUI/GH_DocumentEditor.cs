@@ -25,6 +25,8 @@ namespace Grasshopper.GUI
 			MainMenuStrip.Items.Add(display);
 			Controls.Add(Canvas);
 			Controls.Add(MainMenuStrip);
+			// Closed by the user, the editor only hides, so the next document opened shows in it again.
+			FormClosing += (_, e) => { e.Cancel = e.CloseReason == CloseReason.UserClosing; Hide(); };
 			Instances.DocumentEditor = this;
 			Instances.ActiveCanvas = Canvas;
 		}
