@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 
@@ -18,6 +19,11 @@ public static class CybeBexReviewCoordinator
     /// </summary>
     private const string RecordPrefix = "Raven action [";
     private static readonly object FileGate = new();
+    /// <summary>
+    /// The run folder of each record, by document and label, kept from EndRecord: the action is
+    /// written there (inside the chat's scope), and a typed Undo or Redo runs outside that scope.
+    /// </summary>
+    private static readonly ConcurrentDictionary<(uint, string), string> RecordRunDirs = new();
 
     /// <summary>Registers process-global undo/redo synchronization exactly once.</summary>
     static CybeBexReviewCoordinator()
@@ -54,6 +60,7 @@ public static class CybeBexReviewCoordinator
         }
 
         var description = RecordDescription(runId, actionId);
+        RecordRunDirs[(document.RuntimeSerialNumber, description)] = ReviewRunDir(document, runId);
         // Calibrate runs before EndUndoRecord, presumably so the description is bound to this
         // serial while the record is still open. Success requires the exact description to be read
         // back from the undo stack.
@@ -305,8 +312,8 @@ public static class CybeBexReviewCoordinator
         }
 
         // Every open document is refreshed, not only the sender. Each document's markers resolve
-        // against its own workspace, so one failing document is reported without stopping the
-        // others.
+        // against the run folders kept for its records, so one failing document is reported
+        // without stopping the others.
         foreach (var document in RhinoDoc.OpenDocuments(includeEmpty: false))
         {
             try
@@ -357,8 +364,11 @@ public static class CybeBexReviewCoordinator
                     continue;
                 }
 
+                var runDir = RecordRunDirs.TryGetValue((document.RuntimeSerialNumber, label), out var kept)
+                    ? kept
+                    : ReviewRunDir(document, markerRunId);
                 var markerRunDir = Path.Combine(
-                    ReviewRunDir(document, markerRunId),
+                    runDir,
                     "actions",
                     actionId,
                     "action.json");
@@ -375,7 +385,7 @@ public static class CybeBexReviewCoordinator
                 if ((marker["applied"]?.GetValue<bool>() ?? true) != applied)
                 {
                     PersistActionState(
-                        ReviewRunDir(document, markerRunId),
+                        runDir,
                         actionId,
                         applied);
                     changedRuns.Add(markerRunId);

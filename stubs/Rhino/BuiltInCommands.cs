@@ -1,5 +1,5 @@
 // Stand-in for the Rhino host program's own commands: the few that a user of the stand-in types to
-// make, select, describe, move and delete objects, set document and object user text, save the
+// make, select, describe, move, copy and delete objects, set document and object user text, save the
 // document, open and close documents and step through the undo history.
 using System.Globalization;
 using Rhino;
@@ -24,6 +24,7 @@ internal static class BuiltInCommands
 		new SelNoneCommand();
 		new DeleteCommand();
 		new MoveCommand();
+		new CopyCommand();
 		new SetDocumentUserTextCommand();
 		new SetUserTextCommand();
 		new WhatCommand();
@@ -152,19 +153,27 @@ internal sealed class DeleteCommand : Command
 	}
 }
 
-internal sealed class MoveCommand : Command
+internal class MoveCommand : Command
 {
 	public override string EnglishName => "Move";
+	/// <summary>Copy leaves the selected objects where they are and adds moved copies.</summary>
+	protected virtual bool Copies => false;
 
 	protected override Result RunCommand(RhinoDoc doc, RunMode mode)
 	{
 		var selected = doc.Objects.GetSelectedObjects(false, false).ToArray();
-		if (selected.Length == 0 || !BuiltInCommands.GetPoint("Distance to move (x,y,z)", out var motion)) return Result.Cancel;
+		if (selected.Length == 0 || !BuiltInCommands.GetPoint($"Distance to {EnglishName.ToLowerInvariant()} (x,y,z)", out var motion)) return Result.Cancel;
 		var move = Transform.Translation(motion - Point3d.Origin);
-		foreach (var item in selected) doc.Objects.Transform(item, move, deleteOriginal: true);
-		RhinoApp.WriteLine($"{selected.Length} objects moved.");
+		foreach (var item in selected) doc.Objects.Transform(item, move, deleteOriginal: !Copies);
+		RhinoApp.WriteLine($"{selected.Length} objects {(Copies ? "copied" : "moved")}.");
 		return Result.Success;
 	}
+}
+
+internal sealed class CopyCommand : MoveCommand
+{
+	public override string EnglishName => "Copy";
+	protected override bool Copies => true;
 }
 
 /// <summary>Sets a document user text entry, its key given as "Section\Entry"; an empty value deletes it.</summary>

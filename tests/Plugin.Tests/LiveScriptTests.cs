@@ -96,9 +96,10 @@ public class LiveScriptTests
 	public void ModifiersRunOnEachAttachedObjectInChainOrder()
 	{
 		using Host host = Start();
-		// Move by 10 in x, then mark twice the moved maximum x: the other order would give 12 and 14.
-		host.Type(Set("node:" + A, "{'language':'csharp','inputs':['geometry'],'outputs':['moved'],'geometryOutput':'moved','source':'var g = ((Rhino.Geometry.GeometryBase)geometry).Duplicate(); g.Transform(Rhino.Geometry.Transform.Translation(10, 0, 0)); moved = g;'}"));
+		// Move by 10 in x, then mark twice the moved maximum x: the other order would give 12 and 14. The
+		// entries are written in another order than the chain's: the chain alone says whose output is shown.
 		host.Type(Set("node:" + B, "{'language':'csharp','inputs':['geometry'],'outputs':['marked'],'geometryOutput':'marked','source':'var box = ((Rhino.Geometry.GeometryBase)geometry).GetBoundingBox(true); marked = new Rhino.Geometry.Point(new Rhino.Geometry.Point3d(box.Max.X * 2, 0, 0));'}"));
+		host.Type(Set("node:" + A, "{'language':'csharp','inputs':['geometry'],'outputs':['moved'],'geometryOutput':'moved','source':'var g = ((Rhino.Geometry.GeometryBase)geometry).Duplicate(); g.Transform(Rhino.Geometry.Transform.Translation(10, 0, 0)); moved = g;'}"));
 		host.Type("Circle 0,0,0 1");
 		host.Type("Circle 0,0,0 2");
 		host.Type("SelAll");
@@ -110,6 +111,18 @@ public class LiveScriptTests
 		host.Close();
 		string[] objects = File.ReadAllLines(saved).Where(line => line.StartsWith("object\t")).Select(line => line.Split('\t')[2] + " " + line.Split('\t')[3]).OrderBy(line => line).ToArray();
 		Assert.Equal(new[] { "Curve -1,-1,0 - 1,1,0", "Curve -2,-2,0 - 2,2,0", "Point 22,0,0 - 22,0,0", "Point 24,0,0 - 24,0,0" }, objects);
+	}
+
+	[Fact]
+	public void ACopyOfAPreviewStaysAPreview()
+	{
+		using Host host = StartCircle();
+		host.WaitFor("live_script_run_completed");
+		host.Type("SelAll");
+		host.Type("Copy 10,0,0");
+		host.WaitFor("^1 objects copied");
+		host.Type("SelNone");
+		Assert.All(new[] { Describe(host, 2), host.WaitFor("^What: .*") }, what => Assert.Contains(" text=Raven.LiveScriptPreview=1;", what.Value));
 	}
 
 	[Fact]

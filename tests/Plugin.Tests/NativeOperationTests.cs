@@ -19,17 +19,15 @@ public class NativeOperationTests
 		internal Agent Agent;
 		internal string Chat;
 
-		internal static Session Start(bool chatIsDocumentWorkspace = false)
+		internal static Session Start(bool devmode = true)
 		{
 			string root = Path.Combine(Path.GetTempPath(), "raven-tests", Guid.NewGuid().ToString("N"));
 			// The account's workspace root is the Documents folder's Raven (the home's, under mono).
 			string chat = Path.Combine(root, "home", "Raven", "user1", "chats", "chat-1");
 			File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(chat, ".raven")).FullName, "meta.json"), "{}");
-			var environment = new Dictionary<string, string>();
-			if (chatIsDocumentWorkspace) environment["RAVEN_WORKSPACE"] = chat;
-			Host host = RavenCommandTests.Start(root, environment);
+			Host host = devmode ? RavenCommandTests.Start(root) : Host.Start(root, null, RavenCommandTests.PlugIns);
 			host.Type("Raven");
-			return new Session { Host = host, Agent = Agent.Ready(host), Chat = chat };
+			return new Session { Host = host, Agent = Agent.Ready(host, devmode), Chat = chat };
 		}
 
 		internal JsonElement Native(string operation, object args = null, uint serial = 1, int timeoutMs = 60000, string chat = null) =>
@@ -209,7 +207,8 @@ public class NativeOperationTests
 	[Fact]
 	public void UndoAndRedoKeepTheActionsAppliedFlagInStep()
 	{
-		using Session session = Session.Start(chatIsDocumentWorkspace: true);
+		// As a user runs it: no devmode, no RAVEN_WORKSPACE; the run is in the chat folder, not the document's.
+		using Session session = Session.Start(devmode: false);
 		Bridge(session.Native("rhino.command", new { command = "Point 1,2,3", runId = "run5" }));
 		string action = Path.Combine(session.Run("run5"), "actions", "001", "action.json");
 		session.Host.Type("Undo");

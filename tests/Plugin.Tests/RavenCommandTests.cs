@@ -169,12 +169,20 @@ sealed class Agent
 	internal Dictionary<string, string> Environment;
 	internal string Token => Environment["RAVEN_CONTROL_TOKEN"];
 
-	/// <summary>Waits for the next agent the plug-in starts to say it is ready.</summary>
-	internal static Agent Ready(Host host)
+	/// <summary>Waits for the next agent the plug-in starts to say it is ready (without devmode: the first, read from the plug-in's log).</summary>
+	internal static Agent Ready(Host host, bool devmode = true)
 	{
-		Match started = host.WaitFor(@"runtime generation (\d+) process started \(pid (\d+)\)");
+		if (!devmode) host.WaitFor("^Raven is ready");
+		Match Line(string pattern)
+		{
+			if (devmode) return host.WaitFor(pattern);
+			Match match = null;
+			RavenCommandTests.Until(() => (match = Regex.Match(File.ReadAllText(host.PluginLog), pattern)).Success, pattern);
+			return match;
+		}
+		Match started = Line(@"runtime generation (\d+) process started \(pid (\d+)\)");
 		Agent agent = new() { Generation = int.Parse(started.Groups[1].Value), Pid = int.Parse(started.Groups[2].Value) };
-		agent.Port = int.Parse(host.WaitFor($@"runtime generation {agent.Generation} is ready on port (\d+)").Groups[1].Value);
+		agent.Port = int.Parse(Line($@"runtime generation {agent.Generation} is ready on port (\d+)").Groups[1].Value);
 		agent.Environment = File.ReadAllText($"/proc/{agent.Pid}/environ").Split('\0').Where(e => e.Contains("="))
 			.ToDictionary(e => e.Substring(0, e.IndexOf('=')), e => e.Substring(e.IndexOf('=') + 1));
 		return agent;

@@ -986,9 +986,9 @@ internal sealed class LiveScriptDocumentSession : IDisposable
                 foreach (var objectId in _copiedOutputs)
                 {
                     var item = _document.Objects.FindId(objectId);
-                    // Copies of preview objects that are not current previews lose their preview
-                    // tags, so they become ordinary objects instead of stray preview pieces.
-                    if (item is not null && !item.IsDeleted && !_preview.IsPreviewObjectId(objectId)) LiveScriptPreviewObjects.RemoveForPersistence(_document, item);
+                    // Copies of preview objects that are not current previews are marked as
+                    // previews, so they are not treated as source objects.
+                    if (item is not null && !item.IsDeleted && !_preview.IsPreviewObjectId(objectId)) LiveScriptPreviewObjects.MarkPreview(_document, item);
                 }
             }
             finally

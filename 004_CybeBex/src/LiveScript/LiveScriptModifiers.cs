@@ -89,12 +89,13 @@ internal static partial class LiveScriptModifiers
             return true;
         }
 
-        // The last enabled geometry producer attached to the object owns its bake.
-        return live.OfType<LiveScriptNodeDefinition>()
-            .LastOrDefault(item =>
+        // The last enabled geometry producer in the object's own chain (its attachment order, not
+        // the definitions' stored order) owns its bake.
+        return attached.LastOrDefault(id => live.OfType<LiveScriptNodeDefinition>()
+            .Any(item =>
+                item.Id == id &&
                 item.Enabled &&
-                item.GeometryOutput is not null &&
-                attached.Contains(item.Id))?.Id == key.NodeId;
+                item.GeometryOutput is not null)) == key.NodeId;
     }
 
     internal static LiveScriptGraph BuildGraph(

@@ -83,6 +83,17 @@ internal sealed partial class LiveScriptPreviewObjects : IDisposable
         document.Objects.ModifyAttributes(rhinoObject, attributes, true);
     }
 
+    /// <summary>
+    /// Marks the object as a preview, so a copy of a preview object is not treated as a source
+    /// object.
+    /// </summary>
+    internal static void MarkPreview(RhinoDoc document, RhinoObject rhinoObject)
+    {
+        var attributes = rhinoObject.Attributes.Duplicate();
+        attributes.SetUserString(MarkerKey, "1");
+        document.Objects.ModifyAttributes(rhinoObject, attributes, true);
+    }
+
     internal static void RemoveForPersistence(ObjectAttributes attributes)
     {
         attributes.DeleteUserString(ModifierKey);
