@@ -272,14 +272,15 @@ public class CanvasUiTests : CanvasTest
 		Assert.Equal(new RectangleF(350, 320, 150, 110), Zones(doc)[0].Rect);
 		Studio.Render();
 
+		// The mode button sits left of the delete button above the zone's top-right corner; the
+		// default name follows the mode.
+		Studio.Click(500 - 18 - 5 - 9, 320 - 6 - 9);
+		Assert.Equal(("locked", "Locked 1"), (Zones(doc)[0].Mode, Zones(doc)[0].Label));
+
 		// A double-click renames the zone to the name typed at the prompt.
 		_ = new CanvasMouseProbe();
 		Assert.True(RhinoApp.RunScript("TestCanvasMouse OnMouseDoubleClick 400 350 Inputs", false));
 		Assert.Equal("Inputs", Zones(doc)[0].Label);
-
-		// The mode button sits left of the delete button above the zone's top-right corner.
-		Studio.Click(500 - 18 - 5 - 9, 320 - 6 - 9);
-		Assert.Equal("locked", Zones(doc)[0].Mode);
 
 		// Object padlocks lock and unlock the object under them.
 		RectangleF b = free.Attributes.Bounds;
@@ -305,6 +306,24 @@ public class CanvasUiTests : CanvasTest
 		Assert.True(Studio.Key(Keys.Escape));
 		Assert.False(CybeBexZonesEditor.IsEditing(Studio.Canvas));
 		Assert.False(Studio.Key(Keys.Escape));
+	}
+
+	[Fact]
+	public void ZonesEditorClickOnAGroupTogglesItsWorkspace()
+	{
+		var a = Studio.At(new Param_Number(), 200, 200, "a");
+		var b = Studio.At(new Param_Number(), 400, 300, "b");
+		GH_Document doc = Studio.Show(a, b, Studio.Group("Inputs", a, b));
+		// A Raven export gives the group its id.
+		new IgniteCanvasService(RavenObjectStore.For(doc)).ExportToJson(doc);
+		Studio.Click(25, 141);
+
+		Studio.Click(300, 250);
+		var zone = Assert.Single(Zones(doc));
+		Assert.Equal(("workspace", "Workspace: Inputs"), (zone.Mode, zone.Label));
+		Studio.Click(300, 250);
+		Assert.Empty(Zones(doc));
+		Studio.Click(25, 141);
 	}
 }
 

@@ -226,7 +226,8 @@ public class GrasshopperOperationTests
 	{
 		using GhSession gh = new();
 		gh.Open(GhSession.Sum(), "a/sum");
-		gh.Open(GhSession.Sum(), "b/sum");
+		// "a/sum.ghx" names the folder a, so it does not match data/sum.ghx.
+		gh.Open(GhSession.Sum(), "data/sum");
 
 		JObject unpinned = gh.Run("grasshopper.export");
 		Assert.StartsWith("Multiple Grasshopper documents are open and none is pinned.", (string)unpinned["error"]);
@@ -343,6 +344,24 @@ public class GrasshopperOperationTests
 		gh.Run("grasshopper.change-preview");
 		Assert.DoesNotContain("review_clear_failed", gh.Host.Output);
 		Assert.True((bool)GhSession.Json(Path.Combine(step, "action.json"))["accepted"]);
+	}
+
+	[Fact]
+	public void ASettledCanvasCleansToNoChangeAndAReusedActionIndexLeavesTheEarlierAction()
+	{
+		using GhSession gh = new();
+		// Where the cleanup lays the chain out with a column gap of 7.12, but for node 3; node 4's
+		// float pivot holds the planned X of 187.12 only nearly.
+		gh.Open(GhSession.Sum(new PointF(0, 0), new PointF(0, 26), new PointF(105, 20), new PointF(187.12f, 13)), "sum");
+		gh.Run("grasshopper.settings", new { action = "set", key = "layout.cleanup.columnGap", value = 7.12 });
+		var clean = new { attachInputs = true, runId = "turn-1" };
+		Assert.Equal(1, (int)gh.Run("grasshopper.clean", clean)["import"]["nodesUpdated"]);
+		Assert.False((bool)gh.Run("grasshopper.clean", new { attachInputs = true })["changed"]);
+
+		string action = Path.Combine(gh.Chat, ".raven", "review", "runs", "turn-1", "actions", "001", "action.json"), kept = File.ReadAllText(action);
+		gh.Run("grasshopper.settings", new { action = "set", key = "layout.cleanup.columnGap", value = 9 });
+		Assert.Equal("This action ID already has a checkpoint; use a new actionIndex.", (string)gh.Run("grasshopper.clean", clean)["error"]);
+		Assert.Equal(kept, File.ReadAllText(action));
 	}
 
 	[Fact]

@@ -634,7 +634,15 @@ public sealed class CybeBexZonesEditor : GH_Widget
             }
         }
 
-        // An existing zone takes precedence: clicking it selects it.
+        // A group's workspace covers the group, so a click on a group that has one removes it
+        // before any zone is selected. Otherwise an existing zone takes precedence: clicking it
+        // selects it.
+        GH_Group group = GroupAt(doc, point);
+        if (group != null && zones.Any(z => z.Mode == "workspace" && z.Group != null && z.Group == RavenObjectStore.For(doc).GetGroupId(group.InstanceGuid)))
+        {
+            ToggleGroupZone(sender, doc, zones, group);
+            return GH_ObjectResponse.Handled;
+        }
         for (int i = zones.Count - 1; i >= 0; i--)
         {
             if (CybeBexZonesService.GroundOf(doc, zones[i]) is RectangleF ground && ground.Contains(point))
@@ -655,7 +663,6 @@ public sealed class CybeBexZonesEditor : GH_Widget
 
         // A click on empty space inside a group toggles a group workspace rather than starting a
         // marquee.
-        GH_Group group = GroupAt(doc, point);
         if (group != null)
         {
             ToggleGroupZone(sender, doc, zones, group);
@@ -900,7 +907,9 @@ public sealed class CybeBexZonesEditor : GH_Widget
         // Blank labels stay blank.
         if (string.IsNullOrWhiteSpace(label)) return label;
         // Only the generated prefixes are swapped, for example "Workspace: Inputs" becomes
-        // "Locked: Inputs". Custom names are kept.
+        // "Locked: Inputs" and "Workspace 2" becomes "Locked 2". Custom names are kept.
+        if (System.Text.RegularExpressions.Regex.IsMatch(label, @"^(Workspace|Locked) \d+$"))
+            return (newMode == "locked" ? "Locked" : "Workspace") + label.Substring(label.IndexOf(' '));
         if (newMode == "locked" && label.StartsWith("Workspace: "))
             return "Locked: " + label.Substring("Workspace: ".Length);
         if (newMode == "workspace" && label.StartsWith("Locked: "))

@@ -92,7 +92,7 @@ internal static class RavenGhNativeDocument
         var exact = docs.Where(doc => string.Equals(doc.DocumentID.ToString(), selector, StringComparison.OrdinalIgnoreCase)).ToList();
         if (exact.Count == 1) return exact;
         var normalized = selector.Replace('\\', '/');
-        return docs.Where(doc => { var path = (doc.FilePath ?? "").Replace('\\', '/'); var name = doc.DisplayName ?? ""; return string.Equals(path, normalized, StringComparison.OrdinalIgnoreCase) || (path.Length > 0 && path.EndsWith(normalized, StringComparison.OrdinalIgnoreCase)) || string.Equals(name, selector, StringComparison.OrdinalIgnoreCase) || string.Equals(name, selector + "*", StringComparison.OrdinalIgnoreCase); }).ToList();
+        return docs.Where(doc => { var path = (doc.FilePath ?? "").Replace('\\', '/'); var name = doc.DisplayName ?? ""; return string.Equals(path, normalized, StringComparison.OrdinalIgnoreCase) || (path.Length > 0 && path.EndsWith("/" + normalized, StringComparison.OrdinalIgnoreCase)) || string.Equals(name, selector, StringComparison.OrdinalIgnoreCase) || string.Equals(name, selector + "*", StringComparison.OrdinalIgnoreCase); }).ToList();
     }
     internal static Dictionary<string, object?> PublicDocument(RhinoDoc owner, GH_Document doc)
     {

@@ -47,12 +47,13 @@ namespace Raven.Core.Services
         /// <summary>
         /// Produces a copy without the Runtime, Metadata, GraphHash and ArchiveHash properties at
         /// any depth. Two snapshots then compare equal when only layout and structure match, even
-        /// if solve results or hashes differ.
+        /// if solve results or hashes differ. Numbers are kept at the float precision of the live
+        /// pivots, so a planned 622.12 equals a live 622.1199951171875.
         /// </summary>
         private static JToken Stable(JToken value)
         {
             if (value is JArray array) return new JArray(array.Select(Stable));
-            if (value is not JObject obj) return value.DeepClone();
+            if (value is not JObject obj) return value.Type == JTokenType.Float ? new JValue((float)value) : value.DeepClone();
             return new JObject(obj.Properties()
                 .Where(p => p.Name != "Runtime" && p.Name != "Metadata" && p.Name != "GraphHash" && p.Name != "ArchiveHash")
                 .Select(p => new JProperty(p.Name, Stable(p.Value))));
@@ -194,10 +195,10 @@ namespace Raven.Core.Services
                 var actionNumber=Math.Max(1,RavenGhNativeDocument.Int(arguments,"actionIndex")??1);
                 var actionId=actionNumber.ToString("000",CultureInfo.InvariantCulture);
                 var actionDirectory=RavenGhReviewCoordinator.ActionDirectory(owner,runId,actionId);
-                metadataPath=System.IO.Path.Combine(actionDirectory,"action.json");
                 // An existing checkpoint is never overwritten. Reusing an action id must fail
                 // before Begin writes a new before-state.
-                if(System.IO.File.Exists(metadataPath)||System.IO.File.Exists(System.IO.Path.Combine(actionDirectory,"grasshopper-before.ghx")))throw new FormatException("This action ID already has a checkpoint; use a new actionIndex.");
+                if(System.IO.File.Exists(System.IO.Path.Combine(actionDirectory,"action.json"))||System.IO.File.Exists(System.IO.Path.Combine(actionDirectory,"grasshopper-before.ghx")))throw new FormatException("This action ID already has a checkpoint; use a new actionIndex.");
+                metadataPath=System.IO.Path.Combine(actionDirectory,"action.json");
                 var turnRoot=System.IO.Path.GetFullPath(System.IO.Path.Combine(actionDirectory,"..",".."));
                 var cancelled=System.IO.Path.Combine(turnRoot,"cancelled");
                 // The cancel marker is checked both before the checkpoint and again just before
