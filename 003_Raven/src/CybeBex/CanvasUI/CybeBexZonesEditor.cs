@@ -638,7 +638,8 @@ public sealed class CybeBexZonesEditor : GH_Widget
         // before any zone is selected. Otherwise an existing zone takes precedence: clicking it
         // selects it.
         GH_Group group = GroupAt(doc, point);
-        if (group != null && zones.Any(z => z.Mode == "workspace" && z.Group != null && z.Group == RavenObjectStore.For(doc).GetGroupId(group.InstanceGuid)))
+        string groupId = group == null ? null : RavenObjectStore.For(doc).GetGroupId(group.InstanceGuid);
+        if (!string.IsNullOrWhiteSpace(groupId) && zones.Any(z => z.Group == groupId && z.Mode == "workspace"))
         {
             ToggleGroupZone(sender, doc, zones, group);
             return GH_ObjectResponse.Handled;
