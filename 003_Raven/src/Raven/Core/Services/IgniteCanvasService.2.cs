@@ -68,9 +68,9 @@ namespace Raven.Core.Services
             {
                 // Nodes are processed in ascending ID order so added, replaced and updated nodes,
                 // and the IDs they claim, come out the same on every run. Nodes with ID <= 0 are
-                // new and receive an assigned ID in AddNode.
+                // new, come after all explicit IDs, and receive an assigned ID in AddNode.
                 foreach (var model in (incoming.Nodes ?? new List<IgniteNodeModel>())
-                    .OrderBy(n => n.ID))
+                    .OrderBy(n => n.ID <= 0 ? 1 : 0).ThenBy(n => n.ID))
                 {
                     if (!context.NodesById.TryGetValue(model.ID, out var current))
                     {
