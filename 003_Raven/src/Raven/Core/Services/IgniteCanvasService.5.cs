@@ -110,12 +110,14 @@ namespace Raven.Core.Services {
 
                     try {
                         // A candidate field is written and InstanceGuid is read back at once; a
-                        // write that does not change InstanceGuid leaves that field holding the
-                        // desired value and the scan goes on.
+                        // write that does not change InstanceGuid is undone, restoring the field's
+                        // previous value, and the scan goes on.
+                        object previous = field.GetValue(obj);
                         field.SetValue(obj, desired.Value);
                         if (obj.InstanceGuid == desired.Value) {
                             return true;
                         }
+                        field.SetValue(obj, previous);
                     } catch {
                     }
                 }
