@@ -40,10 +40,11 @@ internal sealed class RavenCanvasPlacement
     internal static (double X, double Y) PortOffset(
         JObject node,
         bool input,
-        int index = 0)
+        int index = 0,
+        double fallbackHeight = 20)
     {
         double width = RavenLayoutGraph.Box(node)?.Width ?? 64;
-        double height = RavenLayoutGraph.Box(node)?.Height ?? 20;
+        double height = RavenLayoutGraph.Box(node)?.Height ?? fallbackHeight;
         JArray? ports = node["Geometry"]?[input ? "In" : "Out"] as JArray;
 
         if (ports is { Count: > 0 })
@@ -400,7 +401,7 @@ internal sealed class RavenCanvasPlacement
             // median Y of the wired ports. Inputs take precedence over outputs.
             double idealY = wired.Count > 0
                 ? Median(wired.Select(p => p.Y), 0) -
-                  (inputCount > 0 ? PortOffset(node, true).Y : height / 2)
+                  (inputCount > 0 ? PortOffset(node, true, 0, height).Y : height / 2)
                 : positioned.Count > 0 ? top : 0;
 
             // Snaps x to the median X of existing boxes within the snap tolerance horizontally and
@@ -441,9 +442,9 @@ internal sealed class RavenCanvasPlacement
                 if (Free(candidate))
                 {
                     double inY = candidate.Y + (inputCount > 0
-                        ? PortOffset(node, true).Y : height / 2);
+                        ? PortOffset(node, true, 0, height).Y : height / 2);
                     double outY = candidate.Y + (outputCount > 0
-                        ? PortOffset(node, false).Y : height / 2);
+                        ? PortOffset(node, false, 0, height).Y : height / 2);
 
                     // Counts how many existing boxes, each expanded by -2, the straight wires from
                     // upstream ports into this node, and from this node to downstream ports, would
