@@ -264,7 +264,7 @@ namespace Raven.Core.Services
                 }
                 // A lone occupant sits at the group origin with no margin or header, so the group
                 // takes exactly that occupant's size.
-                if (pos.Count == 1)
+                if (pos.Count == 1 && scribbles.Count == 0)
                 {
                     var only = pos.Keys.First();
                     inner[group] = new Dictionary<string, (double X, double Y)> { [only] = (0, 0) };
