@@ -686,7 +686,7 @@ internal sealed class RavenCleanupStages {
                     List<string> stack = snapshot[columnOf[id]];
                     int position = stack.IndexOf(id);
                     if (position > 0 && final.Of[stack[position - 1]] != r) {
-                        push = Math.Min(push, nodes[id].Y - (nodes[stack[position - 1]].Y + nodes[stack[position - 1]].H + RowGap));
+                        push = Math.Min(push, nodes[id].Y - (nodes[stack[position - 1]].Y + nodes[stack[position - 1]].H + RowGap + _tagRow));
                     }
                 }
                 // The upper bound of 1e8 skips blocks that have no node above them in any column,
