@@ -13,10 +13,8 @@ internal static class RavenGhDocuments
         // AllDocuments is looked up by reflection since not every Grasshopper runtime exposes it.
         var metadata = server.GetType().GetProperty("AllDocuments");
         if (metadata is not null) return (IEnumerable<GH_Document>)metadata.GetValue(server)!;
-        // Without that property, only Windows falls back to enumerating the server directly; other
-        // platforms throw.
-        if (System.Environment.OSVersion.Platform == PlatformID.Win32NT) return server;
-        throw new System.NotSupportedException("This Grasshopper runtime does not expose DocumentServer.AllDocuments.");
+        // Without that property, the server itself is enumerated directly on every platform.
+        return server;
     }
 
     internal static GH_Document?[] OwnedBy(uint ownerSerial) =>
