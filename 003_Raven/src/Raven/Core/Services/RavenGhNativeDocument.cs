@@ -34,7 +34,7 @@ internal static class RavenGhNativeDocument
     /// <summary>
     /// A missing property, a non-numeric value, or a number outside the Int32 range gives null.
     /// </summary>
-    internal static int? Int(JsonElement args, string name) => args.ValueKind == JsonValueKind.Object && args.TryGetProperty(name, out var e) && e.TryGetInt32(out var v) ? v : null;
+    internal static int? Int(JsonElement args, string name) => args.ValueKind == JsonValueKind.Object && args.TryGetProperty(name, out var e) && e.ValueKind == JsonValueKind.Number && e.TryGetInt32(out var v) ? v : null;
     internal static IReadOnlyList<GH_Document> OpenDocuments(RhinoDoc owner) => RavenGhDocuments.OwnedBy(owner.RuntimeSerialNumber);
     internal static GH_Document? Resolve(RhinoDoc owner, JsonElement args, out RavenNativeResult? failure)
     {
