@@ -133,7 +133,7 @@ internal static class RavenGhTreeService
         // "in2"/"out0" select strictly by kind and position, in any letter case. A miss here
         // returns null rather than falling back to a name search, so a param literally named
         // "out1" is reachable only as output 1.
-        var indexed = Regex.Match(selector.Trim(), @"^(in|out)(\d+)$", RegexOptions.IgnoreCase);
+        var indexed = Regex.Match(selector.Trim(), @"^(in|out)?(\d+)$", RegexOptions.IgnoreCase);
         if (indexed.Success)
         {
             var kind = indexed.Groups[1].Value.Equals("in", StringComparison.OrdinalIgnoreCase) ? "input" : "output";
