@@ -163,12 +163,11 @@ internal sealed class CodeControlWebSurface : Panel
     {
         var state = RhinoLiveScriptOrchestrator.ViewState(document);
         var serialized = _selectionOverlay ? state.ControlsJson : state.FullJson;
-        // Skips the script call when the serialized state has not changed; state is still cached
-        // before the page is ready so it is not sent twice.
-        if (serialized == _stateJson) return;
+        // Skips the script call when the serialized state has not changed; state is cached only
+        // once the page is ready, so changes made while it loads are sent after the load.
+        if (!_ready || serialized == _stateJson) return;
         _stateJson = serialized;
-        if (_ready)
-            RunScript("window.__ravenReceiveState(JSON.parse(" + JsonSerializer.Serialize(serialized, LiveScriptJson.Options) + "));", "state update");
+        RunScript("window.__ravenReceiveState(JSON.parse(" + JsonSerializer.Serialize(serialized, LiveScriptJson.Options) + "));", "state update");
     }
 
     private IReadOnlyDictionary<string, object?> State(RhinoDoc document)
@@ -233,6 +232,7 @@ internal sealed class CodeControlWebSurface : Panel
 
     private static void OnOpenNewWindow(object? sender, WebViewNewWindowEventArgs eventArgs)
     {
+        eventArgs.Cancel = true;
     }
 
     private async void Handle(CodeControlRequest request)
