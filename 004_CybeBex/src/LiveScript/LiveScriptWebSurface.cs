@@ -586,7 +586,7 @@ namespace CybeBex.LiveScript
             ErrorChanged?.Invoke(null);
         }
 
-        private static void BlockNewWindow(object? sender, WebViewNewWindowEventArgs e) { }
+        private static void BlockNewWindow(object? sender, WebViewNewWindowEventArgs e) { e.Cancel = true; }
 
         private void ThrowIfDisposed()
         {
