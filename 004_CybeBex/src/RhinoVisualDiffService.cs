@@ -959,10 +959,10 @@ public static class RhinoVisualDiffService
   private static IEnumerable<RhinoObject> DeletedRecords(RhinoDoc document) =>
     document.Objects.GetObjectList(new ObjectEnumeratorSettings
     {
-      NormalObjects = false,
-      LockedObjects = false,
-      HiddenObjects = false,
-      ActiveObjects = false,
+      NormalObjects = true,
+      LockedObjects = true,
+      HiddenObjects = true,
+      ActiveObjects = true,
       DeletedObjects = true,
       ReferenceObjects = false,
       IdefObjects = false,
