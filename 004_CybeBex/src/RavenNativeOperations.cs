@@ -66,6 +66,7 @@ public static class RavenNativeOperations
     {
         return args.ValueKind == JsonValueKind.Object &&
             args.TryGetProperty(name, out var value) &&
+            value.ValueKind == JsonValueKind.Number &&
             value.TryGetInt32(out var result)
                 ? result
                 : fallback;
