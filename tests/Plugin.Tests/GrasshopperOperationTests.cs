@@ -181,6 +181,7 @@ public class GrasshopperOperationTests
 		Assert.Equal(new[] { "{0}", "{1}" }, tree["branches"].Select(b => (string)b["Path"]));
 		JObject items = gh.Run("grasshopper.tree", new { node = 3, param = "Result", path = "{1}" });
 		Assert.Equal("3.0", (string)Assert.Single(items["items"])["Preview"]);
+		Assert.Equal("branches", (string)gh.Run("grasshopper.tree", new { node = 3, param = "0" })["mode"]);
 		JObject found = gh.Run("grasshopper.tree", new { node = 3, param = "out0", find = "2" });
 		Assert.Equal("{0}", (string)Assert.Single(found["matches"])["Path"]);
 
@@ -191,6 +192,7 @@ public class GrasshopperOperationTests
 		Assert.Equal((3, "input", "empty"), ((int)propagated["NodeID"], (string)propagated["Kind"], (string)propagated["Issue"]));
 
 		Assert.StartsWith("No object with ID 9 ", (string)gh.Run("grasshopper.tree", new { node = 9 })["error"]);
+		Assert.StartsWith("node ID is required", (string)gh.Run("grasshopper.tree", new { node = "3" })["error"]);
 		Assert.Equal("Param 'out5' not found on node 3.", (string)gh.Run("grasshopper.tree", new { node = 3, param = "out5" })["error"]);
 	}
 
@@ -445,6 +447,24 @@ public class GrasshopperOperationTests
 		JToken change = Assert.Single(service.ImportPrepared(document, proposal, live).Result["connectionChanges"]);
 		Assert.Equal(("unexpectedRemoval", 1, "A", "source endpoint no longer resolves"),
 			((string)change["Change"], (int)change["Source"]["NodeID"], (string)change["Target"]["Name"], (string)change["Reason"]));
+	}
+
+	[Fact]
+	public void ANewNodeWithoutAnIdLeavesTheNextIdToTheNodeThatAsksForIt()
+	{
+		GH_Document document = GhSession.Sum();
+		var service = new IgniteCanvasService(RavenObjectStore.For(document));
+		JObject live = service.ExportSnapshot(document), proposal = (JObject)live.DeepClone();
+		// Two copies of node 4: one without an ID, listed first, and one asking for 5, the ID the store hands out next.
+		foreach (int id in new[] { 0, 5 })
+		{
+			JObject copy = (JObject)proposal["Nodes"].First(n => (int)n["ID"] == 4).DeepClone();
+			copy["ID"] = id;
+			copy.Remove("Guid");
+			((JArray)proposal["Nodes"]).Add(copy);
+		}
+		Assert.Equal(2, (int)service.ImportPrepared(document, proposal, live).Result["nodesAdded"]);
+		Assert.Equal(6, document.Objects.Count(o => o is not GH_Group));
 	}
 
 	[Fact]
