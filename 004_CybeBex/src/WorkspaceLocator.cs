@@ -20,18 +20,18 @@ internal static class RavenWorkspaceLocator
         nint statfsBuffer);
 
     internal static RavenWorkspaceLocation Resolve(
-        string? oneDriveRoot, string appLocalPath, bool grasshopperLinkRequested)
+        string? documentsPath, string appLocalPath, bool documentsPortable)
     {
-    // A cloud root is used only when a Grasshopper link was asked for and a OneDrive root is
-    // known; otherwise the workspace falls back to the app-local folder and UsesLocalFallback is
+    // The Documents folder is used only when it is portable and its path is known; otherwise
+    // the workspace falls back to the app-local folder and UsesLocalFallback is
     // set.
-    var cloudAvailable = grasshopperLinkRequested &&
-        !string.IsNullOrWhiteSpace(oneDriveRoot);
-    var editableRoot = cloudAvailable
-        ? Path.Combine(oneDriveRoot!, "Raven")
+    var useDocuments = documentsPortable &&
+        !string.IsNullOrWhiteSpace(documentsPath);
+    var editableRoot = useDocuments
+        ? Path.Combine(documentsPath!, "Raven")
         : Path.Combine(appLocalPath, "workspaces");
     return new RavenWorkspaceLocation(
-        Path.GetFullPath(editableRoot), UsesLocalFallback: !cloudAvailable);
+        Path.GetFullPath(editableRoot), UsesLocalFallback: !useDocuments);
     }
 
     /// <summary>
