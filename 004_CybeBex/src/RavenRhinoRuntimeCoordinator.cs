@@ -170,7 +170,7 @@ namespace CybeBex
         /// Closing an unrequested document is a no-op; closing the last requested one stops the
         /// runtime.
         /// </summary>
-        internal static void RequestedDocumentClosed(uint serialNumber, bool rhinoIsClosing)
+        internal static void RequestedDocumentClosed(uint serialNumber, bool unsaved)
         {
             RavenCloseDecision decision = Lifecycle.MarkDocumentClosed(serialNumber);
             if (!decision.Requested)
@@ -179,7 +179,7 @@ namespace CybeBex
             }
 
             CybeBexDiagnostics.WriteLine($"Raven: document {serialNumber} closed.");
-            CybeBexServer.NotifyDocumentClosed(serialNumber, rhinoIsClosing);
+            CybeBexServer.NotifyDocumentClosed(serialNumber, unsaved);
             if (decision.Stop)
             {
                 // The requested set is already empty here, so there is nothing to clear;
