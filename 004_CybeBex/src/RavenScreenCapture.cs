@@ -8,7 +8,7 @@ namespace CybeBex
     /// <summary>Captures Rhino's visible screen bounds through Raven's companion.</summary>
     internal static class RavenScreenCapture
     {
-        internal static byte[] CaptureScreen(double left, double top, double right, double bottom)
+        internal static byte[] CaptureScreen(double x, double y, double width, double height)
         {
             // The executable path may be null; Connect receives it unchanged.
             string? executable = RavenCompanionLocation.ExecutablePath(typeof(RavenScreenCapture).Assembly.Location);
@@ -26,7 +26,7 @@ namespace CybeBex
                     NetworkStream stream = connection.GetStream();
                     // Round-trip format with invariant culture keeps the decimal separator a dot
                     // and the commas unambiguous as field separators, whatever the user's locale.
-                    string payload = string.Format(CultureInfo.InvariantCulture, "{0:R},{1:R},{2:R},{3:R}", left, top, right, bottom);
+                    string payload = string.Format(CultureInfo.InvariantCulture, "{0:R},{1:R},{2:R},{3:R}", x, y, width, height);
                     RavenSpeechProtocol.Write(stream, "screenshot", payload, "");
 
                     (string type, string text, _) = RavenSpeechProtocol.Read(stream);
