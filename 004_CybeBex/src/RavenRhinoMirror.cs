@@ -56,7 +56,7 @@ internal static class RavenRhinoMirror
         Directory.CreateDirectory(metadataRoot);
         // This runs before staging so that an interrupted earlier swap is repaired first.
         // Otherwise the cleanup that follows could remove the only remaining copy.
-        PromoteNextIfRequired(current, previous);
+        RestorePreviousIfRequired(current, previous);
         DeleteIfExists(next);
         Directory.CreateDirectory(next);
 
@@ -719,19 +719,18 @@ internal static class RavenRhinoMirror
 
     /// <summary>
     /// Recovers from a crash in PublishStaged after current was moved aside but before next took
-    /// its place. In that case the second argument, "previous", still holds the last good copy and
-    /// is moved back. If current exists, the leftover copy is stale and is deleted. Export passes
-    /// previous here, not the staging folder.
+    /// its place. In that case previous still holds the last good copy and
+    /// is moved back. If current exists, the leftover copy is stale and is deleted.
     /// </summary>
-    internal static void PromoteNextIfRequired(string current, string next)
+    internal static void RestorePreviousIfRequired(string current, string previous)
     {
-        if (!Directory.Exists(current) && Directory.Exists(next))
+        if (!Directory.Exists(current) && Directory.Exists(previous))
         {
-            Directory.Move(next, current);
+            Directory.Move(previous, current);
         }
         else if (Directory.Exists(current))
         {
-            DeleteIfExists(next);
+            DeleteIfExists(previous);
         }
     }
 
