@@ -62,9 +62,9 @@ internal static class RavenRhinoMirror
 
         try
         {
-            int rows = WriteExport(document, next);
+            int tableCount = WriteExport(document, next);
             PublishStaged(current, next, previous);
-            return rows;
+            return tableCount;
         }
         catch
         {
