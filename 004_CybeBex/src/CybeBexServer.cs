@@ -763,8 +763,8 @@ namespace CybeBex
                 return resolvedWorkspace;
             }
             var cwd = ResolveWorkspaceRoot(dataRoot);
-            var document2 = ResolveDocumentProduct(dataRoot, document);
-            var workspace = Path.Combine(Path.Combine(cwd, DefaultAccountAlias), document2.FolderName);
+            var documentFolder = ResolveDocumentFolder(dataRoot, document);
+            var workspace = Path.Combine(Path.Combine(cwd, DefaultAccountAlias), documentFolder.FolderName);
             Directory.CreateDirectory(workspace);
             var resolved = Path.GetFullPath(workspace);
             RavenWorkspaceLocator.EnsureHintFolder(resolved);
@@ -785,7 +785,7 @@ namespace CybeBex
             return location.EditableRoot;
         }
 
-        static ResolvedRhinoDocument ResolveDocumentProduct(string dataRoot, RhinoDoc doc) {
+        static ResolvedRhinoDocument ResolveDocumentFolder(string dataRoot, RhinoDoc doc) {
             var docPath = doc.Path;
             var serialKey = doc.RuntimeSerialNumber.ToString();
             // An unsaved document has no path to hash, so it gets a random folder kept per serial
@@ -1137,7 +1137,7 @@ namespace CybeBex
                 {
                     // The index is updated on save before the notice, so the server sees the
                     // document's new name with its folder already recorded.
-                    ResolveDocumentProduct(ResolveDataRoot(), e.Document);
+                    ResolveDocumentFolder(ResolveDataRoot(), e.Document);
                     NotifyDocumentRenamed(e.Document);
                 }
                 catch (Exception ex)
