@@ -762,9 +762,9 @@ namespace CybeBex
                 RavenWorkspaceLocator.EnsureHintFolder(resolvedWorkspace);
                 return resolvedWorkspace;
             }
-            var cwd = ResolveWorkspaceRoot(dataRoot);
+            var workspaceRoot = ResolveWorkspaceRoot(dataRoot);
             var documentFolder = ResolveDocumentFolder(dataRoot, document);
-            var workspace = Path.Combine(Path.Combine(cwd, DefaultAccountAlias), documentFolder.FolderName);
+            var workspace = Path.Combine(Path.Combine(workspaceRoot, DefaultAccountAlias), documentFolder.FolderName);
             Directory.CreateDirectory(workspace);
             var resolved = Path.GetFullPath(workspace);
             RavenWorkspaceLocator.EnsureHintFolder(resolved);
