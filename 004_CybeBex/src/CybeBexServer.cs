@@ -687,9 +687,9 @@ namespace CybeBex
             return null;
         }
         public static string ResolveInstallationRavenDirectory() {
-            var account = Path.Combine(ResolveWorkspaceRoot(ResolveDataRoot()), ".raven");
-            Directory.CreateDirectory(account);
-            return account;
+            var ravenDirectory = Path.Combine(ResolveWorkspaceRoot(ResolveDataRoot()), ".raven");
+            Directory.CreateDirectory(ravenDirectory);
+            return ravenDirectory;
         }
 
         public static string ResolveDocumentWorkspace(RhinoDoc document) {
