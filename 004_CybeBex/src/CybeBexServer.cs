@@ -1073,8 +1073,7 @@ namespace CybeBex
 
         public static string ResolveInstallId()
         {
-            var root = ResolveDataRoot();
-            return MachineIdService.GetInstallId(root);
+            return MachineIdService.GetInstallId(ResolveDataRoot());
         }
 
         public static string ResolveOtelIngestToken()
