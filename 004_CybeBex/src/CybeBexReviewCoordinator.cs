@@ -127,11 +127,11 @@ public static class CybeBexReviewCoordinator
         // Applying walks the redo stack and removing walks the undo stack. Index 0 is taken to be
         // the next item that Redo or Undo consumes.
         var navigableLabels = applied ? redoLabels : undoLabels;
-        var sequence = expected.ToHashSet(StringComparer.Ordinal);
+        var expectedSet = expected.ToHashSet(StringComparer.Ordinal);
         var highestMarker = -1;
         for (var index = 0; index < navigableLabels.Count; index++)
         {
-            if (sequence.Contains(navigableLabels[index]))
+            if (expectedSet.Contains(navigableLabels[index]))
             {
                 // Later matches overwrite earlier ones, so this keeps the furthest marker from the
                 // top of the stack. Example: markers at indices 0 and 3 give stepCount 4, which
@@ -367,12 +367,12 @@ public static class CybeBexReviewCoordinator
                 var runDir = RecordRunDirs.TryGetValue((document.RuntimeSerialNumber, label), out var kept)
                     ? kept
                     : ReviewRunDir(document, markerRunId);
-                var markerRunDir = Path.Combine(
+                var actionPath = Path.Combine(
                     runDir,
                     "actions",
                     actionId,
                     "action.json");
-                var marker = ReadObject(markerRunDir);
+                var marker = ReadObject(actionPath);
                 if (marker == null
                     || marker["reviewable"]?.GetValue<bool>() != true
                     || marker["system"]?.GetValue<string>() != "rhino")
@@ -478,18 +478,18 @@ public static class CybeBexReviewCoordinator
         {
             return false;
         }
-        var branch = description[
+        var recordKey = description[
             RecordPrefix.Length..^1];
         // LastIndexOf splits on the final slash, so a run id may contain '/' but an action id may
         // not. "a/b/c" parses as run "a/b" and action "c". An empty run id or empty action id is
         // rejected.
-        var separator = branch.LastIndexOf('/');
-        if (separator <= 0 || separator == branch.Length - 1)
+        var separator = recordKey.LastIndexOf('/');
+        if (separator <= 0 || separator == recordKey.Length - 1)
         {
             return false;
         }
-        runId = branch[..separator];
-        actionId = branch[(separator + 1)..];
+        runId = recordKey[..separator];
+        actionId = recordKey[(separator + 1)..];
         return true;
     }
 
