@@ -36,7 +36,7 @@ namespace CybeBex
                 ?? throw new NotSupportedException("The macOS application is unavailable.");
             // The app's Active flag is passed as canBecomeKey, so an inactive app reports the
             // owner as not visible.
-            if (!IsRemotelyVisible(window, ReadBoolean(shared, "Active")))
+            if (!IsVisibleToUser(window, ReadBoolean(shared, "Active")))
             {
                 return false;
             }
@@ -55,7 +55,7 @@ namespace CybeBex
             Parent(NativeWindow((Window)overlay), NativeWindow(owner));
         }
 
-        internal static bool IsRemotelyVisible(object window, bool canBecomeKey)
+        internal static bool IsVisibleToUser(object window, bool canBecomeKey)
             => canBecomeKey && ReadBoolean(window, "IsVisible")
                 && !ReadBoolean(window, "IsMiniaturized") && ReadBoolean(window, "IsOnActiveSpace");
 
