@@ -19,7 +19,7 @@ namespace CybeBex
             }
 
             var window = NativeWindow(owner);
-            var nativeOverlay = NativeWindow((Window)overlay);
+            var nativeOverlay = NativeWindow(overlay);
             var windowType = window.GetType();
             // The shared application type is looked up in whichever assembly defines the NSWindow
             // base type, so no direct AppKit reference is needed.
@@ -52,7 +52,7 @@ namespace CybeBex
                 return;
             }
 
-            Parent(NativeWindow((Window)overlay), NativeWindow(owner));
+            Parent(NativeWindow(overlay), NativeWindow(owner));
         }
 
         internal static bool IsVisibleToUser(object window, bool canBecomeKey)
