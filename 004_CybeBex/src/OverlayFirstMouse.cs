@@ -68,12 +68,12 @@ namespace CybeBex
             }
             // Handle types that aren't IntPtr are converted through their own implicit or explicit
             // operator to IntPtr.
-            var implicitCast = handle.GetType().GetMethods().FirstOrDefault(method =>
+            var conversion = handle.GetType().GetMethods().FirstOrDefault(method =>
                 (method.Name == "op_Implicit" || method.Name == "op_Explicit")
                 && method.ReturnType == typeof(IntPtr)
                 && method.GetParameters().Length == 1
                 && method.GetParameters()[0].ParameterType == handle.GetType());
-            if (implicitCast?.Invoke(null, new[] { handle }) is IntPtr converted)
+            if (conversion?.Invoke(null, new[] { handle }) is IntPtr converted)
             {
                 return converted;
             }
