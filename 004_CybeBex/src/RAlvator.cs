@@ -157,7 +157,7 @@ namespace CybeBex
             {
                 string name = value == ImageFiles.Colors[0] ? "Red" : value == ImageFiles.Colors[1] ? "White" : "Black";
                 var b = new ImageSketchButton("color", name + " pen", Eto.Drawing.Color.Parse(value));
-                b.Click += (_, __) => { Save(); _color = value; Update(); _canvas.Focus(); };
+                b.Click += (_, __) => { CommitStroke(); _color = value; Update(); _canvas.Focus(); };
                 colors.Items.Add(b);
             }
             Update();
@@ -167,7 +167,7 @@ namespace CybeBex
             int toolbarX = Math.Max(0, (imageSize.Width - 206) / 2), toolbarTop = Math.Min(12, Math.Max(0, imageSize.Height - 40));
             bool atTop = true;
             content.Add(toolbar, toolbarX, toolbarTop);
-            move.Click += (_, __) => { Save(); atTop = !atTop; content.Move(toolbar, toolbarX, atTop ? toolbarTop : Math.Max(0, imageSize.Height - 52)); _canvas.Focus(); };
+            move.Click += (_, __) => { CommitStroke(); atTop = !atTop; content.Move(toolbar, toolbarX, atTop ? toolbarTop : Math.Max(0, imageSize.Height - 52)); _canvas.Focus(); };
 
             _error = new Eto.Forms.Label { TextColor = Eto.Drawing.Colors.Red, BackgroundColor = Eto.Drawing.SystemColors.Control, Visible = false };
             content.Add(_error, 12, Math.Max(0, imageSize.Height - 32));
@@ -175,12 +175,12 @@ namespace CybeBex
             content.Size = imageSize;
             Content = new Eto.Forms.TableLayout { Spacing = Eto.Drawing.Size.Empty, Rows={ new Eto.Forms.TableRow(content), new Eto.Forms.TableRow(footer) } };
             _canvas.Paint += OnCanvasPaint;
-            _canvas.SizeChanged += (_, __) => { Save(); _canvas.Invalidate(); };
+            _canvas.SizeChanged += (_, __) => { CommitStroke(); _canvas.Invalidate(); };
             _canvas.MouseDown += OnMouseDown;
             _canvas.MouseMove += OnMouseMove;
-            _canvas.MouseUp += (_, e) => { Save(); e.Handled = true; };
-            _canvas.MouseLeave += (_, __) => Save();
-            _canvas.LostFocus += (_, __) => Save();
+            _canvas.MouseUp += (_, e) => { CommitStroke(); e.Handled = true; };
+            _canvas.MouseLeave += (_, __) => CommitStroke();
+            _canvas.LostFocus += (_, __) => CommitStroke();
             KeyDown += OnKeyDown;
             UpdateHistory();
         }
@@ -226,21 +226,21 @@ namespace CybeBex
             var a = P(s.Points[0], r); g.FillEllipse(color, a.X-width/2, a.Y-width/2, width, width);
             for (int i=1;i<s.Points.Count;i++) g.DrawLine(pen, P(s.Points[i-1],r), P(s.Points[i],r));
         }
-        void Save()
+        void CommitStroke()
         {
             if (_current == null) return;
             _sketch.Strokes.Add(_current); _current = null; _redo.Clear(); _changed = true; UpdateHistory();
         }
         void Undo()
         {
-            Save();
+            CommitStroke();
             if (_sketch.Strokes.Count == 0) return;
             _redo.Push(_sketch.Strokes.Last()); _sketch.Strokes.RemoveAt(_sketch.Strokes.Count - 1);
             _changed = true; UpdateHistory();
         }
         void Redo()
         {
-            Save();
+            CommitStroke();
             if (_redo.Count == 0) return;
             _sketch.Strokes.Add(_redo.Pop()); _changed = true; UpdateHistory();
         }
@@ -252,7 +252,7 @@ namespace CybeBex
         }
         void Done()
         {
-            Save();
+            CommitStroke();
             if (!_changed) { Close(false); return; }
             if (_sketch.Strokes.Count == 0) { OutputPath = _sketch.Original; Close(true); return; }
             string imagePath = null, drawingPath = null;
@@ -289,18 +289,18 @@ namespace CybeBex
         void OnMouseDown(object sender, Eto.Forms.MouseEventArgs e)
         {
             if (e.Buttons != Eto.Forms.MouseButtons.Primary || !DrawRect().Contains(e.Location)) return;
-            Save();
+            CommitStroke();
             if (_sketch.Strokes.Count >= 10000) { Error("This drawing has reached the stroke limit."); return; }
             _canvas.Focus(); _current = new ImageStroke(_color, new List<SketchPoint>{ToSketch(e.Location)}); e.Handled=true; _canvas.Invalidate();
         }
         void OnMouseMove(object sender, Eto.Forms.MouseEventArgs e)
         {
             if (_current == null) return;
-            if ((e.Buttons & Eto.Forms.MouseButtons.Primary) == 0) { Save(); return; }
-            if (!DrawRect().Contains(e.Location)) { Save(); return; }
+            if ((e.Buttons & Eto.Forms.MouseButtons.Primary) == 0) { CommitStroke(); return; }
+            if (!DrawRect().Contains(e.Location)) { CommitStroke(); return; }
             var next = ToSketch(e.Location); var last = _current.Points.Last();
             if (Math.Abs(last.X-next.X)+Math.Abs(last.Y-next.Y)<.0005f) return;
-            if (_current.Points.Count >= 100000) { Save(); return; }
+            if (_current.Points.Count >= 100000) { CommitStroke(); return; }
             _current.Points.Add(next); _canvas.Invalidate(); e.Handled=true;
         }
         void OnKeyDown(object sender, Eto.Forms.KeyEventArgs e)
