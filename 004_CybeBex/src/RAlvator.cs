@@ -109,7 +109,7 @@ namespace CybeBex
         readonly ImageSketch _sketch;
         readonly Eto.Forms.Drawable _canvas;
         readonly Stack<ImageStroke> _redo = new();
-        readonly ImageSketchButton _undo, _redoButton;
+        readonly ImageSketchButton _undoButton, _redoButton;
         readonly Eto.Forms.Label _error;
         readonly string _workspace;
         ImageStroke _current;
@@ -146,9 +146,9 @@ namespace CybeBex
             var move = new ImageSketchButton("move", "Move toolbar to the other edge");
             cancel.Click += (_, __) => Close(false);
             done.Click += (_, __) => Done();
-            _undo = new ImageSketchButton("undo", "Undo stroke (Ctrl/Cmd+Z)");
+            _undoButton = new ImageSketchButton("undo", "Undo stroke (Ctrl/Cmd+Z)");
             _redoButton = new ImageSketchButton("redo", "Redo stroke (Ctrl/Cmd+Shift+Z)");
-            _undo.Click += (_, __) => Undo();
+            _undoButton.Click += (_, __) => Undo();
             _redoButton.Click += (_, __) => Redo();
 
             var colors = new Eto.Forms.StackLayout { Orientation = Eto.Forms.Orientation.Horizontal, Spacing = 4 };
@@ -161,7 +161,7 @@ namespace CybeBex
                 colors.Items.Add(b);
             }
             Update();
-            var toolbar = new Eto.Forms.Panel { BackgroundColor = Eto.Drawing.SystemColors.Control, Padding = new Eto.Drawing.Padding(6), Content = new Eto.Forms.StackLayout { Orientation = Eto.Forms.Orientation.Horizontal, Spacing = 6, Items = { colors, _undo, _redoButton, move } } };
+            var toolbar = new Eto.Forms.Panel { BackgroundColor = Eto.Drawing.SystemColors.Control, Padding = new Eto.Drawing.Padding(6), Content = new Eto.Forms.StackLayout { Orientation = Eto.Forms.Orientation.Horizontal, Spacing = 6, Items = { colors, _undoButton, _redoButton, move } } };
             var content = new Eto.Forms.PixelLayout();
             content.Add(_canvas, 0, 0);
             int toolbarX = Math.Max(0, (imageSize.Width - 206) / 2), toolbarTop = Math.Min(12, Math.Max(0, imageSize.Height - 40));
@@ -246,7 +246,7 @@ namespace CybeBex
         }
         void UpdateHistory()
         {
-            _undo.Enabled = _sketch.Strokes.Count > 0;
+            _undoButton.Enabled = _sketch.Strokes.Count > 0;
             _redoButton.Enabled = _redo.Count > 0;
             _canvas.Invalidate();
         }
