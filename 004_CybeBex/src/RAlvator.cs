@@ -74,9 +74,9 @@ namespace CybeBex
             if (_swatch != null)
             {
                 g.FillEllipse(_swatch.Value, 6, 6, 16, 16);
-                using (var th = new Eto.Drawing.Pen(Eto.Drawing.Color.FromArgb(accent.Rb, accent.Gb, accent.Bb, 50), .75f))
+                using (var outlinePen = new Eto.Drawing.Pen(Eto.Drawing.Color.FromArgb(accent.Rb, accent.Gb, accent.Bb, 50), .75f))
                 {
-                    g.DrawEllipse(th, 6, 6, 16, 16);
+                    g.DrawEllipse(outlinePen, 6, 6, 16, 16);
                     if (_selected)
                     {
                         using var pen = new Eto.Drawing.Pen(accent, 1.5f);
