@@ -223,8 +223,8 @@ namespace CybeBex
             var color = Eto.Drawing.Color.Parse(s.Color);
             float width = Math.Min(r.Width, r.Height) * .004f;
             using var pen = new Eto.Drawing.Pen(color, width) { LineCap=Eto.Drawing.PenLineCap.Round };
-            var a = P(s.Points[0], r); g.FillEllipse(color, a.X-width/2, a.Y-width/2, width, width);
-            for (int i=1;i<s.Points.Count;i++) g.DrawLine(pen, P(s.Points[i-1],r), P(s.Points[i],r));
+            var a = ToCanvas(s.Points[0], r); g.FillEllipse(color, a.X-width/2, a.Y-width/2, width, width);
+            for (int i=1;i<s.Points.Count;i++) g.DrawLine(pen, ToCanvas(s.Points[i-1],r), ToCanvas(s.Points[i],r));
         }
         void CommitStroke()
         {
@@ -316,7 +316,7 @@ namespace CybeBex
             }
             if (e.Key == Eto.Forms.Keys.Y) { Redo(); e.Handled = true; }
         }
-        static Eto.Drawing.PointF P(SketchPoint p, Eto.Drawing.RectangleF r) => new(r.X + p.X*r.Width, r.Y + p.Y*r.Height);
+        static Eto.Drawing.PointF ToCanvas(SketchPoint p, Eto.Drawing.RectangleF r) => new(r.X + p.X*r.Width, r.Y + p.Y*r.Height);
 
     }
 
