@@ -176,13 +176,13 @@ internal sealed class RavenAgentProcess : IDisposable
       startup.StartupInfo.hStdError = hostError.ClientSafePipeHandle.DangerousGetHandle();
       startup.lpAttributeList = attributes;
 
-      var names = new List<string>();
+      var entries = new List<string>();
       foreach (System.Collections.DictionaryEntry entry in info.EnvironmentVariables)
-        names.Add((entry.Key?.ToString() ?? "") + "=" + (entry.Value?.ToString() ?? ""));
+        entries.Add((entry.Key?.ToString() ?? "") + "=" + (entry.Value?.ToString() ?? ""));
       // A Unicode environment block must be sorted by name without regard to case, with each entry
       // ending in a null and the block ending in a second null.
-      names.Sort(StringComparer.OrdinalIgnoreCase);
-      environment = Marshal.StringToHGlobalUni(string.Join("\0", names) + "\0\0");
+      entries.Sort(StringComparer.OrdinalIgnoreCase);
+      environment = Marshal.StringToHGlobalUni(string.Join("\0", entries) + "\0\0");
       // The executable is quoted as the first token so a path with spaces still parses; the
       // arguments are added exactly as given.
       var command = new StringBuilder("\"" + info.FileName + "\" " + info.Arguments);
