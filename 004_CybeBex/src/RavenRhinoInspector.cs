@@ -238,13 +238,13 @@ namespace CybeBex
                 {
                     // Quoted strings are tracked so that a `]` inside an index string does not
                     // close the bracket. Backslash escapes count only inside quotes.
-                    int start = ++i; bool text = false, escaped = false;
+                    int start = ++i; bool inQuotes = false, escaped = false;
                     for (; i < path.Length; i++)
                     {
                         var c = path[i];
                         if (escaped) escaped = false;
-                        else if (text && c == '\\') escaped = true;
-                        else { if (c == '"') text = !text; if (!text && c == ']') break; }
+                        else if (inQuotes && c == '\\') escaped = true;
+                        else { if (c == '"') inQuotes = !inQuotes; if (!inQuotes && c == ']') break; }
                     }
                     if (i == path.Length) throw new ArgumentException("Unclosed index in path.");
                     // The bracket contents are wrapped as a JSON array, so `[1,"a"]` gives two
