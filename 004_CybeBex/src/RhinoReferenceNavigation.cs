@@ -107,9 +107,9 @@ namespace CybeBex
                 // The round-trip check accepts only the exact enum member name. Enum.TryParse
                 // alone would also accept numeric text and other casings, which would let one
                 // component be written several ways.
-                var componentType = Enum.TryParse(segments[2], out ComponentIndexType parsedType) &&
+                var isCanonicalType = Enum.TryParse(segments[2], out ComponentIndexType parsedType) &&
                     string.Equals(parsedType.ToString(), segments[2], StringComparison.Ordinal);
-                if (!componentType ||
+                if (!isCanonicalType ||
                     parsedType == ComponentIndexType.InvalidType || parsedType == ComponentIndexType.NoType ||
                     !int.TryParse(segments[3], NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out var componentIndex) ||
                     !string.Equals(componentIndex.ToString(CultureInfo.InvariantCulture), segments[3], StringComparison.Ordinal))
