@@ -96,7 +96,7 @@ namespace CybeBex
             // first segment is always empty because the path starts with '/'. A trailing slash
             // adds a segment and is rejected.
             if ((segments.Length != 2 && segments.Length != 4) ||
-                segments[0].Length != 0 || !Guid.TryParseExact(segments[1], "D", out var documentId))
+                segments[0].Length != 0 || !Guid.TryParseExact(segments[1], "D", out var referenceId))
             {
                 return false;
             }
@@ -120,7 +120,7 @@ namespace CybeBex
                 component = new ComponentIndex(parsedType, componentIndex);
             }
 
-            target = new RhinoEntityReferenceTarget(documentId, component);
+            target = new RhinoEntityReferenceTarget(referenceId, component);
 
             return true;
         }
