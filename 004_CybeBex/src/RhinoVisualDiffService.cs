@@ -276,7 +276,7 @@ public static class RhinoVisualDiffService
       if (state.Touched.TryGetValue(e.ObjectId, out var baseline) &&
           baseline.Existed &&
           baseline.DeletedGeometry is null &&
-          CouldBeTransientGeometry(rhinoObject, baseline.Fingerprint.Geometry))
+          GeometryCrcMatches(rhinoObject, baseline.Fingerprint.Geometry))
         baseline.DeletedGeometry = SnapshotGeometry(document, rhinoObject);
 
       if (!state.Capturing && state.Touched.ContainsKey(e.ObjectId))
@@ -361,7 +361,7 @@ public static class RhinoVisualDiffService
     }
   }
 
-  private static bool CouldBeTransientGeometry(RhinoObject rhinoObject, uint geometryCrc)
+  private static bool GeometryCrcMatches(RhinoObject rhinoObject, uint geometryCrc)
   {
     try
     {
@@ -383,7 +383,7 @@ public static class RhinoVisualDiffService
     // CRC matches; a replaced record gets a new runtime serial, so this lookup may miss it or find
     // changed geometry.
     if (RhinoObject.FromRuntimeSerialNumber(baseline.RuntimeSerialNumber) is { } original &&
-        CouldBeTransientGeometry(original, baseline.Fingerprint.Geometry))
+        GeometryCrcMatches(original, baseline.Fingerprint.Geometry))
       return SnapshotGeometry(document, original);
 
     // Built lazily, at most once per Refresh, and shared through the ref parameter so several
@@ -395,7 +395,7 @@ public static class RhinoVisualDiffService
     // Several deleted records can share an id; only one whose geometry CRC matches the baseline is
     // accepted, so later edits are not ghosted as the original.
     var recovered = deletedCandidates?.FirstOrDefault(candidate =>
-      CouldBeTransientGeometry(candidate, baseline.Fingerprint.Geometry));
+      GeometryCrcMatches(candidate, baseline.Fingerprint.Geometry));
     return recovered is null ? null : SnapshotGeometry(document, recovered);
   }
 
