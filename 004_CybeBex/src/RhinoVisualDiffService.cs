@@ -646,7 +646,7 @@ public static class RhinoVisualDiffService
       // Only the mesh naked-edge curves were created here; Brep edges and deleted curves belong to
       // the snapshot geometry and are disposed with the baseline.
       DisposeCurves(_ownedDeletedOutlines);
-      _deletedOutlines = SiluetteCurves(_deleted, out _ownedDeletedOutlines);
+      _deletedOutlines = OutlineCurves(_deleted, out _ownedDeletedOutlines);
     }
 
     public void Clear()
@@ -774,7 +774,7 @@ public static class RhinoVisualDiffService
       _edgeCache.Clear();
     }
 
-    private static Curve[] SiluetteCurves(
+    private static Curve[] OutlineCurves(
       IEnumerable<GeometryBase> geometries,
       out Curve[] ownedNakedEdges)
     {
