@@ -243,19 +243,19 @@ public static class RhinoVisualDiffService
       return;
     // Grip owners are included because dragging grips edits the owner, while grips themselves are
     // never tracked. Distinct avoids fingerprinting one object twice.
-    foreach (var gumballObject in e.Objects.Concat(e.GripOwners).Distinct())
+    foreach (var transformedObject in e.Objects.Concat(e.GripOwners).Distinct())
     {
       // The lock is taken per object rather than around the loop, since each object may belong to
       // a different document.
       lock (Gate)
       {
-        if (gumballObject.Document is not { } document ||
+        if (transformedObject.Document is not { } document ||
             !Reviews.TryGetValue(document.RuntimeSerialNumber, out var state))
           continue;
 
         if (state.Capturing)
-          Remember(state, gumballObject, gumballObject.Attributes);
-        else if (state.Touched.ContainsKey(gumballObject.Id))
+          Remember(state, transformedObject, transformedObject.Attributes);
+        else if (state.Touched.ContainsKey(transformedObject.Id))
           RequestIdleRefresh(state);
       }
     }
