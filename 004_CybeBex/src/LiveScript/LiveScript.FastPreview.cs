@@ -129,7 +129,7 @@ internal sealed class LiveScriptFastPreviewConduit : DisplayConduit, IDisposable
         return changed;
     }
 
-    internal void ReleaseRuntimeGeometry()
+    internal void ReleaseNativeCopies()
     {
         foreach (var key in _executionKeys.Where(entry => entry.Value == "native").Select(entry => entry.Key).ToArray())
         {

@@ -735,7 +735,7 @@ internal sealed class LiveScriptDocumentSession : IDisposable
         else
         {
             _fastPreview.Enabled = false;
-            _fastPreview.ReleaseRuntimeGeometry();
+            _fastPreview.ReleaseNativeCopies();
         }
         _document.Views.Redraw();
         MarkChanged(Work.Publish | Work.Notify);
