@@ -617,7 +617,7 @@ internal sealed class LiveScriptDocumentSession : IDisposable
         var affectedNodes = graph.AffectedBy(_pendingNodes.Concat(graph.AffectedBy(_changes.Keys))).ToHashSet();
         UpdateReason(evaluate: true, publish: false);
         var evidence = _runtime.LastRun;
-        PrepareStaleOutputs(evidence, affectedNodes);
+        ThrowIfAffectedNodesFailed(evidence, affectedNodes);
         if (_definitions.OfType<LiveScriptParameterDefinition>().Any(static item => item.Ui is not null))
             LiveScriptPanel.Refresh(_document);
         return evidence;
@@ -642,7 +642,7 @@ internal sealed class LiveScriptDocumentSession : IDisposable
         // Evidence is captured before this check so the caller still receives a superseded run's
         // results alongside the cancellation.
         if (evidence.Superseded) throw new OperationCanceledException("Live Script evaluation was superseded.");
-        PrepareStaleOutputs(evidence, affectedNodes);
+        ThrowIfAffectedNodesFailed(evidence, affectedNodes);
         InvokeUi(RefreshParameterPanel);
     }
 
@@ -689,7 +689,7 @@ internal sealed class LiveScriptDocumentSession : IDisposable
     /// Collects graph and node failures for the affected nodes only, with duplicate lines removed,
     /// and throws if any exist; nodes outside the set never fail the call.
     /// </summary>
-    private static void PrepareStaleOutputs(LiveScriptRunEvidence evidence, IReadOnlyCollection<Guid> affectedNodes)
+    private static void ThrowIfAffectedNodesFailed(LiveScriptRunEvidence evidence, IReadOnlyCollection<Guid> affectedNodes)
     {
         var failures = evidence.GraphDiagnostics
             .Where(diagnostic => diagnostic.NodeId is not null && affectedNodes.Contains(diagnostic.NodeId.Value))
