@@ -177,7 +177,7 @@ internal sealed class LiveScriptDocumentSession : IDisposable
         _forceRunRequested = false;
         // A forced request runs even when paused; otherwise evaluation happens only when not
         // paused, while publishing still proceeds.
-        await UpdateReasonAsync(forced || !_isPaused, publish: true, forceRun: forced);
+        await ProcessWorkAsync(forced || !_isPaused, publish: true, forceRun: forced);
     }
 
     private IEnumerable<Guid> PreviewIds()
@@ -349,7 +349,7 @@ internal sealed class LiveScriptDocumentSession : IDisposable
             RefreshDefinitions(forceReload: true);
             _runtime.Prune(_definitions.OfType<LiveScriptNodeDefinition>().Select(node => node.Id));
             _preview.InvalidatePublishedState();
-            UpdateReason(evaluate: false, publish: true);
+            ProcessWork(evaluate: false, publish: true);
         }
     }
 
@@ -442,13 +442,13 @@ internal sealed class LiveScriptDocumentSession : IDisposable
 
     internal LiveScriptRunEvidence? Evaluate(IReadOnlyCollection<string>? demandedOutputs)
     {
-        UpdateReason(evaluate: true, publish: true, forceRun: true, demandedOutputs: demandedOutputs);
+        ProcessWork(evaluate: true, publish: true, forceRun: true, demandedOutputs: demandedOutputs);
         return _runtime.LastRun;
     }
 
     internal Task<LiveScriptRunEvidence?> EvaluateAsync(IReadOnlyCollection<string>? demandedOutputs = null)
     {
-        return UpdateReasonAsync(evaluate: true, publish: true, forceRun: true, demandedOutputs: demandedOutputs);
+        return ProcessWorkAsync(evaluate: true, publish: true, forceRun: true, demandedOutputs: demandedOutputs);
     }
 
     internal void RequestRun()
@@ -615,7 +615,7 @@ internal sealed class LiveScriptDocumentSession : IDisposable
 
         var graph = GraphFromSnapshot();
         var affectedNodes = graph.AffectedBy(_pendingNodes.Concat(graph.AffectedBy(_changes.Keys))).ToHashSet();
-        UpdateReason(evaluate: true, publish: false);
+        ProcessWork(evaluate: true, publish: false);
         var evidence = _runtime.LastRun;
         ThrowIfAffectedNodesFailed(evidence, affectedNodes);
         if (_definitions.OfType<LiveScriptParameterDefinition>().Any(static item => item.Ui is not null))
@@ -636,7 +636,7 @@ internal sealed class LiveScriptDocumentSession : IDisposable
         // only pending nodes, nodes hit by changes, and everything downstream of them.
         var affectedNodes = forced ? graph.NodeIds.ToHashSet() : graph.AffectedBy(_pendingNodes.Concat(graph.AffectedBy(_changes.Keys))).ToHashSet();
         _forceRunRequested = false;
-        var evidence = await UpdateReasonAsync(evaluate: true, publish: false, forceRun: forced)
+        var evidence = await ProcessWorkAsync(evaluate: true, publish: false, forceRun: forced)
                        ?? throw new InvalidOperationException("Live Script evaluation did not produce a completed run.");
         captureEvidence(evidence);
         // Evidence is captured before this check so the caller still receives a superseded run's
@@ -649,7 +649,7 @@ internal sealed class LiveScriptDocumentSession : IDisposable
     internal void Publish()
     {
         _work |= Work.Publish;
-        UpdateReason(evaluate: false, publish: true);
+        ProcessWork(evaluate: false, publish: true);
     }
 
     private void PublishObjects()
@@ -890,7 +890,7 @@ internal sealed class LiveScriptDocumentSession : IDisposable
     {
         MarkChanged(Work.Notify);
     }
-    private void UpdateReason(bool evaluate, bool publish, bool forceRun = false, IReadOnlyCollection<string>? demandedOutputs = null)
+    private void ProcessWork(bool evaluate, bool publish, bool forceRun = false, IReadOnlyCollection<string>? demandedOutputs = null)
     {
         if (_isUpdating || _isEvaluating || _isBaking || _document.IsOpening)
             throw new InvalidOperationException("A Live Script operation is already running.");
@@ -918,7 +918,7 @@ internal sealed class LiveScriptDocumentSession : IDisposable
     /// Flag checks and bookkeeping run on the UI thread, while only the evaluation itself is
     /// awaited outside it; the flags are cleared only if this call set them.
     /// </summary>
-    private async Task<LiveScriptRunEvidence?> UpdateReasonAsync(bool evaluate, bool publish, bool forceRun = false, IReadOnlyCollection<string>? demandedOutputs = null)
+    private async Task<LiveScriptRunEvidence?> ProcessWorkAsync(bool evaluate, bool publish, bool forceRun = false, IReadOnlyCollection<string>? demandedOutputs = null)
     {
         LiveScriptRunEvidence? evidence = null;
         var updating = false;
