@@ -1007,7 +1007,7 @@ internal sealed class LiveScriptDocumentSession : IDisposable
     {
         // When the caller did not evaluate but evaluation work was drained and the session is not
         // paused, that work is put back so a later run picks it up.
-        var evaluated = !evaluate && !_isPaused && (work & Work.Evaluate) != 0;
+        var requeueEvaluation = !evaluate && !_isPaused && (work & Work.Evaluate) != 0;
         // Publishing is skipped while definition or evaluation work is still outstanding, so
         // previews are not published from results that are already known to be stale.
         if (publish && (_work & (Work.Definitions | Work.Evaluate)) == 0)
@@ -1015,7 +1015,7 @@ internal sealed class LiveScriptDocumentSession : IDisposable
             if (forceRun || (work & Work.Publish) != 0) PublishObjects();
         }
         if ((work & Work.Selection) != 0 && !_isSpeedMode) _preview.ResynchronizeSelection(_document);
-        if (evaluated) MarkChanged(Work.Evaluate | Work.Publish);
+        if (requeueEvaluation) MarkChanged(Work.Evaluate | Work.Publish);
     }
 
     private void RefreshDefinitions(bool forceReload = false)
