@@ -290,12 +290,12 @@ internal sealed class LiveScriptDocumentSession : IDisposable
         return revision;
     }
 
-    private void AttachedToObject(Guid nodeId, Guid objectId)
+    private void AdvanceInstanceRevision(Guid nodeId, Guid objectId)
     {
         _attachmentRevisions[new LiveScriptInstanceKey(nodeId, objectId)] = ++_nextAttachmentRevision;
     }
 
-    private void ForgetAttachment(Guid nodeId)
+    private void AdvanceNodeRevisions(Guid nodeId)
     {
         var keys = _attachmentRevisions.Keys.Where(key => key.NodeId == nodeId).ToArray();
         if (keys.Length == 0) return;
@@ -968,8 +968,8 @@ internal sealed class LiveScriptDocumentSession : IDisposable
         {
             foreach (var change in _changes)
             {
-                if (change.Value is null) ForgetAttachment(change.Key);
-                else foreach (var objectId in change.Value) AttachedToObject(change.Key, objectId);
+                if (change.Value is null) AdvanceNodeRevisions(change.Key);
+                else foreach (var objectId in change.Value) AdvanceInstanceRevision(change.Key, objectId);
             }
             // Changes are applied before clearing: null entries bump every revision of that node,
             // object sets bump only those node-object pairs, then every node affected downstream
