@@ -367,7 +367,7 @@ internal sealed class LiveScriptDocumentSession : IDisposable
     internal LiveScriptGraph TryGetGraph()
     {
         RefreshDefinitions();
-        return _loadError is null ? GraphFromSnapshot() : throw new InvalidOperationException(_loadError);
+        return _loadError is null ? BuildGraph() : throw new InvalidOperationException(_loadError);
     }
 
     internal void AttachModifier(Guid objectId, Guid nodeId)
@@ -613,7 +613,7 @@ internal sealed class LiveScriptDocumentSession : IDisposable
         if (_changes.Count == 0 && (_work & Work.Evaluate) == 0)
             return null;
 
-        var graph = GraphFromSnapshot();
+        var graph = BuildGraph();
         var affectedNodes = graph.AffectedBy(_pendingNodes.Concat(graph.AffectedBy(_changes.Keys))).ToHashSet();
         ProcessWork(evaluate: true, publish: false);
         var evidence = _runtime.LastRun;
@@ -631,7 +631,7 @@ internal sealed class LiveScriptDocumentSession : IDisposable
         var forced = _forceRunRequested;
         if (!forced && _changes.Count == 0 && (_work & Work.Evaluate) == 0) return;
 
-        var graph = GraphFromSnapshot();
+        var graph = BuildGraph();
         // A forced run treats every node as affected, so failures anywhere are reported; otherwise
         // only pending nodes, nodes hit by changes, and everything downstream of them.
         var affectedNodes = forced ? graph.NodeIds.ToHashSet() : graph.AffectedBy(_pendingNodes.Concat(graph.AffectedBy(_changes.Keys))).ToHashSet();
@@ -832,7 +832,7 @@ internal sealed class LiveScriptDocumentSession : IDisposable
         return inputs.ToDictionary(item => item.Key, item => (IReadOnlyList<LiveScriptGeometryInput>)item.Value.OrderBy(value => value.ObjectId).ToArray());
     }
 
-    private LiveScriptGraph GraphFromSnapshot()
+    private LiveScriptGraph BuildGraph()
     {
         // Without any geometry outputs there are no modifier targets, so the graph is built
         // without reading object attachments.
@@ -974,7 +974,7 @@ internal sealed class LiveScriptDocumentSession : IDisposable
             // Changes are applied before clearing: null entries bump every revision of that node,
             // object sets bump only those node-object pairs, then every node affected downstream
             // is invalidated under a new epoch.
-            InvalidateNodeChangeSet(GraphFromSnapshot().AffectedBy(_changes.Keys));
+            InvalidateNodeChangeSet(BuildGraph().AffectedBy(_changes.Keys));
             _changes.Clear();
         }
         if (_copiedOutputs.Count > 0)
@@ -1043,7 +1043,7 @@ internal sealed class LiveScriptDocumentSession : IDisposable
         var changed = LiveScriptChangeSet.Compute(old, _definitions);
         if (changed.Count > 0)
         {
-            InvalidateNodeChangeSet(GraphFromSnapshot().AffectedBy(changed));
+            InvalidateNodeChangeSet(BuildGraph().AffectedBy(changed));
             ScheduleRun();
         }
         RequestPublish();
