@@ -353,7 +353,7 @@ internal sealed class LiveScriptDocumentSession : IDisposable
         }
     }
 
-    internal IReadOnlyList<LiveScriptDefinition>? TryGetDefinitions()
+    internal IReadOnlyList<LiveScriptDefinition>? GetDefinitions()
     {
         RefreshDefinitions();
         if (_loadError is not null) throw new InvalidOperationException(_loadError);
@@ -364,7 +364,7 @@ internal sealed class LiveScriptDocumentSession : IDisposable
     internal LiveScriptViewState Snapshot() =>
         _snapshot ??= new LiveScriptViewState(_document, _definitions, _runtime, _epoch, _isPaused, Running(), _loadError);
 
-    internal LiveScriptGraph TryGetGraph()
+    internal LiveScriptGraph GetGraph()
     {
         RefreshDefinitions();
         return _loadError is null ? BuildGraph() : throw new InvalidOperationException(_loadError);

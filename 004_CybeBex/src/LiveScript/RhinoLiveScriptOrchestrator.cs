@@ -90,14 +90,14 @@ public static class RhinoLiveScriptOrchestrator
         GetSession(document).UpdateDefinitions(update);
 
     public static IReadOnlyList<LiveScriptDefinition> Definitions(RhinoDoc document) =>
-        GetSession(document).TryGetDefinitions();
+        GetSession(document).GetDefinitions();
 
     public static string LoadError(RhinoDoc document) => GetSession(document).LoadError;
 
     internal static LiveScriptViewState GetViewState(RhinoDoc document) =>
         GetSession(document).Snapshot();
 
-    public static LiveScriptGraph Graph(RhinoDoc document) => GetSession(document).TryGetGraph();
+    public static LiveScriptGraph Graph(RhinoDoc document) => GetSession(document).GetGraph();
 
     public static void Attach(RhinoDoc document, Guid objectId, Guid nodeId) =>
         GetSession(document).AttachModifier(objectId, nodeId);
