@@ -1152,7 +1152,7 @@ internal sealed class LiveScriptDocumentSession : IDisposable
         MarkChanged(Work.Selection | Work.Notify);
     }
 
-    internal void OnDocumentClosed()
+    internal void OnDocumentOpened()
     {
         RefreshDefinitions();
         _removePending(this);

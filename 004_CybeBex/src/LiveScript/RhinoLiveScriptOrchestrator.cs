@@ -320,7 +320,7 @@ public static class RhinoLiveScriptOrchestrator
     }
 
     // ---- Rhino event adapters ----
-    private static void OnNewDocument(object sender, DocumentEventArgs e) => GetSession(e.Document).OnDocumentClosed();
+    private static void OnNewDocument(object sender, DocumentEventArgs e) => GetSession(e.Document).OnDocumentOpened();
     private static void OnCloseDocument(object sender, DocumentEventArgs e) => DisposeSession(e.Document);
     private static void OnUserStringChanged(object sender, RhinoDoc.UserStringChangedArgs e)
     {
