@@ -96,7 +96,7 @@ internal sealed class LiveScriptDocumentSession : IDisposable
             _loadError = exception.Message;
             _log.Error("live_script_list_load_failed", exception);
         }
-        _storeSignature = LiveScriptStore.Diagnostics(document);
+        _storeSignature = LiveScriptStore.Signature(document);
         _uiThreadId = Environment.CurrentManagedThreadId;
         _runtime = new LiveScriptRuntime(host, DocumentSerial);
         _preview = new LiveScriptPreviewObjects(
@@ -135,7 +135,7 @@ internal sealed class LiveScriptDocumentSession : IDisposable
         ResetAttachments();
         // The cached attachment map is always dropped, but the rest of the reset is skipped when
         // the stored definitions already match and no work is queued.
-        if (LiveScriptStore.Diagnostics(_document) == snapshot && _work == Work.None) return;
+        if (LiveScriptStore.Signature(_document) == snapshot && _work == Work.None) return;
         _parameterEditOwners.Clear();
         _preview.InvalidatePublishedState();
         _fastPreview.ReleaseGeometry();
@@ -1020,7 +1020,7 @@ internal sealed class LiveScriptDocumentSession : IDisposable
 
     private void RefreshDefinitions(bool forceReload = false)
     {
-        var signature = LiveScriptStore.Diagnostics(_document);
+        var signature = LiveScriptStore.Signature(_document);
         // The store snapshot acts as a cheap change check; without forceReload an unchanged
         // snapshot skips reloading.
         if (!forceReload && signature == _storeSignature) return;

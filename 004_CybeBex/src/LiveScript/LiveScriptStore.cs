@@ -44,7 +44,7 @@ public static class LiveScriptStore
         });
     }
 
-    internal static string Diagnostics(RhinoDoc document)
+    internal static string Signature(RhinoDoc document)
     {
         return string.Join("\n", document.Strings.GetEntryNames(DocumentSection)
             .Select(key => key + "\0" + document.Strings.GetValue(DocumentSection, key)));
