@@ -130,12 +130,12 @@ internal sealed class LiveScriptDocumentSession : IDisposable
                 AddChange(nodeId, anchor.Id);
     }
 
-    internal void Reload(string snapshot)
+    internal void Reload(string storeSignature)
     {
         ResetAttachments();
         // The cached attachment map is always dropped, but the rest of the reset is skipped when
         // the stored definitions already match and no work is queued.
-        if (LiveScriptStore.Signature(_document) == snapshot && _work == Work.None) return;
+        if (LiveScriptStore.Signature(_document) == storeSignature && _work == Work.None) return;
         _parameterEditOwners.Clear();
         _preview.InvalidatePublishedState();
         _fastPreview.ReleaseGeometry();
