@@ -183,11 +183,11 @@ public class LiveScriptSessionTests
 		Guid panel = Guid.NewGuid(), overlay = Guid.NewGuid();
 		RhinoLiveScriptOrchestrator.PinOutput(doc, "radius", panel);
 		Assert.Equal("Parameter 'radius' is being edited in another control.",
-			Assert.Throws<InvalidOperationException>(() => RhinoLiveScriptOrchestrator.SetSourceValue(doc, "radius", 8L, overlay)).Message);
-		RhinoLiveScriptOrchestrator.SetSourceValue(doc, request.Name, LiveScriptJson.Normalize(request.Value), panel);
+			Assert.Throws<InvalidOperationException>(() => RhinoLiveScriptOrchestrator.SetParameterValue(doc, "radius", 8L, overlay)).Message);
+		RhinoLiveScriptOrchestrator.SetParameterValue(doc, request.Name, LiveScriptJson.Normalize(request.Value), panel);
 		Idle(doc);
 		Assert.Equal(7, Radius(doc));
-		RhinoLiveScriptOrchestrator.SetSourceValue(doc, "radius", 8L, overlay);
+		RhinoLiveScriptOrchestrator.SetParameterValue(doc, "radius", 8L, overlay);
 		Assert.True(doc.Undo());
 		Idle(doc);
 		Assert.Equal("7", doc.Strings.GetValue(Section, "parameter:radius"));

@@ -494,7 +494,7 @@ namespace CybeBex.LiveScript
                     RhinoLiveScriptOrchestrator.PinOutput(document, name, _editOwner);
                     break;
                 case "commit":
-                    RhinoLiveScriptOrchestrator.SetSourceValue(
+                    RhinoLiveScriptOrchestrator.SetParameterValue(
                         document, name, LiveScriptJson.Normalize(request.Value), _editOwner);
                     break;
                 case "cancel":

@@ -151,8 +151,8 @@ public static class RhinoLiveScriptOrchestrator
     public static void SetPaused(RhinoDoc document, bool paused) =>
         GetSession(document).SetPaused(paused);
 
-    internal static void SetSourceValue(RhinoDoc document, string nodeId, object value, Guid actor) =>
-        GetSession(document).SetValue(nodeId, value, actor);
+    internal static void SetParameterValue(RhinoDoc document, string name, object value, Guid owner) =>
+        GetSession(document).SetValue(name, value, owner);
 
     internal static void PinOutput(RhinoDoc document, string outputId, Guid actor) =>
         GetSession(document).BeginParameterEdit(outputId, actor);
