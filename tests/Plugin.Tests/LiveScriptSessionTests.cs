@@ -181,7 +181,7 @@ public class LiveScriptSessionTests
 		Assert.Equal("'requestId' must be a non-empty string.", error);
 
 		Guid panel = Guid.NewGuid(), overlay = Guid.NewGuid();
-		RhinoLiveScriptOrchestrator.PinOutput(doc, "radius", panel);
+		RhinoLiveScriptOrchestrator.BeginParameterEdit(doc, "radius", panel);
 		Assert.Equal("Parameter 'radius' is being edited in another control.",
 			Assert.Throws<InvalidOperationException>(() => RhinoLiveScriptOrchestrator.SetParameterValue(doc, "radius", 8L, overlay)).Message);
 		RhinoLiveScriptOrchestrator.SetParameterValue(doc, request.Name, LiveScriptJson.Normalize(request.Value), panel);
@@ -192,9 +192,9 @@ public class LiveScriptSessionTests
 		Idle(doc);
 		Assert.Equal("7", doc.Strings.GetValue(Section, "parameter:radius"));
 		Assert.Equal(7, Radius(doc));
-		RhinoLiveScriptOrchestrator.PinOutput(doc, "radius", overlay);
+		RhinoLiveScriptOrchestrator.BeginParameterEdit(doc, "radius", overlay);
 		RhinoLiveScriptOrchestrator.Select(doc, overlay, "radius");
-		RhinoLiveScriptOrchestrator.PinOutput(doc, "radius", panel);
+		RhinoLiveScriptOrchestrator.BeginParameterEdit(doc, "radius", panel);
 		doc.Close();
 	}
 

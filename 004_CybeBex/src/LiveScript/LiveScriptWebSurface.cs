@@ -491,7 +491,7 @@ namespace CybeBex.LiveScript
                 case "update":
                     // Begin and update both only open the transient edit under this surface's
                     // owner. Their value is not applied until commit.
-                    RhinoLiveScriptOrchestrator.PinOutput(document, name, _editOwner);
+                    RhinoLiveScriptOrchestrator.BeginParameterEdit(document, name, _editOwner);
                     break;
                 case "commit":
                     RhinoLiveScriptOrchestrator.SetParameterValue(

@@ -154,8 +154,8 @@ public static class RhinoLiveScriptOrchestrator
     internal static void SetParameterValue(RhinoDoc document, string name, object value, Guid owner) =>
         GetSession(document).SetValue(name, value, owner);
 
-    internal static void PinOutput(RhinoDoc document, string outputId, Guid actor) =>
-        GetSession(document).BeginParameterEdit(outputId, actor);
+    internal static void BeginParameterEdit(RhinoDoc document, string name, Guid owner) =>
+        GetSession(document).BeginParameterEdit(name, owner);
 
     internal static void Select(RhinoDoc document, Guid objectId, string name = null) =>
         FindSession(document)?.ReleaseParameters(objectId, name);
