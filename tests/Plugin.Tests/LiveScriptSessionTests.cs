@@ -193,7 +193,7 @@ public class LiveScriptSessionTests
 		Assert.Equal("7", doc.Strings.GetValue(Section, "parameter:radius"));
 		Assert.Equal(7, Radius(doc));
 		RhinoLiveScriptOrchestrator.BeginParameterEdit(doc, "radius", overlay);
-		RhinoLiveScriptOrchestrator.Select(doc, overlay, "radius");
+		RhinoLiveScriptOrchestrator.ReleaseParameters(doc, overlay, "radius");
 		RhinoLiveScriptOrchestrator.BeginParameterEdit(doc, "radius", panel);
 		doc.Close();
 	}

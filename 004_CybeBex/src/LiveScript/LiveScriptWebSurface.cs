@@ -228,7 +228,7 @@ namespace CybeBex.LiveScript
         {
             var document = DocumentOrNull();
             if (document is not null)
-                RhinoLiveScriptOrchestrator.Select(document, _editOwner);
+                RhinoLiveScriptOrchestrator.ReleaseParameters(document, _editOwner);
         }
 
         internal void ShowEntries(bool visible)
@@ -498,7 +498,7 @@ namespace CybeBex.LiveScript
                         document, name, LiveScriptJson.Normalize(request.Value), _editOwner);
                     break;
                 case "cancel":
-                    RhinoLiveScriptOrchestrator.Select(document, _editOwner, name);
+                    RhinoLiveScriptOrchestrator.ReleaseParameters(document, _editOwner, name);
                     break;
             }
 

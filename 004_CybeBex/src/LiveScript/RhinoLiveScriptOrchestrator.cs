@@ -157,8 +157,8 @@ public static class RhinoLiveScriptOrchestrator
     internal static void BeginParameterEdit(RhinoDoc document, string name, Guid owner) =>
         GetSession(document).BeginParameterEdit(name, owner);
 
-    internal static void Select(RhinoDoc document, Guid objectId, string name = null) =>
-        FindSession(document)?.ReleaseParameters(objectId, name);
+    internal static void ReleaseParameters(RhinoDoc document, Guid owner, string name = null) =>
+        FindSession(document)?.ReleaseParameters(owner, name);
 
     internal static void NudgeView(RhinoDoc document) => GetSession(document).Notify();
 
