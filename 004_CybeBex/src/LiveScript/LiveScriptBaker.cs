@@ -123,7 +123,7 @@ public static partial class LiveScriptBaker
             : (IReadOnlyList<LiveScriptDefinition>)LiveScriptStore.Load(document);
         var scope = all ? null : LiveScriptBakeScope.FromSelection(
             definitions, explicitNodes, entryNames,
-            LiveScriptModifiers.BakedOutputs(document, definitions, true).Select(item =>
+            LiveScriptModifiers.ModifierPredecessors(document, definitions, true).Select(item =>
                 new KeyValuePair<Guid, Guid>(item.Key.NodeId, item.Value)));
         // With a scope, its node set is used; in document mode every "node:" entry whose suffix
         // parses as a Guid counts, and unparsable suffixes map to Guid.Empty and are then filtered

@@ -802,7 +802,7 @@ internal sealed class LiveScriptDocumentSession : IDisposable
         if (geometryNodes.Count == 0)
             return new Dictionary<Guid, IReadOnlyList<LiveScriptGeometryInput>>();
         var attachments = EnumerateAttachments();
-        var targets = LiveScriptModifiers.BakedOutputs(_definitions, attachments, false);
+        var targets = LiveScriptModifiers.ModifierPredecessors(_definitions, attachments, false);
         var nodes = _definitions.OfType<LiveScriptNodeDefinition>().GroupBy(item => item.Id)
             .ToDictionary(group => group.Key, group => group.First());
         var inputs = new Dictionary<Guid, List<LiveScriptGeometryInput>>();
@@ -840,7 +840,7 @@ internal sealed class LiveScriptDocumentSession : IDisposable
             return LiveScriptGraph.Build(_definitions, null);
         var attachments = EnumerateAttachments();
         return LiveScriptGraph.Build(_definitions,
-            LiveScriptModifiers.BakedOutputs(_definitions, attachments, false).Select(
+            LiveScriptModifiers.ModifierPredecessors(_definitions, attachments, false).Select(
                 static pair => new KeyValuePair<Guid, Guid>(pair.Key.NodeId, pair.Value)));
     }
 

@@ -12,13 +12,13 @@ internal static partial class LiveScriptModifiers
     /// This overload keeps only the attachments of live, non-deleted document objects before the
     /// main lookup runs.
     /// </summary>
-    internal static IReadOnlyDictionary<LiveScriptInstanceKey, Guid> BakedOutputs(
+    internal static IReadOnlyDictionary<LiveScriptInstanceKey, Guid> ModifierPredecessors(
         RhinoDoc document,
-        IReadOnlyList<LiveScriptDefinition> history,
+        IReadOnlyList<LiveScriptDefinition> definitions,
         bool includeDisabled = false)
     {
-        return BakedOutputs(
-            history,
+        return ModifierPredecessors(
+            definitions,
             LiveScriptStore.Objects(document)
                 .Where(item => !item.IsDeleted)
                 .Select(item => new KeyValuePair<
@@ -32,12 +32,12 @@ internal static partial class LiveScriptModifiers
     /// the nearest earlier attached node that declares a geometryOutput (enabled only, unless
     /// includeDisabled); that node's output for the object is the node's geometry input.
     /// </summary>
-    internal static IReadOnlyDictionary<LiveScriptInstanceKey, Guid> BakedOutputs(
-        IReadOnlyList<LiveScriptDefinition> history,
+    internal static IReadOnlyDictionary<LiveScriptInstanceKey, Guid> ModifierPredecessors(
+        IReadOnlyList<LiveScriptDefinition> definitions,
         IEnumerable<KeyValuePair<Guid, IReadOnlyList<Guid>>> attachments,
         bool includeDisabled = false)
     {
-        var nodes = history.OfType<LiveScriptNodeDefinition>().GroupBy(static item => item.Id)
+        var nodes = definitions.OfType<LiveScriptNodeDefinition>().GroupBy(static item => item.Id)
             .ToDictionary(static group => group.Key, static group => group.First());
         var targets = new Dictionary<LiveScriptInstanceKey, Guid>();
         foreach (var attachment in attachments)
@@ -109,7 +109,7 @@ internal static partial class LiveScriptModifiers
             document is null ||
             !history.OfType<LiveScriptNodeDefinition>().Any(static item => item.GeometryOutput is not null)
                 ? null
-                : BakedOutputs(document, history).Select(item => new KeyValuePair<Guid, Guid>(
+                : ModifierPredecessors(document, history).Select(item => new KeyValuePair<Guid, Guid>(
                     item.Key.NodeId,
                     item.Value)));
     }
