@@ -100,16 +100,16 @@ internal static partial class LiveScriptModifiers
 
     internal static LiveScriptGraph BuildGraph(
         RhinoDoc document,
-        IReadOnlyList<LiveScriptDefinition> history)
+        IReadOnlyList<LiveScriptDefinition> definitions)
     {
         // Baked outputs are only looked up when a document exists and at least one node produces
         // geometry. Otherwise the graph is built with null.
         return LiveScriptGraph.Build(
-            history,
+            definitions,
             document is null ||
-            !history.OfType<LiveScriptNodeDefinition>().Any(static item => item.GeometryOutput is not null)
+            !definitions.OfType<LiveScriptNodeDefinition>().Any(static item => item.GeometryOutput is not null)
                 ? null
-                : ModifierPredecessors(document, history).Select(item => new KeyValuePair<Guid, Guid>(
+                : ModifierPredecessors(document, definitions).Select(item => new KeyValuePair<Guid, Guid>(
                     item.Key.NodeId,
                     item.Value)));
     }
