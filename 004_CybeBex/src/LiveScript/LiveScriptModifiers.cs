@@ -134,7 +134,7 @@ internal sealed class LiveScriptModifierPresentation : DisplayConduit, IDisposab
         return _sources.Contains(id);
     }
 
-    internal bool SetBakedGeometry(IEnumerable<Guid> ids)
+    internal bool SetHiddenSources(IEnumerable<Guid> ids)
     {
         // Guid.Empty is dropped. A set equal to the current one returns false without touching the
         // filter, so the caller can skip redrawing.

@@ -478,7 +478,7 @@ internal sealed partial class LiveScriptPreviewObjects : IDisposable
     internal bool TerminalizePresentation(RhinoDoc document)
     {
         // The modifier presentation covers only visible keys of nodes that have a geometry output.
-        return _presentation.SetBakedGeometry(
+        return _presentation.SetHiddenSources(
             _published.Keys.Where(key => _isVisible(key) &&
                                          _geometryOutput(key.NodeId) != null)
                 .Select(key => key.ObjectId));
