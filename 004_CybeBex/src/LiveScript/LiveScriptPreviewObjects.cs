@@ -117,7 +117,7 @@ internal sealed partial class LiveScriptPreviewObjects : IDisposable
         {
             // Runs even when PublishCore throws, so the modifier presentation always matches
             // whatever ended up in _published, including a partly updated state.
-            changed |= TerminalizePresentation(document);
+            changed |= SyncHiddenSources(document);
         }
         return changed;
     }
@@ -475,7 +475,7 @@ internal sealed partial class LiveScriptPreviewObjects : IDisposable
                 "Rhino could not persist the empty modifier result.");
     }
 
-    internal bool TerminalizePresentation(RhinoDoc document)
+    internal bool SyncHiddenSources(RhinoDoc document)
     {
         // The modifier presentation covers only visible keys of nodes that have a geometry output.
         return _presentation.SetHiddenSources(
