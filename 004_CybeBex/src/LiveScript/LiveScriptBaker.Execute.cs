@@ -75,7 +75,7 @@ public static partial class LiveScriptBaker
             foreach (var item in plan.Objects)
             {
                 if (LiveScriptPreviewObjects.IsPreview(item))
-                    LiveScriptPreviewObjects.RemoveForPersistence(document, item);
+                    LiveScriptPreviewObjects.StripPreviewTags(document, item);
                 else if (plan.Mode != LiveScriptBakeMode.Outputs)
                     LiveScriptStore.SetAttachments(document, item, LiveScriptStore.GetAttachments(item).Where(id => !nodes.Contains(id)));
             }

@@ -60,14 +60,14 @@ internal sealed partial class LiveScriptPreviewObjects : IDisposable
         return rhinoObject.Attributes.GetUserString(MarkerKey) == "1";
     }
 
-    internal static void RemoveForPersistence(RhinoDoc document,
+    internal static void StripPreviewTags(RhinoDoc document,
                                               RhinoObject rhinoObject)
     {
         // Only preview objects are changed. Their tracking tags and preview group memberships are
         // removed, so a saved copy no longer reads as a preview.
         if (!IsPreview(rhinoObject)) return;
         var attributes = rhinoObject.Attributes.Duplicate();
-        RemoveForPersistence(attributes);
+        StripPreviewTags(attributes);
         foreach (var group in attributes.GetGroupList() ??
                  Array.Empty<int>())
         {
@@ -94,7 +94,7 @@ internal sealed partial class LiveScriptPreviewObjects : IDisposable
         document.Objects.ModifyAttributes(rhinoObject, attributes, true);
     }
 
-    internal static void RemoveForPersistence(ObjectAttributes attributes)
+    internal static void StripPreviewTags(ObjectAttributes attributes)
     {
         attributes.DeleteUserString(ModifierKey);
         attributes.DeleteUserString(MarkerKey);
@@ -408,7 +408,7 @@ internal sealed partial class LiveScriptPreviewObjects : IDisposable
             attributes.ObjectId = Guid.Empty;
             attributes.RemoveFromAllGroups();
             LiveScriptStore.SetAttachments(attributes, Array.Empty<Guid>());
-            RemoveForPersistence(attributes);
+            StripPreviewTags(attributes);
             attributes.SetUserString(ModifierKey, "1");
         }
         attributes.SetUserString(MarkerKey, "1");
