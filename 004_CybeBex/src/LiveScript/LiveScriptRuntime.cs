@@ -679,7 +679,7 @@ public sealed class LiveScriptRuntime : IDisposable
         // Evidence keeps its own snapshots of the inputs.
         prepared = prepared with
         {
-            EvidenceInputs = CopyOutputs(prepared.Inputs.Values.ToArray()),
+            EvidenceInputs = CopyValues(prepared.Inputs.Values.ToArray()),
         };
 
         ILiveScript? script;
@@ -814,7 +814,7 @@ public sealed class LiveScriptRuntime : IDisposable
         bool stale;
         lock (_gate) stale = HasSuccessfulInstance(prepared.Node.Id);
         LiveScriptNodeEvidence evidence = Evidence(prepared.Node.Id, LiveScriptNodeState.Blocked, prepared.DocumentEpoch,
-            inputs: CopyOutputs(prepared.Inputs.Values.ToArray())) with { Error = prepared.BlockReason, PreviewIsStale = stale };
+            inputs: CopyValues(prepared.Inputs.Values.ToArray())) with { Error = prepared.BlockReason, PreviewIsStale = stale };
         return new LiveScriptRuntime.NodeExecution(prepared, false, new Dictionary<string, LiveScriptValueEvidence>(),
             evidence, null, Array.Empty<InstanceCacheUpdate>(), "");
     }
@@ -942,10 +942,10 @@ public sealed class LiveScriptRuntime : IDisposable
         IReadOnlyList<string>? logs = null, IReadOnlyList<LiveScriptDiagnostic>? diagnostics = null) =>
         new() { NodeId = nodeId, State = state, DocumentEpoch = documentEpoch,
             StartedAtUnixMilliseconds = startedAtUnixMilliseconds, DurationMilliseconds = durationMilliseconds,
-            Inputs = inputs ?? Array.Empty<LiveScriptValueEvidence>(), Outputs = CopyOutputs(outputs),
+            Inputs = inputs ?? Array.Empty<LiveScriptValueEvidence>(), Outputs = CopyValues(outputs),
             Logs = logs ?? Array.Empty<string>(), Diagnostics = diagnostics ?? Array.Empty<LiveScriptDiagnostic>() };
 
-    private static IReadOnlyList<LiveScriptValueEvidence> CopyOutputs(
+    private static IReadOnlyList<LiveScriptValueEvidence> CopyValues(
         IReadOnlyList<LiveScriptValueEvidence>? values) =>
         values?.Select(static value => value with { Value = ValueSnapshots.Snapshot(value.Value) }).ToArray()
             ?? Array.Empty<LiveScriptValueEvidence>();
