@@ -293,7 +293,7 @@ public sealed class LiveScriptPanel : Eto.Forms.Panel, IPanel
         LiveScriptPanel? panel = Panels.GetPanel<LiveScriptPanel>(document);
         if (panel != null && panel._active && !panel._closed)
         {
-            panel.RefreshState(fetchUnits: false);
+            panel.RefreshState(forceReload: false);
         }
     }
 
@@ -312,7 +312,7 @@ public sealed class LiveScriptPanel : Eto.Forms.Panel, IPanel
         }
 
         panel.ClearError();
-        panel.RefreshState(fetchUnits: true);
+        panel.RefreshState(forceReload: true);
         string? error = panel._errorMessage;
         if (!string.IsNullOrWhiteSpace(error))
         {
@@ -329,7 +329,7 @@ public sealed class LiveScriptPanel : Eto.Forms.Panel, IPanel
         }
 
         _active = true;
-        RefreshState(fetchUnits: true);
+        RefreshState(forceReload: true);
         _refreshTimer.Start();
     }
 
@@ -439,7 +439,7 @@ public sealed class LiveScriptPanel : Eto.Forms.Panel, IPanel
             return;
         }
 
-        RefreshState(fetchUnits: false);
+        RefreshState(forceReload: false);
     }
 
     private void OnControlsClick(object? sender, EventArgs e)
@@ -483,7 +483,7 @@ public sealed class LiveScriptPanel : Eto.Forms.Panel, IPanel
                 !RhinoLiveScriptOrchestrator.IsPaused(document)
             );
             ClearError();
-            RefreshState(fetchUnits: false);
+            RefreshState(forceReload: false);
         }
         catch (Exception exception)
         {
@@ -506,7 +506,7 @@ public sealed class LiveScriptPanel : Eto.Forms.Panel, IPanel
                 _speedButton.Checked == true
             );
             ClearError();
-            RefreshState(fetchUnits: false);
+            RefreshState(forceReload: false);
         }
         catch (Exception exception)
         {
@@ -534,7 +534,7 @@ public sealed class LiveScriptPanel : Eto.Forms.Panel, IPanel
                     document
                 )
             );
-            RefreshState(fetchUnits: false);
+            RefreshState(forceReload: false);
         }
         catch (Exception exception)
         {
@@ -604,7 +604,7 @@ public sealed class LiveScriptPanel : Eto.Forms.Panel, IPanel
             {
                 ClearError();
             }
-            RefreshState(fetchUnits: true);
+            RefreshState(forceReload: true);
         }
         catch (Exception exception)
         {
@@ -650,16 +650,16 @@ public sealed class LiveScriptPanel : Eto.Forms.Panel, IPanel
         {
             RhinoApp.InvokeOnUiThread(new Action(delegate
             {
-                RefreshState(fetchUnits: false);
+                RefreshState(forceReload: false);
             }));
         }
     }
 
     /// <summary>
-    /// Rebuilds every toolbar state from the orchestrator. fetchUnits is true only for show, bake
+    /// Rebuilds every toolbar state from the orchestrator. forceReload is true only for show, bake
     /// and automation runs; frequent change-driven refreshes pass false.
     /// </summary>
-    private void RefreshState(bool fetchUnits)
+    private void RefreshState(bool forceReload)
     {
         RhinoDoc? document = Document();
         // The document has gone away, so the timer is stopped to keep it from polling a serial
@@ -692,7 +692,7 @@ public sealed class LiveScriptPanel : Eto.Forms.Panel, IPanel
                 : "Show parameter overlays";
             _bakeButton.Enabled = true;
             UpdateEntryCount(document);
-            _webSurface.Load(document, fetchUnits);
+            _webSurface.Load(document, forceReload);
             LiveScriptViewState viewState =
                 RhinoLiveScriptOrchestrator.GetViewState(document);
             // Rerun stays disabled while a recompute is queued, which also re-enables it after
