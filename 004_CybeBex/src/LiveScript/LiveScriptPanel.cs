@@ -750,10 +750,10 @@ public sealed class LiveScriptPanel : Eto.Forms.Panel, IPanel
             if (entryKey.StartsWith("parameter:", StringComparison.Ordinal) &&
                 !entryKey.StartsWith("parameter-ui:", StringComparison.Ordinal))
             {
-                string nodeId = entryKey.Substring("parameter:".Length);
+                string parameterName = entryKey.Substring("parameter:".Length);
                 document.Strings.Delete(
                     "Raven.LiveScripts",
-                    "parameter-ui:" + nodeId
+                    "parameter-ui:" + parameterName
                 );
             }
         }
