@@ -28,13 +28,13 @@ namespace CybeBex.LiveScript
                     // Links are undirected: if either end is selected, both ends are pulled in.
                     if (selected.Contains(link.Key) || selected.Contains(link.Value)) added |= selected.Add(link.Key) | selected.Add(link.Value);
                 }
-                var useful = nodes.Where(node => selected.Contains(node.Id)).SelectMany(node => node.Inputs).ToHashSet(StringComparer.Ordinal);
-                var previewable = nodes.Where(node => selected.Contains(node.Id)).SelectMany(node => node.Outputs).ToHashSet(StringComparer.Ordinal);
+                var selectedInputs = nodes.Where(node => selected.Contains(node.Id)).SelectMany(node => node.Inputs).ToHashSet(StringComparer.Ordinal);
+                var selectedOutputs = nodes.Where(node => selected.Contains(node.Id)).SelectMany(node => node.Outputs).ToHashSet(StringComparer.Ordinal);
                 // An unselected node joins when it reads a selected output, or writes a name a
                 // selected node reads or outputs. The loop repeats until a full pass adds nothing,
                 // so chains of any length are closed.
                 foreach (var node in nodes.Where(node => !selected.Contains(node.Id)))
-                    if (node.Inputs.Any(previewable.Contains) || node.Outputs.Any(useful.Contains) || node.Outputs.Any(previewable.Contains)) added |= selected.Add(node.Id);
+                    if (node.Inputs.Any(selectedOutputs.Contains) || node.Outputs.Any(selectedInputs.Contains) || node.Outputs.Any(selectedOutputs.Contains)) added |= selected.Add(node.Id);
             } while (added);
 
             var remaining = nodes.Where(node => !selected.Contains(node.Id)).ToArray();
