@@ -36,12 +36,12 @@ internal sealed class LiveScriptOutputs
 
     private readonly Dictionary<string, int> _sizes = new(StringComparer.Ordinal);
 
-    internal static LiveScriptOutputs Snapshot(LiveScriptRuntime runtime, long jobId)
+    internal static LiveScriptOutputs Snapshot(LiveScriptRuntime runtime, long documentEpoch)
     {
         var result = new LiveScriptOutputs();
         // Two bytes are reserved for the enclosing object braces.
         var remaining = MaximumBytes - 2;
-        runtime.VisitCurrentOutputs(jobId, evidence =>
+        runtime.VisitCurrentOutputs(documentEpoch, evidence =>
         {
             try
             {
