@@ -124,7 +124,7 @@ internal static class LiveScriptSelectionOverlay
         // attached node ID. Distinct stops a node selected through several objects from being
         // counted twice.
         var selected = document.Objects.GetSelectedObjects(false, false)
-            .SelectMany(SelectionSourceObjects)
+            .SelectMany(SelectionNodeIds)
             .Distinct()
             .ToArray();
         if (selected.Length == 0)
@@ -156,7 +156,7 @@ internal static class LiveScriptSelectionOverlay
         _window.Show(document, required);
     }
 
-    private static IEnumerable<Guid> SelectionSourceObjects(Rhino.DocObjects.RhinoObject rhinoObject)
+    private static IEnumerable<Guid> SelectionNodeIds(Rhino.DocObjects.RhinoObject rhinoObject)
     {
         return LiveScriptPreviewObjects.TryGetKey(rhinoObject, out var key)
             ? new[] { key.NodeId }
