@@ -372,10 +372,10 @@ internal static class LiveScriptSelectionOverlay
 
         private void Update(RhinoDoc document)
         {
-            var view = RhinoEtoApp.MainWindowForDocument(document);
+            var mainWindow = RhinoEtoApp.MainWindowForDocument(document);
             // If the main window is not visible to the user, the panel is torn down for this tick
             // rather than left floating unowned.
-            if (view == null || !NativeOverlayWindow.Activate(_form, view))
+            if (mainWindow == null || !NativeOverlayWindow.Activate(_form, mainWindow))
             {
                 _firstMouse.Dispose();
                 if (_form.Visible)
@@ -385,15 +385,15 @@ internal static class LiveScriptSelectionOverlay
             }
             // Ownership is assigned only when it changes, so the timer does not reset it every
             // tick.
-            if (!Equals(_form.Owner, view))
-                _form.Owner = view;
+            if (!Equals(_form.Owner, mainWindow))
+                _form.Owner = mainWindow;
 
             Reposition(document);
             PlaceAtViewportTopLeft(document);
             if (!_form.Loaded || !_form.Visible)
                 _form.Show();
-            NativeOverlayWindow.Attach(_form, view);
-            _firstMouse.Enable(_form, view);
+            NativeOverlayWindow.Attach(_form, mainWindow);
+            _firstMouse.Enable(_form, mainWindow);
             NativeTransparency.Apply(_form);
         }
 
