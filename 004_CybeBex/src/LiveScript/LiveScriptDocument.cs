@@ -58,11 +58,11 @@ namespace CybeBex.LiveScript
             State(state);
             // Serializing twice turns the boot object into a JSON string literal. Embedded in the
             // script and passed to JSON.parse, it rebuilds the object in the page.
-            var boot = JsonSerializer.Serialize(JsonSerializer.Serialize(new { sources, state, readOnly, presentation, groups, theme = Css(HostCssResource) }, PageJson), PageJson);
+            var boot = JsonSerializer.Serialize(JsonSerializer.Serialize(new { sources, state, readOnly, presentation, groups, theme = ReadResource(HostCssResource) }, PageJson), PageJson);
             // The policy blocks every network connection and non-inline source, so the page can
             // only use the inlined CSS and scripts. The script order puts the bootstrap before
             // React and the runtime that read it.
-            return $"<!doctype html><html><head><meta charset=\"utf-8\"><meta name=\"viewport\" content=\"width=device-width,initial-scale=1\"><meta http-equiv=\"Content-Security-Policy\" content=\"default-src 'none'; script-src 'unsafe-inline' 'unsafe-eval'; style-src 'unsafe-inline'; img-src data: blob:; font-src data:; connect-src 'none'\"><style>{Css(CssResource)}</style></head><body><div id=\"raven-host\"><main id=\"raven-page\" slot=\"controls\"></main></div><script>window.__RAVEN_BOOTSTRAP__=JSON.parse({boot});</script><script>{Css(ReactResource)}</script><script>{Css(RuntimeResource)}</script></body></html>";
+            return $"<!doctype html><html><head><meta charset=\"utf-8\"><meta name=\"viewport\" content=\"width=device-width,initial-scale=1\"><meta http-equiv=\"Content-Security-Policy\" content=\"default-src 'none'; script-src 'unsafe-inline' 'unsafe-eval'; style-src 'unsafe-inline'; img-src data: blob:; font-src data:; connect-src 'none'\"><style>{ReadResource(CssResource)}</style></head><body><div id=\"raven-host\"><main id=\"raven-page\" slot=\"controls\"></main></div><script>window.__RAVEN_BOOTSTRAP__=JSON.parse({boot});</script><script>{ReadResource(ReactResource)}</script><script>{ReadResource(RuntimeResource)}</script></body></html>";
         }
 
         /// <summary>
@@ -88,7 +88,7 @@ namespace CybeBex.LiveScript
         {
             if (Encoding.UTF8.GetByteCount(json) > MaximumStateBytes) throw new ArgumentException("Live Script state exceeds the 1 MB browser message limit.", nameof(json));
         }
-        private static string Css(string resource)
+        private static string ReadResource(string resource)
         {
             using var stream = typeof(LiveScriptDocument).Assembly.GetManifestResourceStream(resource) ?? throw new InvalidOperationException($"Missing embedded Live Script resource '{resource}'.");
             // The flag lets a byte-order mark override the UTF-8 default.
