@@ -25,19 +25,19 @@ internal sealed class LiveScriptNodeEditor
 
     internal void ForgetOpenNodeScript(Guid nodeId) => _openNodeScripts.Remove(nodeId);
 
-    internal void EditNode(RhinoDoc document, string attachment)
+    internal void EditNode(RhinoDoc document, string entryKey)
     {
         // Only the exact "node:" prefix followed by a hyphenated, non-empty GUID is accepted; any
         // other attachment kind is rejected before the document is touched.
-        if (!attachment.StartsWith("node:", StringComparison.Ordinal) ||
-            !Guid.TryParseExact(attachment["node:".Length..], "D", out var nodeId) ||
+        if (!entryKey.StartsWith("node:", StringComparison.Ordinal) ||
+            !Guid.TryParseExact(entryKey["node:".Length..], "D", out var nodeId) ||
             nodeId == Guid.Empty)
         {
             throw new ArgumentException("Only valid Live Script nodes can be opened in Script Editor.");
         }
 
-        var json = document.Strings.GetValue("Raven.LiveScripts", attachment) ??
-                   throw new ArgumentException($"Unknown Live Script entry '{attachment}'.");
+        var json = document.Strings.GetValue("Raven.LiveScripts", entryKey) ??
+                   throw new ArgumentException($"Unknown Live Script entry '{entryKey}'.");
         var node = LiveScriptJson.DeserializeNode(nodeId, json);
         EditNode(document, node);
     }
@@ -101,8 +101,8 @@ internal sealed class LiveScriptNodeEditor
         // ToArray allows removing entries while iterating.
         foreach (var openScript in _openNodeScripts.ToArray())
         {
-            var attachment = "node:" + openScript.Key.ToString("D");
-            var storedJson = document.Strings.GetValue("Raven.LiveScripts", attachment);
+            var entryKey = "node:" + openScript.Key.ToString("D");
+            var storedJson = document.Strings.GetValue("Raven.LiveScripts", entryKey);
             // A node removed from the document stops being tracked, but its temp file is left in
             // place.
             if (storedJson is null)
@@ -141,7 +141,7 @@ internal sealed class LiveScriptNodeEditor
             {
                 document.Strings.SetString(
                     "Raven.LiveScripts",
-                    attachment,
+                    entryKey,
                     LiveScriptJson.SerializeNode(stored with { Source = current }));
             }
             finally
