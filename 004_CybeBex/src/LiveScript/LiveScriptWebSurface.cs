@@ -133,7 +133,7 @@ namespace CybeBex.LiveScript
 
         private static void WriteNewFileAtomically(string path, Action<Stream> write)
         {
-            var committed = false;
+            var created = false;
             try
             {
                 // CreateNew fails when the path exists, so a capture never overwrites an earlier
@@ -146,12 +146,12 @@ namespace CybeBex.LiveScript
                 // Set only after CreateNew succeeded. The cleanup below then deletes only a file
                 // this call created. If the path already existed, CreateNew throws first and the
                 // existing file is left untouched.
-                committed = true;
+                created = true;
                 write(output);
             }
             catch
             {
-                if (committed)
+                if (created)
                 {
                     // A failure while writing leaves no partial PNG behind. The rethrow below
                     // keeps the original error.
