@@ -130,7 +130,7 @@ public static class LiveScriptStore
         var result = new List<LiveScriptDefinition>();
         // UI entries are gathered first so each parameter can pick up its UI whatever the order of
         // the entries.
-        var parameterDefinitions = entries
+        var parameterUis = entries
             .Where(item => item.Key.StartsWith(ParameterUiPrefix, StringComparison.Ordinal))
             .ToDictionary(
                 item => item.Key[ParameterUiPrefix.Length..],
@@ -163,7 +163,7 @@ public static class LiveScriptStore
                 {
                     Name = name,
                     Value = LiveScriptJson.DeserializeParameterValue(entry.Value),
-                    Ui = parameterDefinitions.TryGetValue(name, out var ui) ? ui : null
+                    Ui = parameterUis.TryGetValue(name, out var ui) ? ui : null
                 });
                 continue;
             }
@@ -175,7 +175,7 @@ public static class LiveScriptStore
             .Select(item => item.Name)
             .ToHashSet(StringComparer.Ordinal);
         // A UI entry with no parameter fails the load, except the page UI.
-        var invalidParameterUi = parameterDefinitions.Keys
+        var invalidParameterUi = parameterUis.Keys
             .FirstOrDefault(name => name != PageUiName && !parameterNames.Contains(name));
         if (invalidParameterUi != null)
             throw new ArgumentException(
