@@ -88,7 +88,7 @@ public static class LiveScriptStore
     {
         if (definitions == null)
             throw new ArgumentNullException(nameof(definitions));
-        var parsed = new Dictionary<string, string>(StringComparer.Ordinal);
+        var entries = new Dictionary<string, string>(StringComparer.Ordinal);
         var parameters = new HashSet<string>(StringComparer.Ordinal);
         foreach (var definition in definitions)
         {
@@ -114,14 +114,14 @@ public static class LiveScriptStore
                 _ => throw new NotSupportedException(
                     "Unsupported Live Script definition '" + definition.GetType().FullName + "'.")
             };
-            if (!FrameworkCompatibility.add_new(parsed, entry.Key, entry.Value))
+            if (!FrameworkCompatibility.add_new(entries, entry.Key, entry.Value))
                 throw new ArgumentException("Live Script entry '" + entry.Key + "' is defined more than once.", nameof(definitions));
             // UI text is written under its own prefix; indexer assignment means it may replace an
             // earlier UI entry of the same name.
             if (definition is LiveScriptParameterDefinition { Ui: { } ui } uiParameter)
-                parsed[ParameterUiPrefix + uiParameter.Name] = ui;
+                entries[ParameterUiPrefix + uiParameter.Name] = ui;
         }
-        return parsed;
+        return entries;
     }
 
     internal static IReadOnlyList<LiveScriptDefinition> Load(
