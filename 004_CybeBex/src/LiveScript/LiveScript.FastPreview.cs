@@ -110,7 +110,7 @@ internal sealed class LiveScriptFastPreviewConduit : DisplayConduit, IDisposable
                 // repeated updates with unchanged scripts do no work.
                 if (!_executionKeys.TryGetValue(key, out var currentKey) || currentKey != outputKey)
                 {
-                    var geometry = _runtime.InstanceGeometryPreview(key.NodeId, key.ObjectId, _currentEpoch(), out var expired, geometryOutput);
+                    var geometry = _runtime.InstanceGeometryPreview(key.NodeId, key.ObjectId, _currentEpoch(), out _, geometryOutput);
 
                     Put(key, outputKey, geometry);
                     changed = true;
@@ -165,7 +165,7 @@ internal sealed class LiveScriptFastPreviewConduit : DisplayConduit, IDisposable
 
     protected override void CalculateBoundingBox(CalculateBoundingBoxEventArgs e)
     {
-        if (((DrawEventArgs)e).RhinoDoc?.RuntimeSerialNumber != _documentSerial)
+        if (e.RhinoDoc?.RuntimeSerialNumber != _documentSerial)
         {
             return;
         }
