@@ -120,7 +120,7 @@ public static partial class LiveScriptBaker
         // stored entry anyway.
         var definitions = all
             ? Array.Empty<LiveScriptDefinition>()
-            : (IReadOnlyList<LiveScriptDefinition>)LiveScriptStore.Load(document);
+            : LiveScriptStore.Load(document);
         var scope = all ? null : LiveScriptBakeScope.FromSelection(
             definitions, explicitNodes, entryNames,
             LiveScriptModifiers.ModifierPredecessors(document, definitions, true).Select(item =>
