@@ -21,7 +21,7 @@ internal static class LiveScriptProtocol {
   /// Base64 grows every three bytes into four characters, so this caps the encoded text near the
   /// size that could decode to MaximumPayloadBytes; 4 extra characters allow for padding.
   /// </summary>
-  private const int MaximumEncodedPayloadCharacters = 64 * 1024 * 4 / 3 + 4;
+  private const int MaximumEncodedPayloadCharacters = MaximumPayloadBytes * 4 / 3 + 4;
 
   internal static bool IsBridgeUrl(Uri? source) =>
     source?.IsAbsoluteUri == true &&
