@@ -10,7 +10,7 @@ namespace CybeBex.LiveScript;
 /// </summary>
 internal sealed class LiveScriptOutputs
 {
-    internal const int MaximumBytes = 1048576; // UTF-8 bytes in the origin page state.
+    internal const int MaximumBytes = LiveScriptDocument.MaximumStateBytes; // UTF-8 bytes in the origin page state.
     /// <summary>
     /// This is 2^53 - 1, the largest integer that a JavaScript number holds exactly.
     /// </summary>
