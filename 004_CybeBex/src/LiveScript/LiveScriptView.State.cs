@@ -82,7 +82,7 @@ internal static class LiveScriptSnapshot
                 StringComparer.Ordinal);
         // With no run, status fields are null, superseded is false, and diagnostics and nodes are
         // empty arrays.
-        var payload = new Dictionary<string, object?>(StringComparer.Ordinal)
+        return new Dictionary<string, object?>(StringComparer.Ordinal)
         {
             ["parameters"] = parameters,
             ["outputs"] = outputs.Values,
@@ -113,6 +113,5 @@ internal static class LiveScriptSnapshot
                 }).ToArray() ?? Array.Empty<object?>()
             }
         };
-        return payload;
     }
 }
