@@ -15,8 +15,7 @@ namespace CybeBex.LiveScript
         /// </summary>
         public static IReadOnlyList<LiveScriptDiagnostic> Validate(IReadOnlyList<LiveScriptDefinition> definitions)
         {
-            LiveScriptGraph graph = LiveScriptGraph.Build(definitions);
-            return graph.Diagnostics;
+            return LiveScriptGraph.Build(definitions).Diagnostics;
         }
     }
 }
