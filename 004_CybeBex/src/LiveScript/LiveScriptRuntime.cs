@@ -317,8 +317,7 @@ public sealed class LiveScriptRuntime : IDisposable
         foreach (Guid nodeId in requiredNodeIds.Where(id =>
                      graph.DiagnosticsFor(id).Any(static diagnostic => diagnostic.Code == "cycle")))
         {
-            IReadOnlyList<LiveScriptDiagnostic> diagnostics = graph.DiagnosticsFor(nodeId);
-            runEvidence[nodeId] = Blocked(nodeId, documentEpoch, diagnostics);
+            runEvidence[nodeId] = Blocked(nodeId, documentEpoch, graph.DiagnosticsFor(nodeId));
         }
         foreach (IReadOnlyList<Guid> level in graph.Levels)
         {
@@ -836,8 +835,7 @@ public sealed class LiveScriptRuntime : IDisposable
             ReadOnlyCollection<object?> collection;
             foreach (LiveScriptRuntime.NodeExecution result in results)
             {
-                LiveScriptValueEvidence value = result.Outputs[name];
-                values.Add(value.Value);
+                values.Add(result.Outputs[name].Value);
             }
             collection = values.AsReadOnly();
             // Joined outputs are read-only lists holding each instance's value in instance order,
