@@ -116,8 +116,8 @@ internal sealed class RavenCleanupDoors(RavenCanvasSettings settings)
             if (!RavenCleanupRelays.Flag(o.Value, "identity") || !positions.ContainsKey(o.Key) || group == null) continue;
             List<string> sources = [.. RavenCleanupGroups.Objects(o.Value["inputs"]).SelectMany(i => RavenCleanupGroups.Ids(i["sources"]))];
             if (sources.Count == 0) continue;
-            string outside = tree.Chain(Group(Owner(sources[0]))).Contains(group) ? "exit" : "entry";
-            if (!standing.ContainsKey((Source(sources[0]), group, outside))) standing[(Source(sources[0]), group, outside)] = o.Key;
+            string role = tree.Chain(Group(Owner(sources[0]))).Contains(group) ? "exit" : "entry";
+            if (!standing.ContainsKey((Source(sources[0]), group, role))) standing[(Source(sources[0]), group, role)] = o.Key;
         }
 
         // Every wire crossing group frames wants an exit door for each frame it leaves and an
@@ -144,7 +144,7 @@ internal sealed class RavenCleanupDoors(RavenCanvasSettings settings)
                 List<string> outside = [.. tree.Chain(Group(origin)).Where(boxes.ContainsKey)];
                 List<string> inside = [.. structural.Where(boxes.ContainsKey)];
                 while (outside.Count > 0 && inside.Count > 0 && outside.Last() == inside.Last()) { outside.RemoveAt(outside.Count - 1); inside.RemoveAt(inside.Count - 1); }
-                if (Sees(origin)) outside.Clear();
+                if (IsPassthrough(origin)) outside.Clear();
                 if (border && inside.Count > 0) inside.RemoveAt(0);
                 if (outside.Count == 0 && inside.Count == 0) continue;
                 inside.Reverse();
@@ -179,7 +179,7 @@ internal sealed class RavenCleanupDoors(RavenCanvasSettings settings)
         Dictionary<string, CanvasRect> lines = [];
         foreach (KeyValuePair<string, List<string>> c in tree.Closure)
         {
-            CanvasRect? union = CanvasRect.Union(c.Value.Where(m => positions.ContainsKey(m) && !Sees(m))
+            CanvasRect? union = CanvasRect.Union(c.Value.Where(m => positions.ContainsKey(m) && !IsPassthrough(m))
                 .Select(m => (CanvasRect?)positions[m].Box), 0);
             if (union != null) lines[c.Key] = union.Value;
             else if (boxes.TryGetValue(c.Key, out CanvasRect own)) lines[c.Key] = own;
@@ -251,7 +251,7 @@ internal sealed class RavenCleanupDoors(RavenCanvasSettings settings)
         string NearestExit(string source, string signal, string? below)
         {
             string? owner = Owner(source);
-            if (Sees(owner)) return source;
+            if (IsPassthrough(owner)) return source;
             string? held = tree.Chain(Group(owner)).Where(boxes.ContainsKey).TakeWhile(g => g != below).ToList() is { Count: > 0 } climbing ? climbing.Last() : null;
             return held == null ? source : guids[("exit", signal, held)];
         }
@@ -283,7 +283,7 @@ internal sealed class RavenCleanupDoors(RavenCanvasSettings settings)
             if (!lines.TryGetValue(group, out CanvasRect band)) return reserved;
             foreach (string id in tree.Closure[group])
             {
-                if (!positions.TryGetValue(id, out CleanupNode node) || !Sees(id)) continue;
+                if (!positions.TryGetValue(id, out CleanupNode node) || !IsPassthrough(id)) continue;
                 double w = node.W != 0 ? node.W : RavenCleanupRelays.Width(RavenCleanupRelays.Nick(objects[id]));
                 if (role == "entry" && node.X + w <= band.X + 1 || role == "exit" && node.X >= band.Right - 1) reserved = Math.Max(reserved, w);
             }
@@ -294,13 +294,13 @@ internal sealed class RavenCleanupDoors(RavenCanvasSettings settings)
 
         string? Group(string? node) => node == null || !positions.ContainsKey(node) ? null : tree.Group(node);
 
-        bool Sees(string? node) => node != null && objects.TryGetValue(node, out JObject? found) && RavenCleanupRelays.Flag(found, "passthrough");
+        bool IsPassthrough(string? node) => node != null && objects.TryGetValue(node, out JObject? found) && RavenCleanupRelays.Flag(found, "passthrough");
 
         // Follows a port back through single-input relays to the signal it carries.
         string Source(string port, int hops = 0)
         {
             string? owner = Owner(port);
-            if (!Sees(owner) || hops > 8) return port;
+            if (!IsPassthrough(owner) || hops > 8) return port;
             List<string> inputs = [.. RavenCleanupGroups.Objects(objects[owner!]["inputs"]).SelectMany(i => RavenCleanupGroups.Ids(i["sources"]))];
             return inputs.Count != 1 ? port : Source(inputs[0], hops + 1);
         }
