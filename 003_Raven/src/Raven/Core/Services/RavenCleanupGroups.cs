@@ -301,21 +301,21 @@ namespace Raven.Core.Services
                 foreach (var group in roots)
                 {
                     var blockId = "grp:" + group;
-                    var punch = subtree[group].Select(m => originalNodes[m]).ToList();
-                    if (punch.Count > 0)
+                    var members = subtree[group].Select(m => originalNodes[m]).ToList();
+                    if (members.Count > 0)
                     {
-                        var voids = punch.Where(n => !freshSet.Contains(n.Id)).ToList();
-                        if (voids.Count == 0) voids = punch;
+                        var settledMembers = members.Where(n => !freshSet.Contains(n.Id)).ToList();
+                        if (settledMembers.Count == 0) settledMembers = members;
                         // The median centre of the non-fresh members serves as the anchor, so
                         // freshly added nodes do not drag the block.
-                        var mx = voids.Select(n => n.X + n.W / 2).OrderBy(x => x).ElementAt(voids.Count / 2);
-                        var my = voids.Select(n => n.Y + n.H / 2).OrderBy(y => y).ElementAt(voids.Count / 2);
+                        var mx = settledMembers.Select(n => n.X + n.W / 2).OrderBy(x => x).ElementAt(settledMembers.Count / 2);
+                        var my = settledMembers.Select(n => n.Y + n.H / 2).OrderBy(y => y).ElementAt(settledMembers.Count / 2);
                         Func<CleanupNode, double> dist = n => Math.Abs(n.X + n.W / 2 - mx) + Math.Abs(n.Y + n.H / 2 - my);
                         // Members farther than three times the median distance, and at least 400
                         // units away, are treated as outliers. The block is placed at the top-left
                         // corner of the remaining members.
-                        var cut = Math.Max(400.0, 3 * voids.Select(dist).OrderBy(d => d).ElementAt(voids.Count / 2));
-                        var tight = voids.Where(n => dist(n) <= cut).ToList(); if (tight.Count == 0) tight = voids;
+                        var cut = Math.Max(400.0, 3 * settledMembers.Select(dist).OrderBy(d => d).ElementAt(settledMembers.Count / 2));
+                        var tight = settledMembers.Where(n => dist(n) <= cut).ToList(); if (tight.Count == 0) tight = settledMembers;
                         groupOutput[blockId] = new CleanupNode { Id = blockId, X = tight.Min(n => n.X), Y = tight.Min(n => n.Y) };
                     }
                 }
@@ -405,7 +405,7 @@ namespace Raven.Core.Services
                         foreach (var desc in subtree[cid])
                             foreach (var input in Objects(objects[desc]["inputs"]))
                                 foreach (var source in Ids(input["sources"]))
-                                { if (Scope(scope, ForeignNode(source)) == occ) continue; var endpoint = Endpoint(source, scope, ref external); if (!blockSources.Contains(endpoint)) blockSources.Add(endpoint); }
+                                { if (Scope(scope, OwnerOf(source)) == occ) continue; var endpoint = Endpoint(source, scope, ref external); if (!blockSources.Contains(endpoint)) blockSources.Add(endpoint); }
                         block["inputs"][0]["sources"] = new JArray(blockSources);
                         snippets.Add(block);
                         continue;
@@ -416,7 +416,7 @@ namespace Raven.Core.Services
                         var sources = new List<string>();
                         foreach (var source in Ids(input["sources"]))
                         {
-                            string owner = ForeignNode(source);
+                            string owner = OwnerOf(source);
                             if (owner == occ) continue;
                             string mapped = Scope(scope, owner);
                             if (mapped == null)
@@ -438,11 +438,11 @@ namespace Raven.Core.Services
                 return (arranged, snippets);
             }
 
-            string ForeignNode(string port) { string owner; return owners.TryGetValue(port, out owner) ? owner : null; }
+            string OwnerOf(string port) { string owner; return owners.TryGetValue(port, out owner) ? owner : null; }
 
             string Endpoint(string port, string scope, ref bool external)
             {
-                string owner = Scope(scope, ForeignNode(port));
+                string owner = Scope(scope, OwnerOf(port));
                 if (owner == null) { external = true; return ExternalFeed + ":out:0"; }
                 return owner.StartsWith("grp:", StringComparison.Ordinal) ? owner + ":out:0" : port;
             }
