@@ -123,13 +123,13 @@ internal sealed class RavenCleanupEngine(RavenCanvasSettings settings)
             consumers[source].Add(target);
         }
         // Chains of created relays are followed at most 12 deep.
-        string? firstCreated(string id, int depth = 0)
+        string? chainHead(string id, int depth = 0)
         {
             // Follows a relay to the component that owns its source; if that owner is itself a
             // created relay, walks on until a real component or depth 12.
             string? r = created.TryGetValue(id, out var c) && owners.TryGetValue(c["source_guid"]!.ToString(), out var s) ? s : null;
             return r != null && created.ContainsKey(r) && depth < 12
-                ? firstCreated(r, depth + 1) : r;
+                ? chainHead(r, depth + 1) : r;
         }
         System.Collections.Generic.List<string> realTargets(string id, int depth = 0)
         {
@@ -147,7 +147,7 @@ internal sealed class RavenCleanupEngine(RavenCanvasSettings settings)
         foreach (var relay in relays)
         {
             var id = relay["guid"]!.ToString();
-            var group = groupOf(firstCreated(id));
+            var group = groupOf(chainHead(id));
             if (group == null) continue;
             var targets = realTargets(id);
             // A relay joins a group only when its head sits in that group and every real consumer
@@ -227,16 +227,16 @@ internal sealed class RavenCleanupEngine(RavenCanvasSettings settings)
         if (realigned > 0) plan["doorsRealigned"] = realigned;
         if (skipCreation) return;
 
-        var dialect = new RavenCleanupDoors(_settings);
+        var doorPlanner = new RavenCleanupDoors(_settings);
         var pseudo = new JObject { ["objects"] = new JArray(objects.Values) };
         // Trial ids start high so they stay clear of ids used in the real pass.
         var scratch = 1000000;
         string nextScratch() => RavenCleanupRelays.GuidFor(++scratch);
         // A trial run tells which group sides get doors, so room can be reserved for them first.
         var reserved = new System.Collections.Generic.HashSet<(string, string)>(
-            RavenCleanupGroups.Objects(dialect.Boundary(pseudo, positions, groupObjects, nextScratch)["create"])
+            RavenCleanupGroups.Objects(doorPlanner.Boundary(pseudo, positions, groupObjects, nextScratch)["create"])
                 .Select(c => (c["group"]!.ToString(), c["role"]!.ToString())));
-        dialect.Reserve(positions, groupObjects, reserved);
+        doorPlanner.Reserve(positions, groupObjects, reserved);
         // Reserving room moves nodes, so planned positions and created relays are brought into
         // line with the moved nodes before doors are generated.
         foreach (var property in positioned.Properties())
@@ -246,7 +246,7 @@ internal sealed class RavenCleanupEngine(RavenCanvasSettings settings)
         // Door ids start 1000 past the number of existing creations.
         var counter = Array(plan, "create").Count + 1000;
         string nextGuid() => RavenCleanupRelays.GuidFor(++counter);
-        var generated = dialect.Boundary(pseudo, positions, groupObjects, nextGuid);
+        var generated = doorPlanner.Boundary(pseudo, positions, groupObjects, nextGuid);
         var generatedCreates = RavenCleanupGroups.Objects(generated["create"]).ToList();
         if (generatedCreates.Count == 0 && Array(generated, "rewires").Count == 0) return;
         // Doors of one group and role that share a nick get a numbered suffix past the first;
@@ -569,16 +569,16 @@ internal sealed class RavenCleanupEngine(RavenCanvasSettings settings)
             {
                 var moverBox = unitBox(mover);
                 if (moverBox == null) continue;
-                foreach (var survivor in frozen)
+                foreach (var obstacle in frozen)
                 {
-                    var overlapX = Math.Min(moverBox.Value.Right, survivor.Right) - Math.Max(moverBox.Value.X, survivor.X);
-                    var overlapY = Math.Min(moverBox.Value.Bottom, survivor.Bottom) - Math.Max(moverBox.Value.Y, survivor.Y);
+                    var overlapX = Math.Min(moverBox.Value.Right, obstacle.Right) - Math.Max(moverBox.Value.X, obstacle.X);
+                    var overlapY = Math.Min(moverBox.Value.Bottom, obstacle.Bottom) - Math.Max(moverBox.Value.Y, obstacle.Y);
                     if (overlapX <= 0 || overlapY <= 0) continue;
                     // Push along the axis that needs the smaller nudge, towards the side the block's centre is on.
                     var horizontal = overlapX <= overlapY;
                     var direction = horizontal
-                        ? (moverBox.Value.X + moverBox.Value.Right >= survivor.X + survivor.Right ? 1 : -1)
-                        : (moverBox.Value.Y + moverBox.Value.Bottom >= survivor.Y + survivor.Bottom ? 1 : -1);
+                        ? (moverBox.Value.X + moverBox.Value.Right >= obstacle.X + obstacle.Right ? 1 : -1)
+                        : (moverBox.Value.Y + moverBox.Value.Bottom >= obstacle.Y + obstacle.Bottom ? 1 : -1);
                     moveUnit(mover, horizontal, direction * ((horizontal ? overlapX : overlapY) + 30));
                     // The box is recomputed after every push so the next obstacle is tested
                     // against the moved block.
@@ -640,7 +640,7 @@ internal sealed class RavenCleanupEngine(RavenCanvasSettings settings)
         if (plan["positions"] is JObject positioned) foreach (var entry in positions)
                 if (positioned[entry.Key] is JObject position) { entry.Value.X = position["x"]!.Value<double>(); entry.Value.Y = position["y"]!.Value<double>(); }
         var owners = RavenCleanupGroups.Owners(objects);
-        var passthrough = new System.Collections.Generic.HashSet<(string, string)>(
+        var alreadyRewired = new System.Collections.Generic.HashSet<(string, string)>(
             Array(plan, "rewires").OfType<JArray>().Select(r => (r[0].ToString(), r[1].ToString())));
         // Returns the first workspace containing the component's centre, or -1 when none does.
         int containerIndex(string id)
@@ -655,7 +655,7 @@ internal sealed class RavenCleanupEngine(RavenCanvasSettings settings)
                     // Skips sources that are unknown, unplaced, self-feeding, already rewired,
                     // passthrough, or inside any workspace; only outside sources get doors.
                     if (!owners.TryGetValue(sourceId, out var sourceComponent) || !positions.ContainsKey(sourceComponent)
-                        || sourceComponent == item.Key || passthrough.Contains((item.Key, sourceId)) || RavenCleanupRelays.Flag(objects[sourceComponent], "passthrough") || containerIndex(sourceComponent) >= 0) continue;
+                        || sourceComponent == item.Key || alreadyRewired.Contains((item.Key, sourceId)) || RavenCleanupRelays.Flag(objects[sourceComponent], "passthrough") || containerIndex(sourceComponent) >= 0) continue;
                     var key = (sourceId, container);
                     if (!pending.ContainsKey(key)) pending[key] = [];
                     // The target is stored with the source's vertical centre, used below to pick
@@ -697,10 +697,10 @@ internal sealed class RavenCleanupEngine(RavenCanvasSettings settings)
             // Workspace door ids start above 90000 and the counter also gives the number of doors
             // added.
             var id = RavenCleanupRelays.GuidFor(90000 + ++counter);
-            var create_ = RavenCleanupRelays.Create(id, nick, item.Key.Source,
+            var door = RavenCleanupRelays.Create(id, nick, item.Key.Source,
                 workspace.X - _settings.Number("layout.cleanup.doorEdgeGap") - width, row.Value, width, null, "exit");
-            create_["workspace"] = true;
-            create.Add(create_);
+            door["workspace"] = true;
+            create.Add(door);
             // Every target of this source is rewired through the door, and the direct wire is
             // recorded as hidden.
             foreach (var target in item.Value) { rewire.Add(new JArray(target.Target, item.Key.Source, id)); hidden.Add(new JArray(target.Target, id)); }
