@@ -45,7 +45,7 @@ internal static class RavenCleanupQuality
         Dictionary<string, List<CleanupWire>> incoming = wires.GroupBy(w => w.Target).ToDictionary(g => g.Key, g => g.ToList());
         Dictionary<string, List<CleanupWire>> outgoing = wires.GroupBy(w => w.Source).ToDictionary(g => g.Key, g => g.ToList());
         int crossings = RavenCleanupMetrics.Crossings(result, wires);
-        int overlapBudget = RavenCleanupMetrics.Backward(result, wires);
+        int backwardBudget = RavenCleanupMetrics.Backward(result, wires);
         double length = RavenCleanupMetrics.Length(result, wires);
         double cost = RavenCleanupMetrics.Cost(result, wires);
         // Pushes scan nodes in input order, independent of the caller's move order.
@@ -60,7 +60,7 @@ internal static class RavenCleanupQuality
                 Dictionary<double, int> votes = [];
                 // Each vote is the vertical shift that would make one wire flat: source pin height
                 // minus target pin height, seen from this node's side.
-                void Vote(double ok) { ok = Math.Round(ok); votes[ok] = votes.TryGetValue(ok, out int v) ? v + 1 : 1; }
+                void Vote(double offset) { offset = Math.Round(offset); votes[offset] = votes.TryGetValue(offset, out int v) ? v + 1 : 1; }
                 if (incoming.TryGetValue(key, out List<CleanupWire>? into))
                     foreach (CleanupWire w in into)
                         Vote(result[w.Source].Y + w.SourceY - (node.Y + w.TargetY));
@@ -118,7 +118,7 @@ internal static class RavenCleanupQuality
                     costAfter = RavenCleanupMetrics.Cost(result, wires);
                     // Cost is the objective, but never by paying for it with a backward
                     // wire or with overlaps.
-                    keep = backward <= overlapBudget && RavenCleanupMetrics.Overlaps(result) <= before
+                    keep = backward <= backwardBudget && RavenCleanupMetrics.Overlaps(result) <= before
                         && costAfter < cost - 1e-9;
                 }
                 else if (keep)
@@ -127,14 +127,14 @@ internal static class RavenCleanupQuality
                     lengthAfter = RavenCleanupMetrics.Length(result, wires);
                     // Without the cost objective a move must not add crossings or overlaps around
                     // this node, and total length may grow by at most 1e-6.
-                    keep = backward <= overlapBudget && Overlapping(key) <= before
+                    keep = backward <= backwardBudget && Overlapping(key) <= before
                         && crossAfter <= crossings && lengthAfter <= length + 1e-6;
                 }
                 if (keep)
                 {
                     // The backward-wire budget shrinks to the accepted count, so later moves may
                     // not win back a backward wire that an earlier move removed.
-                    overlapBudget = backward;
+                    backwardBudget = backward;
                     cost = costAfter;
                     crossings = crossAfter;
                     length = lengthAfter;
