@@ -179,7 +179,7 @@ internal static class RavenCleanupRelays
 
         var boxes = new List<(CanvasRect Box, string? Ignore)>(positions.Select(p => (p.Value.Box, (string?)p.Key)));
         var edges = new List<(string Param, Edge E)>();
-        foreach (var (o, objectJson) in objects.Where(p => positions.ContainsKey(p.Key)))
+        foreach (var (targetId, objectJson) in objects.Where(p => positions.ContainsKey(p.Key)))
         {
             if (objectJson["bounds"] is not JObject b) continue;
             foreach (var p in RavenCleanupGroups.Objects(objectJson["inputs"]))
@@ -189,9 +189,9 @@ internal static class RavenCleanupRelays
                 {
                     if (!outputs.TryGetValue(s, out var op) || !positions.ContainsKey(op.Owner)) continue;
                     var src = positions[op.Owner];
-                    var target = positions[o];
+                    var target = positions[targetId];
                     var ty = target.Y + pivotY;
-                    edges.Add((s, new Edge(op.Owner, op.Y, o, pivotY)));
+                    edges.Add((s, new Edge(op.Owner, op.Y, targetId, pivotY)));
                     // A nearly level wire (within 2 units) gets a 4-unit strip as an obstacle so
                     // relays are not placed on top of it.
                     if (Math.Abs(src.Y + op.Y - ty) < 2)
@@ -273,9 +273,9 @@ internal static class RavenCleanupRelays
         var steeper = 0;
         var gated = candidateCount - candidates.Count;
 
-        var columnSet = new List<double> { 0 };
+        var verticalOffsets = new List<double> { 0 };
         // Vertical offsets are tried nearest first: 0, -20, 20, ... down to -100 and 100.
-        foreach (var k in new[] { Height, 2 * Height, 3 * Height, 4 * Height, 5 * Height }) { columnSet.Add(-k); columnSet.Add(k); }
+        foreach (var k in new[] { Height, 2 * Height, 3 * Height, 4 * Height, 5 * Height }) { verticalOffsets.Add(-k); verticalOffsets.Add(k); }
         int begins = 0, drops = 0;
         var relayIndex = 0;
         // Shortest reach first, then leftmost source; each placed highway adds its boxes as
@@ -321,14 +321,14 @@ internal static class RavenCleanupRelays
                 var top = ty - 10;
                 // The relay must end 8 before the consumer's left edge.
                 var maximumX = target.X - width - 8;
-                var columnSetInner = columns.Where(x => x <= maximumX).OrderByDescending(x => x).ToList();
+                var candidateColumns = columns.Where(x => x <= maximumX).OrderByDescending(x => x).ToList();
                 // When no column lies within 1 of the limit, the limit itself is tried first.
-                if (columnSetInner.Count == 0 || columnSetInner[0] < maximumX - 1) columnSetInner.Insert(0, maximumX);
+                if (candidateColumns.Count == 0 || candidateColumns[0] < maximumX - 1) candidateColumns.Insert(0, maximumX);
 
                 (double X, double Y)? point = null;
-                foreach (var k in columnSet)
+                foreach (var k in verticalOffsets)
                 {
-                    foreach (var column in columnSetInner)
+                    foreach (var column in candidateColumns)
                     {
                         // The columns are sorted descending, so once one is not right of the
                         // chain's end, none further on can be.
