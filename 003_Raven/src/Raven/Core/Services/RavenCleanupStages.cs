@@ -161,14 +161,14 @@ internal sealed class RavenCleanupStages {
         // its wire no longer spans empty columns.
         for (int iteration = 0; iteration < sub.Count; iteration++) {
             bool moved = false;
-            foreach (string group in sub.Keys) {
-                List<string> consumers = edges.Where(e => e.Source == group).Select(e => e.Target).ToList();
-                if (hasIncoming.Contains(group) || consumers.Count == 0) {
+            foreach (string nodeId in sub.Keys) {
+                List<string> consumers = edges.Where(e => e.Source == nodeId).Select(e => e.Target).ToList();
+                if (hasIncoming.Contains(nodeId) || consumers.Count == 0) {
                     continue;
                 }
                 int pullable = Math.Max(0, consumers.Min(s => column[s]) - 1);
-                if (column[group] != pullable) {
-                    column[group] = pullable;
+                if (column[nodeId] != pullable) {
+                    column[nodeId] = pullable;
                     moved = true;
                 }
             }
@@ -328,21 +328,21 @@ internal sealed class RavenCleanupStages {
         // target. Each column is then re-packed.
         for (int sweep = 0; sweep < 12; sweep++) {
             foreach (int c in columns) {
-                foreach (string group in byColumn[c]) {
-                    List<CleanupWire> into = incoming[group].Where(w => column[w.Source] < c).OrderBy(w => sub[w.Source].Dummy ? 0 : 1).ThenBy(w => c - column[w.Source]).ThenBy(w => -outgoing[w.Source].Count).ToList();
+                foreach (string nodeId in byColumn[c]) {
+                    List<CleanupWire> into = incoming[nodeId].Where(w => column[w.Source] < c).OrderBy(w => sub[w.Source].Dummy ? 0 : 1).ThenBy(w => c - column[w.Source]).ThenBy(w => -outgoing[w.Source].Count).ToList();
                     if (into.Count > 0) {
-                        sub[group].Y = sub[into[0].Source].Y + into[0].SourceY - into[0].TargetY;
+                        sub[nodeId].Y = sub[into[0].Source].Y + into[0].SourceY - into[0].TargetY;
                     }
                 }
                 Pack(c);
             }
             for (int i = columns.Count - 1; i >= 0; i--) {
                 int c = columns[i];
-                foreach (string group in byColumn[c]) {
-                    if (!incoming[group].Any(w => column[w.Source] < c) && outgoing[group].Any(w => column[w.Target] > c)) {
-                        List<CleanupWire> reach = outgoing[group].Where(w => column[w.Target] > c).OrderBy(w => column[w.Target] - c).ThenBy(w => -incoming[w.Target].Count).ToList();
+                foreach (string nodeId in byColumn[c]) {
+                    if (!incoming[nodeId].Any(w => column[w.Source] < c) && outgoing[nodeId].Any(w => column[w.Target] > c)) {
+                        List<CleanupWire> reach = outgoing[nodeId].Where(w => column[w.Target] > c).OrderBy(w => column[w.Target] - c).ThenBy(w => -incoming[w.Target].Count).ToList();
                         if (reach.Count > 0) {
-                            sub[group].Y = sub[reach[0].Target].Y + reach[0].TargetY - reach[0].SourceY;
+                            sub[nodeId].Y = sub[reach[0].Target].Y + reach[0].TargetY - reach[0].SourceY;
                         }
                     }
                 }
@@ -360,16 +360,16 @@ internal sealed class RavenCleanupStages {
         }
         var real = sub.Where(p => !p.Value.Dummy).ToDictionary(p => p.Key, p => p.Value);
         var ranks = new List<List<string>>();
-        double? previousLeft = null;
+        double? previousCenter = null;
         // Real nodes are grouped into ranks by their centre X. A jump of 50 or more starts a new
         // rank, so nodes within the same column band share one left edge.
         foreach (string id in real.Keys.OrderBy(g => real[g].X + nodes[g].W / 2)) {
             double center = real[id].X + nodes[id].W / 2;
-            if (previousLeft == null || center - previousLeft >= 50) {
+            if (previousCenter == null || center - previousCenter >= 50) {
                 ranks.Add(new List<string>());
             }
             ranks[^1].Add(id);
-            previousLeft = center;
+            previousCenter = center;
         }
         foreach (List<string> rank in ranks) {
             double center = RavenLayoutNumbers.Sum(rank.Select(g => real[g].X + nodes[g].W / 2), null) / rank.Count;
@@ -717,11 +717,11 @@ internal sealed class RavenCleanupStages {
             // Space is reserved for the widest satellite plus a 70 unit margin. If the free space
             // to the left of the consumer, within 24 units of its height, is too small, the
             // consumer and everything at or right of it shift right.
-            double occupiedRight = attached.Max(id => nodes[id].W) + 70;
+            double requiredWidth = attached.Max(id => nodes[id].W) + 70;
             double occupiedLeft = core.Values
                 .Where(n => n.Id != consumer && n.X + n.W <= target.X + 1 && !(n.Y + n.H <= target.Y - 24) && !(n.Y >= target.Y + target.H + 24))
                 .Select(n => n.X + n.W).DefaultIfEmpty(-1e9).Max();
-            double pushing = occupiedRight - (target.X - occupiedLeft);
+            double pushing = requiredWidth - (target.X - occupiedLeft);
             if (pushing > 0.5) {
                 double boundary = target.X;
                 foreach (CleanupNode node in core.Values.Where(n => n.X >= boundary - 0.5)) {
