@@ -296,27 +296,27 @@ internal sealed class RavenCleanupAdapter(RavenCanvasSettings settings)
   /// was deleted, or a node's ordered input signals changed.</summary>
   internal static void ValidateCleanup(JObject before, JObject after)
   {
-    var is1 = new RavenLayoutGraph(before);
-    var is2 = new RavenLayoutGraph(after);
-    foreach (var (nodeId, node) in is2.Nodes)
+    var beforeGraph = new RavenLayoutGraph(before);
+    var afterGraph = new RavenLayoutGraph(after);
+    foreach (var (nodeId, node) in afterGraph.Nodes)
       foreach (var input in RavenCleanupGroups.Objects(node["Inputs"]))
         foreach (var connection in RavenCleanupGroups.Objects(input["Connections"]))
         {
           var sourceId = connection["NodeID"]?.ToString() ?? "";
           // Every connection must name an existing node and match one of its outputs by Name or
           // Nickname.
-          if (!is2.Nodes.TryGetValue(sourceId, out var source) ||
+          if (!afterGraph.Nodes.TryGetValue(sourceId, out var source) ||
             !RavenCleanupGroups.Objects(source["Outputs"]).Any(output =>
               JToken.DeepEquals(connection["ParamName"], output["Name"]) ||
               JToken.DeepEquals(connection["ParamName"], output["Nickname"])))
             throw new FormatException("Unresolved cleanup source on node " + nodeId + ": " + connection.ToString(Newtonsoft.Json.Formatting.None));
         }
-    foreach (var (id, node) in is1.Nodes)
+    foreach (var (id, node) in beforeGraph.Nodes)
     {
       // Added nodes are allowed, but removing any original node throws.
-      if (!is2.Nodes.TryGetValue(id, out var after2)) throw new FormatException("Cleanup deleted node " + id);
+      if (!afterGraph.Nodes.TryGetValue(id, out var afterNode)) throw new FormatException("Cleanup deleted node " + id);
       // Compare the ordered input signals rather than raw arrays.
-      if (!JToken.DeepEquals(is1.Signals(node), is2.Signals(after2)))
+      if (!JToken.DeepEquals(beforeGraph.Signals(node), afterGraph.Signals(afterNode)))
         throw new FormatException("Cleanup changed ordered input signals on node " + id);
     }
   }
@@ -328,9 +328,9 @@ internal sealed class RavenCleanupAdapter(RavenCanvasSettings settings)
   {
     // All edits go to a deep clone, so the caller's canvas is unchanged even when validation
     // throws.
-    var b = (JObject)canvas.DeepClone();
-    b["Nodes"] ??= new JArray();
-    var nodes = (JArray)b["Nodes"]!;
+    var edited = (JObject)canvas.DeepClone();
+    edited["Nodes"] ??= new JArray();
+    var nodes = (JArray)edited["Nodes"]!;
     var byId = RavenCleanupGroups.Objects(nodes).ToDictionary(Id);
     var moved = 0;
     foreach (var entry in plan["positions"] as JObject ?? new JObject())
@@ -392,7 +392,7 @@ internal sealed class RavenCleanupAdapter(RavenCanvasSettings settings)
       var protoName = role is null ? RelayType : DataType;
       var label = role is null ? "Relay" : "Data";
       var width = c["w"]!.Value<double>();
-      var created0 = new JObject
+      var relayNode = new JObject
       {
         ["ID"] = id,
         ["QualifiedName"] = protoName,
@@ -403,11 +403,11 @@ internal sealed class RavenCleanupAdapter(RavenCanvasSettings settings)
         ["Outputs"] = new JArray { new JObject { ["Name"] = label, ["Index"] = 0 } },
       };
       // Data markers are boundary doors shown by name.
-      if (role is not null) { created0["BoundaryDoor"] = true; created0["IconDisplayMode"] = "name"; }
+      if (role is not null) { relayNode["BoundaryDoor"] = true; relayNode["IconDisplayMode"] = "name"; }
       if (RavenCleanupRelays.Flag(c, "workspace"))
-        created0["Description"] = $"Exit: hands \"{RavenCleanupRelays.Nonempty(c["nick"]) ?? label}\" out at the workspace edge.";
-      nodes.Add(created0);
-      byId[id.ToString(CultureInfo.InvariantCulture)] = created0;
+        relayNode["Description"] = $"Exit: hands \"{RavenCleanupRelays.Nonempty(c["nick"]) ?? label}\" out at the workspace edge.";
+      nodes.Add(relayNode);
+      byId[id.ToString(CultureInfo.InvariantCulture)] = relayNode;
       created.Add(id);
     }
     // Inputs are wired in a second pass, after every create is in byId. SourceConnection looks up
@@ -431,9 +431,9 @@ internal sealed class RavenCleanupAdapter(RavenCanvasSettings settings)
       if (byId.TryGetValue(node, out var marker) && RavenCleanupRelays.Flag(marker, "BoundaryDoor"))
         marker["IconDisplayMode"] = "name";
     // Innermost group of each node.
-    var cleanupGroups = RavenCleanupGroups.Objects(b["Groups"]).ToList();
+    var cleanupGroups = RavenCleanupGroups.Objects(edited["Groups"]).ToList();
     var groupById = cleanupGroups.ToDictionary(Id);
-    var descendants = new RavenLayoutGraph(b).Descendants;
+    var descendants = new RavenLayoutGraph(edited).Descendants;
     var groupOf = new Dictionary<string, JObject>();
     var owners = new Dictionary<string, List<string>>();
     foreach (var group in cleanupGroups)
@@ -477,15 +477,15 @@ internal sealed class RavenCleanupAdapter(RavenCanvasSettings settings)
           {
             var sourceGuid = create["source_guid"]?.ToString() ?? "";
             var boxId = sourceGuid.Split(':')[0];
-            groupOf.TryGetValue(boxId, out var home2);
-            if (home2 is null && ids.TryGetValue(sourceGuid, out var relayId))
-              groupOf.TryGetValue(relayId.ToString(CultureInfo.InvariantCulture), out home2);
+            groupOf.TryGetValue(boxId, out var sourceHome);
+            if (sourceHome is null && ids.TryGetValue(sourceGuid, out var relayId))
+              groupOf.TryGetValue(relayId.ToString(CultureInfo.InvariantCulture), out sourceHome);
             // A relay without an explicit group joins its source's innermost group only when every
             // planned rewire onto it targets a node in that same group. Otherwise it stays
             // ungrouped.
-            if (home2 is not null && (!memberPlan.TryGetValue(source, out var targets) ||
-                !targets.Any(t => !groupOf.TryGetValue(t, out var target) || target != home2)))
-              AddRelayToGroup(home2, relay);
+            if (sourceHome is not null && (!memberPlan.TryGetValue(source, out var targets) ||
+                !targets.Any(t => !groupOf.TryGetValue(t, out var target) || target != sourceHome)))
+              AddRelayToGroup(sourceHome, relay);
           }
         }
       }
@@ -515,11 +515,11 @@ internal sealed class RavenCleanupAdapter(RavenCanvasSettings settings)
         RavenCleanupRelays.Nonempty(current["Name"]) ?? "").Trim();
       if (displayOwner == "") continue;
       // Keep the parameter name when the source has several outputs.
-      var role = RavenCleanupRelays.Nonempty(connections[0]["ParamName"]);
+      var sourceParamName = RavenCleanupRelays.Nonempty(connections[0]["ParamName"]);
       // A suffix is added only for a real component with several outputs. For example, "Divide
       // (Points)".
-      if (RavenCleanupGroups.Objects(current["Outputs"]).Count() > 1 && role is not null && !PassType(current))
-        displayOwner += " (" + role + ")";
+      if (RavenCleanupGroups.Objects(current["Outputs"]).Count() > 1 && sourceParamName is not null && !PassType(current))
+        displayOwner += " (" + sourceParamName + ")";
       node["Nickname"] = displayOwner;
       relabelled++;
     }
@@ -582,12 +582,12 @@ internal sealed class RavenCleanupAdapter(RavenCanvasSettings settings)
       groupOf.TryGetValue(conns[0]["NodeID"]!.ToString(), out var peer);
       // A source inside the marker's group, or inside a group nested in it, makes the marker an
       // exit. Anything else makes it an entry.
-      var slot = peer is not null && (Id(peer) == Id(outer) || descendants[Id(outer)].Contains(Id(peer)));
+      var isExit = peer is not null && (Id(peer) == Id(outer) || descendants[Id(outer)].Contains(Id(peer)));
       var door = (node["Nickname"]?.ToString() ?? "").Trim();
       if (door == "") door = "this signal";
       var enclosing = (outer["Nickname"]?.ToString() ?? "").Trim();
       if (enclosing == "") enclosing = "its group";
-      var description = slot ? $"Exit: carries \"{door}\" out of {enclosing}."
+      var description = isExit ? $"Exit: carries \"{door}\" out of {enclosing}."
         : $"Entry: brings \"{door}\" into {enclosing}.";
       if (description != current) { node["Description"] = description; describedDoors++; }
     }
@@ -602,7 +602,7 @@ internal sealed class RavenCleanupAdapter(RavenCanvasSettings settings)
     };
     // Validation runs against the untouched original and throws instead of returning a canvas with
     // broken wiring.
-    ValidateCleanup(canvas, b);
-    return (b, diagnostic);
+    ValidateCleanup(canvas, edited);
+    return (edited, diagnostic);
   }
 }
