@@ -133,12 +133,12 @@ namespace Raven.Core.Services
                 // Outputs are paired by index. Extra outputs on either side are not compared.
                 for (var i = 0; i < Math.Min(oldOutputs.Count, newOutputs.Count); i++)
                 {
-                    var after2 = newOutputs[i]["Runtime"]?["DataSummary"]; var before2 = oldOutputs[i]["Runtime"]?["DataSummary"];
-                    if (after2 == null || before2 == null) continue;
+                    var newSummary = newOutputs[i]["Runtime"]?["DataSummary"]; var oldSummary = oldOutputs[i]["Runtime"]?["DataSummary"];
+                    if (newSummary == null || oldSummary == null) continue;
                     // An output counts as unchanged when item and branch counts match and nulls
                     // did not grow. A missing NullCount is treated as 0. Fewer nulls is allowed.
-                    if (after2["Items"]?.Value<int>() == before2["Items"]?.Value<int>() && after2["Branches"]?.Value<int>() == before2["Branches"]?.Value<int>() && (after2["NullCount"]?.Value<int>() ?? 0) <= (before2["NullCount"]?.Value<int>() ?? 0)) continue;
-                    regressions.Add(new JObject { ["node"] = node["ID"].DeepClone(), ["port"] = newOutputs[i]["Name"]?.DeepClone(), ["before"] = before2.DeepClone(), ["after"] = after2.DeepClone() });
+                    if (newSummary["Items"]?.Value<int>() == oldSummary["Items"]?.Value<int>() && newSummary["Branches"]?.Value<int>() == oldSummary["Branches"]?.Value<int>() && (newSummary["NullCount"]?.Value<int>() ?? 0) <= (oldSummary["NullCount"]?.Value<int>() ?? 0)) continue;
+                    regressions.Add(new JObject { ["node"] = node["ID"].DeepClone(), ["port"] = newOutputs[i]["Name"]?.DeepClone(), ["before"] = oldSummary.DeepClone(), ["after"] = newSummary.DeepClone() });
                 }
             }
             // At most 12 regressions go into the refusal details, which keeps the error payload
