@@ -142,11 +142,11 @@ internal static class RavenGhNativeDocument
         var basePath = BaseCanvasPath(owner, doc);
         if (File.Exists(canvasPath) && File.Exists(basePath))
         {
-            var defPath = ReadObject(canvasPath); var basePath2 = ReadObject(basePath);
+            var editedCanvas = ReadObject(canvasPath); var baseCanvas = ReadObject(basePath);
             // Solving is refused while canvas.json differs from base-canvas.json, because a solve
             // rewrites canvas.json and would overwrite the unapplied proposal. A canvas file that
             // fails to parse also counts as an edit.
-            if (defPath == null || basePath2 == null || !JToken.DeepEquals(defPath, basePath2)) return RavenNativeResult.Failure("canvas.json has unapplied edits. Run ravengh apply before solving; the proposal was preserved.");
+            if (editedCanvas == null || baseCanvas == null || !JToken.DeepEquals(editedCanvas, baseCanvas)) return RavenNativeResult.Failure("canvas.json has unapplied edits. Run ravengh apply before solving; the proposal was preserved.");
         }
         var fresh = JObject.Parse(new IgniteCanvasService(RavenObjectStore.For(doc)).ExportToJson(doc, true));
         var baseline = ReadObject(basePath);
