@@ -207,8 +207,8 @@ internal static class RavenCanvasCleanupPlan
         result["groupIoActive"] = RavenCleanupRelays.Flag(report, "groupIoMode");
         result["tagRoom"] = settings.Flag("layout.cleanup.tagRoom");
         result["highways"] = report["highways"]?.DeepClone() ?? new JObject();
-        foreach (var box in new[] { "scope", "doorsSkipped", "workspaceDoors" })
-            if (report[box] is not null) result[box] = report[box]!.DeepClone();
+        foreach (var key in new[] { "scope", "doorsSkipped", "workspaceDoors" })
+            if (report[key] is not null) result[key] = report[key]!.DeepClone();
         if (result["doors"] is JArray doors && doors.Count > 0)
         {
             result["doorsCreated"] = doors.DeepClone();
@@ -240,14 +240,14 @@ internal static class RavenCanvasCleanupPlan
             foreach (var input in RavenLayoutGraph.Objects(group.Value["inputs"]))
                 foreach (var source in RavenLayoutGraph.Ids(input["sources"]))
                 {
-                    var source0 = tree.Chain(tree.Group(owner.TryGetValue(source, out var g) ? g : null));
-                    var target0 = tree.Chain(tree.Group(group.Key));
+                    var sourceChain = tree.Chain(tree.Group(owner.TryGetValue(source, out var g) ? g : null));
+                    var targetChain = tree.Chain(tree.Group(group.Key));
                     // Chains are compared from their last entry, so shared trailing ancestors are
                     // stripped. The link is then recorded between the last distinct entries of
                     // each chain, below the groups they share. If one chain is used up, the two
                     // groups are nested and no link is recorded.
-                    while (source0.Count > 0 && target0.Count > 0 && source0[^1] == target0[^1]) { source0.RemoveAt(source0.Count - 1); target0.RemoveAt(target0.Count - 1); }
-                    if (source0.Count > 0 && target0.Count > 0) links.Add((source0[^1], target0[^1]));
+                    while (sourceChain.Count > 0 && targetChain.Count > 0 && sourceChain[^1] == targetChain[^1]) { sourceChain.RemoveAt(sourceChain.Count - 1); targetChain.RemoveAt(targetChain.Count - 1); }
+                    if (sourceChain.Count > 0 && targetChain.Count > 0) links.Add((sourceChain[^1], targetChain[^1]));
                 }
         // A cycle is reported only when links exist in both directions. The two names are sorted
         // before joining, so A->B and B->A give one identical string, and the set keeps only one
