@@ -42,11 +42,11 @@ internal static class RavenCanvasChangePlan
             geometry["W"] ??= box.Width; geometry["H"] ??= box.Height; geometry["PivotDX"] ??= box.X - ox; geometry["PivotDY"] ??= box.Y - oy; geometry.Remove("Bounds");
         }
         // A violation without "node" is counted under the empty id.
-        HashSet<string> proposalNodes = new(RavenLayoutGraph.Objects(violations).Select(v => v["node"]?.ToString() ?? ""));
+        HashSet<string> flaggedIds = new(RavenLayoutGraph.Objects(violations).Select(v => v["node"]?.ToString() ?? ""));
         Dictionary<string, CanvasRect?> oldFrames = before.Frames(), newFrames = after.Frames();
         JArray items = new();
         JArray wires = new();
-        foreach (string id in proposalNodes.OrderBy(s => s, StringComparer.Ordinal))
+        foreach (string id in flaggedIds.OrderBy(s => s, StringComparer.Ordinal))
         {
             before.Nodes.TryGetValue(id, out JObject oldNode);
             after.Nodes.TryGetValue(id, out JObject newNode);
@@ -92,8 +92,8 @@ internal static class RavenCanvasChangePlan
             });
         }
         // Wires are reported for flagged ids and for members of flagged groups in either layout.
-        HashSet<string> connected = new(proposalNodes);
-        foreach (string id in proposalNodes)
+        HashSet<string> connected = new(flaggedIds);
+        foreach (string id in flaggedIds)
         {
             if (before.Members.TryGetValue(id, out HashSet<string> old)) connected.UnionWith(old);
             if (after.Members.TryGetValue(id, out HashSet<string> next)) connected.UnionWith(next);
@@ -134,7 +134,7 @@ internal static class RavenCanvasChangePlan
         // The plan is complete only when every flagged id produced an item, each item has the
         // boxes its action needs, and every wire has both end boxes. No violations means not
         // complete.
-        bool complete = items.Count > 0 && items.Count == proposalNodes.Count && RavenLayoutGraph.Objects(items).All(i => (i["action"].ToString() == "create" || i["current"] is JArray) && (i["action"].ToString() == "delete" || i["proposed"] is JArray)) && RavenLayoutGraph.Objects(wires).All(w => w["from"] is JArray && w["to"] is JArray);
+        bool complete = items.Count > 0 && items.Count == flaggedIds.Count && RavenLayoutGraph.Objects(items).All(i => (i["action"].ToString() == "create" || i["current"] is JArray) && (i["action"].ToString() == "delete" || i["proposed"] is JArray)) && RavenLayoutGraph.Objects(wires).All(w => w["from"] is JArray && w["to"] is JArray);
         return new JObject { ["items"] = items, ["wires"] = wires, ["complete"] = complete, ["baselineRevision"] = Key(previous), ["proposalRevision"] = Key(candidate) };
     }
 }
