@@ -122,18 +122,18 @@ public sealed class RavenCanvasLayoutSession {
          var assigned = RavenSemanticColumns.Assign(candidate, before, _columns, _settings);
          var eligibleGroups = new HashSet<string>();
          var eligibleNodes = new HashSet<string>();
-         foreach (string workspaceId in RavenLayoutGraph.Objects(assigned["columns"]).SelectMany(c => RavenLayoutGraph.Ids(c["groups"]))) {
+         foreach (string groupId in RavenLayoutGraph.Objects(assigned["columns"]).SelectMany(c => RavenLayoutGraph.Ids(c["groups"]))) {
             // Groups absent from the candidate are skipped, since nothing of them can be moved.
-            if (!after.Members.TryGetValue(workspaceId, out _)) continue;
+            if (!after.Members.TryGetValue(groupId, out _)) continue;
             // A group qualifies if it is new, or if every node it had before lay within a
             // workspace, so a column never pulls outside objects across a boundary.
-            if (!beforeGraph.Members.TryGetValue(workspaceId, out var beforeNodes)
+            if (!beforeGraph.Members.TryGetValue(groupId, out var beforeNodes)
                || beforeNodes.All(n => beforeGraph.Nodes.TryGetValue(n, out var o) && policy.Within(RavenLayoutGraph.Box(o)))) {
-               eligibleGroups.Add(workspaceId);
-               eligibleGroups.UnionWith(after.Descendants[workspaceId]);
+               eligibleGroups.Add(groupId);
+               eligibleGroups.UnionWith(after.Descendants[groupId]);
                // Only new nodes or nodes already inside a workspace are exempted, even in an
                // eligible group.
-               eligibleNodes.UnionWith(after.Members[workspaceId].Where(n => !beforeGraph.Nodes.TryGetValue(n, out var o) || policy.Within(RavenLayoutGraph.Box(o))));
+               eligibleNodes.UnionWith(after.Members[groupId].Where(n => !beforeGraph.Nodes.TryGetValue(n, out var o) || policy.Within(RavenLayoutGraph.Box(o))));
             }
          }
          // Only "outside every workspace" hits are filtered; every other violation is kept.
