@@ -160,13 +160,13 @@ namespace Raven.Core.Services {
         System.Collections.Generic.IEnumerable<string> protectedNodes) {
       RavenLayoutGraph graph = new RavenLayoutGraph(candidate);
       RavenLayoutGraph before = new RavenLayoutGraph(previous);
-      var oldFrames = graph.Frames();
-      var frames = before.Frames();
+      var newFrames = graph.Frames();
+      var oldFrames = before.Frames();
       var protect = new HashSet<string>(protectedNodes);
       foreach (string group in graph.Groups.Keys.Where(g => !graph.Descendants.Values
           .Any(children => children.Contains(g)))) {
-        if (!frames.TryGetValue(group, out var oldFrame) || !oldFrame.HasValue) continue;
-        var newFrame = oldFrames[group];
+        if (!oldFrames.TryGetValue(group, out var oldFrame) || !oldFrame.HasValue) continue;
+        var newFrame = newFrames[group];
         // Groups with any protected member are not moved back.
         if (!newFrame.HasValue || graph.Members[group].Any(protect.Contains)) continue;
         double dx = oldFrame.Value.X - newFrame.Value.X;
@@ -354,7 +354,7 @@ namespace Raven.Core.Services {
         throw new System.FormatException($"No matching workspace: {workspace}");
       var assigned = new Dictionary<string, JObject>();
       var assignedExisting = new HashSet<string>();
-      var deduced = new HashSet<string>(layoutOnly ?? System.Array.Empty<string>());
+      var layoutOnlyIds = new HashSet<string>(layoutOnly ?? System.Array.Empty<string>());
       foreach (string id in movedGroups) {
         HashSet<string> previousMembers;
         var oldMembers = before.Members.TryGetValue(id, out previousMembers)
@@ -374,7 +374,7 @@ namespace Raven.Core.Services {
         // A group is treated as an explicit choice when a member is in the layout-only set, or
         // when a named workspace is not among the ones that contain it. Such a group gets no
         // workspace assignment.
-        bool explicitChoice = oldMembers.Any(deduced.Contains) ||
+        bool explicitChoice = oldMembers.Any(layoutOnlyIds.Contains) ||
             (workspace != null && workspace != "*" && choices.Count > 0 &&
             !choices.Any(z => z["id"]?.ToString() == workspace ||
                 string.Equals(z["label"]?.ToString(), workspace,
@@ -535,26 +535,26 @@ namespace Raven.Core.Services {
             .ToList();
           // The plan's zone is found by its index in the policy's zone list. This assumes both
           // lists keep the same order.
-          var cleanup = (JObject)zones[policy.Zones.IndexOf(workspaceZone)];
+          var planZone = (JObject)zones[policy.Zones.IndexOf(workspaceZone)];
           var report = new JObject { ["zoneId"] = workspaceZone["id"]?.DeepClone(),
             ["zone"] = workspaceZone["label"]?.DeepClone() ?? workspaceZone["id"]?.DeepClone(),
             ["suggestedRect"] = proposed.Json(),
             ["wouldSwallowOutside"] = outside.Count };
           // Growth that would swallow outside content, or that changes a workspace bound to a
           // group or node, is refused with a suggested rectangle.
-          if (outside.Count > 0 || cleanup["group"] != null || cleanup["node"] != null)
+          if (outside.Count > 0 || planZone["group"] != null || planZone["node"] != null)
             throw new RavenCleanupRefusal("Workspace growth needs review before including outside content or changing a bound workspace.",
               new JObject { ["workspaceOverflow"] = new JArray(report),
                 ["outsideNodes"] = new JArray(outside) });
-          cleanup["rect"] = proposed.Json();
+          planZone["rect"] = proposed.Json();
           workspaceGrowth.Add(report);
         }
       }
       // The check runs after growth, so the enlarged workspaces are the ones compared.
-      JArray report2 = plan.Violations(plan.Canvas, previous, false);
-      if (report2.Count > 0) throw new RavenCleanupRefusal(
+      JArray violations = plan.Violations(plan.Canvas, previous, false);
+      if (violations.Count > 0) throw new RavenCleanupRefusal(
         "Semantic layout would change protected content.",
-        new JObject { ["violations"] = report2 });
+        new JObject { ["violations"] = violations });
       foreach (var block in plan.RigidBlocks) foreach (string id in block)
         if (!graph.Nodes.TryGetValue(id, out var after) || !JToken.DeepEquals(
             RavenCanvasAuthority.Authored(after), RavenCanvasAuthority.Authored(before.Nodes[id])))
