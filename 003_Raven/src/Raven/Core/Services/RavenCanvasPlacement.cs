@@ -526,7 +526,7 @@ internal sealed class RavenCanvasPlacement
 
         // Snapshot taken before any node moves. On overflow the whole canvas, including rooms
         // already packed, is restored from it.
-        var solution = (JObject)canvas.DeepClone();
+        var snapshot = (JObject)canvas.DeepClone();
         var adjacency = graph.Nodes.Keys.ToDictionary(id => id, _ => new HashSet<string>());
         foreach (var wire in graph.Consumers)
             foreach (string consumer in wire.Value)
@@ -639,26 +639,26 @@ internal sealed class RavenCanvasPlacement
             var moving = new HashSet<string>(
                 assignments.Where(p => p.Value == index).Select(p => p.Key));
 
-            var moved = graph.Frames();
+            var frames = graph.Frames();
             var occupied = new HashSet<string>();
             var slots =
                 new List<(HashSet<string> Ids, CanvasRect Box)>();
 
             // Whole groups move as one slot, largest first, with name as the tiebreak. A node
             // claimed by an earlier group is not packed again inside a later, overlapping group.
-            foreach (var (letter, mate) in graph.Members
+            foreach (var (groupId, members) in graph.Members
                 .OrderByDescending(p => p.Value.Count)
                 .ThenBy(p => p.Key, StringComparer.Ordinal))
             {
-                if (mate.Count == 0 || !mate.IsSubsetOf(moving) ||
-                    mate.Overlaps(occupied) ||
-                    moved[letter] is not CanvasRect current)
+                if (members.Count == 0 || !members.IsSubsetOf(moving) ||
+                    members.Overlaps(occupied) ||
+                    frames[groupId] is not CanvasRect current)
                 {
                     continue;
                 }
 
-                slots.Add((mate, current));
-                occupied.UnionWith(mate);
+                slots.Add((members, current));
+                occupied.UnionWith(members);
             }
 
             foreach (string id in moving.Except(occupied)
@@ -740,7 +740,7 @@ internal sealed class RavenCanvasPlacement
 
                         // Restore the original canvas before reporting the overflow.
                         canvas.RemoveAll();
-                        foreach (var p in solution.Properties())
+                        foreach (var p in snapshot.Properties())
                             canvas[p.Name] = p.Value!.DeepClone();
 
                         return
