@@ -363,7 +363,7 @@ public static class RavenGhReviewCoordinator
         {
             yield break;
         }
-        var objects = RavenObjectStore.For(document);
+        var store = RavenObjectStore.For(document);
         foreach (var item in array)
         {
             if (item is JObject identified
@@ -378,7 +378,7 @@ public static class RavenGhReviewCoordinator
             // mapping, are dropped.
             var value = item is JObject ? item["ID"] ?? item : item;
             if (value.Type == JTokenType.Integer
-                && objects.GetGuid(value.Value<int>()) is Guid id)
+                && store.GetGuid(value.Value<int>()) is Guid id)
             {
                 yield return id;
             }

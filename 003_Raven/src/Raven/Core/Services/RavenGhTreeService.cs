@@ -55,15 +55,15 @@ internal static class RavenGhTreeService
         if (nodeId is null)
             return RavenNativeResult.Failure("node ID is required, e.g. ravengh tree 12 or ravengh tree 12.Radius", status: 1);
 
-        var objects = RavenObjectStore.For(doc);
+        var store = RavenObjectStore.For(doc);
         // The numeric IDs are store-assigned handles; this maps one back to an instance GUID
         // before the document objects are searched.
-        var id = objects.GetGuid(nodeId.Value);
+        var id = store.GetGuid(nodeId.Value);
         if (id is null)
         {
-            var error2 = $"No object with ID {nodeId} in this document. IDs come from canvas.json; re-run `ravengh export` if it is out of date.";
-            return RavenNativeResult.Failure(error2, status: 1,
-                payload: new Dictionary<string, object?> { ["ok"] = false, ["error"] = error2, ["document"] = RavenGhNativeDocument.PublicDocument(owner, doc) });
+            var message = $"No object with ID {nodeId} in this document. IDs come from canvas.json; re-run `ravengh export` if it is out of date.";
+            return RavenNativeResult.Failure(message, status: 1,
+                payload: new Dictionary<string, object?> { ["ok"] = false, ["error"] = message, ["document"] = RavenGhNativeDocument.PublicDocument(owner, doc) });
         }
 
         // A mapped GUID can still be absent from doc.Objects, so that case is reported separately
@@ -71,9 +71,9 @@ internal static class RavenGhTreeService
         var obj = doc.Objects.FirstOrDefault(candidate => candidate.InstanceGuid == id.Value);
         if (obj is null)
         {
-            var error3 = $"Object {nodeId} is mapped but not present in the document (stale ID map).";
-            return RavenNativeResult.Failure(error3, status: 1,
-                payload: new Dictionary<string, object?> { ["ok"] = false, ["error"] = error3, ["document"] = RavenGhNativeDocument.PublicDocument(owner, doc) });
+            var message = $"Object {nodeId} is mapped but not present in the document (stale ID map).";
+            return RavenNativeResult.Failure(message, status: 1,
+                payload: new Dictionary<string, object?> { ["ok"] = false, ["error"] = message, ["document"] = RavenGhNativeDocument.PublicDocument(owner, doc) });
         }
 
         var parameters = ParamsOf(obj);
@@ -103,9 +103,9 @@ internal static class RavenGhTreeService
                 ["Name"] = p.Param.Name ?? "",
                 ["Nickname"] = p.Param.NickName ?? "",
             }).ToList();
-            var error4 = $"Param '{paramArg}' not found on node {nodeId}.";
-            return RavenNativeResult.Failure(error4, status: 1,
-                payload: new Dictionary<string, object?> { ["ok"] = false, ["error"] = error4, ["params"] = available });
+            var message = $"Param '{paramArg}' not found on node {nodeId}.";
+            return RavenNativeResult.Failure(message, status: 1,
+                payload: new Dictionary<string, object?> { ["ok"] = false, ["error"] = message, ["params"] = available });
         }
 
         return ParamView(owner, doc, obj, nodeId.Value, parameter.Value, args);
@@ -366,9 +366,9 @@ internal static class RavenGhTreeService
             }
             if (matched is null)
             {
-                var error2 = $"Branch '{pathArg}' not found.";
-                return RavenNativeResult.Failure(error2, status: 1,
-                    payload: new Dictionary<string, object?> { ["ok"] = false, ["error"] = error2, ["availablePaths"] = Enumerable.Range(0, Math.Min(volatileData.PathCount, 50)).Select(i => volatileData.get_Path(i).ToString()).ToList() });
+                var message = $"Branch '{pathArg}' not found.";
+                return RavenNativeResult.Failure(message, status: 1,
+                    payload: new Dictionary<string, object?> { ["ok"] = false, ["error"] = message, ["availablePaths"] = Enumerable.Range(0, Math.Min(volatileData.PathCount, 50)).Select(i => volatileData.get_Path(i).ToString()).ToList() });
             }
             var branchCount = branch?.Count ?? 0;
             // The window is clipped to the branch size. A start beyond the end yields no items,
@@ -470,7 +470,7 @@ internal static class RavenGhTreeService
 
     private static RavenNativeResult DocumentNulls(RhinoDoc owner, GH_Document doc)
     {
-        var objects = RavenObjectStore.For(doc);
+        var store = RavenObjectStore.For(doc);
         var found = new List<Dictionary<string, object?>>();
 
         // null is *data* here (DataCount counts it). So the question is
@@ -480,11 +480,11 @@ internal static class RavenGhTreeService
             foreach (var reference in ParamsOf(obj))
             {
                 var (hasNulls, empty) = ParamIssue(reference.Param);
-                var wantedKind = reference.Kind == "input";
+                var isInput = reference.Kind == "input";
                 // Emptiness matters only where it is wired: an input with sources, or an output
                 // with recipients. Unconnected empty params are ignored, but nulls are always
                 // reported.
-                bool interesting = wantedKind ? (hasNulls || (empty && reference.Param.Sources.Count > 0))
+                bool interesting = isInput ? (hasNulls || (empty && reference.Param.Sources.Count > 0))
                                               : (hasNulls || (empty && reference.Param.Recipients.Count > 0));
                 if (!interesting) continue;
 
@@ -497,7 +497,7 @@ internal static class RavenGhTreeService
                 });
                 found.Add(new Dictionary<string, object?>
                 {
-                    ["NodeID"] = objects.GetId(obj.InstanceGuid),
+                    ["NodeID"] = store.GetId(obj.InstanceGuid),
                     ["Node"] = obj.Name ?? "",
                     ["Nickname"] = obj.NickName ?? "",
                     ["Param"] = reference.Param.Name ?? "",
