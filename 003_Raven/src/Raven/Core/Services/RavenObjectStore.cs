@@ -605,11 +605,11 @@ namespace Raven.Core.Services
             // result.
             live = new HashSet<Guid>();
             var visited = new HashSet<GH_Document>();
-            var queue = new Stack<GH_Document>();
-            queue.Push(root);
-            while (queue.Count > 0)
+            var pending = new Stack<GH_Document>();
+            pending.Push(root);
+            while (pending.Count > 0)
             {
-                var doc = queue.Pop();
+                var doc = pending.Pop();
                 // A document already visited is skipped, so a cluster document reached twice is
                 // walked only once.
                 if (!visited.Add(doc))
@@ -635,7 +635,7 @@ namespace Raven.Core.Services
                         }
                         if (ownedDocument == null)
                             return false;
-                        queue.Push(ownedDocument);
+                        pending.Push(ownedDocument);
                     }
                 }
             }
