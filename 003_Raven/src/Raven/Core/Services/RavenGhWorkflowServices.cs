@@ -82,7 +82,7 @@ namespace Raven.Core.Services
         /// </summary>
         private static void Restore(GH_Document document,byte[] state)
         {
-            var parsed=new GH_IO.Serialization.GH_Archive(); if(!parsed.Deserialize_Binary(state)) throw new InvalidOperationException("Could not deserialize the Grasshopper definition."); var paired=new GH_Document(); if(!parsed.ExtractObject(paired,"Definition")) throw new InvalidOperationException("Could not validate the Grasshopper definition.");
+            var parsed=new GH_IO.Serialization.GH_Archive(); if(!parsed.Deserialize_Binary(state)) throw new InvalidOperationException("Could not deserialize the Grasshopper definition."); var scratch=new GH_Document(); if(!parsed.ExtractObject(scratch,"Definition")) throw new InvalidOperationException("Could not validate the Grasshopper definition.");
             // The live definition is captured before clearing, so a failed extract can rebuild it
             // in the catch below. The state is parsed a second time because the first archive was
             // already extracted into the scratch document.
@@ -96,7 +96,7 @@ namespace Raven.Core.Services
                  if(!source.ExtractObject(document,"Definition")) throw new InvalidOperationException("Could not restore the Grasshopper definition.");
              }
              catch{var repair=new GH_IO.Serialization.GH_Archive(); if(repair.Deserialize_Binary(previous)){Clear(document);repair.ExtractObject(document,"Definition");} throw;}
-             finally{document.Enabled=old; Clear(paired);}
+             finally{document.Enabled=old; Clear(scratch);}
          }
         private static void Clear(GH_Document document){foreach(var obj in new List<IGH_DocumentObject>(document.Objects)) document.RemoveObject(obj,false);}
     }
