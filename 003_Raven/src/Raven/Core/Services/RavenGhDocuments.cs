@@ -11,8 +11,8 @@ internal static class RavenGhDocuments
     {
         var server = Grasshopper.Instances.DocumentServer;
         // AllDocuments is looked up by reflection since not every Grasshopper runtime exposes it.
-        var metadata = server.GetType().GetProperty("AllDocuments");
-        if (metadata is not null) return (IEnumerable<GH_Document>)metadata.GetValue(server)!;
+        var allDocumentsProperty = server.GetType().GetProperty("AllDocuments");
+        if (allDocumentsProperty is not null) return (IEnumerable<GH_Document>)allDocumentsProperty.GetValue(server)!;
         // Without that property, the server itself is enumerated directly on every platform.
         return server;
     }
