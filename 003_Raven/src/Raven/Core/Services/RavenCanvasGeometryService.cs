@@ -115,10 +115,10 @@ namespace Raven.Core.Services
                     if (param.Attributes != null)
                         outputs.Add(Grip(param.Attributes.OutputGrip, bounds));
             }
-            else if (obj is IGH_Param param2 && param2.Attributes != null)
+            else if (obj is IGH_Param standaloneParam && standaloneParam.Attributes != null)
             {
-                inputs.Add(Grip(param2.Attributes.InputGrip, bounds));
-                outputs.Add(Grip(param2.Attributes.OutputGrip, bounds));
+                inputs.Add(Grip(standaloneParam.Attributes.InputGrip, bounds));
+                outputs.Add(Grip(standaloneParam.Attributes.OutputGrip, bounds));
             }
 
             PointF pivot = attributes.Pivot;
