@@ -21,7 +21,7 @@ namespace CybeBex
             new ConditionalWeakTable<GH_Canvas, CybeBexTagsWidget>();
         private static readonly ConditionalWeakTable<GH_Canvas, CybeBexGroupCardsWidget> GroupCardWidgets =
             new ConditionalWeakTable<GH_Canvas, CybeBexGroupCardsWidget>();
-        private static readonly ConditionalWeakTable<GH_Canvas, CybeBexUtilitiesWidget> ZonesWidgets =
+        private static readonly ConditionalWeakTable<GH_Canvas, CybeBexUtilitiesWidget> UtilitiesWidgets =
             new ConditionalWeakTable<GH_Canvas, CybeBexUtilitiesWidget>();
         private static readonly ConditionalWeakTable<GH_Canvas, CybeBexZonesEditor> ZoneEditors =
             new ConditionalWeakTable<GH_Canvas, CybeBexZonesEditor>();
@@ -168,10 +168,10 @@ namespace CybeBex
                 AddWidget(canvas, widgetArg, widget);
             }
 
-            if (!ZonesWidgets.TryGetValue(canvas, out CybeBexUtilitiesWidget _))
+            if (!UtilitiesWidgets.TryGetValue(canvas, out CybeBexUtilitiesWidget _))
             {
                 var widget = new CybeBexUtilitiesWidget();
-                ZonesWidgets.Add(canvas, widget);
+                UtilitiesWidgets.Add(canvas, widget);
                 AddWidget(canvas, widgetArg, widget);
             }
             if (!ZoneEditors.TryGetValue(canvas, out CybeBexZonesEditor _))
