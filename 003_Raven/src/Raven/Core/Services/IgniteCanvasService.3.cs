@@ -321,7 +321,7 @@ namespace Raven.Core.Services
 
         private int ReconcileChangedInputConnections(IgniteCanvasModel desiredCanvas, Dictionary<int, IgniteNodeModel> liveById, ImportContext context, HashSet<int> addedIds, HashSet<int> replacedIds, HashSet<int> interfaceChangedIds, HashSet<Guid> affected)
         {
-            int failures = 0;
+            int rewiredInputs = 0;
             var desiredIds = new HashSet<int>((desiredCanvas.Nodes ?? new List<IgniteNodeModel>()).Select(n => n.ID));
             foreach (IgniteNodeModel node in desiredCanvas.Nodes ?? new List<IgniteNodeModel>())
             {
@@ -428,10 +428,10 @@ namespace Raven.Core.Services
                         affected.Add(owner.InstanceGuid);
                     // This counter increases after an input has been rewired successfully, and the
                     // method returns that total. Failed inputs leave it unchanged.
-                    failures++;
+                    rewiredInputs++;
                 }
             }
-            return failures;
+            return rewiredInputs;
         }
 
         /// <summary>Restore an input's source list after partial reconciliation failure.</summary>
