@@ -274,11 +274,11 @@ namespace Raven.Core.Services
             // The guids of all port slots are regenerated only when neither the node nor any of
             // its ports asks for a specific Guid. This stops the archive from carrying over slot
             // guids it copied.
-            var exactIdentity = allowInterfaceReplacement
+            var regeneratePortGuids = allowInterfaceReplacement
                 && string.IsNullOrWhiteSpace(node.Guid)
                 && (node.Inputs ?? new()).Concat(node.Outputs ?? new()).All(port => string.IsNullOrWhiteSpace(port.Guid));
             if (!ApplyArchiveState(obj, ArchiveMode.Node, node.State, context, $"Node {node.ID}")) return;
-            if (exactIdentity && obj is IGH_Component exactTarget) {
+            if (regeneratePortGuids && obj is IGH_Component exactTarget) {
                 foreach (var slot in exactTarget.Params.Input.Concat(exactTarget.Params.Output))
                     slot.NewInstanceGuid();
             }
