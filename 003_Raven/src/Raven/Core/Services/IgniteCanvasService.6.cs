@@ -64,13 +64,13 @@ namespace Raven.Core.Services
             {
                 var groupKey = RavenObjectStore.NormalizeGroupId(groupModel.ID ?? string.Empty);
                 GH_Group group;
-                Color? ownedBy = null;
+                Color? previousColour = null;
                 // A retained group is reused in place. It only counts as changed if applying
                 // metadata altered its nickname, description or colour.
                 if (retained != null && retained.TryGetValue(groupKey, out var existingGroup))
                 {
                     group = existingGroup;
-                    ownedBy = group.Colour;
+                    previousColour = group.Colour;
                     var nickName = group.NickName;
                     var description = group.Description;
                     var colour = group.Colour;
@@ -100,7 +100,7 @@ namespace Raven.Core.Services
                     // applied is not warned about, because alpha 0 was the existing choice. A new
                     // group has no prior colour, so its alpha is null, which compares unequal to 0
                     // and always produces the warning.
-                    var groupAlpha = ownedBy?.A;
+                    var groupAlpha = previousColour?.A;
                     byte? canvasAlpha = groupAlpha;
                     int? alpha = canvasAlpha;
                     if (alpha != 0) context.GroupWarnings.Add($"Group {groupKey} is fully transparent (alpha 0). Color uses #AARRGGBB, not #RRGGBBAA. Use #RRGGBB for an opaque color; retain alpha 0 only when the user requested transparency.");
