@@ -466,10 +466,10 @@ namespace Raven.Core.Services
             node["Outputs"] = BuildParams(component.Params.Output, false, compact);
             // Components with any placeholder input or output carry no State archive.
             if (!HasPlaceholder(component)) node["State"] = BuildNodeState(component, ArchiveMode.Node, compact);
-            string sourceText, sourcePath;
-            if (RavenGhScriptFiles.TryRead(component, out sourceText, out sourcePath))
+            string sourceText, extension;
+            if (RavenGhScriptFiles.TryRead(component, out sourceText, out extension))
             {
-                node["ScriptFile"] = RavenGhScriptFiles.RelativePath(component, sourcePath);
+                node["ScriptFile"] = RavenGhScriptFiles.RelativePath(component, extension);
                 node["ScriptHash"] = RavenGhScriptFiles.Hash(sourceText);
             }
             node["Runtime"] = BuildNodeRuntime(component);
