@@ -319,13 +319,13 @@ namespace Raven.Core.Services
                 totalStopwatch.Elapsed.TotalMilliseconds - stepStart;
             stepStart = totalStopwatch.Elapsed.TotalMilliseconds;
             var triggeredSolve = false;
-            var expiredObjects = expired.Count;
+            var unfinishedObjects = expired.Count;
             // Solving is skipped when import failures exist or calculate is false; solveFailure is
             // then null, and solveCompleted reports false.
             var solveFailure = calculate && !HasImportFailures(context)
                 ? RavenGhSolveState.Solve(
                     doc, expired.Count > 0,
-                    out triggeredSolve, out expiredObjects)
+                    out triggeredSolve, out unfinishedObjects)
                 : null;
             timings["solve"] =
                 totalStopwatch.Elapsed.TotalMilliseconds - stepStart;
@@ -372,7 +372,7 @@ namespace Raven.Core.Services
                 ["solveError"] = solveFailure,
                 ["solveCompleted"] = calculate
                     && solveFailure == null && !HasImportFailures(context),
-                ["unfinishedObjects"] = expiredObjects,
+                ["unfinishedObjects"] = unfinishedObjects,
                 ["fullSolve"] = fullSolve,
                 ["recoveryFullRebuild"] = false,
                 ["expiredObjects"] = expired.Count,
