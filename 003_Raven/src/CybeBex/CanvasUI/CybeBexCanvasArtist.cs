@@ -527,13 +527,13 @@ namespace CybeBex.CanvasUI
      if (current.HasValue)
      {
       RectangleF r = current.Value;
-      G(r, deleting ? deleted : outline);
+      DrawRect(r, deleting ? deleted : outline);
       if (deleting) { g.DrawLine(deleted, r.Left, r.Top, r.Right, r.Bottom); g.DrawLine(deleted, r.Right, r.Top, r.Left, r.Bottom); }
      }
      if (proposed.HasValue)
      {
       RectangleF r = proposed.Value;
-      G(r, move);
+      DrawRect(r, move);
       if (current.HasValue)
       {
        RectangleF c = current.Value;
@@ -582,7 +582,7 @@ namespace CybeBex.CanvasUI
      ? "Proposed changes — awaiting approval\nAmber: proposed · arrows: moves · green/red wires: add/remove\nRed crosses: delete · current objects remain unchanged"
      : "Incomplete preview — proposed positions are missing\nResolve the missing geometry before requesting approval.", font, ink, panel, labelFormat);
    }
-   void G(RectangleF r, Pen pen) { g.DrawRectangle(pen, r.X, r.Y, r.Width, r.Height); }
+   void DrawRect(RectangleF r, Pen pen) { g.DrawRectangle(pen, r.X, r.Y, r.Width, r.Height); }
   }
 
   /// <summary>
@@ -607,7 +607,7 @@ namespace CybeBex.CanvasUI
    if (proposals.Count == 0) return;
    float inverseZoom = 1f / Math.Max(0.01f, canvas.Viewport.Zoom);
    RectangleF visible = VisibleRegion(canvas);
-   using (var dash = new Pen(Color.FromArgb(230, 55, 115, 175), 2f * inverseZoom))
+   using (var currentEdge = new Pen(Color.FromArgb(230, 55, 115, 175), 2f * inverseZoom))
    using (var proposed = new Pen(Color.FromArgb(245, 180, 108, 10), 2.5f * inverseZoom) { DashStyle = DashStyle.Dash })
    using (var changed = new Pen(Color.FromArgb(245, 180, 108, 10), 2f * inverseZoom))
    using (var wash = new SolidBrush(Color.FromArgb(35, 245, 174, 55)))
@@ -625,7 +625,7 @@ namespace CybeBex.CanvasUI
       g.FillRegion(wash, expansion);
      }
      RectangleF current = item.Current, proposedArea = item.Proposed;
-     g.DrawRectangle(dash, current.X, current.Y, current.Width, current.Height);
+     g.DrawRectangle(currentEdge, current.X, current.Y, current.Width, current.Height);
      g.DrawRectangle(proposed, proposedArea.X, proposedArea.Y, proposedArea.Width, proposedArea.Height);
      foreach (Guid id in item.IncludedObjects)
      {
@@ -673,7 +673,7 @@ namespace CybeBex.CanvasUI
    using (hatchPen = new Pen(LockedHatchColor, s)) // inverse-zoom-scaled, so the hatch lines stay one screen pixel wide at any zoom
    using (var lockEdge = new Pen(LockedBorderColor, 1.4f))
    using (var tintFill = new SolidBrush(WorkspaceTintColor))
-   using (var jobEdge = new Pen(WorkspaceBorderColor, 1.8f) { DashStyle = DashStyle.Dash })
+   using (var workspaceEdge = new Pen(WorkspaceBorderColor, 1.8f) { DashStyle = DashStyle.Dash })
    using (var chipFont = new Font(FontFamily.GenericSansSerif, 8f * s, FontStyle.Bold))
    using (var chipText = new SolidBrush(ZoneChipTextColor))
    using (var chipFill = new SolidBrush(ZoneChipFillColor))
@@ -682,12 +682,12 @@ namespace CybeBex.CanvasUI
     if (foreground && CybeBexZonesEditor.IsEditing(canvas))
     {
      // Edit mode: wash and hatch the visible canvas outside every workspace area.
-     var geometric = new List<RectangleF>();
+     var workspaceAreas = new List<RectangleF>();
      foreach (CybeBexZonesService.Zone w in zones)
-      if (w.Mode == "workspace") { RectangleF? ground = CybeBexZonesService.GroundOf(doc, w); if (ground.HasValue) geometric.Add(ground.Value); }
-     if (geometric.Count > 0)
+      if (w.Mode == "workspace") { RectangleF? ground = CybeBexZonesService.GroundOf(doc, w); if (ground.HasValue) workspaceAreas.Add(ground.Value); }
+     if (workspaceAreas.Count > 0)
       using (var outside = new SolidBrush(EditOutsideWashColor)) // heavier than the locked wash, so the editable shape reads
-       foreach (RectangleF piece in RavenCanvasHatchGeometry.Outside(visible, geometric)) { g.FillRectangle(outside, piece); Hatch(piece); }
+       foreach (RectangleF piece in RavenCanvasHatchGeometry.Outside(visible, workspaceAreas)) { g.FillRectangle(outside, piece); Hatch(piece); }
     }
     foreach (CybeBexZonesService.Zone z in zones)
     {
@@ -708,7 +708,7 @@ namespace CybeBex.CanvasUI
       else
       {
        g.FillPath(tintFill, path);
-       g.DrawPath(jobEdge, path); // always stroked, so an unnamed area still shows its border
+       g.DrawPath(workspaceEdge, path); // always stroked, so an unnamed area still shows its border
       }
       DrawZoneChip(g, z, locked, r.Value, chipFont, chipText, chipFill, s);
      }
