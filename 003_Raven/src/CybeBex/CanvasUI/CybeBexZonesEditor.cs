@@ -232,9 +232,8 @@ public sealed class CybeBexZonesEditor : GH_Widget
         RectangleF rect = selected.Value;
 
         RectangleF zr = rect;
-        float cardZoom = Math.Max(0.05f, canvas.Viewport.Zoom);
         using (var handleBrush = new SolidBrush(HandleFill))
-        using (var outline = new Pen(HandleFill, 1.6f / cardZoom))
+        using (var outline = new Pen(HandleFill, 1.6f / zoom))
         {
             graphics.DrawRectangle(outline, zr.X, zr.Y, zr.Width, zr.Height);
             // Bound locked zones get only an outline: no handles.
@@ -247,7 +246,7 @@ public sealed class CybeBexZonesEditor : GH_Widget
             // cannot be resized.
             if (!zones[_selected].Bound)
             {
-                float h = HandleSize / cardZoom;
+                float h = HandleSize / zoom;
                 foreach (PointF corner in Corners(zr))
                     graphics.FillRectangle(handleBrush, corner.X - h / 2f, corner.Y - h / 2f, h, h);
             }
@@ -324,9 +323,9 @@ public sealed class CybeBexZonesEditor : GH_Widget
                 graphics.DrawLine(deletePen, xBounds.Left, xBounds.Top, xBounds.Right, xBounds.Bottom);
                 graphics.DrawLine(deletePen, xBounds.Left, xBounds.Bottom, xBounds.Right, xBounds.Top);
             }
-            using GraphicsPath path2 = RoundedRect(button.LockBounds, 3f / zoom);
-            graphics.FillPath(buttonFill, path2);
-            graphics.DrawPath(buttonBorder, path2);
+            using GraphicsPath lockPath = RoundedRect(button.LockBounds, 3f / zoom);
+            graphics.FillPath(buttonFill, lockPath);
+            graphics.DrawPath(buttonBorder, lockPath);
             DrawCornerPadlock(graphics, button.LockBounds, zoom, button.Locked);
         }
     }
@@ -441,14 +440,14 @@ public sealed class CybeBexZonesEditor : GH_Widget
 
     private static void DrawCornerPadlock(Graphics g, RectangleF rect, float zoom, bool locked)
     {
-        using var graphic = new Pen(Color.FromArgb(240, 55, 60, 66), 1.4f / zoom);
-        using var solid = new SolidBrush(graphic.Color);
+        using var pen = new Pen(Color.FromArgb(240, 55, 60, 66), 1.4f / zoom);
+        using var solid = new SolidBrush(pen.Color);
         RectangleF inner = RectangleF.Inflate(rect, -5f / zoom, -4f / zoom);
         RectangleF shackle = new RectangleF(inner.X + inner.Width * 0.15f, inner.Y,
             inner.Width * 0.7f, inner.Height * 0.65f);
         // An unlocked padlock shows its shackle lifted and shifted right.
         if (!locked) shackle.Offset(3f / zoom, -1f / zoom);
-        g.DrawArc(graphic, shackle, 180, 180);
+        g.DrawArc(pen, shackle, 180, 180);
         g.FillRectangle(solid, inner.X, inner.Y + inner.Height * 0.4f, inner.Width, inner.Height * 0.6f);
     }
 
