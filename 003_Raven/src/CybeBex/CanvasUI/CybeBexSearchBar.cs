@@ -67,14 +67,14 @@ namespace CybeBex.CanvasUI
                 try
                 {
                     long recorded = File.GetLastWriteTimeUtc(mirror).Ticks;
-                    JObject cached = null;
+                    JObject parsedMirror = null;
                     // A changed write time invalidates the whole entry, including its parsed
                     // groups, so rows are re-parsed below; parsed JSON is kept only for this pass
                     // and is not cached.
                     if (!FileCache.TryGetValue(mirror, out var hit) || hit.recorded != recorded)
                     {
-                        cached = JObject.Parse(File.ReadAllText(mirror));
-                        string g = cached["DocumentGuid"]?.ToString();
+                        parsedMirror = JObject.Parse(File.ReadAllText(mirror));
+                        string g = parsedMirror["DocumentGuid"]?.ToString();
                         // No guid to group by: a path is guaranteed unique.
                         hit = (recorded, string.IsNullOrWhiteSpace(g) ? mirror : g, null);
                         FileCache[mirror] = hit;
@@ -84,16 +84,15 @@ namespace CybeBex.CanvasUI
                     // only if it later wins.
                     if (!newest.TryGetValue(hit.guid, out var best)
                       || RavenCanvasContracts.PreferSnapshot(recorded, mirror, best.recorded, best.path))
-                        newest[hit.guid] = (mirror, recorded, cached);
+                        newest[hit.guid] = (mirror, recorded, parsedMirror);
                 }
                 catch (IOException) { }
                 catch (System.UnauthorizedAccessException) { }
                 catch (JsonException) { }
             }
-            var mirrors = newest.Values;
             // Parsed once per file and kept until the file changes.
             var all = new List<GroupHit>();
-            foreach (var (mirror, _, parsed) in mirrors)
+            foreach (var (mirror, _, parsed) in newest.Values)
             {
                 try
                 {
@@ -514,12 +513,12 @@ namespace CybeBex.CanvasUI
                         // The smallest group containing the origin wins, matching the rule
                         // ParseMirror used for the row's FROM text; unnamed groups count here too.
                         int best = int.MaxValue;
-                        foreach (var y in (json["Groups"] as JArray ?? new JArray()).OfType<JObject>())
+                        foreach (var group in (json["Groups"] as JArray ?? new JArray()).OfType<JObject>())
                         {
-                            var members = RavenCanvasContracts.GroupMembers(json, y["ID"].ToString());
+                            var members = RavenCanvasContracts.GroupMembers(json, group["ID"].ToString());
                             if (members.Count < best && members.Any(m => m == hit.OriginId))
                             {
-                                best = members.Count; previewFromGroupId = y["ID"]?.Value<string>() ?? "";
+                                best = members.Count; previewFromGroupId = group["ID"]?.Value<string>() ?? "";
                             }
                         }
                     }
@@ -539,7 +538,7 @@ namespace CybeBex.CanvasUI
                     if (gj != null)
                     {
                         // Data nodes with a nickname are the group's doors.
-                        var mgrp = new List<(string g, string nick)>();
+                        var doorMembers = new List<(string g, string nick)>();
                         foreach (var g in RavenCanvasContracts.GroupMembers(json, gj["ID"].ToString()))
                         {
                             if (!nodesById.TryGetValue(g, out var jn)) continue;
@@ -547,21 +546,21 @@ namespace CybeBex.CanvasUI
                             string q = jn["QualifiedName"]?.Value<string>() ?? "";
                             string nick = jn["Nickname"]?.Value<string>();
                             if ((q.EndsWith(".Data") || q.Contains("Relay")) && !string.IsNullOrWhiteSpace(nick))
-                                mgrp.Add((g, nick));
+                                doorMembers.Add((g, nick));
                         }
                         // An entry is fed from outside the group, an exit feeds outside it.
-                        foreach (var (eg, nick) in mgrp)
+                        foreach (var (doorId, nick) in doorMembers)
                         {
                             // Computed after all members are added, so slot holds the full group
                             // and any connection from outside it marks an entry.
-                            bool ent = (nodesById[eg]["Inputs"] as JArray ?? new JArray()).OfType<JObject>()
+                            bool ent = (nodesById[doorId]["Inputs"] as JArray ?? new JArray()).OfType<JObject>()
                                 .SelectMany(ip => ip["Connections"] as JArray ?? new JArray())
                                 .Any(c => !slot.ContainsKey(c?["NodeID"]?.ToString() ?? ""));
-                            bool ext = outputsOf.TryGetValue(eg, out var o) && o.Any(id => !slot.ContainsKey(id));
+                            bool ext = outputsOf.TryGetValue(doorId, out var o) && o.Any(id => !slot.ContainsKey(id));
                             // A door that is both fed from outside and feeds outside is listed
                             // only as an entry.
-                            if (ent && previewEntries.All(e => e.nick != nick)) previewEntries.Add((nick, eg));
-                            else if (ext && previewExits.All(e => e.nick != nick)) previewExits.Add((nick, eg));
+                            if (ent && previewEntries.All(e => e.nick != nick)) previewEntries.Add((nick, doorId));
+                            else if (ext && previewExits.All(e => e.nick != nick)) previewExits.Add((nick, doorId));
                         }
                         previewTitle = gj["Nickname"]?.Value<string>() ?? hit.Nickname;
                         previewDetail = $"{hit.DocSlug} · {previewRects.Count} nodes";
@@ -753,11 +752,11 @@ namespace CybeBex.CanvasUI
                 float ox = 12f + (pw - (maxX - minX) * sc) / 2 - minX * sc, oy = hy + (ph - (maxY - minY) * sc) / 2 - minY * sc;
                 // Scaled boxes stay at least 2 pixels in each dimension so tiny nodes remain
                 // visible.
-                RectangleF S(RectangleF r) => new RectangleF(ox + r.X * sc, oy + r.Y * sc, Math.Max(r.Width * sc, 2), Math.Max(r.Height * sc, 2));
+                RectangleF ToPreview(RectangleF r) => new RectangleF(ox + r.X * sc, oy + r.Y * sc, Math.Max(r.Width * sc, 2), Math.Max(r.Height * sc, 2));
                 using var wirePen = new Pen(Color.FromArgb(120, 120, 124, 110), 1.2f);
                 foreach (var (a, b) in previewWires)
                 {
-                    var ra = S(previewRects[a]); var rb = S(previewRects[b]);
+                    var ra = ToPreview(previewRects[a]); var rb = ToPreview(previewRects[b]);
                     float x0 = ra.X + ra.Width, y0 = ra.Y + ra.Height / 2;
                     float x1 = rb.X, y1 = rb.Y + rb.Height / 2;
                     // Control handles reach half the horizontal gap, at least 10, so back-pointing
@@ -770,7 +769,7 @@ namespace CybeBex.CanvasUI
                 using var edgePen = new Pen(Color.FromArgb(120, 120, 124, 200), 1);
                 for (int i = 0; i < previewRects.Count; i++)
                 {
-                    var r = S(previewRects[i]);
+                    var r = ToPreview(previewRects[i]);
                     // Data nodes are drawn as pills, other nodes with corners of at most 3.
                     float rr = previewIsDoor[i] ? r.Height / 2 : Math.Min(3f, r.Height / 3);
                     using var path = GraphicsPath.GetRoundRect(r, rr);
