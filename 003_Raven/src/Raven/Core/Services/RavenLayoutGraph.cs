@@ -56,7 +56,7 @@ internal sealed class RavenLayoutGraph
     /// Dates stay as strings, and repeated property names are rejected instead of the last one
     /// silently winning.
     /// </summary>
-    internal static JObject Parse(string text) { using var r=new JsonTextReader(new StringReader(text)){DateParseHandling=DateParseHandling.None}; var o=JObject.Load(r,new JsonLoadSettings{DuplicatePropertyNameHandling=DuplicatePropertyNameHandling.Error}); return o;}
+    internal static JObject Parse(string text) { using var r=new JsonTextReader(new StringReader(text)){DateParseHandling=DateParseHandling.None}; return JObject.Load(r,new JsonLoadSettings{DuplicatePropertyNameHandling=DuplicatePropertyNameHandling.Error}); }
     internal static JArray ParseArray(string text) { using var r=new JsonTextReader(new StringReader(text)){DateParseHandling=DateParseHandling.None}; return JArray.Load(r,new JsonLoadSettings{DuplicatePropertyNameHandling=DuplicatePropertyNameHandling.Error}); }
     internal static IEnumerable<string> Ids(JToken? array) => (array as JArray ?? new JArray()).Select(v=>v.ToString());
     internal static string Id(JObject obj) => obj["ID"]?.ToString() ?? throw new FormatException("Canvas object has no ID.");
