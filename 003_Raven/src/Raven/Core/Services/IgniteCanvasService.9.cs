@@ -366,8 +366,7 @@ namespace Raven.Core.Services
         {
             try
             {
-                var doc = cluster.Document(null);
-                return doc;
+                return cluster.Document(null);
             }
             catch
             {
