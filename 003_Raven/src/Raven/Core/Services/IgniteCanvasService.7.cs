@@ -563,8 +563,7 @@ namespace Raven.Core.Services
             List<Dictionary<string, object>> result = new List<Dictionary<string, object>>();
             for (int i = 0; i < parameters.Count; i++)
             {
-                IGH_Param param = parameters[i];
-                result.Add(BuildParam(param, isInput, i, compact));
+                result.Add(BuildParam(parameters[i], isInput, i, compact));
             }
             return result;
         }
