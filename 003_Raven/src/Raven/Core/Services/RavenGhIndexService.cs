@@ -685,8 +685,7 @@ namespace Raven.Core.Services
                     row["Nickname"] = nickname;
             }
             catch { }
-            var library = LibraryName(proxy);
-            SetPrototypeLibrary(row, library);
+            SetPrototypeLibrary(row, LibraryName(proxy));
             return row;
         }
 
