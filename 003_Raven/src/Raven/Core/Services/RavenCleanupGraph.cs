@@ -80,8 +80,8 @@ internal sealed class RavenCleanupGraph
             {
                 // Port offsets are relative to the node's top-left; with no pivot the port sits at
                 // the right edge, half height.
-                var x = (double?)output["pivot"]?["x"]?.Value<double>() - node.X ?? node.W;
-                var y = (double?)output["pivot"]?["y"]?.Value<double>() - node.Y ?? node.H / 2;
+                var x = output["pivot"]?["x"]?.Value<double>() - node.X ?? node.W;
+                var y = output["pivot"]?["y"]?.Value<double>() - node.Y ?? node.H / 2;
                 // The last output with a given id wins; the absolute pivot is kept as well for
                 // Segments.
                 ports[output["instanceGuid"]!.ToString()] = (id, x, y, output["pivot"] is JObject pivot ? (pivot["x"]!.Value<double>(), pivot["y"]!.Value<double>()) : null);
@@ -98,8 +98,8 @@ internal sealed class RavenCleanupGraph
             if (!Nodes.TryGetValue(targetId, out var targetNode)) continue;
             foreach (var input in RavenLayoutGraph.Objects(target["inputs"]))
             {
-                var ty = (double?)input["pivot"]?["y"]?.Value<double>() - targetNode.Y ?? targetNode.H / 2;
-                var tx = (double?)input["pivot"]?["x"]?.Value<double>() - targetNode.X ?? 0;
+                var ty = input["pivot"]?["y"]?.Value<double>() - targetNode.Y ?? targetNode.H / 2;
+                var tx = input["pivot"]?["x"]?.Value<double>() - targetNode.X ?? 0;
                 foreach (var sourceId in RavenLayoutGraph.Ids(input["sources"]))
                 {
                     // Sources that name no known port or node are skipped silently.
