@@ -152,8 +152,8 @@ internal sealed class RavenCleanupAdapter(RavenCanvasSettings settings)
       var id = Id(n);
       var (w, h, inP, outP, inX, outX, pivotDX, pivotDY) = Shape(n, legacy);
       var loc = n["CanvasLocation"];
-      var cx = (double)(loc?["X"]?.Value<double>() ?? 0);
-      var cy = (double)(loc?["Y"]?.Value<double>() ?? 0);
+      var cx = loc?["X"]?.Value<double>() ?? 0;
+      var cy = loc?["Y"]?.Value<double>() ?? 0;
       // The box's top-left corner is the location plus the pivot offset.
       var bx = cx + pivotDX;
       var by = cy + pivotDY;
