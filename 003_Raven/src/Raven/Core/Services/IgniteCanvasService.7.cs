@@ -449,7 +449,7 @@ namespace Raven.Core.Services
             node["Runtime"] = BuildNodeRuntime(cluster);
             // Subgraphs are expanded at most six levels deep; deeper clusters are exported without
             // one.
-            if (depth < 6)
+            if (depth < MaxClusterDepth)
             {
                 GH_Document clusterDocument = SafeGetClusterDocument(cluster);
                 if (clusterDocument != null) node["Subgraph"] = BuildCanvas(clusterDocument, depth + 1, compact);
