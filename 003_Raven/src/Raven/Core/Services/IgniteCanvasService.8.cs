@@ -211,7 +211,7 @@ namespace Raven.Core.Services
             var tree = new List<Dictionary<string, object>>();
             // Large trees, for example 9 paths or 129 items, collapse to a single "Summary"
             // pseudo-branch so the export size stays bounded.
-            if (vol.PathCount > 8 || vol.DataCount > 128)
+            if (vol.PathCount > MaxDataTreeBranches || vol.DataCount > 128)
             {
                 tree.Add(new Dictionary<string, object>
                 {
@@ -338,7 +338,7 @@ namespace Raven.Core.Services
 
                 if (text != null && !previews.Contains(text, StringComparer.Ordinal))
                 {
-                    if (previews.Count >= 3) { truncated = true; break; }
+                    if (previews.Count >= PreviewDistinctLimit) { truncated = true; break; }
                     previews.Add(text);
                 }
             }
