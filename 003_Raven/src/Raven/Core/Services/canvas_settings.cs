@@ -41,7 +41,7 @@ namespace Raven.Core.Services
                 {
                     // The limit is the largest single-precision float, so any coordinate in the
                     // patch fits in a float.
-                    if (Math.Abs(nextPoint.Value.Item1) > 3.4028234663852886E+38 || Math.Abs(nextPoint.Value.Item2) > 3.4028234663852886E+38) return null;
+                    if (Math.Abs(nextPoint.Value.Item1) > float.MaxValue || Math.Abs(nextPoint.Value.Item2) > float.MaxValue) return null;
                     // Pivots are floats, so a point moves only when it differs at float precision.
                     if (((float)oldPoint.Value.Item1, (float)oldPoint.Value.Item2) != ((float)nextPoint.Value.Item1, (float)nextPoint.Value.Item2)) changes[id] = nextPoint.Value;
                     else if (!JToken.DeepEquals(old["Geometry"], next["Geometry"])) return null;
