@@ -624,7 +624,7 @@ internal sealed class RavenCleanupEngine(RavenCanvasSettings settings)
 
     internal static double PositionX(JToken? p) => p!["x"]!.Value<double>();
     internal static double PositionY(JToken? p) => p!["y"]!.Value<double>();
-    internal static CanvasRect ComponentBox(JObject c) => new(PositionX(c), PositionY(c), PositionX(c) + c["w"]!.Value<double>(), PositionY(c) + 20);
+    internal static CanvasRect ComponentBox(JObject c) => new(PositionX(c), PositionY(c), PositionX(c) + c["w"]!.Value<double>(), PositionY(c) + RavenCleanupRelays.Height);
 
     // Adds an exit door left of each workspace for every outside source that feeds components inside it,
     // and routes those components through the door.
@@ -674,7 +674,7 @@ internal sealed class RavenCleanupEngine(RavenCanvasSettings settings)
             var workspace = rectangles[item.Key.Container];
             var nick = RavenCleanupRelays.PortNick(objects, owners, item.Key.Source);
             var width = RavenCleanupRelays.Width(nick);
-            var bottom = workspace.Bottom - 20;
+            var bottom = workspace.Bottom - RavenCleanupRelays.Height;
             // The preferred row is 10 above the first target's source centre, clamped so a 20-high
             // door stays inside the workspace.
             var preferred = Math.Min(Math.Max(item.Value[0].Y - 10, workspace.Y), bottom);
