@@ -181,20 +181,20 @@ public class LiveScriptSessionTests
 		Assert.Equal("'requestId' must be a non-empty string.", error);
 
 		Guid panel = Guid.NewGuid(), overlay = Guid.NewGuid();
-		RhinoLiveScriptOrchestrator.PinOutput(doc, "radius", panel);
+		RhinoLiveScriptOrchestrator.BeginParameterEdit(doc, "radius", panel);
 		Assert.Equal("Parameter 'radius' is being edited in another control.",
-			Assert.Throws<InvalidOperationException>(() => RhinoLiveScriptOrchestrator.SetSourceValue(doc, "radius", 8L, overlay)).Message);
-		RhinoLiveScriptOrchestrator.SetSourceValue(doc, request.Name, LiveScriptJson.Normalize(request.Value), panel);
+			Assert.Throws<InvalidOperationException>(() => RhinoLiveScriptOrchestrator.SetParameterValue(doc, "radius", 8L, overlay)).Message);
+		RhinoLiveScriptOrchestrator.SetParameterValue(doc, request.Name, LiveScriptJson.Normalize(request.Value), panel);
 		Idle(doc);
 		Assert.Equal(7, Radius(doc));
-		RhinoLiveScriptOrchestrator.SetSourceValue(doc, "radius", 8L, overlay);
+		RhinoLiveScriptOrchestrator.SetParameterValue(doc, "radius", 8L, overlay);
 		Assert.True(doc.Undo());
 		Idle(doc);
 		Assert.Equal("7", doc.Strings.GetValue(Section, "parameter:radius"));
 		Assert.Equal(7, Radius(doc));
-		RhinoLiveScriptOrchestrator.PinOutput(doc, "radius", overlay);
-		RhinoLiveScriptOrchestrator.Select(doc, overlay, "radius");
-		RhinoLiveScriptOrchestrator.PinOutput(doc, "radius", panel);
+		RhinoLiveScriptOrchestrator.BeginParameterEdit(doc, "radius", overlay);
+		RhinoLiveScriptOrchestrator.ReleaseParameters(doc, overlay, "radius");
+		RhinoLiveScriptOrchestrator.BeginParameterEdit(doc, "radius", panel);
 		doc.Close();
 	}
 
