@@ -61,7 +61,7 @@ internal sealed partial class LiveScriptPreviewObjects : IDisposable
     }
 
     internal static void StripPreviewTags(RhinoDoc document,
-                                              RhinoObject rhinoObject)
+                                          RhinoObject rhinoObject)
     {
         // Only preview objects are changed. Their tracking tags and preview group memberships are
         // removed, so a saved copy no longer reads as a preview.
