@@ -438,6 +438,17 @@ public class GrasshopperOperationTests
 	}
 
 	[Fact]
+	public void AChangePlanProposesNewBoundsAndFramesAGroupWhoseNodeIsPlacedByItsTopLevelPoint()
+	{
+		JObject before = JObject.Parse("{'Nodes':[{'ID':'1','CanvasLocation':{'X':10,'Y':20},'Geometry':{'Bounds':{'X':5,'Y':15,'Width':40,'Height':30}}},{'ID':'2','X':100,'Y':100,'Geometry':{'W':64,'H':30}}],'Groups':[{'ID':'g','Nodes':['2']}]}");
+		JObject after = (JObject)before.DeepClone();
+		after["Nodes"][0]["Geometry"]["Bounds"]["Width"] = 80;
+		JObject plan = RavenCanvasChangePlan.Build(before, after, JArray.Parse("[{'node':'1'},{'node':'g'}]"));
+		Assert.Equal("[5.0,15.0,85.0,45.0]", plan["items"][0]["proposed"].ToString(Newtonsoft.Json.Formatting.None));
+		Assert.Equal("[56.0,73.0,144.0,127.0]", plan["items"][1]["current"].ToString(Newtonsoft.Json.Formatting.None));
+	}
+
+	[Fact]
 	public void AWireWhoseSourceLeftTheProposalIsReportedByName()
 	{
 		GH_Document document = GhSession.Sum();

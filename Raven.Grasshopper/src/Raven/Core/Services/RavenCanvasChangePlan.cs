@@ -32,9 +32,10 @@ internal static class RavenCanvasChangePlan
         RavenLayoutGraph before = new(previous), after = new((JObject)candidate.DeepClone());
         foreach (KeyValuePair<string, JObject> change in after.Nodes)
         {
-            // Only nodes that exist in both layouts, have both points and a Bounds geometry, and
-            // actually moved or changed geometry are rewritten.
-            if (RavenLayoutGraph.Point(change.Value) is not (double x, double y) || !before.Nodes.TryGetValue(change.Key, out JObject old) || RavenLayoutGraph.Point(old) is not (double ox, double oy) || change.Value["Geometry"] is not JObject geometry || geometry["Bounds"] is not JObject || RavenLayoutGraph.Box(old) is not CanvasRect box || x == ox && y == oy && JToken.DeepEquals(geometry, old["Geometry"]))
+            // Only nodes that exist in both layouts, have both points and the old layout's Bounds
+            // geometry, and actually moved or changed geometry are rewritten; new Bounds are the
+            // proposal and stay.
+            if (RavenLayoutGraph.Point(change.Value) is not (double x, double y) || !before.Nodes.TryGetValue(change.Key, out JObject old) || RavenLayoutGraph.Point(old) is not (double ox, double oy) || change.Value["Geometry"] is not JObject geometry || geometry["Bounds"] is not JObject bounds || !JToken.DeepEquals(bounds, old["Geometry"]?["Bounds"]) || RavenLayoutGraph.Box(old) is not CanvasRect box || x == ox && y == oy && JToken.DeepEquals(geometry, old["Geometry"]))
                 continue;
             // Fixed Bounds become size plus pivot offsets taken from the old box, so the box
             // follows the new point. Example: old point (10,20) and old box at (5,15) give PivotDX
